@@ -1,0 +1,382 @@
+using UnityEngine;
+
+namespace ZalviLio
+{
+    class BytesAnalysis
+    {
+        public BytesAnalysis()
+        {
+        }
+        //串口数据进行转换
+        public bool ByteToDecQuaternion(byte[] bytes, ref double[][] quaternion, ref byte[] magic_quaternion, ref double[][] rawData, ref byte[] magic_raw, ref double voltage, ref byte[] AbnormalState)
+        {
+            int length = bytes.Length;
+            if (length < 162)
+            {
+                return false;
+            }
+            quaternion = new double[18][];
+            magic_quaternion = new byte[18];
+            rawData = new double[18][];
+            magic_raw = new byte[18];
+            voltage = 0.0;
+            AbnormalState = new byte[18];
+            voltage = (ushort)((int)bytes[length - 4] << 8 | (int)bytes[length - 3]) * 0.001;
+            int offset = 10;
+            uint quaternionMask = (uint)bytes[offset] << 16 | (uint)bytes[offset + 1] << 8 | (uint)bytes[offset + 2];
+            uint rawMask = (uint)bytes[offset + 3] << 16 | (uint)bytes[offset + 4] << 8 | (uint)bytes[offset + 5];
+            for (int i = 0; i < 18; i++)
+            {
+                magic_quaternion[i] = (byte)(quaternionMask >> i & 1U);
+                magic_raw[i] = (byte)(rawMask >> i & 1U);
+            }
+            offset = 16;
+            int count = 72;
+            double[] values = new double[count];
+            int index = 0;
+            for (int j = 0; j < count * 2 - 1; j += 2)
+            {
+                values[index] = (short)((int)bytes[offset + j] << 8 | (int)bytes[offset + 1 + j]) / 1.0;
+                index++;
+            }
+            for (int k = 0; k < 18; k++)
+            {
+                quaternion[k] = new double[4];
+                AbnormalState[k] = byte.MaxValue;
+                for (int l = 0; l < 4; l++)
+                {
+                    quaternion[k][l] = values[k * 4 + l] * 0.0001;
+                }
+                if (quaternion[k][0] > 1.05)
+                {
+                    quaternion[k][0] -= 2.1;
+                    AbnormalState[k] = 1;
+                }
+                else if (quaternion[k][0] < -1.05)
+                {
+                    quaternion[k][0] += 2.1;
+                    AbnormalState[k] = 2;
+                }
+
+                if (magic_quaternion[k] == 0)
+                {
+                    AbnormalState[k] = 0;
+                }
+            }
+            offset = 160;
+            int rawSensorCount = (length - 20 - 144) / 18;
+            if (rawSensorCount < 0)
+            {
+                rawSensorCount = 0;
+            }
+            count = rawSensorCount * 9;
+            double[] rawValues = new double[count];
+            index = 0;
+            for (int m = 0; m < count * 2 - 1; m += 2)
+            {
+                rawValues[index] = (short)((int)bytes[offset + m] << 8 | (int)bytes[offset + 1 + m]) / 1.0;
+                index++;
+            }
+            index = 0;
+            for (int n = 0; n < 18; n++)
+            {
+                rawData[n] = new double[9];
+                if (magic_raw[n] == 1 && index < rawSensorCount)
+                {
+                    for (int axis = 0; axis < 3; axis++)
+                    {
+                        rawData[n][axis] = rawValues[index * 9 + axis] * 0.002392578125;
+                        rawData[n][axis + 3] = rawValues[index * 9 + axis + 3] * 0.0010652644360316951;
+                        rawData[n][axis + 6] = rawValues[index * 9 + axis + 6] * 0.0014990234375;
+                    }
+                    index++;
+                }
+            }
+            quaternion = ReOrder(quaternion);
+            magic_quaternion = ReOrder(magic_quaternion);
+            rawData = ReOrder(rawData);
+            magic_raw = ReOrder(magic_raw);
+            AbnormalState = ReOrder(AbnormalState);
+            return true;
+        }
+        public bool ByteToDecRaw(byte[] bytes, ref double[][] rawData, ref byte[] magic_raw)
+        {
+            if (bytes.Length < 375)
+            {
+                return false;
+            }
+            rawData = new double[18][];
+            magic_raw = new byte[18];
+            int offset = 10;
+            uint rawMask = (uint)bytes[offset] << 16 | (uint)bytes[offset + 1] << 8 | (uint)bytes[offset + 2];
+            for (int i = 0; i < 18; i++)
+            {
+                magic_raw[i] = (byte)(rawMask >> i & 1U);
+            }
+            offset = 13;
+            int count = 180;
+            double[] values = new double[count];
+            int index = 0;
+            for (int j = 0; j < count * 2 - 1; j += 2)
+            {
+                values[index] = (short)((int)bytes[offset + j] << 8 | (int)bytes[offset + j + 1]) / 1.0;
+                index++;
+            }
+            for (int k = 0; k < 18; k++)
+            {
+                rawData[k] = new double[9];
+                for (int l = 0; l < 3; l++)
+                {
+                    rawData[k][l] = values[k * 10 + l] * 0.002392578125;
+                    if (magic_raw[k] == 1)
+                    {
+                        rawData[k][l + 3] = values[k * 10 + l + 3] * 0.0010652644360316951;
+                    }
+                    else
+                    {
+                        rawData[k][l + 3] = 0.0;
+                    }
+                    rawData[k][l + 6] = values[k * 10 + l + 6] * 0.0014990234375;
+                }
+            }
+
+            rawData = ReOrder(rawData);
+            magic_raw = ReOrder(magic_raw);
+
+            return true;
+        }
+        
+        private double[][] ReOrder(double[][] x)
+        {
+            int id = x.Length;
+            if (id == 18)
+            {
+                double[][] reorderx = new double[id][];
+
+                reorderx[0] = myFunc.Clone(x[0]);
+                reorderx[1] = myFunc.Clone(x[9]);
+                reorderx[2] = myFunc.Clone(x[10]);
+                reorderx[3] = myFunc.Clone(x[11]);
+                reorderx[4] = myFunc.Clone(x[12]);
+                reorderx[5] = myFunc.Clone(x[13]);
+                reorderx[6] = myFunc.Clone(x[14]);
+                reorderx[7] = myFunc.Clone(x[17]);
+                reorderx[8] = myFunc.Clone(x[1]);
+                reorderx[9] = myFunc.Clone(x[2]);
+                reorderx[10] = myFunc.Clone(x[15]);
+                reorderx[11] = myFunc.Clone(x[3]);
+                reorderx[12] = myFunc.Clone(x[4]);
+                reorderx[13] = myFunc.Clone(x[5]);
+                reorderx[14] = myFunc.Clone(x[16]);
+                reorderx[15] = myFunc.Clone(x[6]);
+                reorderx[16] = myFunc.Clone(x[7]);
+                reorderx[17] = myFunc.Clone(x[8]);
+
+                return reorderx;
+            }
+            else
+            {
+                return x;
+            }
+        }
+
+        private byte[] ReOrder(byte[] x)
+        {
+            int id = x.Length;
+            if (id == 18)
+            {
+                byte[] reorderx = new byte[id];
+
+                reorderx[0] = x[0];
+                reorderx[1] = x[9];
+                reorderx[2] = x[10];
+                reorderx[3] = x[11];
+                reorderx[4] = x[12];
+                reorderx[5] = x[13];
+                reorderx[6] = x[14];
+                reorderx[7] = x[17];
+                reorderx[8] = x[1];
+                reorderx[9] = x[2];
+                reorderx[10] = x[15];
+                reorderx[11] = x[3];
+                reorderx[12] = x[4];
+                reorderx[13] = x[5];
+                reorderx[14] = x[16];
+                reorderx[15] = x[6];
+                reorderx[16] = x[7];
+                reorderx[17] = x[8];
+
+                return reorderx;
+            }
+            else
+            {
+                return x;
+            }
+        }
+
+        private double[] ReOrder(double[] x)
+        {
+            int id = x.Length;
+            if (id == 18)
+            {
+                double[] reorderx = new double[id];
+
+                reorderx[0] = x[0];
+                reorderx[1] = x[9];
+                reorderx[2] = x[10];
+                reorderx[3] = x[11];
+                reorderx[4] = x[12];
+                reorderx[5] = x[13];
+                reorderx[6] = x[14];
+                reorderx[7] = x[17];
+                reorderx[8] = x[1];
+                reorderx[9] = x[2];
+                reorderx[10] = x[15];
+                reorderx[11] = x[3];
+                reorderx[12] = x[4];
+                reorderx[13] = x[5];
+                reorderx[14] = x[16];
+                reorderx[15] = x[6];
+                reorderx[16] = x[7];
+                reorderx[17] = x[8];
+
+                return reorderx;
+            }
+            else
+            {
+                return x;
+            }
+        }
+
+        public double[][] ReOrderBack(double[][] x)
+        {
+            int id = x.Length;
+            if (id == 18)
+            {
+                double[][] reorderx = new double[id][];
+
+                reorderx[0] = x[0];
+                reorderx[9] = x[1];
+                reorderx[10] = x[2];
+                reorderx[11] = x[3];
+                reorderx[12] = x[4];
+                reorderx[13] = x[5];
+                reorderx[14] = x[6];
+                reorderx[17] = x[7];
+                reorderx[1] = x[8];
+                reorderx[2] = x[9];
+                reorderx[15] = x[10];
+                reorderx[3] = x[11];
+                reorderx[4] = x[12];
+                reorderx[5] = x[13];
+                reorderx[16] = x[14];
+                reorderx[6] = x[15];
+                reorderx[7] = x[16];
+                reorderx[8] = x[17];
+
+                return reorderx;
+            }
+            else
+            {
+                return x;
+            }
+        }
+
+        public byte[] ReOrderBack(byte[] x)
+        {
+            int id = x.Length;
+            if (id == 18)
+            {
+                byte[] reorderx = new byte[id];
+
+                reorderx[0] = x[0];
+                reorderx[9] = x[1];
+                reorderx[10] = x[2];
+                reorderx[11] = x[3];
+                reorderx[12] = x[4];
+                reorderx[13] = x[5];
+                reorderx[14] = x[6];
+                reorderx[17] = x[7];
+                reorderx[1] = x[8];
+                reorderx[2] = x[9];
+                reorderx[15] = x[10];
+                reorderx[3] = x[11];
+                reorderx[4] = x[12];
+                reorderx[5] = x[13];
+                reorderx[16] = x[14];
+                reorderx[6] = x[15];
+                reorderx[7] = x[16];
+                reorderx[8] = x[17];
+
+                return reorderx;
+            }
+            else
+            {
+                return x;
+            }
+        }
+
+        public byte ReOrderBack(byte n)
+        {
+            byte result = 0;
+            switch (n)
+            {
+                case 0:
+                    result = 0;
+                    break;
+                case 1:
+                    result = 9;
+                    break;
+                case 2:
+                    result = 10;
+                    break;
+                case 3:
+                    result = 11;
+                    break;
+                case 4:
+                    result = 12;
+                    break;
+                case 5:
+                    result = 13;
+                    break;
+                case 6:
+                    result = 14;
+                    break;
+                case 7:
+                    result = 17;
+                    break;
+                case 8:
+                    result = 1;
+                    break;
+                case 9:
+                    result = 2;
+                    break;
+                case 10:
+                    result = 15;
+                    break;
+                case 11:
+                    result = 3;
+                    break;
+                case 12:
+                    result = 4;
+                    break;
+                case 13:
+                    result = 5;
+                    break;
+                case 14:
+                    result = 16;
+                    break;
+                case 15:
+                    result = 6;
+                    break;
+                case 16:
+                    result = 7;
+                    break;
+                case 17:
+                    result = 8;
+                    break;
+            }
+            return result;
+        }
+    }
+}

@@ -1,0 +1,212 @@
+using UnityEngine;
+using System;
+
+namespace GarreVik
+{
+    class BytesAnalysis_Hand
+    {
+
+        public BytesAnalysis_Hand()
+        {
+
+        }
+
+        public bool ByteToDecQuaternion(byte[] bytes, ref double[][] quaternion, ref byte[] magic_quaternion, ref double[][] rawData, ref byte[] magic_raw, ref double voltage, ref byte[] AbnormalState)
+        {
+            byte MAX_CHANNEL_COUNT = 6;
+            int len = bytes.Length;
+            if (len < 16 + MAX_CHANNEL_COUNT * 8) return false;
+
+            quaternion = new double[MAX_CHANNEL_COUNT][];
+            magic_quaternion = new byte[MAX_CHANNEL_COUNT];
+            rawData = new double[MAX_CHANNEL_COUNT][];
+            magic_raw = new byte[MAX_CHANNEL_COUNT];
+            AbnormalState = new byte[MAX_CHANNEL_COUNT];
+
+            voltage = 0;
+            voltage = (UInt16)(bytes[len - 4] << 8 | bytes[len - 3]) * 0.001;
+
+            int index = 10;
+            for (int i = 0; i < MAX_CHANNEL_COUNT; i++)
+            {
+                //flag
+                magic_quaternion[i] = (byte)((bytes[index] >> i) & 0x01);
+                magic_raw[i] = (byte)((bytes[index + 1] >> i) & 0x01);
+            }
+            index = 12;
+            int num1 = MAX_CHANNEL_COUNT * 4;
+            double[] quaternion1 = new double[num1];
+            int ii1 = 0;
+            for (int i = 0; i < num1 * 2 - 1; i += 2)
+            {
+                quaternion1[ii1] = (short)(bytes[index + i] << 8 | bytes[index + 1 + i]) / 1.0;
+                ii1++;
+            }
+
+            for (int i = 0; i < MAX_CHANNEL_COUNT; i++)
+            {
+                quaternion[i] = new double[4];
+                AbnormalState[i] = 0xff;
+                for (int j = 0; j < 4; j++)
+                {
+                    quaternion[i][j] = quaternion1[i * 4 + j] * (1.0 / 10000);
+                }
+                if (quaternion[i][0] > 1.05)
+                {
+                    quaternion[i][0] = quaternion[i][0] - 2.1;
+                    AbnormalState[i] = 1;
+                }
+                else if (quaternion[i][0] < -1.05)
+                {
+                    quaternion[i][0] = quaternion[i][0] + 2.1;
+                    AbnormalState[i] = 2;
+                }
+                if (magic_quaternion[i] == 0)
+                    AbnormalState[i] = 0;
+            }
+
+            //Data Array
+            index = 12 + MAX_CHANNEL_COUNT * 8;
+            int num = (len - 16 - MAX_CHANNEL_COUNT * 8) / 18;
+            if (num < 0)
+                num = 0;
+
+            num1 = num * 9;
+            double[] raw = new double[num1];
+            int ii = 0;
+            for (int i = 0; i < num1 * 2 - 1; i += 2)
+            {
+                raw[ii] = (short)(bytes[index + i] << 8 | bytes[index + 1 + i]) / 1.0;
+                ii++;
+            }
+            ii = 0;
+            //2.load rawdata
+            for (int number = 0; number < MAX_CHANNEL_COUNT; number++)
+            {
+                rawData[number] = new double[9];
+                if (magic_raw[number] == 1 && ii < num)
+                {
+                    for (int axis = 0; axis < 3; axis++)
+                    {
+                        rawData[number][axis] = raw[ii * 9 + axis] * 0.002392578125;
+                        rawData[number][axis + 3] = raw[ii * 9 + axis + 3] * 0.0010652644360316951;
+                        rawData[number][axis + 6] = raw[ii * 9 + axis + 6] * 0.0014990234375;
+                    }
+
+
+                    ii++;
+                }
+            }
+            return true;
+        }
+
+        public bool ByteToDecRaw(byte[] bytes, ref double[][] rawData, ref byte[] magic_raw, ref double[] temperature)
+        {
+            byte Max_CHANNEL_COUNT = 6;
+            if (bytes.Length < 13 + Max_CHANNEL_COUNT * 20) return false;
+
+            rawData = new double[Max_CHANNEL_COUNT][];
+            magic_raw = new byte[Max_CHANNEL_COUNT];
+            temperature = new double[Max_CHANNEL_COUNT];
+
+            int index = 10;
+            for (int i = 0; i < Max_CHANNEL_COUNT; i++)
+            {
+                //flag
+                magic_raw[i] = (byte)((bytes[index] >> i) & 0x01);
+            }
+            //data
+            index = 11;
+            int nums = Max_CHANNEL_COUNT * 10;
+            double[] raw = new double[nums];
+            int ii = 0;
+            for (int i = 0; i < 2 * nums - 1; i += 2)
+            {
+                raw[ii] = (short)(bytes[index + i] << 8 | bytes[index + 1 + i]) / 1.0;
+                ii++;
+            }
+            //2.load rawdata
+            for (int i = 0; i < Max_CHANNEL_COUNT; i++)
+            {
+                rawData[i] = new double[9];
+                for (int j = 0; j < 3; j++)
+                {
+                    rawData[i][j] = raw[i * 10 + j] * 0.002392578125;
+                    if (magic_raw[i] == 1)
+                    {
+                        rawData[i][j + 3] = raw[i * 10 + j + 3] * 0.0010652644360316951;
+                    }
+                    else
+                    {
+                        rawData[i][j + 3] = 0;
+                    }
+                    rawData[i][j + 6] = raw[i * 10 + j + 6] * 0.0014990234375;
+                }
+                temperature[i] = raw[i * 10 + 9] * 0.001;
+            }
+
+            return true;
+        }
+
+        private double[][] ReOrder(double[][] x)
+        {
+            int len = x.Length;
+            if(len==6)
+            {
+                double[][] y = new double[len][];
+                y[0] = myFunc.Clone(x[0]);            
+                y[1] = myFunc.Clone(x[1]);
+                y[2] = myFunc.Clone(x[2]);            
+                y[3] = myFunc.Clone(x[3]);
+                y[4] = myFunc.Clone(x[4]);            
+                y[5] = myFunc.Clone(x[5]);
+
+                return y;
+            }
+            else
+            {
+                return x;
+            }
+        }
+        private byte[] ReOrder(byte[] x)
+        {
+            int len = x.Length;
+            if (len == 6)
+            {
+                byte[] y = new byte[len];
+                y[0] = x[0];
+                y[1] = x[1];
+                y[2] = x[2];
+                y[3] = x[3];
+                y[4] = x[4];
+                y[5] = x[5];
+
+                return y;
+            }
+            else
+            {
+                return x;
+            }
+        }
+        private double[] ReOrder(double[] x)
+        {
+            int len = x.Length;
+            if (len == 6)
+            {
+                double[] y = new double[len];
+                y[0] = x[0];
+                y[1] = x[1];
+                y[2] = x[2];
+                y[3] = x[3];
+                y[4] = x[4];
+                y[5] = x[5];
+
+                return y;
+            }
+            else
+            {
+                return x;
+            }
+        }
+    }
+}
