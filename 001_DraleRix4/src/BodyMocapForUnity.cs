@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using UnityEngine;
+using GarreVik;
 
 /// <summary>
 /// 动捕(VDMocap)数据管理类---Unity版 2022-04-22

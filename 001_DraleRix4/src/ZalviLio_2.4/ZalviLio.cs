@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 
 using UnityEngine;
+using GarreVik;
 
 namespace ZalviLio
 {
@@ -760,27 +761,27 @@ namespace ZalviLio
                 return false;
             }
 
-            qa.QuaternionToEuler(quaternion[0], out RelativeEuler_RotationOrder[0], RotationOrder);
-            qa.GetRelativeEuler(quaternion[0], quaternion[1], out RelativeEuler_RotationOrder[1], RotationOrder);
-            qa.GetRelativeEuler(quaternion[1], quaternion[2], out RelativeEuler_RotationOrder[2], RotationOrder);
-            qa.GetRelativeEuler(quaternion[2], quaternion[3], out RelativeEuler_RotationOrder[3], RotationOrder);
-            qa.GetRelativeEuler(quaternion[0], quaternion[4], out RelativeEuler_RotationOrder[4], RotationOrder);
-            qa.GetRelativeEuler(quaternion[4], quaternion[5], out RelativeEuler_RotationOrder[5], RotationOrder);
-            qa.GetRelativeEuler(quaternion[5], quaternion[6], out RelativeEuler_RotationOrder[6], RotationOrder);
-            qa.GetRelativeEuler(quaternion[0], quaternion[7], out RelativeEuler_RotationOrder[7], RotationOrder);
-            qa.GetRelativeEuler(quaternion[7], quaternion[8], out RelativeEuler_RotationOrder[8], RotationOrder);
-            qa.GetRelativeEuler(quaternion[8], quaternion[9], out RelativeEuler_RotationOrder[9], RotationOrder);
-            qa.GetRelativeEuler(quaternion[9], quaternion[10], out RelativeEuler_RotationOrder[10], RotationOrder);
-            qa.GetRelativeEuler(quaternion[10], quaternion[11], out RelativeEuler_RotationOrder[11], RotationOrder);
-            qa.GetRelativeEuler(quaternion[11], quaternion[12], out RelativeEuler_RotationOrder[12], RotationOrder);
-            qa.GetRelativeEuler(quaternion[10], quaternion[13], out RelativeEuler_RotationOrder[13], RotationOrder);
-            qa.GetRelativeEuler(quaternion[13], quaternion[14], out RelativeEuler_RotationOrder[14], RotationOrder);
-            qa.GetRelativeEuler(quaternion[14], quaternion[15], out RelativeEuler_RotationOrder[15], RotationOrder);
-            qa.GetRelativeEuler(quaternion[15], quaternion[16], out RelativeEuler_RotationOrder[16], RotationOrder);
-            qa.GetRelativeEuler(quaternion[10], quaternion[17], out RelativeEuler_RotationOrder[17], RotationOrder);
-            qa.GetRelativeEuler(quaternion[17], quaternion[18], out RelativeEuler_RotationOrder[18], RotationOrder);
-            qa.GetRelativeEuler(quaternion[18], quaternion[19], out RelativeEuler_RotationOrder[19], RotationOrder);
-            qa.GetRelativeEuler(quaternion[19], quaternion[20], out RelativeEuler_RotationOrder[20], RotationOrder);
+            qa.QuaternionToEuler(quaternion[0], ref RelativeEuler_RotationOrder[0], RotationOrder);
+            qa.GetRelativeEuler(quaternion[0], quaternion[1], ref RelativeEuler_RotationOrder[1], RotationOrder);
+            qa.GetRelativeEuler(quaternion[1], quaternion[2], ref RelativeEuler_RotationOrder[2], RotationOrder);
+            qa.GetRelativeEuler(quaternion[2], quaternion[3], ref RelativeEuler_RotationOrder[3], RotationOrder);
+            qa.GetRelativeEuler(quaternion[0], quaternion[4], ref RelativeEuler_RotationOrder[4], RotationOrder);
+            qa.GetRelativeEuler(quaternion[4], quaternion[5], ref RelativeEuler_RotationOrder[5], RotationOrder);
+            qa.GetRelativeEuler(quaternion[5], quaternion[6], ref RelativeEuler_RotationOrder[6], RotationOrder);
+            qa.GetRelativeEuler(quaternion[0], quaternion[7], ref RelativeEuler_RotationOrder[7], RotationOrder);
+            qa.GetRelativeEuler(quaternion[7], quaternion[8], ref RelativeEuler_RotationOrder[8], RotationOrder);
+            qa.GetRelativeEuler(quaternion[8], quaternion[9], ref RelativeEuler_RotationOrder[9], RotationOrder);
+            qa.GetRelativeEuler(quaternion[9], quaternion[10], ref RelativeEuler_RotationOrder[10], RotationOrder);
+            qa.GetRelativeEuler(quaternion[10], quaternion[11], ref RelativeEuler_RotationOrder[11], RotationOrder);
+            qa.GetRelativeEuler(quaternion[11], quaternion[12], ref RelativeEuler_RotationOrder[12], RotationOrder);
+            qa.GetRelativeEuler(quaternion[10], quaternion[13], ref RelativeEuler_RotationOrder[13], RotationOrder);
+            qa.GetRelativeEuler(quaternion[13], quaternion[14], ref RelativeEuler_RotationOrder[14], RotationOrder);
+            qa.GetRelativeEuler(quaternion[14], quaternion[15], ref RelativeEuler_RotationOrder[15], RotationOrder);
+            qa.GetRelativeEuler(quaternion[15], quaternion[16], ref RelativeEuler_RotationOrder[16], RotationOrder);
+            qa.GetRelativeEuler(quaternion[10], quaternion[17], ref RelativeEuler_RotationOrder[17], RotationOrder);
+            qa.GetRelativeEuler(quaternion[17], quaternion[18], ref RelativeEuler_RotationOrder[18], RotationOrder);
+            qa.GetRelativeEuler(quaternion[18], quaternion[19], ref RelativeEuler_RotationOrder[19], RotationOrder);
+            qa.GetRelativeEuler(quaternion[19], quaternion[20], ref RelativeEuler_RotationOrder[20], RotationOrder);
             return true;
         }
     }

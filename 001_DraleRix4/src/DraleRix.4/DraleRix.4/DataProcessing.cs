@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using System.IO;
+using GarreVik;
 
 
 namespace ZalviLio
@@ -112,7 +113,7 @@ namespace ZalviLio
 
 
                 //将估计出的四元数存储以供刻画使用
-                quaternion = new double[18][] {
+                quaternion = new double[21][] {
                         quaternion_sensor[0],
                         quaternion_sensor[1],
                         quaternion_sensor[2],

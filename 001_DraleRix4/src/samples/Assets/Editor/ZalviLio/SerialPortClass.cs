@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Security.Cryptography;
 using System.Threading;
+using GarreVik;
 
 namespace ZalviLio
 {
