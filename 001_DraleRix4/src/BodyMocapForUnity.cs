@@ -194,7 +194,7 @@ namespace ZalviLio
             }
             int length = recvBytes.Length;
 
-            if (recvBytes[6] == 0x85 && length > 144)//动捕数据
+            if (length > 144 && recvBytes[6] == 0x85)//动捕数据
             {
                 //数据解析
                 if (backToOriginPosition)

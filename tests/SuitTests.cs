@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using Xunit;
+using ZalviLio;
+
+/// <summary>The suit SDK (BodyMocapForUnity) with the suit stand-in: connect, stream, rate, connect mode, signal loss.</summary>
+public class SuitTests
+{
+    [Fact]
+    public void StreamsChangingMotionAtTheSetRateUntilDisconnect()
+    {
+        using (var d = new Devices("S"))
+        {
+            var body = new BodyMocapForUnity(BodyModel.Nodes(), BodyModel.Ends());
+            var frames = new List<mocapData>();
+            body.motionEvent.LoadEvent(e =>
+            {
+                var md = (mocapData)e;
+                lock (frames)
+                {
+                    frames.Add(new mocapData { NodesPosition_Unity = md.NodesPosition_Unity, NodesQuaternion_Unity = md.NodesQuaternion_Unity, BatteryPower = md.BatteryPower });
+                }
+            });
+            Assert.True(body.Connect());
+            Assert.True(body.IsConnect);
+            Assert.Equal(60, body.Frequency);
+            Thread.Sleep(1000);
+            int at60 = Count(frames);
+
+            // the wearer stands still at first, then moves: the quaternions follow
+            Assert.True(WaitFor(() => Turned(frames), 6000), "motion never changed");
+            mocapData last = frames[frames.Count - 1];
+            Assert.Equal(21, last.NodesPosition_Unity.Length);
+            Assert.Equal(21, last.NodesQuaternion_Unity.Length);
+            Assert.True(body.BatteryPower > 0);
+            Assert.True(last.BatteryPower > 0);
+
+            byte mode = body.ConnectMode;
+            Assert.False(body.ChangeConnectMode(mode));
+            Assert.True(body.ChangeConnectMode((byte)(1 - mode)));
+            Assert.Equal(1 - mode, body.ConnectMode);
+            Assert.Contains("S cmd 83", d.Log);
+
+            Assert.False(body.ChangeFrequency(50));
+            Assert.True(body.ChangeFrequency(120));
+            Assert.Equal(120, body.Frequency);
+            Thread.Sleep(200);
+            int before = Count(frames);
+            Thread.Sleep(1000);
+            int at120 = Count(frames) - before;
+            Console.WriteLine("60: " + at60 + " 120: " + at120);
+            Assert.InRange(at60, 45, 65);
+            Assert.InRange(at120, 100, 125);
+
+            Assert.True(body.DisConnect());
+            Assert.False(body.IsConnect);
+            Thread.Sleep(100);
+            int stopped = Count(frames);
+            Thread.Sleep(500);
+            Assert.Equal(stopped, Count(frames));
+            Assert.Contains("S cmd 7F", d.Log);
+        }
+    }
+
+    [Fact]
+    public void SuitThatGoesAwayGivesNoSignalAndNoConnect()
+    {
+        var body = new BodyMocapForUnity(BodyModel.Nodes(), BodyModel.Ends());
+        var noSignal = new ManualResetEvent(false);
+        var motion = new ManualResetEvent(false);
+        body.noSignalEvent.LoadEvent(() => noSignal.Set());
+        body.motionEvent.LoadEvent(e => motion.Set());
+        using (new Devices("S"))
+        {
+            Assert.True(body.Connect());
+            Assert.True(motion.WaitOne(2000));
+        }
+        var watch = Stopwatch.StartNew();
+        Assert.True(noSignal.WaitOne(8000));
+        Console.WriteLine("no signal after " + watch.ElapsedMilliseconds);
+        Assert.False(body.IsConnect);
+        Assert.False(body.Connect());
+    }
+
+    private static int Count(List<mocapData> frames)
+    {
+        lock (frames)
+        {
+            return frames.Count;
+        }
+    }
+
+    // Whether some node of the latest frame has turned by more than ~10° from the first frame.
+    private static bool Turned(List<mocapData> frames)
+    {
+        lock (frames)
+        {
+            float[][] a = frames[0].NodesQuaternion_Unity, b = frames[frames.Count - 1].NodesQuaternion_Unity;
+            for (int i = 0; i < 21; i++)
+            {
+                float dot = a[i][0] * b[i][0] + a[i][1] * b[i][1] + a[i][2] * b[i][2] + a[i][3] * b[i][3];
+                if (Math.Abs(dot) < 0.996)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+    }
+
+    private static bool WaitFor(Func<bool> condition, int milliseconds)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.ElapsedMilliseconds > milliseconds)
+            {
+                return false;
+            }
+            Thread.Sleep(20);
+        }
+        return true;
+    }
+}
