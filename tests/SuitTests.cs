@@ -65,22 +65,22 @@ public class SuitTests
     }
 
     [Fact]
-    public void SuitThatGoesAwayGivesNoSignalAndNoConnect()
+    public void SuitThatSwitchesOffGivesNoSignalAndNoDeviceNoConnect()
     {
         var body = new BodyMocapForUnity(BodyModel.Nodes(), BodyModel.Ends());
         var noSignal = new ManualResetEvent(false);
         var motion = new ManualResetEvent(false);
         body.noSignalEvent.LoadEvent(() => noSignal.Set());
         body.motionEvent.LoadEvent(e => motion.Set());
-        using (new Devices("S"))
+        using (new Devices("S", "OFF_AFTER=0.5"))
         {
             Assert.True(body.Connect());
             Assert.True(motion.WaitOne(2000));
+            var watch = Stopwatch.StartNew();
+            Assert.True(noSignal.WaitOne(8000));
+            Console.WriteLine("no signal after " + watch.ElapsedMilliseconds);
+            Assert.False(body.IsConnect);
         }
-        var watch = Stopwatch.StartNew();
-        Assert.True(noSignal.WaitOne(8000));
-        Console.WriteLine("no signal after " + watch.ElapsedMilliseconds);
-        Assert.False(body.IsConnect);
         Assert.False(body.Connect());
     }
 

@@ -7,6 +7,7 @@
 // initialisation (restarts the wearer's script), 0x7F disconnect. Frames of the glove protocol (7B...7D) are ignored;
 // AT lines too unless BT=1, then it answers as a Bluetooth receiver (AT+PLIST, AT+SPPCONN=<id>).
 // Every frame is computed from the simulated wearer (Wearer.cs). Env: MOUNTING=1 (second sensor mounting), BT=1,
+// OFF_AFTER=<s> (the suit switches off, silent for good, s seconds after its first motion stream started),
 // DEVICE_LOG=<file> (appends "S cmd <hex>", "S magtrue ...", "S magparam ...").
 using System;
 using System.Collections.Generic;
@@ -36,6 +37,8 @@ namespace SuitDevice
         private static double streamStart;   // clock time of frame 0 of the stream
         private static long frameCount;
         private static double scriptStart;   // clock time the wearer's script (re)started
+        private static double offAt = double.MaxValue;   // clock time the suit switches off
+        private static bool off;
 
         private static void Main()
         {
@@ -136,6 +139,10 @@ namespace SuitDevice
             Log("cmd " + cmd.ToString("X2"));
             lock (sync)
             {
+                if (off)
+                {
+                    return;
+                }
                 switch (cmd)
                 {
                     case 0x80:
@@ -170,6 +177,11 @@ namespace SuitDevice
                         if (cmd == 0x85)
                         {
                             scriptStart = streamStart;
+                            string offAfter = Environment.GetEnvironmentVariable("OFF_AFTER");
+                            if (offAfter != null && offAt == double.MaxValue)
+                            {
+                                offAt = streamStart + double.Parse(offAfter, CultureInfo.InvariantCulture);
+                            }
                         }
                         return;
                     case 0x8D:
@@ -202,6 +214,11 @@ namespace SuitDevice
                 lock (sync)
                 {
                     double now = clock.Elapsed.TotalSeconds;
+                    if (now >= offAt)
+                    {
+                        off = true;
+                        streaming = 0;
+                    }
                     double due = streamStart + frameCount / (double)rate;
                     if (streaming != 0 && now >= due)
                     {
