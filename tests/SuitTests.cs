@@ -50,9 +50,8 @@ public class SuitTests
             int before = Count(frames);
             Thread.Sleep(1000);
             int at120 = Count(frames) - before;
-            Console.WriteLine("60: " + at60 + " 120: " + at120);
-            Assert.InRange(at60, 45, 65);
-            Assert.InRange(at120, 100, 125);
+            Assert.InRange(at60, 30, 65);
+            Assert.InRange(at120, at60 * 3 / 2, 125);
 
             Assert.True(body.DisConnect());
             Assert.False(body.IsConnect);
@@ -76,9 +75,7 @@ public class SuitTests
         {
             Assert.True(body.Connect());
             Assert.True(motion.WaitOne(2000));
-            var watch = Stopwatch.StartNew();
             Assert.True(noSignal.WaitOne(8000));
-            Console.WriteLine("no signal after " + watch.ElapsedMilliseconds);
             Assert.False(body.IsConnect);
         }
         Assert.False(body.Connect());

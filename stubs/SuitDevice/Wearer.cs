@@ -7,15 +7,15 @@
 // 12-14 left, 15 right shoulder, 16 left shoulder, 17 spine.
 //
 // Script, in seconds since it (re)started (SuitDevice restarts it when a motion stream starts and on 0xF0):
-//   0 - 3      A-pose, still: standing straight, arms hanging straight down at the sides (upper arm, forearm and hand
+//   0 - 3.5    A-pose, still: standing straight, arms hanging straight down at the sides (upper arm, forearm and hand
 //              turned 90° down from the T-pose about the forward axis), legs straight.
-//   3 - 3.5    moves into the second pose.
-//   3.5 - 6.5  second pose, still: A-pose with the right elbow bent 90° (right forearm and hand level, pointing
+//   3.5 - 4    moves into the second pose.
+//   4 - 7.5    second pose, still: A-pose with the right elbow bent 90° (right forearm and hand level, pointing
 //              forward) and the right knee raised (right thigh level, pointing forward; shin and foot hanging).
-//   6.5 - 7    moves into walking.
-//   7 -        walks on the spot (1 stride/s): hips twist and bob, legs and arms swing, elbows and knees bend, head nods.
-// While raw frames are asked for (0x87) the wearer, in the A-pose, tumbles: turning about z at 0.23 turns/s and
-// about x at 0.41 turns/s, so every sensor sees the field from many directions.
+//   7.5 - 8    moves into walking.
+//   8 -        walks on the spot (1 stride/s): hips twist and bob, legs and arms swing, elbows and knees bend, head nods.
+// While raw frames are asked for (0x87) the wearer, in the A-pose, tumbles: turning about z at 0.37 turns/s and
+// about x at 0.61 turns/s, so every sensor sees the field from many directions.
 using System;
 
 namespace SuitDevice
@@ -61,7 +61,7 @@ namespace SuitDevice
     class Wearer
     {
         /// <summary>Script times (s): A-pose held, a move, second pose held.</summary>
-        public const double HoldA = 3, Move = 0.5, Hold2 = 3;
+        public const double HoldA = 3.5, Move = 0.5, Hold2 = 3.5;
 
         private static readonly double[] Gravity = { 0, 0, 9.8 };   // what a still accelerometer reads (m/s², up)
         private static readonly double[] Field = { 0, 0.3, -0.4 };  // earth's field (gauss): north = forward, dipping
@@ -111,7 +111,7 @@ namespace SuitDevice
         /// <summary>The 18 sensor quaternions at script time t, or at tumbling time t.</summary>
         public double[][] Sensors(double t, bool tumbling)
         {
-            double[][] s = tumbling ? Segments(new double[11], Q.Mul(Q.Axis(0, 0, 1, 360 * 0.23 * t), Q.Axis(1, 0, 0, 360 * 0.41 * t)))
+            double[][] s = tumbling ? Segments(new double[11], Q.Mul(Q.Axis(0, 0, 1, 360 * 0.37 * t), Q.Axis(1, 0, 0, 360 * 0.61 * t)))
                                     : Segments(Angles(t), new double[] { 1, 0, 0, 0 });
             for (int i = 0; i < 18; i++)
             {
