@@ -1148,7 +1148,7 @@ namespace ZalviLio
                             bodyNodes[i].transform.rotation = nodeQuaternion * this.Initial_ModelQuaternion[i];
                             break;
                         case 16://abdomen（腹腔）
-                            if (useMode == 1)
+                            if (useMode == 1 || useMode == 3)
                             {
                                 break;
                             }
@@ -1164,7 +1164,7 @@ namespace ZalviLio
                             bodyNodes[i].transform.rotation = nodeQuaternion * this.Initial_ModelQuaternion[i];
                             break;
                         case 20://toeball_r（右脚趾）
-                            if (useMode == 1)
+                            if (useMode == 2 || useMode == 3)
                             {
                                 break;
                             }
@@ -1361,7 +1361,7 @@ namespace ZalviLio
                             bodyNodes[i].transform.rotation = nodeQuaternion * this.Initial_ModelQuaternion[i];
                             break;
                         case 16://abdomen（腹腔）
-                            if (useMode == 1)
+                            if (useMode == 1 || useMode == 3)
                             {
                                 break;
                             }
@@ -1377,7 +1377,7 @@ namespace ZalviLio
                             bodyNodes[i].transform.rotation = nodeQuaternion * this.Initial_ModelQuaternion[i];
                             break;
                         case 20://toeball_r（右脚趾）
-                            if (useMode == 1)
+                            if (useMode == 2 || useMode == 3)
                             {
                                 break;
                             }
