@@ -20,7 +20,12 @@ public class SuitTests
                 var md = (mocapData)e;
                 lock (frames)
                 {
-                    frames.Add(new mocapData { NodesPosition_Unity = md.NodesPosition_Unity, NodesQuaternion_Unity = md.NodesQuaternion_Unity, BatteryPower = md.BatteryPower });
+                    frames.Add(new mocapData
+                    {
+                        NodesPosition_Unity = md.NodesPosition_Unity,
+                        NodesQuaternion_Unity = md.NodesQuaternion_Unity,
+                        BatteryPower = md.BatteryPower,
+                    });
                 }
             });
             Assert.True(body.Connect());
@@ -31,7 +36,11 @@ public class SuitTests
 
             // the wearer stands still at first, then moves: the quaternions follow
             Assert.True(WaitFor(() => Turned(frames), 6000), "motion never changed");
-            mocapData last = frames[frames.Count - 1];
+            mocapData last;
+            lock (frames)
+            {
+                last = frames[frames.Count - 1];
+            }
             Assert.Equal(21, last.NodesPosition_Unity.Length);
             Assert.Equal(21, last.NodesQuaternion_Unity.Length);
             Assert.True(body.BatteryPower > 0);
