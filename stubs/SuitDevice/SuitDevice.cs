@@ -3,9 +3,9 @@
 // Frames: 5B, packet no., len(2) = total - 6, FF, FF, cmd, n(2), content(n), 5D, sum of all earlier bytes; values
 // big-endian. Every command is acked (same cmd, byte 9 = 1) except 0xF0. Commands: 0x80 link (reply: frame rate at 10,
 // connect mode at 11, the 16 link bytes at 44..59), 0x81 reset/stop, 0x82 set rate, 0x83 set connect mode, 0x85
-// motion stream (content = raw mask; restarts the wearer's script), 0x87 raw stream, 0x8D magnetometer parameters of one sensor, 0xF0 orientation
-// initialisation (restarts the wearer's script), 0x7F disconnect. Frames of the glove protocol (7B...7D) are ignored;
-// AT lines too unless BT=1, then it answers as a Bluetooth receiver (AT+PLIST, AT+SPPCONN=<id>).
+// motion stream (content = raw mask), 0x87 raw stream, 0x8D magnetometer parameters of one sensor, 0xF0 orientation
+// initialisation, 0x7F disconnect; 0x85 and 0xF0 restart the wearer's script. Frames of the glove protocol (7B...7D)
+// are ignored; AT lines too unless BT=1, then it answers as a Bluetooth receiver (AT+PLIST, AT+SPPCONN=<id>).
 // Every frame is computed from the simulated wearer (Wearer.cs). Env: MOUNTING=1 (second sensor mounting), BT=1,
 // OFF_AFTER=<s> (the suit switches off, silent for good, s seconds after its first motion stream started),
 // DEVICE_LOG=<file> (appends "S cmd <hex>", "S magtrue ...", "S magparam ...").
