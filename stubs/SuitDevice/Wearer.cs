@@ -103,16 +103,18 @@ namespace SuitDevice
                 double tilt = mountingChoice == 0 ? 4 + 2 * (i % 3) : -3 - 2 * (i % 3);
                 mounting[i] = Q.Mul(Q.Mul(along, Q.Axis(0, 1, 0, twist)), Q.Axis(1, 0, 0, tilt));
 
-                Offset[i] = new[] { 0.08 * Math.Sin(1.3 * i + 0.5), 0.08 * Math.Cos(0.7 * i + 1.1), 0.08 * Math.Sin(2.1 * i + 2) };
-                Scale[i] = new[] { 1 + 0.1 * Math.Sin(0.9 * i + 0.3), 1 + 0.1 * Math.Cos(1.7 * i + 0.2), 1 + 0.1 * Math.Sin(0.4 * i + 1.5) };
+                Offset[i] = new[] { 0.08 * Math.Sin(1.3 * i + 0.5), 0.08 * Math.Cos(0.7 * i + 1.1),
+                                    0.08 * Math.Sin(2.1 * i + 2) };
+                Scale[i] = new[] { 1 + 0.1 * Math.Sin(0.9 * i + 0.3), 1 + 0.1 * Math.Cos(1.7 * i + 0.2),
+                                   1 + 0.1 * Math.Sin(0.4 * i + 1.5) };
             }
         }
 
         /// <summary>The 18 sensor quaternions at script time t, or at tumbling time t.</summary>
         public double[][] Sensors(double t, bool tumbling)
         {
-            double[][] s = tumbling ? Segments(new double[11], Q.Mul(Q.Axis(0, 0, 1, 360 * 0.37 * t), Q.Axis(1, 0, 0, 360 * 0.61 * t)))
-                                    : Segments(Angles(t), new double[] { 1, 0, 0, 0 });
+            double[] turn = Q.Mul(Q.Axis(0, 0, 1, 360 * 0.37 * t), Q.Axis(1, 0, 0, 360 * 0.61 * t));
+            double[][] s = tumbling ? Segments(new double[11], turn) : Segments(Angles(t), new double[] { 1, 0, 0, 0 });
             for (int i = 0; i < 18; i++)
             {
                 s[i] = Q.Mul(s[i], mounting[i]);
