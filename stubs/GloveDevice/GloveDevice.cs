@@ -3,7 +3,8 @@
 // output as SerialPortClass_Hand and BytesAnalysis_Hand read it, and computes every frame from a simulated hand seen
 // by six sensors (palm, thumb, index, middle, ring, little).
 // Env: BT=1 answers the Bluetooth AT lines (default: a wired link, silent to them); MOUNTING=1 picks the second
-// sensor mounting; DEVICE_LOG=<file> gets a line per command received, the magnetometer distortion and parameters.
+// sensor mounting; SILENT_AFTER=<s> makes the glove fall silent (no frames, no replies) that many seconds after it
+// started; DEVICE_LOG=<file> gets a line per command received, the magnetometer distortion and parameters.
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -30,6 +31,7 @@ static class GloveDevice
     static byte lastCmd;
     static string pose = "free";          // free, flat (calibration raw), calib (after it), turn (magnetic correction raw)
     static double poseStart, reinitTime;
+    static double silentAfter = double.MaxValue;
     static readonly double[][] mount = new double[6][];     // sensor orientation on its bone
     static readonly double[][] magTrue = new double[6][];   // offset and scale that distort the field: m = B / s + o
     static readonly double[][] magParam = new double[6][];  // parameters received (0x90), applied as (m - o) * s
@@ -55,6 +57,8 @@ static class GloveDevice
             magParam[i] = new double[] { 0, 0, 0, 1, 1, 1 };
             Log("magtrue " + i + " " + Join(magTrue[i]));
         }
+        double.TryParse(Environment.GetEnvironmentVariable("SILENT_AFTER"), NumberStyles.Float, CultureInfo.InvariantCulture, out silentAfter);
+        silentAfter = silentAfter > 0 ? silentAfter : double.MaxValue;
         output = Console.OpenStandardOutput();
         new Thread(Read) { IsBackground = true }.Start();
 
@@ -62,10 +66,11 @@ static class GloveDevice
         while (true)
         {
             double now = clock.Elapsed.TotalSeconds;
-            if (stream == 0 || now < next)
+            bool idle = stream == 0 || now > silentAfter;
+            if (idle || now < next)
             {
-                Thread.Sleep(stream == 0 ? 2 : Math.Max(0, (int)((next - now) * 1000)));
-                next = stream == 0 ? now : next;
+                Thread.Sleep(idle ? 2 : Math.Max(0, (int)((next - now) * 1000)));
+                next = idle ? now : next;
                 continue;
             }
             next = Math.Max(next + 1.0 / rate, now - 0.05);
@@ -110,7 +115,8 @@ static class GloveDevice
                     continue;
                 }
                 ReadFully(input, frame, 4, length - 4);
-                if (b == 0x7B && frame[5] == id && frame[length - 2] == 0x7D && frame[length - 1] == Sum(frame, length - 1))
+                bool heard = clock.Elapsed.TotalSeconds < silentAfter;
+                if (heard && b == 0x7B && frame[5] == id && frame[length - 2] == 0x7D && frame[length - 1] == Sum(frame, length - 1))
                 {
                     Command(frame);
                 }
@@ -135,7 +141,7 @@ static class GloveDevice
     /// <summary>Bluetooth receiver (BT=1): AT+PLIST lists this glove, AT+SPPCONN=&lt;id&gt; links it.</summary>
     static void At(string line)
     {
-        if (Environment.GetEnvironmentVariable("BT") != "1")
+        if (Environment.GetEnvironmentVariable("BT") != "1" || clock.Elapsed.TotalSeconds > silentAfter)
         {
             return;
         }
