@@ -32,7 +32,7 @@ static class GloveDevice
     static string pose = "free";          // free, flat (calibration raw), calib (after it), turn (magnetic correction raw)
     static double poseStart, reinitTime;
     static double silentAfter = double.MaxValue;
-    static readonly double[][] mount = new double[6][];     // sensor orientation on its bone
+    static readonly double[][] mount = new double[6][];     // sensor orientation on its bone (bone = sensor * mount^-1)
     static readonly double[][] magTrue = new double[6][];   // offset and scale that distort the field: m = B / s + o
     static readonly double[][] magParam = new double[6][];  // parameters received (0x90), applied as (m - o) * s
 
@@ -42,15 +42,16 @@ static class GloveDevice
         right = dev == "R";
         id = right ? (byte)0x05 : (byte)0x08;
         bool second = Environment.GetEnvironmentVariable("MOUNTING") == "1";
+        double[] along = Axis(2, right ? 0 : 180);   // sensor x along the fingers, z out of the back of the hand
         for (int i = 0; i < 6; i++)
         {
             if (i == 0)
             {
-                mount[i] = second ? Mul(Axis(2, -35), Axis(1, 12)) : Mul(Axis(2, 90), Axis(0, 8));
+                mount[i] = Mul(along, second ? Mul(Axis(1, -12), Axis(0, -6)) : Mul(Axis(1, 5), Axis(0, 8)));
             }
             else
             {
-                mount[i] = second ? Mul(Axis(2, 180 - 10 * i), Axis(0, 10)) : Mul(Axis(2, 90), Axis(0, -6));
+                mount[i] = second ? Mul(Axis(2, 90 + 15 * i), Axis(0, 10)) : Mul(along, Axis(0, -6));
             }
             double k = right ? 0 : 0.05;
             magTrue[i] = new[] { 0.12 + 0.03 * i + k, -0.08 + 0.02 * i, 0.2 - 0.025 * i - k, 1.1 - 0.04 * i, 0.9 + 0.03 * i + k, 1.0 + 0.05 * (i % 3 - 1) };
