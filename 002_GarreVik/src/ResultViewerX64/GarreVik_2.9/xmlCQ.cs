@@ -78,7 +78,7 @@ namespace GarreVik
                 for (int j = 0; j < N; j++)
                 {
                     data[i] += (doubleData[i][j]).ToString("f4") + " ";
-                    checkSum += (int)(doubleData[i][j] * 100);
+                    checkSum += (int)(Convert.ToDouble((doubleData[i][j]).ToString("f4")) * 100);
                 }
             }
             data[length] = checkSum.ToString() + " ";
