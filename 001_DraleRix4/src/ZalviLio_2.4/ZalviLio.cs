@@ -459,7 +459,7 @@ namespace ZalviLio
             double[][] Initial_NodesPosition_End = Coordinate_String2Double(Initial_NodesPosition_End_Line);
             int nodes_n = Initial_NodesPosition.Length;
             int nodes_end_n= Initial_NodesPosition_End.Length;
-            if ((nodes_n!= const_nodes_model) && (nodes_end_n != const_nodes_model_end))
+            if ((nodes_n!= const_nodes_model) || (nodes_end_n != const_nodes_model_end))
             {
                 return false;
             }
