@@ -49,11 +49,11 @@ class Program
             return;
         }
         Console.WriteLine("frequency: " + mocap.Frequency + " Hz");
-        for (int update = 1; update <= 180; update++)
+        for (int update = 1; update <= 600; update++)
         {
             Thread.Sleep(1000 / 60);
             mocap.UpdateModelState();
-            if (update % 30 == 0)
+            if (update % 60 == 0)
             {
                 Vector3 hips = body[0].transform.position;
                 Console.WriteLine("t={0:f1}s frames={1} battery={2:f2} hips=({3:f3}, {4:f3}, {5:f3}) RForeArm={6} LLeg={7}",
