@@ -20,7 +20,11 @@ public class GloveTests
                 var m = (mocapData)e;
                 lock (frames)
                 {
-                    frames.Add(new mocapData { NodesQuaternion_R = m.NodesQuaternion_R, NodesQuaternion_L = m.NodesQuaternion_L });
+                    frames.Add(new mocapData
+                    {
+                        NodesQuaternion_R = m.NodesQuaternion_R,
+                        NodesQuaternion_L = m.NodesQuaternion_L,
+                    });
                 }
             });
 

@@ -29,7 +29,7 @@ static class GloveDevice
     static volatile byte stream;          // 0x84 motion frames, 0x86 raw frames, 0 silent
     static byte rawMask = 1;              // sensors whose raw block goes into motion frames (content of 0x84)
     static byte lastCmd;
-    static string pose = "free";          // free, flat (calibration raw), calib (after it), turn (magnetic correction raw)
+    static string pose = "free";          // free, flat (calibration raw), calib (after it), fast, turn (mag. correction)
     static double poseStart, reinitTime;
     static double silentAfter = double.MaxValue;
     static readonly double[][] mount = new double[6][];     // sensor orientation on its bone (bone = sensor * mount^-1)
@@ -54,11 +54,16 @@ static class GloveDevice
                 mount[i] = second ? Mul(Axis(2, 90 + 15 * i), Axis(0, 10)) : Mul(along, Axis(0, -6));
             }
             double k = right ? 0 : 0.05;
-            magTrue[i] = new[] { 0.12 + 0.03 * i + k, -0.08 + 0.02 * i, 0.2 - 0.025 * i - k, 1.1 - 0.04 * i, 0.9 + 0.03 * i + k, 1.0 + 0.05 * (i % 3 - 1) };
+            magTrue[i] = new[]
+            {
+                0.12 + 0.03 * i + k, -0.08 + 0.02 * i, 0.2 - 0.025 * i - k,
+                1.1 - 0.04 * i, 0.9 + 0.03 * i + k, 1 + 0.05 * (i % 3 - 1),
+            };
             magParam[i] = new double[] { 0, 0, 0, 1, 1, 1 };
             Log("magtrue " + i + " " + Join(magTrue[i]));
         }
-        double.TryParse(Environment.GetEnvironmentVariable("SILENT_AFTER"), NumberStyles.Float, CultureInfo.InvariantCulture, out silentAfter);
+        string silent = Environment.GetEnvironmentVariable("SILENT_AFTER");
+        double.TryParse(silent, NumberStyles.Float, CultureInfo.InvariantCulture, out silentAfter);
         silentAfter = silentAfter > 0 ? silentAfter : double.MaxValue;
         output = Console.OpenStandardOutput();
         new Thread(Read) { IsBackground = true }.Start();
@@ -116,8 +121,8 @@ static class GloveDevice
                     continue;
                 }
                 ReadFully(input, frame, 4, length - 4);
-                bool heard = clock.Elapsed.TotalSeconds < silentAfter;
-                if (heard && b == 0x7B && frame[5] == id && frame[length - 2] == 0x7D && frame[length - 1] == Sum(frame, length - 1))
+                bool ours = b == 0x7B && frame[5] == id && clock.Elapsed.TotalSeconds < silentAfter;
+                if (ours && frame[length - 2] == 0x7D && frame[length - 1] == Sum(frame, length - 1))
                 {
                     Command(frame);
                 }
@@ -147,7 +152,8 @@ static class GloveDevice
             return;
         }
         string name = id.ToString("X2");
-        string reply = line == "AT+PLIST" ? "+PLIST=1," + name + "\r\n" : line == "AT+SPPCONN=" + name ? "\r\nOK\r\n" : null;
+        string reply = line == "AT+PLIST" ? "+PLIST=1," + name + "\r\n"
+            : line == "AT+SPPCONN=" + name ? "\r\nOK\r\n" : null;
         if (reply != null)
         {
             lock (sync)
@@ -201,11 +207,12 @@ static class GloveDevice
                     stream = cmd;
                     break;
                 case 0x90:      // magnetometer parameters: 6 sensors x 9 int16 x 1e-4 (offset, scale, 3 unused)
-                    for (int i = 0; i < 6 && 9 + i * 18 + 12 <= 9 + n; i++)
+                    for (int i = 0; i < 6 && i * 18 + 12 <= n; i++)
                     {
                         for (int j = 0; j < 6; j++)
                         {
-                            magParam[i][j] = (short)(frame[9 + i * 18 + j * 2] << 8 | frame[10 + i * 18 + j * 2]) * 1e-4;
+                            int at = 9 + i * 18 + j * 2;
+                            magParam[i][j] = (short)(frame[at] << 8 | frame[at + 1]) * 1e-4;
                         }
                         Log("magparam " + i + " " + Join(magParam[i]));
                     }
@@ -213,6 +220,11 @@ static class GloveDevice
                     break;
                 case 0x96:      // re-initialise orientation: the heading drift starts again from zero, no reply
                     reinitTime = now;
+                    if (pose == "free")
+                    {
+                        pose = "fast";      // a fast calibration: the wearer holds the hand flat for a second
+                        poseStart = now;
+                    }
                     break;
                 case 0x7F:      // disconnect
                     stream = 0;
@@ -303,7 +315,7 @@ static class GloveDevice
         double s = t - poseStart;
         double[] palm = Axis(0, 0);
         double[] flex = new double[5];
-        if (pose == "flat" || pose == "calib" && s < 2)
+        if (pose == "flat" || pose == "calib" && s < 2 || pose == "fast" && s < 1)
         {
             // hand flat and still
         }
@@ -318,6 +330,7 @@ static class GloveDevice
         }
         else
         {
+            // the wrist turns
             palm = Mul(Axis(2, 15 * Math.Sin(0.6 * t)), Mul(Axis(0, 40 * Math.Sin(1.9 * t)), Axis(1, 20 * Math.Sin(1.3 * t))));
             flex[0] = -25 * (1 - Math.Cos(2.5 * t));
             for (int k = 1; k < 5; k++)
