@@ -62,10 +62,10 @@ public class GloveTests
 
         var lost = new ManualResetEvent(false);
         hands.noSignalEvent_R.LoadEvent(() => lost.Set());
-        using (new Devices("R", "SILENT_AFTER=4"))
+        using (new Devices("R", "OFF_AFTER=0.5"))
         {
             Assert.Equal(0, hands.Connect());
-            Assert.True(lost.WaitOne(8000), "noSignalEvent_R after the right glove fell silent");
+            Assert.True(lost.WaitOne(6000), "noSignalEvent_R after the right glove switched off");
         }
         Assert.Equal(255, hands.Connect());
     }

@@ -3,8 +3,9 @@
 // output as SerialPortClass_Hand and BytesAnalysis_Hand read it, and computes every frame from a simulated hand seen
 // by six sensors (palm, thumb, index, middle, ring, little).
 // Env: BT=1 answers the Bluetooth AT lines (default: a wired link, silent to them); MOUNTING=1 picks the second
-// sensor mounting; SILENT_AFTER=<s> makes the glove fall silent (no frames, no replies) that many seconds after it
-// started; DEVICE_LOG=<file> gets a line per command received, the magnetometer distortion and parameters.
+// sensor mounting; OFF_AFTER=<s> switches the glove off (silent for good: no frames, no replies) s seconds after its
+// first motion stream started; DEVICE_LOG=<file> gets a line per command received, the magnetometer distortion and
+// parameters.
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -31,7 +32,7 @@ static class GloveDevice
     static byte lastCmd;
     static string pose = "free";          // free, flat (calibration raw), calib (after it), fast, turn (mag. correction)
     static double poseStart, reinitTime;
-    static double silentAfter = double.MaxValue;
+    static double offAt = double.MaxValue;
     static readonly double[][] mount = new double[6][];     // sensor orientation on its bone (bone = sensor * mount^-1)
     static readonly double[][] magTrue = new double[6][];   // offset and scale that distort the field: m = B / s + o
     static readonly double[][] magParam = new double[6][];  // parameters received (0x90), applied as (m - o) * s
@@ -62,9 +63,6 @@ static class GloveDevice
             magParam[i] = new double[] { 0, 0, 0, 1, 1, 1 };
             Log("magtrue " + i + " " + Join(magTrue[i]));
         }
-        string silent = Environment.GetEnvironmentVariable("SILENT_AFTER");
-        double.TryParse(silent, NumberStyles.Float, CultureInfo.InvariantCulture, out silentAfter);
-        silentAfter = silentAfter > 0 ? silentAfter : double.MaxValue;
         output = Console.OpenStandardOutput();
         new Thread(Read) { IsBackground = true }.Start();
 
@@ -72,7 +70,7 @@ static class GloveDevice
         while (true)
         {
             double now = clock.Elapsed.TotalSeconds;
-            bool idle = stream == 0 || now > silentAfter;
+            bool idle = stream == 0 || now > offAt;
             if (idle || now < next)
             {
                 Thread.Sleep(idle ? 2 : Math.Max(0, (int)((next - now) * 1000)));
@@ -121,7 +119,7 @@ static class GloveDevice
                     continue;
                 }
                 ReadFully(input, frame, 4, length - 4);
-                bool ours = b == 0x7B && frame[5] == id && clock.Elapsed.TotalSeconds < silentAfter;
+                bool ours = b == 0x7B && frame[5] == id && clock.Elapsed.TotalSeconds < offAt;
                 if (ours && frame[length - 2] == 0x7D && frame[length - 1] == Sum(frame, length - 1))
                 {
                     Command(frame);
@@ -147,7 +145,7 @@ static class GloveDevice
     /// <summary>Bluetooth receiver (BT=1): AT+PLIST lists this glove, AT+SPPCONN=&lt;id&gt; links it.</summary>
     static void At(string line)
     {
-        if (Environment.GetEnvironmentVariable("BT") != "1" || clock.Elapsed.TotalSeconds > silentAfter)
+        if (Environment.GetEnvironmentVariable("BT") != "1" || clock.Elapsed.TotalSeconds > offAt)
         {
             return;
         }
@@ -199,6 +197,11 @@ static class GloveDevice
                     }
                     Write(cmd, new byte[] { 1 });
                     stream = cmd;
+                    string offAfter = Environment.GetEnvironmentVariable("OFF_AFTER");
+                    if (offAfter != null && offAt == double.MaxValue)
+                    {
+                        offAt = now + double.Parse(offAfter, CultureInfo.InvariantCulture);
+                    }
                     break;
                 case 0x86:      // raw stream: magnetic correction right after parameters (0x90), else calibration
                     pose = lastCmd == 0x90 ? "turn" : "flat";
