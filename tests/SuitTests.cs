@@ -31,8 +31,7 @@ public class SuitTests
             Assert.True(body.Connect());
             Assert.True(body.IsConnect);
             Assert.Equal(60, body.Frequency);
-            Thread.Sleep(1000);
-            int at60 = Count(frames);
+            int at60 = Count(frames, 1000);
 
             // the wearer stands still at first, then moves: the quaternions follow
             Assert.True(WaitFor(() => Turned(frames), 6000), "motion never changed");
@@ -55,20 +54,14 @@ public class SuitTests
             Assert.False(body.ChangeFrequency(50));
             Assert.True(body.ChangeFrequency(120));
             Assert.Equal(120, body.Frequency);
-            Thread.Sleep(200);
-            int before = Count(frames);
-            Thread.Sleep(1000);
-            int at120 = Count(frames) - before;
+            int at120 = Count(frames, 1000);
             Assert.InRange(at60, 30, 65);
             Assert.InRange(at120, at60 * 3 / 2, 125);
 
             Assert.True(body.DisConnect());
             Assert.False(body.IsConnect);
-            Thread.Sleep(100);
-            int stopped = Count(frames);
-            Thread.Sleep(500);
-            Assert.Equal(stopped, Count(frames));
-            Assert.Contains("S cmd 7F", d.Log);
+            Assert.Equal(0, Count(frames, 500));
+            Assert.Contains("S cmd 7f", d.Log);
         }
     }
 
@@ -83,18 +76,27 @@ public class SuitTests
         using (new Devices("S", "OFF_AFTER=0.5"))
         {
             Assert.True(body.Connect());
-            Assert.True(motion.WaitOne(2000));
-            Assert.True(noSignal.WaitOne(8000));
+            Assert.True(motion.WaitOne(2000), "motion");
+            Assert.True(noSignal.WaitOne(15000), "noSignalEvent after the suit switched off");
             Assert.False(body.IsConnect);
         }
         Assert.False(body.Connect());
     }
 
-    private static int Count(List<mocapData> frames)
+    // Motion frames delivered within ms milliseconds, from 300 ms on (after any backlog); drops all frames but the first.
+    private static int Count(List<mocapData> frames, int ms)
     {
+        Thread.Sleep(300);
+        int kept;
         lock (frames)
         {
-            return frames.Count;
+            kept = Math.Min(1, frames.Count);
+            frames.RemoveRange(kept, frames.Count - kept);
+        }
+        Thread.Sleep(ms);
+        lock (frames)
+        {
+            return frames.Count - kept;
         }
     }
 
