@@ -5,6 +5,9 @@
 // rotation from the model's T-pose (identity = T-pose); a sensor's quaternion is segment ⊗ mounting.
 // Device slots: 0 hips, 1 chest, 2 head, 3-5 right upper arm/forearm/hand, 6-8 left, 9-11 right thigh/shin/foot,
 // 12-14 left, 15 right shoulder, 16 left shoulder, 17 spine.
+// Mountings (MOUNTING=0 or 1, fixed per sensor): each sensor's y axis lies along its segment, pointing away from the
+// body (hips down, chest/spine/head up, arms and shoulders outwards, thighs/shins down, feet forward), twisted about
+// it and tilted 3-8° off it, differently in the two mountings; the hips sensor has z out of the back in both (tilt only).
 //
 // Script, in seconds since it (re)started (SuitDevice restarts it when a motion stream starts and on 0xF0):
 //   0 - 3.5    A-pose, still: standing straight, arms hanging straight down at the sides (upper arm, forearm and hand
