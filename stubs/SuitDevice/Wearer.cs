@@ -99,7 +99,8 @@ namespace SuitDevice
                 {
                     along = Q.Axis(1, 0, 0, 90);
                 }
-                double twist = mountingChoice == 0 ? 37 * i + 15 : 180 - 53 * i;
+                // the hips sensor lies flat on the back, z out of it, as the factory mounting: only its tilt differs
+                double twist = i == 0 ? 180 : mountingChoice == 0 ? 37 * i + 15 : 180 - 53 * i;
                 double tilt = mountingChoice == 0 ? 4 + 2 * (i % 3) : -3 - 2 * (i % 3);
                 mounting[i] = Q.Mul(Q.Mul(along, Q.Axis(0, 1, 0, twist)), Q.Axis(1, 0, 0, tilt));
 
