@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using GarreVik;
@@ -78,11 +80,19 @@ public class CalibrationTests : IDisposable
     }
 
     [Fact]
-    public void SuitCalibrationCancelledStopsBeforeDone()
+    public void SuitCalibrationCancelledStopsAndBackToOriginRecentres()
     {
         using (var d = new Devices("S"))
         {
             var body = new BodyMocapForUnity(BodyModel.Nodes(), BodyModel.Ends());
+            var hips = new List<double[]>();
+            body.motionEvent.LoadEvent(e =>
+            {
+                lock (hips)
+                {
+                    hips.Add(((ZalviLio.mocapData)e).NodesPosition[0]);
+                }
+            });
             Assert.True(body.Connect());
             Assert.True(body.CalibrationStart(0));
             Thread.Sleep(500);
@@ -92,6 +102,20 @@ public class CalibrationTests : IDisposable
             Assert.False(File.Exists("CQ.xml"));
             Assert.DoesNotContain("S cmd F0", d.Log);
             Assert.True(body.SetCalibrationMotionDegree(0.5f));
+
+            // the wearer walks 8 s into its script and the hips leave the origin; BackToOrigin brings them back at once
+            Thread.Sleep(5000);
+            lock (hips)
+            {
+                Assert.True(Horizontal(hips[hips.Count - 1]) > 0.3, "hips at " + string.Join(" ", hips[hips.Count - 1]));
+                hips.Clear();
+            }
+            body.BackToOrigin();
+            Thread.Sleep(100);
+            lock (hips)
+            {
+                Assert.True(hips.Take(3).Min(p => Horizontal(p)) < 0.1, "hips at " + string.Join(" ", hips[0]));
+            }
             body.DisConnect();
         }
     }
@@ -128,8 +152,9 @@ public class CalibrationTests : IDisposable
                 okPose = ok;
                 hands.DisConnect();
 
-                // a new instance reads the files back; its calibration cancelled, the hand is flat again, then the OK pose
-                string written = File.ReadAllText("CQ_HR.xml");
+                // a new instance reads the files back; its calibration cancelled, the hand is flat again, then the OK
+                // pose; a fast calibration while flat writes the files again and changes nothing
+                DateTime written = File.GetLastWriteTimeUtc("CQ_HR.xml");
                 var again = new HandsMocapForUnity(HandModel.Right, HandModel.Left);
                 again.motionEvent.LoadEvent(e => latest = (GarreVik.mocapData)e);
                 Assert.Equal(2, again.Connect());
@@ -137,9 +162,14 @@ public class CalibrationTests : IDisposable
                 Thread.Sleep(300);
                 again.CalibrationCancel();
                 Thread.Sleep(1000);
-                Assert.True(Close(Flat(16), latest.NodesQuaternion_R), "flat right hand with the file read back");
+                Assert.True(Close(Flat(16), latest.NodesQuaternion_R) && Close(Flat(16), latest.NodesQuaternion_L), "flat hands, files read back");
                 Assert.Equal(new double[] { 0, 0 }, again.CalibrationState());
-                Assert.Equal(written, File.ReadAllText("CQ_HR.xml"));
+                Assert.Equal(written, File.GetLastWriteTimeUtc("CQ_HR.xml"));
+                again.FastCalibration(2);
+                Assert.True(WaitFor(() => File.GetLastWriteTimeUtc("CQ_HR.xml") > written && File.GetLastWriteTimeUtc("CQ_HL.xml") > written, 1000));
+                Thread.Sleep(2000);
+                Same(ok[0], latest.NodesQuaternion_R, "right OK pose after fast calibration");
+                Same(ok[1], latest.NodesQuaternion_L, "left OK pose after fast calibration");
                 again.DisConnect();
             }
         }
@@ -189,6 +219,12 @@ public class CalibrationTests : IDisposable
             pose[i] = new double[] { 1, 0, 0, 0 };
         }
         return pose;
+    }
+
+    // The horizontal distance of a geography position from the origin.
+    private static double Horizontal(double[] p)
+    {
+        return Math.Sqrt(p[0] * p[0] + p[1] * p[1]);
     }
 
     // Whether every quaternion of b is within 3° of a's.
