@@ -61,12 +61,13 @@ public class MagCorrectTests
             Assert.True(Resumes(ref frames));
             Assert.Equal(18, Undone(d.Log, "S", start));
 
-            // factory parameters back, then the right hand (slot 5) alone
+            // the right hand (slot 5) alone: factory parameters back (the stand-in applies its parameters to raw frames
+            // too), then corrected again
             start = d.Log.Length;
-            Assert.True(body.MagRecovery(BodyMocapForUnity.MagCorrectMode.ALL));
+            Assert.True(body.MagRecovery(BodyMocapForUnity.MagCorrectMode.RIGHTHAND));
             var sent = Params(d.Log.Skip(start), "S");
-            Assert.Equal(18, sent.Count);
-            Assert.All(sent.Values, p => Assert.Equal(Factory, p));
+            Assert.Equal(new[] { 5 }, sent.Keys.ToArray());
+            Assert.Equal(Factory, sent[5]);
 
             Assert.True(body.MagCorrectStart(BodyMocapForUnity.MagCorrectMode.RIGHTHAND));
             Thread.Sleep(3000);
