@@ -65,12 +65,20 @@ public class DialogTests : IDisposable
             Assert.Equal("", path);
 
             // Folder dialog: the third Down selects "Personal" in the tree.
+            string personal = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            var hands = new HandsMocapForUnity(HandModel.Right, HandModel.Left);
             Assert.True(Answer("Browse For Folder", "xdotool key Down Down Down Return",
-                () => ExportHandBvh.SelectExportFolderPath(ref path)));
-            Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.Personal), path);
-            Assert.False(Answer("Browse For Folder", "xdotool key Escape",
+                () => hands.SelectRecordFolderPath(ref path)));
+            Assert.Equal(personal, path);
+            var body = new BodyMocapForUnity(BodyModel.Nodes(), BodyModel.Ends());
+            Assert.False(Answer("Browse For Folder", "xdotool key Escape", () => body.SelectRecordFolderPath(ref path)));
+            Assert.Equal(body.GetDefaultRecordFolderPath(), path);
+            Assert.True(Answer("Browse For Folder", "xdotool key Down Down Down Return",
                 () => ExportBodyBvh.SelectExportFolderPath(ref path)));
-            Assert.Equal(ExportBodyBvh.SelectDefaultExportFolderPath(), path);
+            Assert.Equal(personal, path);
+            Assert.False(Answer("Browse For Folder", "xdotool key Escape",
+                () => ExportHandBvh.SelectExportFolderPath(ref path)));
+            Assert.Equal(ExportHandBvh.SelectDefaultExportFolderPath(), path);
         }
         finally
         {

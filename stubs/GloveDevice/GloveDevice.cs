@@ -142,6 +142,7 @@ static class GloveDevice
     /// <summary>Bluetooth receiver (BT=1): AT+PLIST lists this glove, AT+SPPCONN=&lt;id&gt; links it.</summary>
     static void At(string line)
     {
+        Log("at " + line);
         if (Environment.GetEnvironmentVariable("BT") != "1" || clock.Elapsed.TotalSeconds > silentAfter)
         {
             return;

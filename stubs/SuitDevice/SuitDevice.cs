@@ -8,7 +8,7 @@
 // AT lines too unless BT=1, then it answers as a Bluetooth receiver (AT+PLIST, AT+SPPCONN=<id>).
 // Every frame is computed from the simulated wearer (Wearer.cs). Env: MOUNTING=1 (second sensor mounting), BT=1,
 // OFF_AFTER=<s> (the suit switches off, silent for good, s seconds after its first motion stream started),
-// DEVICE_LOG=<file> (appends "S cmd <hex>", "S magtrue ...", "S magparam ...").
+// DEVICE_LOG=<file> (appends "S cmd <hex>", "S at <AT line>", "S magtrue ...", "S magparam ...").
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -124,6 +124,7 @@ namespace SuitDevice
 
         private static void AtLine(string line)
         {
+            Log("at " + line);
             if (line == "AT+PLIST")
             {
                 Write(Encoding.ASCII.GetBytes("+PLIST=1," + BluetoothId + "\r\n"));
