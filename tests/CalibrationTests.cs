@@ -56,7 +56,7 @@ public class CalibrationTests : IDisposable
                     Same(mode == 0 ? aPose : secondPose, latest, "mode " + mode + ", mounting " + mounting);
                     body.DisConnect();
                 }
-                Assert.Contains("S cmd F0", d.Log);
+                Assert.Contains("S cmd f0", d.Log);
                 if (mounting == "1")
                 {
                     // a new instance reads CQ.xml back: the A-pose at the next stream start; without it, not
@@ -100,7 +100,7 @@ public class CalibrationTests : IDisposable
             Thread.Sleep(3500);
             Assert.Equal(new double[] { 0, 0 }, body.CalibrationState());
             Assert.False(File.Exists("CQ.xml"));
-            Assert.DoesNotContain("S cmd F0", d.Log);
+            Assert.DoesNotContain("S cmd f0", d.Log);
             Assert.True(body.SetCalibrationMotionDegree(0.5f));
 
             // the wearer walks 8 s into its script and the hips leave the origin; BackToOrigin brings them back at once
