@@ -61,7 +61,7 @@ public class SuitTests
             Assert.True(body.DisConnect());
             Assert.False(body.IsConnect);
             Assert.Equal(0, Count(frames, 500));
-            Assert.Contains("S cmd 7F", d.Log);
+            Assert.Contains("S cmd 7f", d.Log);
         }
     }
 

@@ -137,7 +137,7 @@ namespace SuitDevice
 
         private static void Command(byte cmd, byte[] content)
         {
-            Log("cmd " + cmd.ToString("X2"));
+            Log("cmd " + cmd.ToString("x2"));
             lock (sync)
             {
                 if (off)
