@@ -21,13 +21,16 @@ public class DialogTests : IDisposable
             UseShellExecute = false,
             RedirectStandardOutput = true,
         });
-        display = ":" + xvfb.StandardOutput.ReadLine();
+        string number = xvfb.StandardOutput.ReadLine();
+        Assert.True(number != null, "Xvfb did not start");
+        display = ":" + number;
         Environment.SetEnvironmentVariable("DISPLAY", display);
     }
 
     public void Dispose()
     {
-        xvfb.Kill();
+        // SIGTERM, so that Xvfb removes its lock file and socket
+        Process.Start("kill", xvfb.Id.ToString()).WaitForExit();
         xvfb.WaitForExit();
     }
 
