@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -13,23 +12,8 @@ using ZalviLio;
 /// Calibration of the gloves and the suit through HandsMocapForUnity / BodyMocapForUnity with the stand-ins, whose
 /// simulated wearer holds the calibration poses; the result is kept in CQ*.xml in the current directory.
 /// </summary>
-public class CalibrationTests : IDisposable
+public class CalibrationTests : InTempFolder
 {
-    private readonly string previous = Environment.CurrentDirectory;
-    private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-
-    public CalibrationTests()
-    {
-        Directory.CreateDirectory(folder);
-        Environment.CurrentDirectory = folder;
-    }
-
-    public void Dispose()
-    {
-        Environment.CurrentDirectory = previous;
-        Directory.Delete(folder, true);
-    }
-
     [Fact]
     public void SuitCalibrationModesFollowTheWearerWhateverTheMounting()
     {
@@ -50,7 +34,7 @@ public class CalibrationTests : IDisposable
                     Assert.True(body.Connect());
                     Assert.True(body.CalibrationStart(mode));
                     Assert.False(body.SetCalibrationMotionDegree(0.5f));
-                    Assert.True(WaitFor(() => body.CalibrationState()[0] == 3, 15000), "mode " + mode + " never done");
+                    Assert.True(Devices.WaitFor(() => body.CalibrationState()[0] == 3, 15000), "mode " + mode + " never done");
                     Assert.True(File.Exists("CQ.xml"));
                     Thread.Sleep(100);
                     Same(mode == 0 ? aPose : secondPose, latest, "mode " + mode + ", mounting " + mounting);
@@ -70,7 +54,7 @@ public class CalibrationTests : IDisposable
                         latest = null;
                         again.motionEvent.LoadEvent(e => latest = ((ZalviLio.mocapData)e).NodesQuaternion);
                         Assert.True(again.Connect());
-                        Assert.True(WaitFor(() => latest != null, 2000));
+                        Assert.True(Devices.WaitFor(() => latest != null, 2000));
                         Assert.Equal(keep, Close(aPose, latest));
                         again.DisConnect();
                     }
@@ -137,7 +121,7 @@ public class CalibrationTests : IDisposable
                 hands.motionEvent.LoadEvent(e => latest = (GarreVik.mocapData)e);
                 Assert.Equal(2, hands.Connect());
                 Assert.True(hands.CalibrationStart(0));
-                Assert.True(WaitFor(() => hands.CalibrationState()[0] == 3, 10000), "never done");
+                Assert.True(Devices.WaitFor(() => hands.CalibrationState()[0] == 3, 10000), "never done");
                 Assert.True(File.Exists("CQ_HR.xml") && File.Exists("CQ_HL.xml"));
                 Thread.Sleep(300);
                 Assert.True(Close(Flat(16), latest.NodesQuaternion_R) && Close(Flat(16), latest.NodesQuaternion_L), "flat hands");
@@ -166,7 +150,7 @@ public class CalibrationTests : IDisposable
                 Assert.Equal(new double[] { 0, 0 }, again.CalibrationState());
                 Assert.Equal(written, File.GetLastWriteTimeUtc("CQ_HR.xml"));
                 again.FastCalibration(2);
-                Assert.True(WaitFor(() => File.GetLastWriteTimeUtc("CQ_HR.xml") > written && File.GetLastWriteTimeUtc("CQ_HL.xml") > written, 1000));
+                Assert.True(Devices.WaitFor(() => File.GetLastWriteTimeUtc("CQ_HR.xml") > written && File.GetLastWriteTimeUtc("CQ_HL.xml") > written, 1000));
                 Thread.Sleep(2000);
                 Same(ok[0], latest.NodesQuaternion_R, "right OK pose after fast calibration");
                 Same(ok[1], latest.NodesQuaternion_L, "left OK pose after fast calibration");
@@ -258,19 +242,5 @@ public class CalibrationTests : IDisposable
     private static object Field(object o, string name)
     {
         return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-    }
-
-    private static bool WaitFor(Func<bool> condition, int milliseconds)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (watch.ElapsedMilliseconds > milliseconds)
-            {
-                return false;
-            }
-            Thread.Sleep(20);
-        }
-        return true;
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -55,6 +56,21 @@ sealed class Devices : IDisposable
             }
             return dir;
         }
+    }
+
+    /// <summary>Waits until condition holds (true) or milliseconds have passed (false).</summary>
+    public static bool WaitFor(Func<bool> condition, int milliseconds)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.ElapsedMilliseconds > milliseconds)
+            {
+                return false;
+            }
+            Thread.Sleep(20);
+        }
+        return true;
     }
 
     /// <summary>The stand-ins' log lines so far.</summary>

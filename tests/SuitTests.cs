@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Threading;
 using Xunit;
 using ZalviLio;
@@ -34,7 +33,7 @@ public class SuitTests
             int at60 = Count(frames, 1000);
 
             // the wearer stands still at first, then moves: the quaternions follow
-            Assert.True(WaitFor(() => Turned(frames), 6000), "motion never changed");
+            Assert.True(Devices.WaitFor(() => Turned(frames), 6000), "motion never changed");
             mocapData last;
             lock (frames)
             {
@@ -116,19 +115,5 @@ public class SuitTests
             }
             return false;
         }
-    }
-
-    private static bool WaitFor(Func<bool> condition, int milliseconds)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (watch.ElapsedMilliseconds > milliseconds)
-            {
-                return false;
-            }
-            Thread.Sleep(20);
-        }
-        return true;
     }
 }

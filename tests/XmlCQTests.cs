@@ -4,23 +4,8 @@ using GarreVik;
 using Xunit;
 
 /// <summary>XmlCQ writes and reads the calibration result (CQ*.xml in the current directory).</summary>
-public class XmlCQTests : IDisposable
+public class XmlCQTests : InTempFolder
 {
-    private readonly string previous = Environment.CurrentDirectory;
-    private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-
-    public XmlCQTests()
-    {
-        Directory.CreateDirectory(folder);
-        Environment.CurrentDirectory = folder;
-    }
-
-    public void Dispose()
-    {
-        Environment.CurrentDirectory = previous;
-        Directory.Delete(folder, true);
-    }
-
     [Fact]
     public void ValueRoundingAcrossAHundredthIsKept()
     {
