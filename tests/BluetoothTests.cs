@@ -53,6 +53,9 @@ public class BluetoothTests
     [Fact]
     public void DeviceConnectPairsANewlyLinkedReceiver()
     {
+        object thrown = null;
+        UnhandledExceptionEventHandler seen = (sender, e) => thrown = e.ExceptionObject;
+        AppDomain.CurrentDomain.UnhandledException += seen;
         DeviceConnect.DCStart();
         try
         {
@@ -61,16 +64,24 @@ public class BluetoothTests
                 WaitFor(d, "L at AT+SPPCONN=08", 1);
                 DeviceConnect.DCClear();
                 WaitFor(d, "L at AT+SPPCONN=08", 2);
-                Thread.Sleep(1200);   // let the pairing end: DCQuit during it leaves its thread a null port
-                DeviceConnect.DCQuit();
+                DeviceConnect.DCQuit();   // during the pairing's wait
                 DeviceConnect.DCClear();
                 Thread.Sleep(3500);
                 Assert.Equal(2, d.Log.Count(l => l == "L at AT+SPPCONN=08"));
+                Assert.Null(thrown);
             }
         }
         finally
         {
             DeviceConnect.DCQuit();
+            AppDomain.CurrentDomain.UnhandledException -= seen;
         }
+    }
+
+    [Fact]
+    public void AReplyWithoutThePairingIdGivesNoId()
+    {
+        Assert.Equal("05", myFunc.SearchString("OK\r\n+PLIST=1,05\r\n", "+PLIST=1,", "\r\n"));
+        Assert.Equal("", myFunc.SearchString("ERROR: no device\r\n", "+PLIST=1,", "\r\n"));
     }
 }

@@ -9,13 +9,13 @@ public class CorrectAlgorithmTests
     static readonly double[] s = { 1.15, 0.9, 0.95 };
 
     /// <summary>Field of 0.5 turned through n directions, distorted so that (m - o)·s is the true field.</summary>
-    static List<double[]> Samples(int n, bool flat = false)
+    static List<double[]> Samples(int n, bool flat = false, double zLow = -1)
     {
         var r = new Random(1);
         var list = new List<double[]>();
         for (int k = 0; k < n; k++)
         {
-            double z = flat ? 0 : 1 - 2 * (k + 0.5) / n;
+            double z = flat ? 0 : 1 - (1 - zLow) * (k + 0.5) / n;
             double a = k * 2.399963;
             double q = Math.Sqrt(1 - z * z);
             double[] t = { q * Math.Cos(a), q * Math.Sin(a), z };
@@ -54,6 +54,10 @@ public class CorrectAlgorithmTests
         Assert.False(CorrectAlgorithm.MagCorrect_1Node(Samples(10), ref p));
         Assert.Equal(new double[] { 0, 0, 0, 1, 1, 1 }, p);
         Assert.False(CorrectAlgorithm.MagCorrect_1Node(Samples(300, true), ref p));
+        // a cap above the centre, its pole read 1% long: a quarter of the sphere's span along z
+        var cap = Samples(300, false, 0.5);
+        cap.Add(new[] { o[0], o[1], o[2] + 1.01 * 0.5 / s[2] });
+        Assert.False(CorrectAlgorithm.MagCorrect_1Node(cap, ref p));
     }
 
     [Fact]

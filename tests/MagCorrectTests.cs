@@ -87,6 +87,7 @@ public class MagCorrectTests
         var body = new BodyMocapForUnity(BodyModel.Nodes(), BodyModel.Ends());
         Assert.False(hands.MagCorrectStart(0));
         Assert.False(body.MagCorrectStart());
+        Assert.False(new HandMocapForUnity(HandModel.Right).MagCorrectEnd());
 
         using (var d = new Devices("R"))
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using GarreVik;
 using UnityEngine;
@@ -127,5 +128,16 @@ public class ModelUpdateTests
             }
             mocap.DisConnect();
         }
+    }
+
+    [Fact]
+    public void HandPositionsNeedThePalmsNineRawValues()
+    {
+        double[][] nodes = HandModel.Right.Select(p => new double[] { p[0], p[2], p[1] }).ToArray();
+        var pc = new PositionCalculation_Hand(60, nodes, new[] { 0.858, 0.882, 0.882, 0.882, 0.882 });
+        double[][] q = Enumerable.Repeat(new double[] { 1, 0, 0, 0 }, 16).ToArray();
+        double[][] positions = null, ends = null;
+        Assert.False(pc.ObtainNodesPosition(q, new double[3], ref positions, ref ends));
+        Assert.True(pc.ObtainNodesPosition(q, new double[9], ref positions, ref ends));
     }
 }

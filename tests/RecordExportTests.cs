@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -194,5 +195,44 @@ public class RecordExportTests : IClassFixture<Recordings>
         Assert.True(hand.Export(records.Body, records.Folder, "bodyAsHand"));
         Assert.Null(Exported(() => hand.IsExportOk, () => hand.ExportProgress, records.Folder + "/bodyAsHand.bvh"));
         Assert.Empty(Directory.GetFiles(records.Folder, "*.bvh"));
+    }
+
+    /// <summary>Exports a recording into the records folder with the export thread under a culture, returning the BVH's lines.</summary>
+    private string[] ExportUnder(CultureInfo culture, string record, bool hand, string name)
+    {
+        string bvh = records.Folder + "/" + name + ".bvh";
+        CultureInfo.DefaultThreadCurrentCulture = culture;
+        try
+        {
+            if (hand)
+            {
+                var export = new ExportHandBvh();
+                Assert.True(export.Export(record, records.Folder, name));
+                return Exported(() => export.IsExportOk, () => export.ExportProgress, bvh);
+            }
+            var body = new ExportBodyBvh();
+            Assert.True(body.Export(record, records.Folder, name));
+            return Exported(() => body.IsExportOk, () => body.ExportProgress, bvh);
+        }
+        finally
+        {
+            CultureInfo.DefaultThreadCurrentCulture = null;
+            File.Delete(bvh);
+        }
+    }
+
+    [Fact]
+    public void BvhKeepsDecimalPointsUnderACommaLocale()
+    {
+        foreach (string record in new[] { records.Hand, records.Body })
+        {
+            bool hand = record == records.Hand;
+            string[] plain = ExportUnder(null, record, hand, "plain");
+            Assert.NotNull(plain);
+            // under a comma locale the SDK records with decimal commas and reads them back so
+            string comma = records.Folder + "/comma.mt";
+            File.WriteAllText(comma, File.ReadAllText(record).Replace('.', ','));
+            Assert.Equal(plain, ExportUnder(new CultureInfo("de-DE"), comma, hand, "comma"));
+        }
     }
 }

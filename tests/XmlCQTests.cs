@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Reflection;
 using GarreVik;
 using Xunit;
+using ZalviLio;
 
 /// <summary>XmlCQ writes and reads the calibration result (CQ*.xml in the current directory).</summary>
 public class XmlCQTests : InTempFolder
@@ -31,5 +33,26 @@ public class XmlCQTests : InTempFolder
         double[][] read = null;
 
         Assert.False(XmlCQ.ReadXmlCQ(1, "CQ_T", ref read));
+    }
+
+    /// <summary>The sensor-to-bone table of an SDK's data processing (field: its DataProcessing field).</summary>
+    private static double[][] SensorToBone(object sdk, string field)
+    {
+        const BindingFlags any = BindingFlags.Instance | BindingFlags.NonPublic;
+        object dp = sdk.GetType().GetField(field, any).GetValue(sdk);
+        return (double[][])dp.GetType().GetField("quaternion_SensorToBone", any).GetValue(dp);
+    }
+
+    [Fact]
+    public void AnUnreadableFileGivesTheDefaultMounting()
+    {
+        File.WriteAllText(XmlCQ.XmlFilePath("CQ"), "<XmlRoot>");
+        File.WriteAllText(XmlCQ.XmlFilePath("CQ_HR"), "<XmlRoot>");
+        var body = new BodyMocapForUnity(BodyModel.Nodes(), BodyModel.Ends());
+        var hand = new HandMocapForUnity(HandModel.Right);
+
+        double[] mounting = { -0.0009, 0.0008, 0.7583, -0.6519 };
+        Assert.Equal(mounting, SensorToBone(body, "dp")[0]);
+        Assert.Equal(mounting, SensorToBone(hand, "dp_h")[5]);
     }
 }

@@ -174,8 +174,8 @@ namespace GarreVik
             }
             // the samples must lie on the ellipsoid (mean radial error under 10%) and span at least half of it on every axis
             double err = 0;
-            double[] lo = new double[3];
-            double[] hi = new double[3];
+            double[] lo = { double.MaxValue, double.MaxValue, double.MaxValue };
+            double[] hi = { double.MinValue, double.MinValue, double.MinValue };
             foreach (double[] m in xyz)
             {
                 double d = 0;

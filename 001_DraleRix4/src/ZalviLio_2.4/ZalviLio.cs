@@ -1,5 +1,6 @@
 using System;
 using System.IO.Ports;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 
@@ -383,7 +384,7 @@ namespace ZalviLio
                         double[] initial_Hips=StringToDec(line);
                         sw.WriteLine("MOTION" + "\r\n" +
                 "Frames: " + records_Length.ToString() + "\r\n" +
-                "Frame Time: " + (1 / initial_Hips[0]).ToString("f4"));
+                "Frame Time: " + (1 / initial_Hips[0]).ToString("f4", CultureInfo.InvariantCulture));
                     }
                     exportProgress += progress_Add;
                     if(exportProgress>1)
@@ -666,12 +667,12 @@ namespace ZalviLio
                 return false;
             }
 
-            motion_Bvh = HipsPosition[0].ToString("f4") + " " + HipsPosition[1].ToString("f4") + " " + HipsPosition[2].ToString("f4");
+            motion_Bvh = HipsPosition[0].ToString("f4", CultureInfo.InvariantCulture) + " " + HipsPosition[1].ToString("f4", CultureInfo.InvariantCulture) + " " + HipsPosition[2].ToString("f4", CultureInfo.InvariantCulture);
             for (byte i = 0; i < par.nodes_model; i++)
             {
                 for (byte j = 0; j < 3; j++)
                 {
-                    motion_Bvh = motion_Bvh + " " + relativeEulerXyz_RotationOrderBvh[i][j].ToString("f2");
+                    motion_Bvh = motion_Bvh + " " + relativeEulerXyz_RotationOrderBvh[i][j].ToString("f2", CultureInfo.InvariantCulture);
                 }
             }
             return true;
@@ -706,7 +707,7 @@ namespace ZalviLio
         }
         string Coordinate2String(double[] x)
         {
-            return x[0].ToString("f4") + " " + x[1].ToString("f4") + " " + x[2].ToString("f4");
+            return x[0].ToString("f4", CultureInfo.InvariantCulture) + " " + x[1].ToString("f4", CultureInfo.InvariantCulture) + " " + x[2].ToString("f4", CultureInfo.InvariantCulture);
         }
 
         double[] StringToDec(string strLine)

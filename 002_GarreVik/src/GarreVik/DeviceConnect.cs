@@ -51,7 +51,10 @@ namespace GarreVik
         {
             // 对工作线程设置中止标志，让其自行终止，并等待结束 
             isNewPortBTConnectThreadOk = false;
-            System.Threading.Thread.Sleep(50);
+            if (newPortBTConnectThread != null)
+            {
+                newPortBTConnectThread.Join();
+            }
 
             try
             {
@@ -94,7 +97,7 @@ namespace GarreVik
                 }
 
 
-                for (int i = 0; i < _ports.Length; i++)
+                for (int i = 0; i < _ports.Length && isNewPortBTConnectThreadOk; i++)
                 {
                     bool isNew = false;
                     for (int j = 0; j < _portNames.Count; j++)
@@ -131,7 +134,15 @@ namespace GarreVik
 
                         if (sp.IsOpen)
                         {
-                            sp.Write("AT+PLIST\r\n");
+                            try
+                            {
+                                sp.Write("AT+PLIST\r\n");
+                            }
+                            catch
+                            {
+                                sp.Close();
+                                continue;
+                            }
                             System.Threading.Thread.Sleep(150);
                             byte[] byteDataPortRead = new byte[100];
                             int readLength = 0;
@@ -150,8 +161,14 @@ namespace GarreVik
                                 if (myFunc.IsContains(str, "+PLIST=1,"))
                                 {
                                     string password = myFunc.SearchString(str, "+PLIST=1,", "\r\n");
-                                    sp.Write("AT+SPPCONN=" + password + "\r\n");
-                                    System.Threading.Thread.Sleep(1000);
+                                    try
+                                    {
+                                        sp.Write("AT+SPPCONN=" + password + "\r\n");
+                                        System.Threading.Thread.Sleep(1000);
+                                    }
+                                    catch
+                                    {
+                                    }
                                 }
                             }
                             sp.Close();

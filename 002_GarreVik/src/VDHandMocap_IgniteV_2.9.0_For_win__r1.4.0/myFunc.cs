@@ -121,7 +121,10 @@ namespace GarreVik
         /// <returns></returns>
         public static String SearchString(String s, String s1, String s2)
         {
-            int begin = s.IndexOf(s1, 0) + s1.Length;  //s1开始的字符位置
+            int begin = s.IndexOf(s1, 0);  //s1开始的字符位置
+            if (begin < 0)
+                return "";
+            begin += s1.Length;
             int end = s.IndexOf(s2, begin);           //s2开始的字符位置
             if (begin >= end)
                 return "";

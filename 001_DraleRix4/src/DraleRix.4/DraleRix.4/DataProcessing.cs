@@ -380,10 +380,9 @@ namespace ZalviLio
                 {
                     if (XmlCQ.ReadXmlCQ(18, fileName_CQ, ref quaternion_SensorToBone))
                     {
-                        break;
+                        return;
                     }
                 }
-                return;
             }
 
 

@@ -306,23 +306,27 @@ namespace   GarreVik
             quat_b0n = new double[1][];
             quat_b0n[0] = new double[] { 1, 0, 0, 0 };
 
+            bool readXml = false;
             if (System.IO.File.Exists(XmlCQ.XmlFilePath(fileName_CQ)))
             {
                 double[][] cq = new double[6 + 1][];
                 for (byte j = 0; j != 3; j++)
                 {
-                    bool readXml = XmlCQ.ReadXmlCQ(7, fileName_CQ, ref cq);
+                    readXml = XmlCQ.ReadXmlCQ(7, fileName_CQ, ref cq);
                     if (readXml) break;
                 }
 
-                quaternion_SensorToBone = new double[6][];
-                for (byte i = 0; i != 6; i++)
+                if (readXml)
                 {
-                    quaternion_SensorToBone[i] = cq[i];
+                    quaternion_SensorToBone = new double[6][];
+                    for (byte i = 0; i != 6; i++)
+                    {
+                        quaternion_SensorToBone[i] = cq[i];
+                    }
+                    quat_b0n[0] = cq[6];
                 }
-                quat_b0n[0] = cq[6];
             }
-            else
+            if (!readXml)
             {
                 for (byte i = 0; i < 6; i++)
                 {

@@ -1253,7 +1253,10 @@ namespace GarreVik
                 }
             }
 
-            port.SendCommand(0x84, ref result);//关闭动捕
+            if (isConnect)
+            {
+                port.SendCommand(0x84, ref result);//关闭动捕
+            }
 
             return false;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.Threading;
 using UnityEngine;
 
@@ -342,7 +343,7 @@ namespace GarreVik
                     else if (line == 2)
                     {
                         double[] deltPt = StringToDec(strLine);
-                        BvhWriter.WriteLine("MOTION\r\nFrames: " + lineCount.ToString() + "\r\nFrame Time: " + (1.0 / deltPt[0]).ToString("f4"));
+                        BvhWriter.WriteLine("MOTION\r\nFrames: " + lineCount.ToString() + "\r\nFrame Time: " + (1.0 / deltPt[0]).ToString("f4", CultureInfo.InvariantCulture));
                     }
 
                     exportProgress += exportPrgressSum;
@@ -767,20 +768,20 @@ namespace GarreVik
                 return false;
             }
             double[] root_p_rotationOrder = new double[3];
-            motion_Bvh = root_p_rotationOrder[0].ToString("f4") + " " + root_p_rotationOrder[1].ToString("f4") + " " + root_p_rotationOrder[2].ToString("f4");
+            motion_Bvh = root_p_rotationOrder[0].ToString("f4", CultureInfo.InvariantCulture) + " " + root_p_rotationOrder[1].ToString("f4", CultureInfo.InvariantCulture) + " " + root_p_rotationOrder[2].ToString("f4", CultureInfo.InvariantCulture);
             for (byte i = 0; i < nodesCount; i++)
             {
                 if (i == 1)
                 {
-                    motion_Bvh += " " + node_root[0].ToString("f4") + " " + node_root[1].ToString("f4") + " " + node_root[2].ToString("f4");
+                    motion_Bvh += " " + node_root[0].ToString("f4", CultureInfo.InvariantCulture) + " " + node_root[1].ToString("f4", CultureInfo.InvariantCulture) + " " + node_root[2].ToString("f4", CultureInfo.InvariantCulture);
                 }
                 else if (i == 21)
                 {
-                    motion_Bvh += " " + root_p[0].ToString("f4") + " " + root_p[1].ToString("f4") + " " + root_p[2].ToString("f4");
+                    motion_Bvh += " " + root_p[0].ToString("f4", CultureInfo.InvariantCulture) + " " + root_p[1].ToString("f4", CultureInfo.InvariantCulture) + " " + root_p[2].ToString("f4", CultureInfo.InvariantCulture);
                 }
                 for (byte j = 0; j < 3; j++)
                 {
-                    motion_Bvh += " " + (relativeEuler_RotationOrder[i][j]).ToString("f2");
+                    motion_Bvh += " " + (relativeEuler_RotationOrder[i][j]).ToString("f2", CultureInfo.InvariantCulture);
                 }
             }
             return true;
@@ -804,7 +805,7 @@ namespace GarreVik
         }
         string Coordinate2String(double[] x)
         {
-            return x[0].ToString("f4") + " " + x[1].ToString("f4") + " " + x[2].ToString("f4");
+            return x[0].ToString("f4", CultureInfo.InvariantCulture) + " " + x[1].ToString("f4", CultureInfo.InvariantCulture) + " " + x[2].ToString("f4", CultureInfo.InvariantCulture);
         }
         double[] StringToDec(string strLine)
         {

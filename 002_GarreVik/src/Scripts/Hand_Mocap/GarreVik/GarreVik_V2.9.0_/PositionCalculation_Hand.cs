@@ -529,7 +529,7 @@ namespace GarreVik {
 		/// 该函数计算所有学点的空间直角坐标和所有末端位置(ffinal在真实环境中没有)
 		/// </summary>
 		/// <param name="quaternion">由算法接口提供</param>
-		/// <param name="RawData_Ha">手掌的磁力计数据3个元素</param>
+		/// <param name="RawData_Ha">手掌的9轴数据9个元素</param>
 		/// <param name="nodesPosition">系统返回的值</param>
 		/// <param name="endNodesPosition">系统返回的值</param>
 		/// <returns>返回值表示处理成功与否</returns>
@@ -538,7 +538,7 @@ namespace GarreVik {
 			nodesPosition = new double[16][];
 			endNodesPosition = new double[5][];
 			//判断数据是否通过校验
-			if (quaternion.Length < 16 || RawData_Ha.Length < 3) {
+			if (quaternion.Length < 16 || RawData_Ha.Length < 9) {
 				return false;
 			}
 
