@@ -17,7 +17,7 @@ namespace GarreVik
         /// </summary>
         const double maxParam = 32767 / 10000.0;
         /// <summary>
-        /// Still tolerance of the gyroscope (rad/s) and accelerometer (m/s²), as the glove's still check (MelroVia.9 w_allowError, a_allowError).
+        /// Still tolerance of the gyroscope (rad/s) and accelerometer (m/s²), as the glove's still check (DataProcessing_Hand w_allowError, a_allowError).
         /// </summary>
         const double w_allowError = 0.1;
         const double a_allowError = 0.6;
