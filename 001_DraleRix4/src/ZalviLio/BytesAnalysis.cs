@@ -149,31 +149,31 @@ namespace ZalviLio
         
         private double[][] ReOrder(double[][] x)
         {
-            int id = x.Length;
-            if (id == 18)
+            int length = x.Length;
+            if (length == 18)
             {
-                double[][] reorderx = new double[id][];
+                double[][] reordered = new double[length][];
 
-                reorderx[0] = myFunc.Clone(x[0]);
-                reorderx[1] = myFunc.Clone(x[9]);
-                reorderx[2] = myFunc.Clone(x[10]);
-                reorderx[3] = myFunc.Clone(x[11]);
-                reorderx[4] = myFunc.Clone(x[12]);
-                reorderx[5] = myFunc.Clone(x[13]);
-                reorderx[6] = myFunc.Clone(x[14]);
-                reorderx[7] = myFunc.Clone(x[17]);
-                reorderx[8] = myFunc.Clone(x[1]);
-                reorderx[9] = myFunc.Clone(x[2]);
-                reorderx[10] = myFunc.Clone(x[15]);
-                reorderx[11] = myFunc.Clone(x[3]);
-                reorderx[12] = myFunc.Clone(x[4]);
-                reorderx[13] = myFunc.Clone(x[5]);
-                reorderx[14] = myFunc.Clone(x[16]);
-                reorderx[15] = myFunc.Clone(x[6]);
-                reorderx[16] = myFunc.Clone(x[7]);
-                reorderx[17] = myFunc.Clone(x[8]);
+                reordered[0] = myFunc.Clone(x[0]);
+                reordered[1] = myFunc.Clone(x[9]);
+                reordered[2] = myFunc.Clone(x[10]);
+                reordered[3] = myFunc.Clone(x[11]);
+                reordered[4] = myFunc.Clone(x[12]);
+                reordered[5] = myFunc.Clone(x[13]);
+                reordered[6] = myFunc.Clone(x[14]);
+                reordered[7] = myFunc.Clone(x[17]);
+                reordered[8] = myFunc.Clone(x[1]);
+                reordered[9] = myFunc.Clone(x[2]);
+                reordered[10] = myFunc.Clone(x[15]);
+                reordered[11] = myFunc.Clone(x[3]);
+                reordered[12] = myFunc.Clone(x[4]);
+                reordered[13] = myFunc.Clone(x[5]);
+                reordered[14] = myFunc.Clone(x[16]);
+                reordered[15] = myFunc.Clone(x[6]);
+                reordered[16] = myFunc.Clone(x[7]);
+                reordered[17] = myFunc.Clone(x[8]);
 
-                return reorderx;
+                return reordered;
             }
             else
             {
@@ -183,31 +183,31 @@ namespace ZalviLio
 
         private byte[] ReOrder(byte[] x)
         {
-            int id = x.Length;
-            if (id == 18)
+            int length = x.Length;
+            if (length == 18)
             {
-                byte[] reorderx = new byte[id];
+                byte[] reordered = new byte[length];
 
-                reorderx[0] = x[0];
-                reorderx[1] = x[9];
-                reorderx[2] = x[10];
-                reorderx[3] = x[11];
-                reorderx[4] = x[12];
-                reorderx[5] = x[13];
-                reorderx[6] = x[14];
-                reorderx[7] = x[17];
-                reorderx[8] = x[1];
-                reorderx[9] = x[2];
-                reorderx[10] = x[15];
-                reorderx[11] = x[3];
-                reorderx[12] = x[4];
-                reorderx[13] = x[5];
-                reorderx[14] = x[16];
-                reorderx[15] = x[6];
-                reorderx[16] = x[7];
-                reorderx[17] = x[8];
+                reordered[0] = x[0];
+                reordered[1] = x[9];
+                reordered[2] = x[10];
+                reordered[3] = x[11];
+                reordered[4] = x[12];
+                reordered[5] = x[13];
+                reordered[6] = x[14];
+                reordered[7] = x[17];
+                reordered[8] = x[1];
+                reordered[9] = x[2];
+                reordered[10] = x[15];
+                reordered[11] = x[3];
+                reordered[12] = x[4];
+                reordered[13] = x[5];
+                reordered[14] = x[16];
+                reordered[15] = x[6];
+                reordered[16] = x[7];
+                reordered[17] = x[8];
 
-                return reorderx;
+                return reordered;
             }
             else
             {
@@ -217,31 +217,31 @@ namespace ZalviLio
 
         private double[] ReOrder(double[] x)
         {
-            int id = x.Length;
-            if (id == 18)
+            int length = x.Length;
+            if (length == 18)
             {
-                double[] reorderx = new double[id];
+                double[] reordered = new double[length];
 
-                reorderx[0] = x[0];
-                reorderx[1] = x[9];
-                reorderx[2] = x[10];
-                reorderx[3] = x[11];
-                reorderx[4] = x[12];
-                reorderx[5] = x[13];
-                reorderx[6] = x[14];
-                reorderx[7] = x[17];
-                reorderx[8] = x[1];
-                reorderx[9] = x[2];
-                reorderx[10] = x[15];
-                reorderx[11] = x[3];
-                reorderx[12] = x[4];
-                reorderx[13] = x[5];
-                reorderx[14] = x[16];
-                reorderx[15] = x[6];
-                reorderx[16] = x[7];
-                reorderx[17] = x[8];
+                reordered[0] = x[0];
+                reordered[1] = x[9];
+                reordered[2] = x[10];
+                reordered[3] = x[11];
+                reordered[4] = x[12];
+                reordered[5] = x[13];
+                reordered[6] = x[14];
+                reordered[7] = x[17];
+                reordered[8] = x[1];
+                reordered[9] = x[2];
+                reordered[10] = x[15];
+                reordered[11] = x[3];
+                reordered[12] = x[4];
+                reordered[13] = x[5];
+                reordered[14] = x[16];
+                reordered[15] = x[6];
+                reordered[16] = x[7];
+                reordered[17] = x[8];
 
-                return reorderx;
+                return reordered;
             }
             else
             {
@@ -251,31 +251,31 @@ namespace ZalviLio
 
         public double[][] ReOrderBack(double[][] x)
         {
-            int id = x.Length;
-            if (id == 18)
+            int length = x.Length;
+            if (length == 18)
             {
-                double[][] reorderx = new double[id][];
+                double[][] reordered = new double[length][];
 
-                reorderx[0] = x[0];
-                reorderx[9] = x[1];
-                reorderx[10] = x[2];
-                reorderx[11] = x[3];
-                reorderx[12] = x[4];
-                reorderx[13] = x[5];
-                reorderx[14] = x[6];
-                reorderx[17] = x[7];
-                reorderx[1] = x[8];
-                reorderx[2] = x[9];
-                reorderx[15] = x[10];
-                reorderx[3] = x[11];
-                reorderx[4] = x[12];
-                reorderx[5] = x[13];
-                reorderx[16] = x[14];
-                reorderx[6] = x[15];
-                reorderx[7] = x[16];
-                reorderx[8] = x[17];
+                reordered[0] = x[0];
+                reordered[9] = x[1];
+                reordered[10] = x[2];
+                reordered[11] = x[3];
+                reordered[12] = x[4];
+                reordered[13] = x[5];
+                reordered[14] = x[6];
+                reordered[17] = x[7];
+                reordered[1] = x[8];
+                reordered[2] = x[9];
+                reordered[15] = x[10];
+                reordered[3] = x[11];
+                reordered[4] = x[12];
+                reordered[5] = x[13];
+                reordered[16] = x[14];
+                reordered[6] = x[15];
+                reordered[7] = x[16];
+                reordered[8] = x[17];
 
-                return reorderx;
+                return reordered;
             }
             else
             {
@@ -285,31 +285,31 @@ namespace ZalviLio
 
         public byte[] ReOrderBack(byte[] x)
         {
-            int id = x.Length;
-            if (id == 18)
+            int length = x.Length;
+            if (length == 18)
             {
-                byte[] reorderx = new byte[id];
+                byte[] reordered = new byte[length];
 
-                reorderx[0] = x[0];
-                reorderx[9] = x[1];
-                reorderx[10] = x[2];
-                reorderx[11] = x[3];
-                reorderx[12] = x[4];
-                reorderx[13] = x[5];
-                reorderx[14] = x[6];
-                reorderx[17] = x[7];
-                reorderx[1] = x[8];
-                reorderx[2] = x[9];
-                reorderx[15] = x[10];
-                reorderx[3] = x[11];
-                reorderx[4] = x[12];
-                reorderx[5] = x[13];
-                reorderx[16] = x[14];
-                reorderx[6] = x[15];
-                reorderx[7] = x[16];
-                reorderx[8] = x[17];
+                reordered[0] = x[0];
+                reordered[9] = x[1];
+                reordered[10] = x[2];
+                reordered[11] = x[3];
+                reordered[12] = x[4];
+                reordered[13] = x[5];
+                reordered[14] = x[6];
+                reordered[17] = x[7];
+                reordered[1] = x[8];
+                reordered[2] = x[9];
+                reordered[15] = x[10];
+                reordered[3] = x[11];
+                reordered[4] = x[12];
+                reordered[5] = x[13];
+                reordered[16] = x[14];
+                reordered[6] = x[15];
+                reordered[7] = x[16];
+                reordered[8] = x[17];
 
-                return reorderx;
+                return reordered;
             }
             else
             {
