@@ -88,18 +88,18 @@ namespace ZalviLio
           }catch {
               return new string[0];
           } 
-          int count = 0;
+          int index = 0;
           for (int i = 0; i < array.Length; i++)
           {
               if (array[i]==portName)
                 {
-                    count=i;
+                    index=i;
                     break;
                 }
           }
-          if(count > 0)
+          if(index > 0)
             {
-                array[count]=array[0];
+                array[index]=array[0];
                 array[0]=portName;
             }
           return array;
@@ -135,9 +135,9 @@ namespace ZalviLio
       /// 打开串口
       /// </summary>
       /// <param name="PortName">串口号</param>
-      /// <param name="BauRate">波特率</param>
+      /// <param name="BaudRate">波特率</param>
       /// <returns></returns>
-      public bool OpenPort(string PortName, Int32 BauRate)
+      public bool OpenPort(string PortName, Int32 BaudRate)
       {
           if (isOpen == true)
           {
@@ -145,7 +145,7 @@ namespace ZalviLio
           }
           port = new SerialPort();
           port.PortName = PortName;
-          port.BaudRate = BauRate;
+          port.BaudRate = BaudRate;
           port.DataBits = 8;
           port.StopBits = StopBits.One;
           port.Parity = Parity.None;
@@ -653,22 +653,22 @@ namespace ZalviLio
               byte[] needBytes = new byte[3];
               double[] needByteD = new double[3]; 
               int num = needNodes.Length; // 改为以测试者需要使用的节点数
-              bool resultVerify = false; 
+              bool isInvalidNode = false; 
               for(byte i=0; i<num; i++)
               {
                   if (i>0)
                   {
-                      resultVerify = false;
+                      isInvalidNode = false;
                       for (byte j = 0; j < i; j++)
                       {
                           if (needNodes[i] == needNodes[j] || needNodes[i] > 17)
                           {
-                               resultVerify = true;
+                               isInvalidNode = true;
                                break;
                           }
                       }
 
-                      if (resultVerify == true)
+                      if (isInvalidNode == true)
                           continue;
                   }
 
@@ -713,15 +713,15 @@ namespace ZalviLio
         byte[] theSendCommandByte_MagCP2 = new byte[1]; 
         byte[] theSendCommandByte_SetConnectMode = new byte[1]; 
         public bool updateSendCommand_MagCP2(double[] CorrectParameters, byte[] magic_mcp, byte CorrectNode){
-            UInt32 node_canCehck = 0;
+            UInt32 node_canCheck = 0;
             Int16 tempMagCP2 = 0;
             byte[] sendContent = new byte[21];
             if(magic_mcp[CorrectNode] == 1){
                 CorrectParameters = magCPToAll(CorrectParameters);
-                node_canCehck = (UInt32)(Math.Pow(2,CorrectNode));
-                sendContent[0] = (byte)((node_canCehck>>16)&0xff);
-                sendContent[1] = (byte)((node_canCehck>>8)&0xff);
-                sendContent[2] = (byte)((node_canCehck)&0xff);
+                node_canCheck = (UInt32)(Math.Pow(2,CorrectNode));
+                sendContent[0] = (byte)((node_canCheck>>16)&0xff);
+                sendContent[1] = (byte)((node_canCheck>>8)&0xff);
+                sendContent[2] = (byte)((node_canCheck)&0xff);
 
                 for(Int32 i=0; i<9; i++){
                     tempMagCP2 = (Int16)(CorrectParameters[i] * 10000);
