@@ -65,7 +65,7 @@ namespace ZalviLio
 
       // 读取数据的最大长度 当前使用 142字节 为35(传感器上限)+4字节(帧头+帧尾+节点号+包长)
       private const int ReadBufferSize = 2048;
-      private const int length0 = 4;         //数据包头长度
+      private const int headLength = 4;         //数据包头长度
       private const int lengthMin = 12;       //数据包头+数据+包尾最小长度
       private const byte PKT_HEAD = 0x5B;  //数据包头
       private const byte PKT_TAIL = 0x5D;  //数据包尾
@@ -247,7 +247,7 @@ namespace ZalviLio
                       }
                       // 数据长度为 byteHead[2] * 256 + byteHead[3]
                       // 读取后续四个字节  [1]:包序号   [2]节点号  [3]:长度高位   [4]:长度低位
-                      for (int i = 1; i < length0; i++)
+                      for (int i = 1; i < headLength; i++)
                       {
                           byteData[i] = (byte)port.ReadByte();
                       }
@@ -259,7 +259,7 @@ namespace ZalviLio
                           continue;
                       }
                       // 读取后面的所有字节  bCount = 6 + 数据内容的长度
-                      for (int i = length0; i < bCount; i++)
+                      for (int i = headLength; i < bCount; i++)
                       {
                           byteData[i] = (byte)port.ReadByte();
                       }
@@ -641,10 +641,10 @@ namespace ZalviLio
             send[8] = (byte)((length));
             for (Int32 i = 0; i < length; i++)
             {
-                send[length0 + 5 + i] = content[i];
+                send[headLength + 5 + i] = content[i];
             }
-            send[length0 + 5 + length] = PKT_TAIL;
-            send[length0 + 5 + length + 1] = byteAdd(send, send.Length - 1, 0);
+            send[headLength + 5 + length] = PKT_TAIL;
+            send[headLength + 5 + length + 1] = byteAdd(send, send.Length - 1, 0);
 
             return send;
         }
