@@ -482,7 +482,7 @@ namespace ZalviLio
                       }
                       Int32 bufferLeng;  // 为保持代码清晰度和原来命名一致
                       // 读数据的第二位 分别为 包序号 包内节点数 节点号
-                      for (int i = 1; i < 4; i++)
+                      for (int i = 1; i < headLength; i++)
                       {
                           buffer[i] = (byte)port.ReadByte();
                       }
@@ -501,7 +501,7 @@ namespace ZalviLio
                           return result;
                       }
                       // 读后续数据长度
-                      for (Int32 i = 4; i < bufferLeng; i++)
+                      for (Int32 i = headLength; i < bufferLeng; i++)
                       {
                           buffer[i] = (byte)port.ReadByte();
                       }
@@ -685,7 +685,7 @@ namespace ZalviLio
               {
                   needBytes[i] = Convert.ToByte(needByteD[i]); // 改为既可以表达多少个数，也可以指定取哪个节点
               }
-              byte[] sendByte = convertToCommand(133, needBytes);
+              byte[] sendByte = convertToCommand(theSendCommand.GetQuaternion, needBytes);
               theSendCommandByte_GetQuaternion = myFunc.Clone(sendByte);  
               isUpdateSendCommand_GetQuaternion = true;
               
@@ -694,7 +694,7 @@ namespace ZalviLio
 
         public bool updateSendCommand_SetFrequency(int frequency){
               
-              byte[] sendByte = convertToCommand(130, new byte[] {(byte)(frequency)}); // 频率 第一个参数的冗余16bit，只有低8bit即1字节有效，最大值255Hz
+              byte[] sendByte = convertToCommand(theSendCommand.SetFrequency, new byte[] {(byte)(frequency)}); // 频率 第一个参数的冗余16bit，只有低8bit即1字节有效，最大值255Hz
               theSendCommandByte_SetFrequency = myFunc.Clone(sendByte);  
               
               return true;
@@ -702,7 +702,7 @@ namespace ZalviLio
 
         public bool updateSendCommand_SetConnectMode(byte connectMode){ // 现在只支持无线
               
-              byte[] sendByte = convertToCommand(131, new byte[] {connectMode});
+              byte[] sendByte = convertToCommand(theSendCommand.SetConnectMode, new byte[] {connectMode});
               theSendCommandByte_SetConnectMode = myFunc.Clone(sendByte);  
               
               return true;
