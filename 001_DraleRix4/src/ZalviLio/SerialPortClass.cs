@@ -346,8 +346,7 @@ namespace ZalviLio
            {
                if (isOpen)
                {
-                   Int32 length = SendHexData.Length;
-                   port.Write(SendHexData, 0, length);
+                   port.Write(SendHexData, 0, SendHexData.Length);
                }
            }
            catch
