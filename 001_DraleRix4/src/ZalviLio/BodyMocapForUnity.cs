@@ -194,7 +194,7 @@ namespace ZalviLio
             }
             int length = recvBytes.Length;
 
-            if (length > 144 && recvBytes[6] == 0x85)//动捕数据
+            if (length > 144 && recvBytes[6] == SerialPortClass.theSendCommand.GetQuaternion)//动捕数据
             {
                 //数据解析
                 if (backToOriginPosition)
@@ -237,7 +237,7 @@ namespace ZalviLio
                 }
             }
 
-            if (magCorrectMode != null && recvBytes[6] == 0x87 && length > 324)//校磁数据
+            if (magCorrectMode != null && recvBytes[6] == SerialPortClass.theSendCommand.GetRawDataAfterCorrect && length > 324)//校磁数据
             {
                 if (magCorrectMode == "RIGHTHAND")
                 {
@@ -338,7 +338,7 @@ namespace ZalviLio
                 if (port != null)
                 {
                     bool flag = false;
-                    port.SendCommand(0x7F, ref flag, 3);
+                    port.SendCommand(SerialPortClass.theSendCommand.BreakLink, ref flag, 3);
                     port.portEvent.ClearEvent();
                     port.ClosePort();
                     port = null;
@@ -405,7 +405,7 @@ namespace ZalviLio
                         }
                         else
                         {
-                            byte[] recvBytes = port.SendCommand(0x80, ref flag, 3);//获取连接参数
+                            byte[] recvBytes = port.SendCommand(SerialPortClass.theSendCommand.Link, ref flag, 3);//获取连接参数
                             if (!flag)
                             {
                                 port.ClosePort();
@@ -424,7 +424,7 @@ namespace ZalviLio
 
                                 this.port.portEvent.LoadEvent(new EventClass.theEventDelegate(this.DataAnalysisHandler));
                                 flag = false;
-                                this.port.SendCommand(0x85, ref flag, 3);
+                                this.port.SendCommand(SerialPortClass.theSendCommand.GetQuaternion, ref flag, 3);
                                 isMotionOk1 = false;
                                 isMotionOk2 = false;
                                 isConnect = true;
@@ -470,7 +470,7 @@ namespace ZalviLio
                 if (this.port != null)
                 {
                     bool flag = false;
-                    this.port.SendCommand(0x7F, ref flag, 3);
+                    this.port.SendCommand(SerialPortClass.theSendCommand.BreakLink, ref flag, 3);
                     this.port.portEvent.ClearEvent();
                     this.port.ClosePort();
                     this.port = null;
@@ -549,7 +549,7 @@ namespace ZalviLio
         {
             if (isConnect)
             {
-                port.SendCommand(0xF0);
+                port.SendCommand(SerialPortClass.theSendCommand.QuatInitial);
             }
         }
 
@@ -567,7 +567,7 @@ namespace ZalviLio
                     if (port.updateSendCommand_SetFrequency(frequency))
                     {
                         bool flag = false;
-                        port.SendCommand(0x82, ref flag, 3);//设置动捕数据流频率命令
+                        port.SendCommand(SerialPortClass.theSendCommand.SetFrequency, ref flag, 3);//设置动捕数据流频率命令
                         if (flag)
                         {
                             fs = frequency;
@@ -575,7 +575,7 @@ namespace ZalviLio
 
                             //重新进入数据模式
                             flag = false;
-                            port.SendCommand(0x85, ref flag, 3);
+                            port.SendCommand(SerialPortClass.theSendCommand.GetQuaternion, ref flag, 3);
                             
                             return true;
                         }
@@ -601,7 +601,7 @@ namespace ZalviLio
                 if (port.updateSendCommand_SetConnectMode(0))
                 {
                     bool flag = false;
-                    port.SendCommand(0x83, ref flag, 3);//设置动捕数据模式命令
+                    port.SendCommand(SerialPortClass.theSendCommand.SetConnectMode, ref flag, 3);//设置动捕数据模式命令
                     if (flag)
                     {
                         this.connectMode = 1;
@@ -614,7 +614,7 @@ namespace ZalviLio
                 if (port.updateSendCommand_SetConnectMode(1))
                 {
                     bool flag = false;
-                    port.SendCommand(0x83, ref flag, 3);//设置动捕数据模式命令
+                    port.SendCommand(SerialPortClass.theSendCommand.SetConnectMode, ref flag, 3);//设置动捕数据模式命令
                     if (flag)
                     {
                         this.connectMode = 0;
@@ -770,7 +770,7 @@ namespace ZalviLio
             byte magCorrect_SampleNumber = 13;
             dp.MagCorrectStart(magCorrect_SampleNumber);
             bool flag = false;
-            this.port.SendCommand(0x87, ref flag, 3);
+            this.port.SendCommand(SerialPortClass.theSendCommand.GetRawDataAfterCorrect, ref flag, 3);
             if (flag)
             {
                 if (correctMode == MagCorrectMode.ALL)
@@ -802,7 +802,7 @@ namespace ZalviLio
                 bool correctFlag = dp.MagCorrectEnd(ref magCorrectParam, ref canCorrect, ref correctNum);
                 if (!correctFlag)
                 {
-                    this.port.SendCommand(0x85, ref flag, 3);//退出校磁模式
+                    this.port.SendCommand(SerialPortClass.theSendCommand.GetQuaternion, ref flag, 3);//退出校磁模式
                     return false;
                 }
 
@@ -811,11 +811,11 @@ namespace ZalviLio
                 {
                     if (port.updateSendCommand_MagCP2(magCorrectParam[correctNum], canCorrect, correctNum))
                     {
-                        this.port.SendCommand(0x8D, ref flag, 3);
+                        this.port.SendCommand(SerialPortClass.theSendCommand.WriteMagCP2, ref flag, 3);
                         if (flag)
                         {
                             this.magCorrectMode = null;
-                            this.port.SendCommand(0x85, ref flag, 3);//退出校磁模式
+                            this.port.SendCommand(SerialPortClass.theSendCommand.GetQuaternion, ref flag, 3);//退出校磁模式
                             return true;
                         }
                     }
@@ -828,7 +828,7 @@ namespace ZalviLio
                         {
                             if (port.updateSendCommand_MagCP2(magCorrectParam[i], canCorrect, i))
                             {
-                                this.port.SendCommand(0x8D, ref flag, 3);
+                                this.port.SendCommand(SerialPortClass.theSendCommand.WriteMagCP2, ref flag, 3);
                                 if (!flag)
                                     break;
                             }
@@ -837,14 +837,14 @@ namespace ZalviLio
                     if (flag)
                     {
                         this.magCorrectMode = null;
-                        this.port.SendCommand(0x85, ref flag, 3);//退出校磁模式
+                        this.port.SendCommand(SerialPortClass.theSendCommand.GetQuaternion, ref flag, 3);//退出校磁模式
                         return true;
                     }
                 }
             }
             if (this.port != null)
             {
-                this.port.SendCommand(0x85, ref flag, 3);//退出校磁模式
+                this.port.SendCommand(SerialPortClass.theSendCommand.GetQuaternion, ref flag, 3);//退出校磁模式
             }
             return false;
         }
@@ -864,7 +864,7 @@ namespace ZalviLio
                 this.magCorrectMode = null;
                 this.dp.MagCorrectCancel();
                 bool flag = false;
-                this.port.SendCommand(0x81, ref flag, 3);
+                this.port.SendCommand(SerialPortClass.theSendCommand.Reset, ref flag, 3);
             }
             return true;
         }
@@ -882,7 +882,7 @@ namespace ZalviLio
                 return true;
             }
             bool flag = false;
-            this.port.SendCommand(0x85, ref flag, 3);
+            this.port.SendCommand(SerialPortClass.theSendCommand.GetQuaternion, ref flag, 3);
             if (flag)
             {
                 return true;
@@ -912,7 +912,7 @@ namespace ZalviLio
                 if (canCorrect[correctNum] == 1)
                 {
                     this.port.updateSendCommand_MagCP2(midValue, canCorrect, correctNum);
-                    this.port.SendCommand(0x8D, ref flag, 3);
+                    this.port.SendCommand(SerialPortClass.theSendCommand.WriteMagCP2, ref flag, 3);
                 }
             }
             else if (correctMode == MagCorrectMode.ALL)
@@ -923,13 +923,13 @@ namespace ZalviLio
                     if (canCorrect[i] == 1)
                     {
                         this.port.updateSendCommand_MagCP2(midValue, canCorrect, i);
-                        this.port.SendCommand(0x8D, ref flag, 1);
+                        this.port.SendCommand(SerialPortClass.theSendCommand.WriteMagCP2, ref flag, 1);
                     }
                 }
             }
             magCorrectMode = null;
             flag = false;
-            this.port.SendCommand(0x85, ref flag, 3);
+            this.port.SendCommand(SerialPortClass.theSendCommand.GetQuaternion, ref flag, 3);
             if (flag)
             {
                 return true;
