@@ -23,7 +23,7 @@ namespace ZalviLio
         private bool isConnect;
         private byte connectMode;
         private int frameNumber;
-        private int BaudRate = 921600;
+        private int BaudRate = par.BaudRate;
         private double fs = 60;
         private byte[] recvBytes;
         private bool noDataRead;

@@ -22,7 +22,7 @@ namespace ZalviLio
             magic_raw = new byte[18];
             voltage = 0.0;
             AbnormalState = new byte[18];
-            voltage = (ushort)((int)bytes[length - 4] << 8 | (int)bytes[length - 3]) * 0.001;
+            voltage = (ushort)((int)bytes[length - 4] << 8 | (int)bytes[length - 3]) * par.voltageConvert;
             int offset = 10;
             uint quaternionMask = (uint)bytes[offset] << 16 | (uint)bytes[offset + 1] << 8 | (uint)bytes[offset + 2];
             uint rawMask = (uint)bytes[offset + 3] << 16 | (uint)bytes[offset + 4] << 8 | (uint)bytes[offset + 5];
@@ -46,7 +46,7 @@ namespace ZalviLio
                 AbnormalState[k] = byte.MaxValue;
                 for (int l = 0; l < 4; l++)
                 {
-                    quaternion[k][l] = values[k * 4 + l] * 0.0001;
+                    quaternion[k][l] = values[k * 4 + l] * par.qConvert;
                 }
                 if (quaternion[k][0] > 1.05)
                 {
@@ -86,9 +86,9 @@ namespace ZalviLio
                 {
                     for (int axis = 0; axis < 3; axis++)
                     {
-                        rawData[n][axis] = rawValues[index * 9 + axis] * 0.002392578125;
-                        rawData[n][axis + 3] = rawValues[index * 9 + axis + 3] * 0.0010652644360316951;
-                        rawData[n][axis + 6] = rawValues[index * 9 + axis + 6] * 0.0014990234375;
+                        rawData[n][axis] = rawValues[index * 9 + axis] * par.aConvert;
+                        rawData[n][axis + 3] = rawValues[index * 9 + axis + 3] * par.wConvert;
+                        rawData[n][axis + 6] = rawValues[index * 9 + axis + 6] * par.mConvert;
                     }
                     index++;
                 }
@@ -128,16 +128,16 @@ namespace ZalviLio
                 rawData[k] = new double[9];
                 for (int l = 0; l < 3; l++)
                 {
-                    rawData[k][l] = values[k * 10 + l] * 0.002392578125;
+                    rawData[k][l] = values[k * 10 + l] * par.aConvert;
                     if (magic_raw[k] == 1)
                     {
-                        rawData[k][l + 3] = values[k * 10 + l + 3] * 0.0010652644360316951;
+                        rawData[k][l + 3] = values[k * 10 + l + 3] * par.wConvert;
                     }
                     else
                     {
                         rawData[k][l + 3] = 0.0;
                     }
-                    rawData[k][l + 6] = values[k * 10 + l + 6] * 0.0014990234375;
+                    rawData[k][l + 6] = values[k * 10 + l + 6] * par.mConvert;
                 }
             }
 

@@ -723,7 +723,7 @@ namespace ZalviLio
                 sendContent[2] = (byte)((node_canCheck)&0xff);
 
                 for(Int32 i=0; i<9; i++){
-                    tempMagCP2 = (Int16)(CorrectParameters[i] * 10000);
+                    tempMagCP2 = (Int16)(CorrectParameters[i] * par.cpConvert);
                     sendContent[3 + i*2] = (byte)((tempMagCP2 >> 8)&0xff);
                     sendContent[3 + i*2+1] = (byte)(tempMagCP2&0xff);
                 }
