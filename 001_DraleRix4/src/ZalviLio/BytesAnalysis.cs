@@ -16,17 +16,17 @@ namespace ZalviLio
             {
                 return false;
             }
-            quaternion = new double[18][];
-            magic_quaternion = new byte[18];
-            rawData = new double[18][];
-            magic_raw = new byte[18];
+            quaternion = new double[par.nodes_sensor][];
+            magic_quaternion = new byte[par.nodes_sensor];
+            rawData = new double[par.nodes_sensor][];
+            magic_raw = new byte[par.nodes_sensor];
             voltage = 0.0;
-            AbnormalState = new byte[18];
+            AbnormalState = new byte[par.nodes_sensor];
             voltage = (ushort)((int)bytes[length - 4] << 8 | (int)bytes[length - 3]) * par.voltageConvert;
             int offset = 10;
             uint quaternionMask = (uint)bytes[offset] << 16 | (uint)bytes[offset + 1] << 8 | (uint)bytes[offset + 2];
             uint rawMask = (uint)bytes[offset + 3] << 16 | (uint)bytes[offset + 4] << 8 | (uint)bytes[offset + 5];
-            for (int i = 0; i < 18; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 magic_quaternion[i] = (byte)(quaternionMask >> i & 1U);
                 magic_raw[i] = (byte)(rawMask >> i & 1U);
@@ -40,7 +40,7 @@ namespace ZalviLio
                 values[index] = (short)((int)bytes[offset + j] << 8 | (int)bytes[offset + 1 + j]) / 1.0;
                 index++;
             }
-            for (int k = 0; k < 18; k++)
+            for (int k = 0; k < par.nodes_sensor; k++)
             {
                 quaternion[k] = new double[4];
                 AbnormalState[k] = byte.MaxValue;
@@ -79,7 +79,7 @@ namespace ZalviLio
                 index++;
             }
             index = 0;
-            for (int n = 0; n < 18; n++)
+            for (int n = 0; n < par.nodes_sensor; n++)
             {
                 rawData[n] = new double[9];
                 if (magic_raw[n] == 1 && index < rawSensorCount)
@@ -106,11 +106,11 @@ namespace ZalviLio
             {
                 return false;
             }
-            rawData = new double[18][];
-            magic_raw = new byte[18];
+            rawData = new double[par.nodes_sensor][];
+            magic_raw = new byte[par.nodes_sensor];
             int offset = 10;
             uint rawMask = (uint)bytes[offset] << 16 | (uint)bytes[offset + 1] << 8 | (uint)bytes[offset + 2];
-            for (int i = 0; i < 18; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 magic_raw[i] = (byte)(rawMask >> i & 1U);
             }
@@ -123,7 +123,7 @@ namespace ZalviLio
                 values[index] = (short)((int)bytes[offset + j] << 8 | (int)bytes[offset + j + 1]) / 1.0;
                 index++;
             }
-            for (int k = 0; k < 18; k++)
+            for (int k = 0; k < par.nodes_sensor; k++)
             {
                 rawData[k] = new double[9];
                 for (int l = 0; l < 3; l++)
@@ -150,7 +150,7 @@ namespace ZalviLio
         private double[][] ReOrder(double[][] x)
         {
             int length = x.Length;
-            if (length == 18)
+            if (length == par.nodes_sensor)
             {
                 double[][] reordered = new double[length][];
 
@@ -184,7 +184,7 @@ namespace ZalviLio
         private byte[] ReOrder(byte[] x)
         {
             int length = x.Length;
-            if (length == 18)
+            if (length == par.nodes_sensor)
             {
                 byte[] reordered = new byte[length];
 
@@ -218,7 +218,7 @@ namespace ZalviLio
         private double[] ReOrder(double[] x)
         {
             int length = x.Length;
-            if (length == 18)
+            if (length == par.nodes_sensor)
             {
                 double[] reordered = new double[length];
 
@@ -252,7 +252,7 @@ namespace ZalviLio
         public double[][] ReOrderBack(double[][] x)
         {
             int length = x.Length;
-            if (length == 18)
+            if (length == par.nodes_sensor)
             {
                 double[][] reordered = new double[length][];
 
@@ -286,7 +286,7 @@ namespace ZalviLio
         public byte[] ReOrderBack(byte[] x)
         {
             int length = x.Length;
-            if (length == 18)
+            if (length == par.nodes_sensor)
             {
                 byte[] reordered = new byte[length];
 
