@@ -28,17 +28,17 @@ namespace ZalviLio
         private byte[] recvBytes;
         private bool noDataRead;
         private DataProcessing dp;
-        private double[][] nodesPosition = new double[21][];
-        private double[][] nodesQuaternion = new double[21][];
+        private double[][] nodesPosition = new double[par.nodes_model][];
+        private double[][] nodesQuaternion = new double[par.nodes_model][];
         private double[][] Initial_nodesPosition;//初始状态下各个身体节点的坐标（单位为m）
         private double[][] Initial_nodesPosition_End;//初始状态下双手手心和双脚脚心的坐标（单位为m）
         private float[][] Initial_nodesPosition_Unity;//初始状态下各个身体节点的坐标
         private float[][] Initial_nodesPosition_End_Unity;//初始状态下双手手心和双脚脚心的坐标
-        private byte[] magic_sensor = new byte[18];//陀螺仪、加速度、磁场的零偏数值
+        private byte[] magic_sensor = new byte[par.nodes_sensor];//陀螺仪、加速度、磁场的零偏数值
         private bool noDataRead_use;
         private double batteryPower;//电池剩余的电量
         private byte batteryPowerZeroNumber;
-        private byte[] AbnormalState = new byte[18];//身体节点传感器异常状态，0--正常，1--温度过高，2--温度过低，4--磁场异常，8--掉帧丢包，16--无磁场数据，32--无法连接
+        private byte[] AbnormalState = new byte[par.nodes_sensor];//身体节点传感器异常状态，0--正常，1--温度过高，2--温度过低，4--磁场异常，8--掉帧丢包，16--无磁场数据，32--无法连接
         private bool backToOriginPosition;
         private byte isQuatInitialStart;
         private string magCorrectMode;
@@ -53,10 +53,10 @@ namespace ZalviLio
         private bool recordStart;
 
         //Unity
-        private GameObject[] bodyNodes = new GameObject[21];//模型身体节点
-        private GameObject[] bodyNodesEnd = new GameObject[5];//模型身体节点末端
-        private float[][] nodesPosition_unity = new float[21][];
-        private float[][] nodesQuaternion_unity = new float[21][];
+        private GameObject[] bodyNodes = new GameObject[par.nodes_model];//模型身体节点
+        private GameObject[] bodyNodesEnd = new GameObject[par.nodes_end];//模型身体节点末端
+        private float[][] nodesPosition_unity = new float[par.nodes_model][];
+        private float[][] nodesQuaternion_unity = new float[par.nodes_model][];
         private bool isCanUpdateModelState;
 
         public bool IsConnect
@@ -102,7 +102,7 @@ namespace ZalviLio
         {
             try
             {
-                if (BodyNodes.Length != 21 || BodyNodesEnd.Length != 5)
+                if (BodyNodes.Length != par.nodes_model || BodyNodesEnd.Length != par.nodes_end)
                 {
                     throw new Exception("模型节点数不匹配！");
                 }
@@ -130,7 +130,7 @@ namespace ZalviLio
         {
             try
             {
-                if (InitialNodesPosition_Unity.Length != 21 || InitialEndNodesPosition_Unity.Length != 5)
+                if (InitialNodesPosition_Unity.Length != par.nodes_model || InitialEndNodesPosition_Unity.Length != par.nodes_end)
                 {
                     throw new Exception("数据长度不匹配！");
                 }
@@ -139,15 +139,15 @@ namespace ZalviLio
             {
                 throw new Exception("未输入有效数据！");
             }
-            this.Initial_nodesPosition_Unity = new float[21][];
-            this.Initial_nodesPosition_End_Unity = new float[5][];
-            this.Initial_nodesPosition = new double[21][];
-            this.Initial_nodesPosition_End = new double[5][];
-            for (byte i = 0; i < 21; i++)
+            this.Initial_nodesPosition_Unity = new float[par.nodes_model][];
+            this.Initial_nodesPosition_End_Unity = new float[par.nodes_end][];
+            this.Initial_nodesPosition = new double[par.nodes_model][];
+            this.Initial_nodesPosition_End = new double[par.nodes_end][];
+            for (byte i = 0; i < par.nodes_model; i++)
             {
                 this.Initial_nodesPosition_Unity[i] = myFunc.Clone(InitialNodesPosition_Unity[i]);
                 this.Initial_nodesPosition[i] = AxisChange.CoordinateUnity2Geography(InitialNodesPosition_Unity[i]);
-                if (i < 5)
+                if (i < par.nodes_end)
                 {
                     this.Initial_nodesPosition_End_Unity[i] = myFunc.Clone(InitialEndNodesPosition_Unity[i]);
                     this.Initial_nodesPosition_End[i] = AxisChange.CoordinateUnity2Geography(InitialEndNodesPosition_Unity[i]);
@@ -798,7 +798,7 @@ namespace ZalviLio
                 //计算数据采样后的校磁参数
                 double[][] magCorrectParam = new double[1][];
                 byte correctNum = 0;
-                byte[] canCorrect = new byte[18];
+                byte[] canCorrect = new byte[par.nodes_sensor];
                 bool correctFlag = dp.MagCorrectEnd(ref magCorrectParam, ref canCorrect, ref correctNum);
                 if (!correctFlag)
                 {
@@ -822,7 +822,7 @@ namespace ZalviLio
                 }
                 else if (magCorrectMode == "ALL")
                 {
-                    for (byte i = 0; i < 18; i++)
+                    for (byte i = 0; i < par.nodes_sensor; i++)
                     {
                         if (canCorrect[i] == 1)
                         {
@@ -904,7 +904,7 @@ namespace ZalviLio
             }
             bool flag = false;
             byte correctNum = 0;
-            byte[] canCorrect = new byte[18];
+            byte[] canCorrect = new byte[par.nodes_sensor];
             double[] midValue;
             if (correctMode == MagCorrectMode.RIGHTHAND)
             {
@@ -918,7 +918,7 @@ namespace ZalviLio
             else if (correctMode == MagCorrectMode.ALL)
             {
                 midValue = this.dp.MagCorrectRecovery(DataProcessing.MagCorrectMode.ALL, ref canCorrect, ref correctNum);
-                for (byte i = 0; i < 18; i++)
+                for (byte i = 0; i < par.nodes_sensor; i++)
                 {
                     if (canCorrect[i] == 1)
                     {
@@ -1017,28 +1017,28 @@ namespace ZalviLio
         {
             if (!isGetInitialQuaternion)
             {
-                this.Initial_ModelQuaternion = new Quaternion[21];
-                for (int i = 0; i < 21; i++)
+                this.Initial_ModelQuaternion = new Quaternion[par.nodes_model];
+                for (int i = 0; i < par.nodes_model; i++)
                 {
                     this.Initial_ModelQuaternion[i] = bodyNodes[i].transform.rotation;
                 }
                 isGetInitialQuaternion = true;
             }
-            for (int i = 0; i < 21; i++)
+            for (int i = 0; i < par.nodes_model; i++)
             {
                 bodyNodes[i].transform.rotation = this.Initial_ModelQuaternion[i];
             }
 
-            Initial_nodesPosition_Unity = new float[21][];
-            Initial_nodesPosition = new double[21][];
-            for (int i = 0; i < 21; i++)
+            Initial_nodesPosition_Unity = new float[par.nodes_model][];
+            Initial_nodesPosition = new double[par.nodes_model][];
+            for (int i = 0; i < par.nodes_model; i++)
             {
                 Initial_nodesPosition_Unity[i] = GetNodePosition(i);
                 Initial_nodesPosition[i] = AxisChange.CoordinateUnity2Geography(Initial_nodesPosition_Unity[i]);
             }
-            Initial_nodesPosition_End_Unity = new float[5][];
-            Initial_nodesPosition_End = new double[5][];
-            for (int i = 0; i < 5; i++)
+            Initial_nodesPosition_End_Unity = new float[par.nodes_end][];
+            Initial_nodesPosition_End = new double[par.nodes_end][];
+            for (int i = 0; i < par.nodes_end; i++)
             {
                 this.Initial_nodesPosition_End_Unity[i] = GetNodePosition_T(i);
                 this.Initial_nodesPosition_End[i] = AxisChange.CoordinateUnity2Geography(this.Initial_nodesPosition_End_Unity[i]);
@@ -1047,11 +1047,11 @@ namespace ZalviLio
 
         private void ChangeMotionData2Unity()
         {
-            if ((nodesPosition.Length != 21) || (nodesQuaternion.Length != 21))
+            if ((nodesPosition.Length != par.nodes_model) || (nodesQuaternion.Length != par.nodes_model))
             {
                 return;
             }
-            for (byte i = 0; i < 21; i++)
+            for (byte i = 0; i < par.nodes_model; i++)
             {
                 this.nodesPosition_unity[i] = AxisChange.CoordinateGeography2Unity(this.nodesPosition[i]);
                 this.nodesQuaternion_unity[i] = AxisChange.QuaternionGeography2Unity(this.nodesQuaternion[i]);
@@ -1091,7 +1091,7 @@ namespace ZalviLio
             {
                 Quaternion nodeQuaternion;
                 float[] quaternion;
-                for (byte i = 0; i < 21; i++)
+                for (byte i = 0; i < par.nodes_model; i++)
                 {
                     quaternion = nodesQuaternion_unity_use[i];
                     nodeQuaternion = new Quaternion(quaternion[1], quaternion[2], quaternion[3], quaternion[0]);
@@ -1195,7 +1195,7 @@ namespace ZalviLio
             {
                 Quaternion nodeQuaternion;
                 float[] quaternion;
-                for (byte i = 0; i < 21; i++)
+                for (byte i = 0; i < par.nodes_model; i++)
                 {
                     quaternion = nodesQuaternion_unity_use[i];
                     nodeQuaternion = new Quaternion(quaternion[1], quaternion[2], quaternion[3], quaternion[0]);
@@ -1301,7 +1301,7 @@ namespace ZalviLio
             {
                 Quaternion nodeQuaternion;
                 float[] quaternion;
-                for (byte i = 0; i < 21; i++)
+                for (byte i = 0; i < par.nodes_model; i++)
                 {
                     quaternion = nodesQuaternion_unity_input[i];
                     nodeQuaternion = new Quaternion(quaternion[1], quaternion[2], quaternion[3], quaternion[0]);
