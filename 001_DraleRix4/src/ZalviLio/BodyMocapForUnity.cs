@@ -1004,7 +1004,7 @@ namespace ZalviLio
         }
 
         //获取节点的真实位置信息--Unity版
-        private float[] GetNodePosition_T(int i)
+        private float[] GetEndNodePosition(int i)
         {
             float[] position = new float[3] { bodyNodesEnd[i].transform.position.x, bodyNodesEnd[i].transform.position.y, bodyNodesEnd[i].transform.position.z };
             return position;
@@ -1040,7 +1040,7 @@ namespace ZalviLio
             Initial_nodesPosition_End = new double[par.nodes_end][];
             for (int i = 0; i < par.nodes_end; i++)
             {
-                this.Initial_nodesPosition_End_Unity[i] = GetNodePosition_T(i);
+                this.Initial_nodesPosition_End_Unity[i] = GetEndNodePosition(i);
                 this.Initial_nodesPosition_End[i] = AxisChange.CoordinateUnity2Geography(this.Initial_nodesPosition_End_Unity[i]);
             }
         }
