@@ -999,15 +999,13 @@ namespace ZalviLio
         //获取节点的真实位置信息--Unity版
         private float[] GetNodePosition(int i)
         {
-            float[] position = new float[3] { bodyNodes[i].transform.position.x, bodyNodes[i].transform.position.y, bodyNodes[i].transform.position.z };
-            return position;
+            return new float[3] { bodyNodes[i].transform.position.x, bodyNodes[i].transform.position.y, bodyNodes[i].transform.position.z };
         }
 
         //获取节点的真实位置信息--Unity版
         private float[] GetEndNodePosition(int i)
         {
-            float[] position = new float[3] { bodyNodesEnd[i].transform.position.x, bodyNodesEnd[i].transform.position.y, bodyNodesEnd[i].transform.position.z };
-            return position;
+            return new float[3] { bodyNodesEnd[i].transform.position.x, bodyNodesEnd[i].transform.position.y, bodyNodesEnd[i].transform.position.z };
         }
 
         private bool isGetInitialQuaternion;//获取到各节点初始四元数的标志
