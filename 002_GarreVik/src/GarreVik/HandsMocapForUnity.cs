@@ -89,28 +89,28 @@ namespace GarreVik
         /// </summary>
         public double[][] Initial_NodesPosition_R
         {
-            get { return rmuh.Initial_NodesPosition; }
+            get { return rHandMocap.Initial_NodesPosition; }
         }
         /// <summary>
         /// 节点的初值位置，不会改变，左手
         /// </summary>
         public double[][] Initial_NodesPosition_L
         {
-            get { return lmuh.Initial_NodesPosition; }
+            get { return lHandMocap.Initial_NodesPosition; }
         }
         /// <summary>
         /// 节点的初值位置，右手，Unity坐标系
         /// </summary>
         public float[][] Initial_NodesPosition_R_Unity
         {
-            get { return rmuh.Initial_NodesPosition_Unity; }
+            get { return rHandMocap.Initial_NodesPosition_Unity; }
         }
         /// <summary>
         /// 节点的初值位置，左手，Unity坐标系
         /// </summary>
         public float[][] Initial_NodesPosition_L_Unity
         {
-            get { return lmuh.Initial_NodesPosition_Unity; }
+            get { return lHandMocap.Initial_NodesPosition_Unity; }
         }
 
         //连接状态，0：右手连接，1：左手连接，2：双手连接，255：没有连接
@@ -182,11 +182,11 @@ namespace GarreVik
         /// <summary>
         /// 右手数据-实例化
         /// </summary>
-        private HandMocapForUnity rmuh;
+        private HandMocapForUnity rHandMocap;
         /// <summary>
         /// 左手数据-实例化
         /// </summary>
-        private HandMocapForUnity lmuh;
+        private HandMocapForUnity lHandMocap;
         /// <summary>
         /// 是否开始连接动作采集
         /// </summary>
@@ -201,8 +201,8 @@ namespace GarreVik
             rHand = initial_RHand;
             lHand = initial_LHand;
 
-            rmuh = new HandMocapForUnity(rHand, cyMode, pro_f02f01, pro_f12f11);
-            lmuh = new HandMocapForUnity(lHand, cyMode, pro_f02f01, pro_f12f11);
+            rHandMocap = new HandMocapForUnity(rHand, cyMode, pro_f02f01, pro_f12f11);
+            lHandMocap = new HandMocapForUnity(lHand, cyMode, pro_f02f01, pro_f12f11);
             noSignalEvent_R = new EventClass();
             noSignalEvent_L = new EventClass();
             motionEvent = new EventClass1();
@@ -212,8 +212,8 @@ namespace GarreVik
 
         public HandsMocapForUnity(float[][] initial_RHandPosition_Unity, float[][] initial_LHandPosition_Unity, byte cyMode = 0, double pro_f02f01 = 0.858, double pro_f12f11 = 0.882)
         {
-            rmuh = new HandMocapForUnity(initial_RHandPosition_Unity, cyMode, pro_f02f01, pro_f12f11);
-            lmuh = new HandMocapForUnity(initial_LHandPosition_Unity, cyMode, pro_f02f01, pro_f12f11);
+            rHandMocap = new HandMocapForUnity(initial_RHandPosition_Unity, cyMode, pro_f02f01, pro_f12f11);
+            lHandMocap = new HandMocapForUnity(initial_LHandPosition_Unity, cyMode, pro_f02f01, pro_f12f11);
             noSignalEvent_R = new EventClass();
             noSignalEvent_L = new EventClass();
             motionEvent = new EventClass1();
@@ -231,8 +231,8 @@ namespace GarreVik
 
             IntialMocapData(); //初始数据
 
-            rmuh.motionEvent.LoadEvent(new EventClass1.theEventDelegate(getMocapData_Har));
-            lmuh.motionEvent.LoadEvent(new EventClass1.theEventDelegate(getMocapData_Hal));
+            rHandMocap.motionEvent.LoadEvent(new EventClass1.theEventDelegate(getMocapData_Har));
+            lHandMocap.motionEvent.LoadEvent(new EventClass1.theEventDelegate(getMocapData_Hal));
             string[] portNames = getPortNames();
             Boolean isConnectHar = false;
             Boolean isConnectHal = false;
@@ -240,14 +240,14 @@ namespace GarreVik
             {
                 if (!isConnectHar)
                 {
-                    isConnectHar = rmuh.Connect(name);
+                    isConnectHar = rHandMocap.Connect(name);
                     if (isConnectHar)
                     {
                         thePortNames[0] = name;
                     }
                     else if (!isConnectHal)
                     {
-                        isConnectHal = lmuh.Connect(name);
+                        isConnectHal = lHandMocap.Connect(name);
                         if (isConnectHal)
                         {
                             thePortNames[1] = name;
@@ -256,7 +256,7 @@ namespace GarreVik
                 }
                 else if (!isConnectHal)
                 {
-                    isConnectHal = lmuh.Connect(name);
+                    isConnectHal = lHandMocap.Connect(name);
                     if (isConnectHal)
                     {
                         thePortNames[1] = name;
@@ -268,12 +268,12 @@ namespace GarreVik
                     break;
                 }
             }
-            if (rmuh.IsConnect)
+            if (rHandMocap.IsConnect)
             {
                 this.isConnect = 0;
-                this.fs = rmuh.Frequency;
+                this.fs = rHandMocap.Frequency;
             }
-            if (lmuh.IsConnect)
+            if (lHandMocap.IsConnect)
             {
                 if (this.isConnect == 0)
                 {
@@ -283,7 +283,7 @@ namespace GarreVik
                 {
                     this.isConnect = 1;
                 }
-                this.fs = lmuh.Frequency;
+                this.fs = lHandMocap.Frequency;
             }
             if (this.isConnect != 255)
             {
@@ -300,10 +300,10 @@ namespace GarreVik
             {
                 this.RecordEnd();
             }
-            rmuh.motionEvent.ClearEvent();
-            lmuh.motionEvent.ClearEvent();
-            rmuh.DisConnect();
-            lmuh.DisConnect();
+            rHandMocap.motionEvent.ClearEvent();
+            lHandMocap.motionEvent.ClearEvent();
+            rHandMocap.DisConnect();
+            lHandMocap.DisConnect();
             CloseSendThread();
             return true;
         }
@@ -325,8 +325,8 @@ namespace GarreVik
             {
                 r_magic_sharing[i] = 0;
             }
-            r_nodesPosition_sharing = myFunc.Clone(rmuh.Initial_NodesPosition);
-            r_nodesPosition_unity_sharing = myFunc.Clone(rmuh.Initial_NodesPosition_Unity);
+            r_nodesPosition_sharing = myFunc.Clone(rHandMocap.Initial_NodesPosition);
+            r_nodesPosition_unity_sharing = myFunc.Clone(rHandMocap.Initial_NodesPosition_Unity);
             r_batteryPower_sharing = 0.0;
             r_isConnect_sharing = false;
             l_nodesQuaternion_sharing = new double[16][];
@@ -341,8 +341,8 @@ namespace GarreVik
             {
                 l_magic_sharing[i] = 0;
             }
-            l_nodesPosition_sharing = myFunc.Clone(lmuh.Initial_NodesPosition);
-            l_nodesPosition_unity_sharing = myFunc.Clone(lmuh.Initial_NodesPosition_Unity);
+            l_nodesPosition_sharing = myFunc.Clone(lHandMocap.Initial_NodesPosition);
+            l_nodesPosition_unity_sharing = myFunc.Clone(lHandMocap.Initial_NodesPosition_Unity);
             l_batteryPower_sharing = 0.0;
             l_isConnect_sharing = false;
         }
@@ -417,9 +417,9 @@ namespace GarreVik
             handData data = (handData)e;
             lock (obj1)
             {
-                if (r_isConnect_sharing != rmuh.IsConnect)
+                if (r_isConnect_sharing != rHandMocap.IsConnect)
                 {
-                    r_isConnect_sharing = rmuh.IsConnect;
+                    r_isConnect_sharing = rHandMocap.IsConnect;
                 }
                 r_nodesPosition_sharing = myFunc.Clone(data.NodesPosition);
                 r_nodesQuaternion_sharing = myFunc.Clone(data.NodesQuaternion);
@@ -453,9 +453,9 @@ namespace GarreVik
             handData data = (handData)e;
             lock (obj2)
             {
-                if (l_isConnect_sharing != lmuh.IsConnect)
+                if (l_isConnect_sharing != lHandMocap.IsConnect)
                 {
-                    l_isConnect_sharing = lmuh.IsConnect;
+                    l_isConnect_sharing = lHandMocap.IsConnect;
                 }
                 l_nodesPosition_sharing = myFunc.Clone(data.NodesPosition);
                 l_nodesQuaternion_sharing = myFunc.Clone(data.NodesQuaternion);
@@ -497,7 +497,7 @@ namespace GarreVik
                         {
                             isMotionOk1 = false;
                             isMotionOk2 = false;
-                            fs = rmuh.Frequency;
+                            fs = rHandMocap.Frequency;
                             lock (obj1)
                             {
                                 lock (obj2)
@@ -515,7 +515,7 @@ namespace GarreVik
                         {
                             isMotionOk1 = false;
                             isMotionOk2 = false;
-                            fs = lmuh.Frequency;
+                            fs = lHandMocap.Frequency;
                             lock (obj2)
                             {
                                 lock (obj1)
@@ -581,8 +581,8 @@ namespace GarreVik
                 {
                     this.RecordEnd();
                 }
-                rmuh.motionEvent.ClearEvent();
-                lmuh.motionEvent.ClearEvent();
+                rHandMocap.motionEvent.ClearEvent();
+                lHandMocap.motionEvent.ClearEvent();
             }
             catch
             {
@@ -628,15 +628,15 @@ namespace GarreVik
             bool value = false;
             if (this.isConnect == 0)
             {
-                value = rmuh.CalibrationStart(calibrationMode);
+                value = rHandMocap.CalibrationStart(calibrationMode);
             }
             else if (this.isConnect == 1)
             {
-                value = lmuh.CalibrationStart(calibrationMode);
+                value = lHandMocap.CalibrationStart(calibrationMode);
             }
             else if (this.isConnect == 2)
             {
-                if (rmuh.CalibrationStart(calibrationMode) && lmuh.CalibrationStart(calibrationMode))
+                if (rHandMocap.CalibrationStart(calibrationMode) && lHandMocap.CalibrationStart(calibrationMode))
                 {
                     value = true;
                 }
@@ -657,8 +657,8 @@ namespace GarreVik
             {
                 return;
             }
-            rmuh.CalibrationCancel();
-            lmuh.CalibrationCancel();
+            rHandMocap.CalibrationCancel();
+            lHandMocap.CalibrationCancel();
         }
 
         /// <summary>
@@ -670,16 +670,16 @@ namespace GarreVik
             double[] value = new double[2];
             if (this.isConnect == 0)
             {
-                value = rmuh.CalibrationState();
+                value = rHandMocap.CalibrationState();
             }
             else if (this.isConnect == 1)
             {
-                value = lmuh.CalibrationState();
+                value = lHandMocap.CalibrationState();
             }
             else if (this.isConnect == 2)
             {
-                value = rmuh.CalibrationState();
-                double[] value2 = lmuh.CalibrationState();
+                value = rHandMocap.CalibrationState();
+                double[] value2 = lHandMocap.CalibrationState();
                 if (value[0] > value2[0])
                 {
                     value[0] = value2[0];
@@ -711,15 +711,15 @@ namespace GarreVik
             bool value = false;
             if (this.isConnect == 0)
             {
-                value = rmuh.SetCalibrationMotionDegree(degree);
+                value = rHandMocap.SetCalibrationMotionDegree(degree);
             }
             if (this.isConnect == 1)
             {
-                value = lmuh.SetCalibrationMotionDegree(degree);
+                value = lHandMocap.SetCalibrationMotionDegree(degree);
             }
             else if (this.isConnect == 2)
             {
-                value = rmuh.SetCalibrationMotionDegree(degree) && lmuh.SetCalibrationMotionDegree(degree);
+                value = rHandMocap.SetCalibrationMotionDegree(degree) && lHandMocap.SetCalibrationMotionDegree(degree);
             }
             return value;
         }
@@ -737,16 +737,16 @@ namespace GarreVik
             //0:right hand, 1:left hand, 2:both hands
             if (whichHand == 0)
             {
-                rmuh.FastCalibration();
+                rHandMocap.FastCalibration();
             }
             else if (whichHand == 1)
             {
-                lmuh.FastCalibration();
+                lHandMocap.FastCalibration();
             }
             else if (whichHand == 2)
             {
-                rmuh.FastCalibration();
-                lmuh.FastCalibration();
+                rHandMocap.FastCalibration();
+                lHandMocap.FastCalibration();
             }
         }
 
@@ -763,15 +763,15 @@ namespace GarreVik
             }
             if (this.isConnect == 0)
             {
-                value = rmuh.ChangeFrequency(frequency);
+                value = rHandMocap.ChangeFrequency(frequency);
             }
             else if (this.isConnect == 1)
             {
-                value = lmuh.ChangeFrequency(frequency);
+                value = lHandMocap.ChangeFrequency(frequency);
             }
             else if (this.isConnect == 2)
             {
-                value = rmuh.ChangeFrequency(frequency) && lmuh.ChangeFrequency(frequency);
+                value = rHandMocap.ChangeFrequency(frequency) && lHandMocap.ChangeFrequency(frequency);
             }
             return value;
         }
@@ -784,8 +784,8 @@ namespace GarreVik
         ///                      2:相对Y轴角速度与磁场环境方向转化角速度相结合（Mode2）， </param>
         public void ChangeCYMode(byte cyMode = 0)
         {
-            rmuh.ChangeCYMode(cyMode);
-            lmuh.ChangeCYMode(cyMode);
+            rHandMocap.ChangeCYMode(cyMode);
+            lHandMocap.ChangeCYMode(cyMode);
         }
 
         /// <summary>
@@ -799,16 +799,16 @@ namespace GarreVik
             }
             if (this.isConnect == 0)
             {
-                rmuh.BackToOrigin();
+                rHandMocap.BackToOrigin();
             }
             else if (this.isConnect == 1)
             {
-                lmuh.BackToOrigin();
+                lHandMocap.BackToOrigin();
             }
             else if (this.isConnect == 2)
             {
-                rmuh.BackToOrigin();
-                lmuh.BackToOrigin();
+                rHandMocap.BackToOrigin();
+                lHandMocap.BackToOrigin();
             }
         }
 
@@ -933,7 +933,7 @@ namespace GarreVik
             {
                 if (this.isConnect == 0 || this.isConnect == 2)
                 {
-                    isMagCorrectR = rmuh.MagCorrectStart();
+                    isMagCorrectR = rHandMocap.MagCorrectStart();
                     return isMagCorrectR;
                 }
             }
@@ -941,7 +941,7 @@ namespace GarreVik
             {
                 if (this.isConnect == 1 || this.isConnect == 2)
                 {
-                    isMagCorrectL = lmuh.MagCorrectStart();
+                    isMagCorrectL = lHandMocap.MagCorrectStart();
                     return isMagCorrectL;
                 }
             }
@@ -963,7 +963,7 @@ namespace GarreVik
                 if (isMagCorrectR)
                 {
                     isMagCorrectR = false;
-                    return rmuh.MagCorrectEnd();
+                    return rHandMocap.MagCorrectEnd();
                 }
             }
             else if (whichHand == 1)
@@ -971,7 +971,7 @@ namespace GarreVik
                 if (isMagCorrectL)
                 {
                     isMagCorrectL = false;
-                    return lmuh.MagCorrectEnd();
+                    return lHandMocap.MagCorrectEnd();
                 }
             }
             return false;
@@ -993,7 +993,7 @@ namespace GarreVik
                 if (isMagCorrectR)
                 {
                     isMagCorrectR = false;
-                    return rmuh.MagCorrectQuit();
+                    return rHandMocap.MagCorrectQuit();
                 }
             }
             else if (whichHand == 1)
@@ -1001,7 +1001,7 @@ namespace GarreVik
                 if (isMagCorrectL)
                 {
                     isMagCorrectL = false;
-                    return lmuh.MagCorrectQuit();
+                    return lHandMocap.MagCorrectQuit();
                 }
             }
             return false;
@@ -1021,14 +1021,14 @@ namespace GarreVik
             {
                 if (this.isConnect == 0 || this.isConnect == 2)
                 {
-                    return rmuh.MagRecovery();
+                    return rHandMocap.MagRecovery();
                 }
             }
             else if (whichHand == 1)
             {
                 if (this.isConnect == 1 || this.isConnect == 2)
                 {
-                    return lmuh.MagRecovery();
+                    return lHandMocap.MagRecovery();
                 }
             }
             return false;
@@ -1099,7 +1099,7 @@ namespace GarreVik
         /// <summary> 更新模型状态-默认更新
         /// 
         /// </summary>
-        /// <param name="useMode">0：rmuh & lmuh 都为关节系</param>
+        /// <param name="useMode">0：rHandMocap & lHandMocap 都为关节系</param>
         public void UpdateModelState(byte useMode = 0)
         {
             if (isCanUpdateModelState == false)
@@ -1108,16 +1108,16 @@ namespace GarreVik
             }
             if (this.isConnect == 0)
             {
-                rmuh.UpdateModelState(useMode);
+                rHandMocap.UpdateModelState(useMode);
             }
             else if (this.isConnect == 1)
             {
-                lmuh.UpdateModelState(useMode);
+                lHandMocap.UpdateModelState(useMode);
             }
             else if (this.isConnect == 2)
             {
-                rmuh.UpdateModelState(useMode);
-                lmuh.UpdateModelState(useMode);
+                rHandMocap.UpdateModelState(useMode);
+                lHandMocap.UpdateModelState(useMode);
             }
         }
 
@@ -1134,16 +1134,16 @@ namespace GarreVik
             }
             if (this.isConnect == 0)
             {
-                rmuh.UpdateModelState(rootPosition_R_unity);
+                rHandMocap.UpdateModelState(rootPosition_R_unity);
             }
             else if (this.isConnect == 1)
             {
-                lmuh.UpdateModelState(rootPosition_L_unity);
+                lHandMocap.UpdateModelState(rootPosition_L_unity);
             }
             else if (this.isConnect == 2)
             {
-                rmuh.UpdateModelState(rootPosition_R_unity);
-                lmuh.UpdateModelState(rootPosition_L_unity);
+                rHandMocap.UpdateModelState(rootPosition_R_unity);
+                lHandMocap.UpdateModelState(rootPosition_L_unity);
             }
         }
 
@@ -1163,16 +1163,16 @@ namespace GarreVik
             }
             if (this.isConnect == 0)
             {
-                rmuh.UpdateModelState(rootPosition_R_unity, nodesQuaternion_R_unity);
+                rHandMocap.UpdateModelState(rootPosition_R_unity, nodesQuaternion_R_unity);
             }
             else if (this.isConnect == 1)
             {
-                lmuh.UpdateModelState(rootPosition_L_unity, nodesQuaternion_L_unity);
+                lHandMocap.UpdateModelState(rootPosition_L_unity, nodesQuaternion_L_unity);
             }
             else if (this.isConnect == 2)
             {
-                rmuh.UpdateModelState(rootPosition_R_unity, nodesQuaternion_R_unity);
-                lmuh.UpdateModelState(rootPosition_L_unity, nodesQuaternion_L_unity);
+                rHandMocap.UpdateModelState(rootPosition_R_unity, nodesQuaternion_R_unity);
+                lHandMocap.UpdateModelState(rootPosition_L_unity, nodesQuaternion_L_unity);
             }
         }
         #endregion
