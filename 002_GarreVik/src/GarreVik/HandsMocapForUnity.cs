@@ -123,8 +123,8 @@ namespace GarreVik
         /// <summary>
         /// 更新数据的同步锁
         /// </summary>
-        private object obj1 = new object();
-        private object obj2 = new object();
+        private object lockR = new object();
+        private object lockL = new object();
 
         /// <summary>
         /// 保存获取的当前连接的串口名
@@ -171,8 +171,8 @@ namespace GarreVik
         /// </summary>
         private Thread sendThread;
         private bool isSendThreadOk = false;
-        private bool isMotionOk1 = false; //false表示数据未更新
-        private bool isMotionOk2 = false; //false表示数据未更新
+        private bool isMotionOkR = false; //false表示数据未更新
+        private bool isMotionOkL = false; //false表示数据未更新
         /// <summary>
         /// 模型的对象集合--右，左
         /// </summary>
@@ -415,7 +415,7 @@ namespace GarreVik
         private void getMocapData_Har(EventArgs e)
         {
             handData data = (handData)e;
-            lock (obj1)
+            lock (lockR)
             {
                 if (r_isConnect_sharing != rHandMocap.IsConnect)
                 {
@@ -428,7 +428,7 @@ namespace GarreVik
                 r_batteryPower_sharing = data.BatteryPower;
                 r_nodesPosition_unity_sharing = myFunc.Clone(data.NodesPosition_Unity);
                 r_nodesQuaternion_unity_sharing = myFunc.Clone(data.NodesQuaternion_Unity);
-                isMotionOk1 = true;
+                isMotionOkR = true;
             }
             if (r_isConnect_sharing == false)
             {
@@ -451,7 +451,7 @@ namespace GarreVik
         private void getMocapData_Hal(EventArgs e)
         {
             handData data = (handData)e;
-            lock (obj2)
+            lock (lockL)
             {
                 if (l_isConnect_sharing != lHandMocap.IsConnect)
                 {
@@ -464,7 +464,7 @@ namespace GarreVik
                 l_batteryPower_sharing = data.BatteryPower;
                 l_nodesPosition_unity_sharing = myFunc.Clone(data.NodesPosition_Unity);
                 l_nodesQuaternion_unity_sharing = myFunc.Clone(data.NodesQuaternion_Unity);
-                isMotionOk2 = true;
+                isMotionOkL = true;
             }
             if (l_isConnect_sharing == false)
             {
@@ -489,18 +489,18 @@ namespace GarreVik
             {
                 //同步移动速度的时候，该休眠时间不可以过长，防止右手重心过多区域，但是如果较短，那么会获取不到数据，右手与左手的数据发送频率会一致。
                 Thread.Sleep(1);
-                if (isMotionOk1 || isMotionOk2)
+                if (isMotionOkR || isMotionOkL)
                 {
                     if (r_isConnect_sharing)
                     {
-                        if (isMotionOk1)
+                        if (isMotionOkR)
                         {
-                            isMotionOk1 = false;
-                            isMotionOk2 = false;
+                            isMotionOkR = false;
+                            isMotionOkL = false;
                             fs = rHandMocap.Frequency;
-                            lock (obj1)
+                            lock (lockR)
                             {
-                                lock (obj2)
+                                lock (lockL)
                                 {
                                     dataTransfer();
                                 }
@@ -511,14 +511,14 @@ namespace GarreVik
                     }
                     else if (l_isConnect_sharing) //如果右手没连接上，那么左手才能配置发送的频率
                     {
-                        if (isMotionOk2)
+                        if (isMotionOkL)
                         {
-                            isMotionOk1 = false;
-                            isMotionOk2 = false;
+                            isMotionOkR = false;
+                            isMotionOkL = false;
                             fs = lHandMocap.Frequency;
-                            lock (obj2)
+                            lock (lockL)
                             {
-                                lock (obj1)
+                                lock (lockR)
                                 {
                                     dataTransfer();
                                 }
@@ -533,8 +533,8 @@ namespace GarreVik
                         md.IsConnect_R = r_isConnect_sharing;
                         md.IsConnect_L = l_isConnect_sharing;
                         motionEvent.CallThisEvent(md);
-                        isMotionOk1 = false;
-                        isMotionOk2 = false;
+                        isMotionOkR = false;
+                        isMotionOkL = false;
                     }
                 }
             }
