@@ -360,42 +360,42 @@ namespace GarreVik
 
             if (length >= 2)
             {
-                int tmp1 = -1;
-                int tmp2 = -1;
+                int indexR = -1;
+                int indexL = -1;
                 for (int i = 0; i < length; i++)
                 {
                     if (sPortName[i] == thePortNames[0])
                     {
-                        tmp1 = i;
+                        indexR = i;
                     }
                     else if (sPortName[i] == thePortNames[1])
                     {
-                        tmp2 = i;
+                        indexL = i;
                     }
-                    if (tmp1 != -1 && tmp2 != -1)
+                    if (indexR != -1 && indexL != -1)
                     {
                         break;
                     }
                 }
-                if (tmp1 != -1)
+                if (indexR != -1)
                 {
-                    sPortName2[0] = sPortName[tmp1];
+                    sPortName2[0] = sPortName[indexR];
                     count = 1;
-                    if (tmp2 != -1)
+                    if (indexL != -1)
                     {
-                        sPortName2[1] = sPortName[tmp2];
+                        sPortName2[1] = sPortName[indexL];
                         count = 2;
                     }
                 }
-                else if (tmp2 != -1)
+                else if (indexL != -1)
                 {
-                    sPortName2[0] = sPortName[tmp2];
+                    sPortName2[0] = sPortName[indexL];
                     count = 1;
                 }
 
                 for (int i = 0; i < length; i++)
                 {
-                    if (i != tmp1 && i != tmp2)
+                    if (i != indexR && i != indexL)
                     {
                         sPortName2[count] = sPortName[i];
                         count++;
