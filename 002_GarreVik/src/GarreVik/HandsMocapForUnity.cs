@@ -229,7 +229,7 @@ namespace GarreVik
         {
             DisConnect();
 
-            IntialMocapData(); //初始数据
+            InitialMocapData(); //初始数据
 
             rHandMocap.motionEvent.LoadEvent(new EventClass1.theEventDelegate(getMocapData_Har));
             lHandMocap.motionEvent.LoadEvent(new EventClass1.theEventDelegate(getMocapData_Hal));
@@ -311,7 +311,7 @@ namespace GarreVik
 
 
         #region --Private--
-        private void IntialMocapData()
+        private void InitialMocapData()
         {
             r_nodesQuaternion_sharing = new double[16][];
             r_nodesQuaternion_unity_sharing = new float[16][];
