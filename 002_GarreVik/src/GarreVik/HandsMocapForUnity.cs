@@ -839,8 +839,7 @@ namespace GarreVik
         public bool SelectRecordFolderPath(ref string RecordFolderPath)
         {
             RecordFolderPath = "";
-            bool value = RecordMotionData.SelectRecordFolderPath(ref RecordFolderPath);
-            return value;
+            return RecordMotionData.SelectRecordFolderPath(ref RecordFolderPath);
         }
 
         /// <summary>
