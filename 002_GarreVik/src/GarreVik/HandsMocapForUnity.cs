@@ -855,7 +855,7 @@ namespace GarreVik
                 return false;
             }
             double[][] pos = myFunc.Clone(this.Initial_NodesPosition_R, this.Initial_NodesPosition_L);
-            this.record = new RecordMotionData(pos, null, (double)this.Frequency);
+            this.record = new RecordMotionData(pos, null, this.Frequency);
             bool value = this.record.Record_Start(RecordFolderPath, RecordFileName);
             if (value)
             {
