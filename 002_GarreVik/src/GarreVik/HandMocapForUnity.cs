@@ -824,36 +824,36 @@ namespace GarreVik
         /// <returns>double[]</returns>
         public double[] CalibrationState()
         {
-            double[] ivc = new double[2];//手掌自校准模式当前状态.若为数值3，则表示当前校准模式重置，手套需要重新静置。
+            double[] state = new double[2];//手掌自校准模式当前状态.若为数值3，则表示当前校准模式重置，手套需要重新静置。
                                          //检测手套静止判断开始
             if (isCalibrationRawDataJudge)
             {
-                ivc[0] = 1;
-                ivc[1] = 0.7 * calibrationRawDataJudgeProgress;
+                state[0] = 1;
+                state[1] = 0.7 * calibrationRawDataJudgeProgress;
             }
             else//手套静止判断结束
             {
                 //开始校准初始化
                 if (isCalibrationStart)
                 {
-                    ivc = CalibrationState_real();
-                    if (ivc[0] == 1)
+                    state = CalibrationState_real();
+                    if (state[0] == 1)
                     {
-                        ivc[1] = 0.7 + ivc[1] * 0.3;
+                        state[1] = 0.7 + state[1] * 0.3;
                     }
 
                     //返回结果-若为数值0，则表示用户手套未静止，校准重置，手套需要重新静置。
                     //返回结果-若为数值1，则表示传感器已静置，开始校准。
                     //返回结果-若为数值2，则表示校准完成。
-                    if (ivc[0] == 0)
+                    if (state[0] == 0)
                     {
-                        ivc[0] = 1;//重新启动校正
-                        ivc[1] = 0.7;
+                        state[0] = 1;//重新启动校正
+                        state[1] = 0.7;
                     }
                 }
             }
 
-            return ivc;
+            return state;
         }
 
         /// <summary>
