@@ -614,7 +614,7 @@ namespace GarreVik
 
                     //读取到传感器信息
                     bool isSend = false;
-                    byte[] temp = port.SendCommand(0x80, ref isSend);
+                    byte[] sensorInfo = port.SendCommand(0x80, ref isSend);
                     if (!isSend)
                     {
                         port.ClosePort();
@@ -622,16 +622,16 @@ namespace GarreVik
                     }
 
                     //校验传感器数据
-                    if (temp[10] == 0x3C//60
-                        || temp[10] == 0x48//72
-                        || temp[10] == 0x50//80
-                        || temp[10] == 0x60//96
-                        || temp[10] == 0x78)//120
+                    if (sensorInfo[10] == 0x3C//60
+                        || sensorInfo[10] == 0x48//72
+                        || sensorInfo[10] == 0x50//80
+                        || sensorInfo[10] == 0x60//96
+                        || sensorInfo[10] == 0x78)//120
                     {
-                        fs = (double)temp[10];
+                        fs = (double)sensorInfo[10];
                         dp_h.SetFrequency(fs);
                     }
-                    var id = myFunc.byte2ascii(temp, 10, 11);//手套的信息
+                    var id = myFunc.byte2ascii(sensorInfo, 10, 11);//手套的信息
 
                     //允许实时动作捕获
                     port.SendCommand(0x84, ref isSend);
@@ -745,7 +745,7 @@ namespace GarreVik
 
                     //读取到传感器信息
                     bool isSend = false;
-                    byte[] temp = port.SendCommand(0x80, ref isSend);
+                    byte[] sensorInfo = port.SendCommand(0x80, ref isSend);
                     if (!isSend)
                     {
                         port.ClosePort();
@@ -753,13 +753,13 @@ namespace GarreVik
                     }
 
                     //校验传感器数据
-                    if (temp[10] == 0x3C//60
-                        || temp[10] == 0x48//72
-                        || temp[10] == 0x50//80
-                        || temp[10] == 0x60//96
-                        || temp[10] == 0x78)//120
+                    if (sensorInfo[10] == 0x3C//60
+                        || sensorInfo[10] == 0x48//72
+                        || sensorInfo[10] == 0x50//80
+                        || sensorInfo[10] == 0x60//96
+                        || sensorInfo[10] == 0x78)//120
                     {
-                        fs = (double)temp[10];
+                        fs = (double)sensorInfo[10];
                         dp_h.SetFrequency(fs);
                     }
 
