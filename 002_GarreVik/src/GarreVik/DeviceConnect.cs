@@ -99,16 +99,16 @@ namespace GarreVik
 
                 for (int i = 0; i < _ports.Length && isNewPortBTConnectThreadOk; i++)
                 {
-                    bool isNew = false;
+                    bool isKnown = false;
                     for (int j = 0; j < _portNames.Count; j++)
                     {
                         if (_ports[i] == _portNames[j])
                         {
-                            isNew = true;
+                            isKnown = true;
                             break;
                         }
                     }
-                    if (!isNew)
+                    if (!isKnown)
                     {
                         if (isTheFirst)
                         {
