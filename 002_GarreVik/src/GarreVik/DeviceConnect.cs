@@ -160,10 +160,10 @@ namespace GarreVik
 
                                 if (myFunc.IsContains(str, "+PLIST=1,"))
                                 {
-                                    string password = myFunc.SearchString(str, "+PLIST=1,", "\r\n");
+                                    string id = myFunc.SearchString(str, "+PLIST=1,", "\r\n");
                                     try
                                     {
-                                        sp.Write("AT+SPPCONN=" + password + "\r\n");
+                                        sp.Write("AT+SPPCONN=" + id + "\r\n");
                                         System.Threading.Thread.Sleep(1000);
                                     }
                                     catch
