@@ -23,7 +23,7 @@ namespace GarreVik
             DCQuit();
             _portNames.Clear();
             sp = new SerialPort();
-            sp.BaudRate = 921600;
+            sp.BaudRate = par.BaudRate;
             sp.DataBits = 8;
             sp.StopBits = StopBits.One;
             sp.Parity = Parity.None;

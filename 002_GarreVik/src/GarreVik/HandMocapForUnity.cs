@@ -599,7 +599,7 @@ namespace GarreVik
                     }
 
                     //检测端口是否存在
-                    if (!port.OpenPort(allPort[i], 921600))//端口不能打开
+                    if (!port.OpenPort(allPort[i], par.BaudRate))//端口不能打开
                     {
                         continue;
                     }
@@ -733,7 +733,7 @@ namespace GarreVik
                 }
 
                 //检测端口是否存在
-                if (port.OpenPort(portName, 921600))//端口可以打开
+                if (port.OpenPort(portName, par.BaudRate))//端口可以打开
                 {
                     //检测蓝牙连接
                     byte linkState = port.SendCommand_BTConnect();
