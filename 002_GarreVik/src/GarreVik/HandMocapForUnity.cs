@@ -143,7 +143,7 @@ namespace GarreVik
             //检测输入手部模型节点长度，若为16，则可运行
             try
             {
-                if (initial_singleHand.Length != 16)
+                if (initial_singleHand.Length != par.nodes_model)
                 {
                     throw new Exception("模型节点数不匹配！");
                 }
@@ -173,18 +173,18 @@ namespace GarreVik
             //动捕部分---------------------------------------------------------------------------------
 
             //各节点的绝对位置数据和角度数据
-            nodesPosition = new double[16][];
+            nodesPosition = new double[par.nodes_model][];
             endNodesPosition = new double[VISUALNODE][];
 
-            nodesQuaternion = new double[16][];
-            magic_sensor = new byte[6];
+            nodesQuaternion = new double[par.nodes_model][];
+            magic_sensor = new byte[par.nodes_sensor];
 
             //动捕unity部分---------------------------------------------------------
-            nodesPosition_unity = new float[16][];//各节点的绝对位置数据和角度数据，Unity坐标系
-            nodesQuaternion_unity = new float[16][];
+            nodesPosition_unity = new float[par.nodes_model][];//各节点的绝对位置数据和角度数据，Unity坐标系
+            nodesQuaternion_unity = new float[par.nodes_model][];
 
             //传递手部模型节点
-            handNodes = new GameObject[16];
+            handNodes = new GameObject[par.nodes_model];
 
             //手部模型初始状态下的节点数据
             handNodes = initial_singleHand;
@@ -247,7 +247,7 @@ namespace GarreVik
             //检测输入手部模型节点长度，若为16，则可运行
             try
             {
-                if (initial_singleHandPosition_Unity.Length != 16)
+                if (initial_singleHandPosition_Unity.Length != par.nodes_model)
                 {
                     throw new Exception("数据长度不匹配！");
                 }
@@ -277,23 +277,23 @@ namespace GarreVik
             //动捕部分---------------------------------------------------------------------------------
 
             //各节点的绝对位置数据和角度数据
-            nodesPosition = new double[16][];
+            nodesPosition = new double[par.nodes_model][];
             endNodesPosition = new double[VISUALNODE][];
 
-            nodesQuaternion = new double[16][];
-            magic_sensor = new byte[6];
+            nodesQuaternion = new double[par.nodes_model][];
+            magic_sensor = new byte[par.nodes_sensor];
 
             //动捕unity部分---------------------------------------------------------
-            nodesPosition_unity = new float[16][];//各节点的绝对位置数据和角度数据，Unity坐标系
-            nodesQuaternion_unity = new float[16][];
+            nodesPosition_unity = new float[par.nodes_model][];//各节点的绝对位置数据和角度数据，Unity坐标系
+            nodesQuaternion_unity = new float[par.nodes_model][];
 
             //传递手部模型节点数据
             Initial_nodesPosition_unity = myFunc.Clone(initial_singleHandPosition_Unity);
 
             //初始状态下的虚拟节点数据
             //unity坐标系转换为地理坐标系
-            Initial_nodesPosition = new double[16][];
-            for (byte i = 0; i < 16; ++i)
+            Initial_nodesPosition = new double[par.nodes_model][];
+            for (byte i = 0; i < par.nodes_model; ++i)
             {
                 Initial_nodesPosition[i] = AxisChange.CoordinateUnity2Geography(Initial_nodesPosition_unity[i]);
             }
@@ -1224,7 +1224,7 @@ namespace GarreVik
             bool result = false;
             if (isConnect && isMagCorrectStart)//开启站点且校准磁强计零偏正常开启
             {
-                double[][] tempM = new double[6][];
+                double[][] tempM = new double[par.nodes_sensor][];
 
                 //关闭失败
                 if (!dp_h.MagCorrectEnd(ref tempM))
@@ -1384,25 +1384,25 @@ namespace GarreVik
             //获取模型的初始状态四元数
             if (!isGetInitialQuaternion)//第一次初始化，
             {
-                Initial_ModelQuaternion = new Quaternion[16];
-                for (int i = 0; i < 16; ++i)
+                Initial_ModelQuaternion = new Quaternion[par.nodes_model];
+                for (int i = 0; i < par.nodes_model; ++i)
                 {
                     Initial_ModelQuaternion[i] = handNodes[i].transform.rotation;
                 }
                 isGetInitialQuaternion = true;
             }
             //返回初始状态
-            for (int i = 0; i < 16; ++i)
+            for (int i = 0; i < par.nodes_model; ++i)
             {
                 handNodes[i].transform.rotation = Initial_ModelQuaternion[i];
             }
 
             //声明初始状态数据
-            Initial_nodesPosition = new double[16][];
-            Initial_nodesPosition_unity = new float[16][];
+            Initial_nodesPosition = new double[par.nodes_model][];
+            Initial_nodesPosition_unity = new float[par.nodes_model][];
 
             //unity坐标系转换为地理坐标系
-            for (int i = 0; i < 16; ++i)
+            for (int i = 0; i < par.nodes_model; ++i)
             {
                 Initial_nodesPosition_unity[i] = GetNodePosition(i);
                 Initial_nodesPosition[i] = AxisChange.CoordinateUnity2Geography(Initial_nodesPosition_unity[i]);
@@ -1412,12 +1412,12 @@ namespace GarreVik
         //私有-数据处理 坐标转换
         private void ChangeMotionData2Unity()
         {
-            if (nodesPosition.Length != 16 || nodesQuaternion.Length != 16)
+            if (nodesPosition.Length != par.nodes_model || nodesQuaternion.Length != par.nodes_model)
             {
                 return;
             }
             //节点数据调整，主要为坐标转换，角度符合右手定则
-            for (byte i = 0; i < 16; ++i)
+            for (byte i = 0; i < par.nodes_model; ++i)
             {
                 nodesPosition_unity[i] = AxisChange.CoordinateGeography2Unity(nodesPosition[i]);
                 nodesQuaternion_unity[i] = AxisChange.QuaternionGeography2Unity(nodesQuaternion[i]);
@@ -1451,7 +1451,7 @@ namespace GarreVik
                     Quaternion quaternion;
                     float[] tempQ;//获取相对于世界坐标系的各个节点的四元数
                     float[] tempO;
-                    for (byte i = 0; i < 16; ++i)
+                    for (byte i = 0; i < par.nodes_model; ++i)
                     {
                         //Unity中实例化的四元数参数顺序为x,y,z,w，需注意
                         tempQ = nodesQuaternion_unity_use[i];//传输数据后，该四元数用于对节点进行赋值
@@ -1539,7 +1539,7 @@ namespace GarreVik
                     Quaternion quaternion;
                     float[] tempQ;//获取相对于世界坐标系的各个节点的四元数
                     float[] tempO;
-                    for (byte i = 0; i < 16; ++i)
+                    for (byte i = 0; i < par.nodes_model; ++i)
                     {
                         //Unity中实例化的四元数参数顺序为x,y,z,w，需注意
                         tempQ = nodesQuaternion_unity_use[i];//传输数据后，该四元数用于对节点进行赋值
@@ -1635,7 +1635,7 @@ namespace GarreVik
                     Quaternion quaternion;
                     float[] tempQ;//获取相对于世界坐标系的各个节点的四元数
                     float[] tempO;
-                    for (byte i = 0; i < 16; ++i)
+                    for (byte i = 0; i < par.nodes_model; ++i)
                     {
                         //Unity中实例化的四元数参数顺序为x,y,z,w，需注意
                         tempQ = nodesQuaternion_unity_input[i];//传输数据后，该四元数用于对节点进行赋值

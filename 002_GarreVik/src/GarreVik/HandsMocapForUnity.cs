@@ -313,15 +313,15 @@ namespace GarreVik
         #region --Private--
         private void InitialMocapData()
         {
-            r_nodesQuaternion_sharing = new double[16][];
-            r_nodesQuaternion_unity_sharing = new float[16][];
-            for (int i = 0; i < 16; i++)
+            r_nodesQuaternion_sharing = new double[par.nodes_model][];
+            r_nodesQuaternion_unity_sharing = new float[par.nodes_model][];
+            for (int i = 0; i < par.nodes_model; i++)
             {
                 r_nodesQuaternion_sharing[i] = new double[] { 1, 0, 0, 0 };
                 r_nodesQuaternion_unity_sharing[i] = new float[] { 1, 0, 0, 0 };
             }
-            r_magic_sharing = new byte[6];
-            for (int i = 0; i < 6; i++)
+            r_magic_sharing = new byte[par.nodes_sensor];
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 r_magic_sharing[i] = 0;
             }
@@ -329,15 +329,15 @@ namespace GarreVik
             r_nodesPosition_unity_sharing = myFunc.Clone(rHandMocap.Initial_NodesPosition_Unity);
             r_batteryPower_sharing = 0.0;
             r_isConnect_sharing = false;
-            l_nodesQuaternion_sharing = new double[16][];
-            l_nodesQuaternion_unity_sharing = new float[16][];
-            for (int i = 0; i < 16; i++)
+            l_nodesQuaternion_sharing = new double[par.nodes_model][];
+            l_nodesQuaternion_unity_sharing = new float[par.nodes_model][];
+            for (int i = 0; i < par.nodes_model; i++)
             {
                 l_nodesQuaternion_sharing[i] = new double[] { 1, 0, 0, 0 };
                 l_nodesQuaternion_unity_sharing[i] = new float[] { 1, 0, 0, 0 };
             }
-            l_magic_sharing = new byte[6];
-            for (int i = 0; i < 6; i++)
+            l_magic_sharing = new byte[par.nodes_sensor];
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 l_magic_sharing[i] = 0;
             }
