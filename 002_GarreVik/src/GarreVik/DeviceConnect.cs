@@ -23,7 +23,7 @@ namespace GarreVik
             DCQuit();
             _portNames.Clear();
             sp = new SerialPort();
-            sp.BaudRate = 921600;
+            sp.BaudRate = par.BaudRate;
             sp.DataBits = 8;
             sp.StopBits = StopBits.One;
             sp.Parity = Parity.None;
@@ -99,16 +99,16 @@ namespace GarreVik
 
                 for (int i = 0; i < _ports.Length && isNewPortBTConnectThreadOk; i++)
                 {
-                    bool isNew = false;
+                    bool isKnown = false;
                     for (int j = 0; j < _portNames.Count; j++)
                     {
                         if (_ports[i] == _portNames[j])
                         {
-                            isNew = true;
+                            isKnown = true;
                             break;
                         }
                     }
-                    if (!isNew)
+                    if (!isKnown)
                     {
                         if (isTheFirst)
                         {
@@ -160,10 +160,10 @@ namespace GarreVik
 
                                 if (myFunc.IsContains(str, "+PLIST=1,"))
                                 {
-                                    string password = myFunc.SearchString(str, "+PLIST=1,", "\r\n");
+                                    string id = myFunc.SearchString(str, "+PLIST=1,", "\r\n");
                                     try
                                     {
-                                        sp.Write("AT+SPPCONN=" + password + "\r\n");
+                                        sp.Write("AT+SPPCONN=" + id + "\r\n");
                                         System.Threading.Thread.Sleep(1000);
                                     }
                                     catch

@@ -143,7 +143,7 @@ namespace GarreVik
             //检测输入手部模型节点长度，若为16，则可运行
             try
             {
-                if (initial_singleHand.Length != 16)
+                if (initial_singleHand.Length != par.nodes_model)
                 {
                     throw new Exception("模型节点数不匹配！");
                 }
@@ -173,18 +173,18 @@ namespace GarreVik
             //动捕部分---------------------------------------------------------------------------------
 
             //各节点的绝对位置数据和角度数据
-            nodesPosition = new double[16][];
+            nodesPosition = new double[par.nodes_model][];
             endNodesPosition = new double[VISUALNODE][];
 
-            nodesQuaternion = new double[16][];
-            magic_sensor = new byte[6];
+            nodesQuaternion = new double[par.nodes_model][];
+            magic_sensor = new byte[par.nodes_sensor];
 
             //动捕unity部分---------------------------------------------------------
-            nodesPosition_unity = new float[16][];//各节点的绝对位置数据和角度数据，Unity坐标系
-            nodesQuaternion_unity = new float[16][];
+            nodesPosition_unity = new float[par.nodes_model][];//各节点的绝对位置数据和角度数据，Unity坐标系
+            nodesQuaternion_unity = new float[par.nodes_model][];
 
             //传递手部模型节点
-            handNodes = new GameObject[16];
+            handNodes = new GameObject[par.nodes_model];
 
             //手部模型初始状态下的节点数据
             handNodes = initial_singleHand;
@@ -247,7 +247,7 @@ namespace GarreVik
             //检测输入手部模型节点长度，若为16，则可运行
             try
             {
-                if (initial_singleHandPosition_Unity.Length != 16)
+                if (initial_singleHandPosition_Unity.Length != par.nodes_model)
                 {
                     throw new Exception("数据长度不匹配！");
                 }
@@ -277,23 +277,23 @@ namespace GarreVik
             //动捕部分---------------------------------------------------------------------------------
 
             //各节点的绝对位置数据和角度数据
-            nodesPosition = new double[16][];
+            nodesPosition = new double[par.nodes_model][];
             endNodesPosition = new double[VISUALNODE][];
 
-            nodesQuaternion = new double[16][];
-            magic_sensor = new byte[6];
+            nodesQuaternion = new double[par.nodes_model][];
+            magic_sensor = new byte[par.nodes_sensor];
 
             //动捕unity部分---------------------------------------------------------
-            nodesPosition_unity = new float[16][];//各节点的绝对位置数据和角度数据，Unity坐标系
-            nodesQuaternion_unity = new float[16][];
+            nodesPosition_unity = new float[par.nodes_model][];//各节点的绝对位置数据和角度数据，Unity坐标系
+            nodesQuaternion_unity = new float[par.nodes_model][];
 
             //传递手部模型节点数据
             Initial_nodesPosition_unity = myFunc.Clone(initial_singleHandPosition_Unity);
 
             //初始状态下的虚拟节点数据
             //unity坐标系转换为地理坐标系
-            Initial_nodesPosition = new double[16][];
-            for (byte i = 0; i < 16; ++i)
+            Initial_nodesPosition = new double[par.nodes_model][];
+            for (byte i = 0; i < par.nodes_model; ++i)
             {
                 Initial_nodesPosition[i] = AxisChange.CoordinateUnity2Geography(Initial_nodesPosition_unity[i]);
             }
@@ -599,7 +599,7 @@ namespace GarreVik
                     }
 
                     //检测端口是否存在
-                    if (!port.OpenPort(allPort[i], 921600))//端口不能打开
+                    if (!port.OpenPort(allPort[i], par.BaudRate))//端口不能打开
                     {
                         continue;
                     }
@@ -614,7 +614,7 @@ namespace GarreVik
 
                     //读取到传感器信息
                     bool isSend = false;
-                    byte[] temp = port.SendCommand(0x80, ref isSend);
+                    byte[] sensorInfo = port.SendCommand(0x80, ref isSend);
                     if (!isSend)
                     {
                         port.ClosePort();
@@ -622,16 +622,16 @@ namespace GarreVik
                     }
 
                     //校验传感器数据
-                    if (temp[10] == 0x3C//60
-                        || temp[10] == 0x48//72
-                        || temp[10] == 0x50//80
-                        || temp[10] == 0x60//96
-                        || temp[10] == 0x78)//120
+                    if (sensorInfo[10] == 0x3C//60
+                        || sensorInfo[10] == 0x48//72
+                        || sensorInfo[10] == 0x50//80
+                        || sensorInfo[10] == 0x60//96
+                        || sensorInfo[10] == 0x78)//120
                     {
-                        fs = (double)temp[10];
+                        fs = (double)sensorInfo[10];
                         dp_h.SetFrequency(fs);
                     }
-                    var id = myFunc.byte2ascii(temp, 10, 11);//手套的信息
+                    var id = myFunc.byte2ascii(sensorInfo, 10, 11);//手套的信息
 
                     //允许实时动作捕获
                     port.SendCommand(0x84, ref isSend);
@@ -733,7 +733,7 @@ namespace GarreVik
                 }
 
                 //检测端口是否存在
-                if (port.OpenPort(portName, 921600))//端口可以打开
+                if (port.OpenPort(portName, par.BaudRate))//端口可以打开
                 {
                     //检测蓝牙连接
                     byte linkState = port.SendCommand_BTConnect();
@@ -745,7 +745,7 @@ namespace GarreVik
 
                     //读取到传感器信息
                     bool isSend = false;
-                    byte[] temp = port.SendCommand(0x80, ref isSend);
+                    byte[] sensorInfo = port.SendCommand(0x80, ref isSend);
                     if (!isSend)
                     {
                         port.ClosePort();
@@ -753,13 +753,13 @@ namespace GarreVik
                     }
 
                     //校验传感器数据
-                    if (temp[10] == 0x3C//60
-                        || temp[10] == 0x48//72
-                        || temp[10] == 0x50//80
-                        || temp[10] == 0x60//96
-                        || temp[10] == 0x78)//120
+                    if (sensorInfo[10] == 0x3C//60
+                        || sensorInfo[10] == 0x48//72
+                        || sensorInfo[10] == 0x50//80
+                        || sensorInfo[10] == 0x60//96
+                        || sensorInfo[10] == 0x78)//120
                     {
-                        fs = (double)temp[10];
+                        fs = (double)sensorInfo[10];
                         dp_h.SetFrequency(fs);
                     }
 
@@ -824,36 +824,36 @@ namespace GarreVik
         /// <returns>double[]</returns>
         public double[] CalibrationState()
         {
-            double[] ivc = new double[2];//手掌自校准模式当前状态.若为数值3，则表示当前校准模式重置，手套需要重新静置。
+            double[] state = new double[2];//手掌自校准模式当前状态.若为数值3，则表示当前校准模式重置，手套需要重新静置。
                                          //检测手套静止判断开始
             if (isCalibrationRawDataJudge)
             {
-                ivc[0] = 1;
-                ivc[1] = 0.7 * calibrationRawDataJudgeProgress;
+                state[0] = 1;
+                state[1] = 0.7 * calibrationRawDataJudgeProgress;
             }
             else//手套静止判断结束
             {
                 //开始校准初始化
                 if (isCalibrationStart)
                 {
-                    ivc = CalibrationState_real();
-                    if (ivc[0] == 1)
+                    state = CalibrationState_real();
+                    if (state[0] == 1)
                     {
-                        ivc[1] = 0.7 + ivc[1] * 0.3;
+                        state[1] = 0.7 + state[1] * 0.3;
                     }
 
                     //返回结果-若为数值0，则表示用户手套未静止，校准重置，手套需要重新静置。
                     //返回结果-若为数值1，则表示传感器已静置，开始校准。
                     //返回结果-若为数值2，则表示校准完成。
-                    if (ivc[0] == 0)
+                    if (state[0] == 0)
                     {
-                        ivc[0] = 1;//重新启动校正
-                        ivc[1] = 0.7;
+                        state[0] = 1;//重新启动校正
+                        state[1] = 0.7;
                     }
                 }
             }
 
-            return ivc;
+            return state;
         }
 
         /// <summary>
@@ -1224,7 +1224,7 @@ namespace GarreVik
             bool result = false;
             if (isConnect && isMagCorrectStart)//开启站点且校准磁强计零偏正常开启
             {
-                double[][] tempM = new double[6][];
+                double[][] tempM = new double[par.nodes_sensor][];
 
                 //关闭失败
                 if (!dp_h.MagCorrectEnd(ref tempM))
@@ -1384,25 +1384,25 @@ namespace GarreVik
             //获取模型的初始状态四元数
             if (!isGetInitialQuaternion)//第一次初始化，
             {
-                Initial_ModelQuaternion = new Quaternion[16];
-                for (int i = 0; i < 16; ++i)
+                Initial_ModelQuaternion = new Quaternion[par.nodes_model];
+                for (int i = 0; i < par.nodes_model; ++i)
                 {
                     Initial_ModelQuaternion[i] = handNodes[i].transform.rotation;
                 }
                 isGetInitialQuaternion = true;
             }
             //返回初始状态
-            for (int i = 0; i < 16; ++i)
+            for (int i = 0; i < par.nodes_model; ++i)
             {
                 handNodes[i].transform.rotation = Initial_ModelQuaternion[i];
             }
 
             //声明初始状态数据
-            Initial_nodesPosition = new double[16][];
-            Initial_nodesPosition_unity = new float[16][];
+            Initial_nodesPosition = new double[par.nodes_model][];
+            Initial_nodesPosition_unity = new float[par.nodes_model][];
 
             //unity坐标系转换为地理坐标系
-            for (int i = 0; i < 16; ++i)
+            for (int i = 0; i < par.nodes_model; ++i)
             {
                 Initial_nodesPosition_unity[i] = GetNodePosition(i);
                 Initial_nodesPosition[i] = AxisChange.CoordinateUnity2Geography(Initial_nodesPosition_unity[i]);
@@ -1412,12 +1412,12 @@ namespace GarreVik
         //私有-数据处理 坐标转换
         private void ChangeMotionData2Unity()
         {
-            if (nodesPosition.Length != 16 || nodesQuaternion.Length != 16)
+            if (nodesPosition.Length != par.nodes_model || nodesQuaternion.Length != par.nodes_model)
             {
                 return;
             }
             //节点数据调整，主要为坐标转换，角度符合右手定则
-            for (byte i = 0; i < 16; ++i)
+            for (byte i = 0; i < par.nodes_model; ++i)
             {
                 nodesPosition_unity[i] = AxisChange.CoordinateGeography2Unity(nodesPosition[i]);
                 nodesQuaternion_unity[i] = AxisChange.QuaternionGeography2Unity(nodesQuaternion[i]);
@@ -1451,7 +1451,7 @@ namespace GarreVik
                     Quaternion quaternion;
                     float[] tempQ;//获取相对于世界坐标系的各个节点的四元数
                     float[] tempO;
-                    for (byte i = 0; i < 16; ++i)
+                    for (byte i = 0; i < par.nodes_model; ++i)
                     {
                         //Unity中实例化的四元数参数顺序为x,y,z,w，需注意
                         tempQ = nodesQuaternion_unity_use[i];//传输数据后，该四元数用于对节点进行赋值
@@ -1539,7 +1539,7 @@ namespace GarreVik
                     Quaternion quaternion;
                     float[] tempQ;//获取相对于世界坐标系的各个节点的四元数
                     float[] tempO;
-                    for (byte i = 0; i < 16; ++i)
+                    for (byte i = 0; i < par.nodes_model; ++i)
                     {
                         //Unity中实例化的四元数参数顺序为x,y,z,w，需注意
                         tempQ = nodesQuaternion_unity_use[i];//传输数据后，该四元数用于对节点进行赋值
@@ -1635,7 +1635,7 @@ namespace GarreVik
                     Quaternion quaternion;
                     float[] tempQ;//获取相对于世界坐标系的各个节点的四元数
                     float[] tempO;
-                    for (byte i = 0; i < 16; ++i)
+                    for (byte i = 0; i < par.nodes_model; ++i)
                     {
                         //Unity中实例化的四元数参数顺序为x,y,z,w，需注意
                         tempQ = nodesQuaternion_unity_input[i];//传输数据后，该四元数用于对节点进行赋值
