@@ -368,8 +368,8 @@ namespace   GarreVik
             position_nodesModel = new double[16][];
             position_nodesModel_end = new double[5][];
 
-            bool gnpBool = pc.ObtainNodesPosition(quaternion_nodesModel, RawData_Ha, ref position_nodesModel, ref position_nodesModel_end);  //out
-            if (gnpBool && isCalibrationStart_OKpose)
+            bool isObtainPosition = pc.ObtainNodesPosition(quaternion_nodesModel, RawData_Ha, ref position_nodesModel, ref position_nodesModel_end);  //out
+            if (isObtainPosition && isCalibrationStart_OKpose)
             {
                 CalibrationCalculation_OKpose(magic_sensor_quaternion, HarOrHal);
             }
@@ -965,21 +965,21 @@ namespace   GarreVik
             }
             else if (_calibrationState == 2)    //Calculating parameters,  from quaternion to euler
             {
-                bool quaternionO = qca_h.ObtainQuaternionS2B(calMean_Quat1, whichHand,         //in                      
+                bool isObtainS2B = qca_h.ObtainQuaternionS2B(calMean_Quat1, whichHand,         //in                      
                 ref quaternion_SensorToBone, ref quat_b0n);             //out
 
                 _calibrationState = 3;
                 isCalibrationStart = false;
                 calCount = 0;
 
-                if (quaternionO)
+                if (isObtainS2B)
                 {
                     //Create XML
                     for (byte i = 0; i != 3; i++)
                     {
-                        int qotbLength = 6 + quat_b0n.Length;      //13 = 6 + 7; 进一步改进方式：未来兼容将其他Segment也进行校正，量为7。
-                        double[][] cq_12Calculated = new double[qotbLength][];
-                        for (byte j = 0; j < qotbLength; j++)
+                        int cqLength = 6 + quat_b0n.Length;      //13 = 6 + 7; 进一步改进方式：未来兼容将其他Segment也进行校正，量为7。
+                        double[][] cq_12Calculated = new double[cqLength][];
+                        for (byte j = 0; j < cqLength; j++)
                         {
                             if (j < 6)
                             {
@@ -1194,14 +1194,14 @@ namespace   GarreVik
             {
                 return false;
             }
-            byte[] handY = new byte[6];
+            byte[] hand = new byte[6];
             for (byte i = 0; i != 6; i++)
             {
-                handY[i] = 0;
+                hand[i] = 0;
             }
             if (magic_quat[0] == 1)
             {
-                handY[0] = 0;
+                hand[0] = 0;
             }
             else
             {
@@ -1209,37 +1209,37 @@ namespace   GarreVik
             }
             if (magic_quat[1] == 1)
             {
-                handY[1] = 1;
+                hand[1] = 1;
             }
             if (magic_quat[2] == 1)
             {
-                handY[2] = 2;
+                hand[2] = 2;
             }
             if (magic_quat[3] == 1)
             {
-                handY[3] = 3;
+                hand[3] = 3;
             }
             if (magic_quat[4] == 1)
             {
-                handY[4] = 4;
+                hand[4] = 4;
             }
             if (magic_quat[5] == 1)
             {
-                handY[5] = 5;
+                hand[5] = 5;
             }
-            if (Apose(quat_g2s, handY))
+            if (Apose(quat_g2s, hand))
             {
-                bool quaternionO = qca_h.ObtainQuaternionS2B(quat_g2s, whichHand,         //in                      
+                bool isObtainS2B = qca_h.ObtainQuaternionS2B(quat_g2s, whichHand,         //in                      
                 ref quaternion_SensorToBone, ref quat_b0n);             //out
-                if (quaternionO)
+                if (isObtainS2B)
                 {
                     //Create XML
                     for (byte i = 0; i != 3; i++)
                     {
-                        int qotbLength = 6 + quat_b0n.Length;      //13 = 6 + 7; 进一步改进方式：未来兼容将其他Segment也进行校正，量为7。
+                        int cqLength = 6 + quat_b0n.Length;      //13 = 6 + 7; 进一步改进方式：未来兼容将其他Segment也进行校正，量为7。
 
-                        double[][] cq_12Calculated = new double[qotbLength][];
-                        for (byte j = 0; j < qotbLength; j++)
+                        double[][] cq_12Calculated = new double[cqLength][];
+                        for (byte j = 0; j < cqLength; j++)
                         {
                             if (j < 6)
                             {
@@ -1341,18 +1341,18 @@ namespace   GarreVik
                 }
             }
 
-            bool query = true;
+            bool isAllSaved = true;
             for (int i = 0; i < 6; i++)
             {
-                query = query && w_corr_n[i] == (w_startSaveNum + w_saveNum - 1);
-                if (!query) break;
+                isAllSaved = isAllSaved && w_corr_n[i] == (w_startSaveNum + w_saveNum - 1);
+                if (!isAllSaved) break;
             }
-            if (query)
+            if (isAllSaved)
             {
                 isGyrCorrectStart = false;
                 wCP = GyrCorrectEnd();
             }
-            return query;
+            return isAllSaved;
         }
 
 
