@@ -402,8 +402,7 @@ namespace   GarreVik
                         double[] quatRefed = qa.QuaternionMultiply(quat_sensor_RightHand[0], quatRef); // 1*Ref
                         quat_1to2 = qa.QuaternionMultiply(qa.QuaternionInverse(quatRefed), quat_sensor_RightHand[1]);
 
-                        var quat = quat_1to2;
-                        qa.QuaternionToEuler(quat, ref eulerZYX, "ZYX");
+                        qa.QuaternionToEuler(quat_1to2, ref eulerZYX, "ZYX");
                         yaw_z_r = eulerZYX[0];
                         pitch_y_r = eulerZYX[1];
                         roll_x_r = eulerZYX[2];
@@ -556,8 +555,7 @@ namespace   GarreVik
                         double[] quatRefed = qa.QuaternionMultiply(quat_sensor_LeftHand[0], quatRef); // 1*Ref
                         quat_1to2 = qa.QuaternionMultiply(qa.QuaternionInverse(quatRefed), quat_sensor_LeftHand[1]);
 
-                        var quat = quat_1to2;
-                        qa.QuaternionToEuler(quat, ref eulerZYX, "ZYX");
+                        qa.QuaternionToEuler(quat_1to2, ref eulerZYX, "ZYX");
                         yaw_z_l = eulerZYX[0];
                         pitch_y_l = eulerZYX[1];
                         roll_x_l = eulerZYX[2];
@@ -1400,13 +1398,13 @@ namespace   GarreVik
             double[] wp = new double[3];
             int n = w_x.Count;
             myFunc.QuickSort(w_x, 0, n - 1);
-            wp[0] = -myFunc.Mean(w_x, (int)n / 2, (int)n / 4);
+            wp[0] = -myFunc.Mean(w_x, n / 2, n / 4);
             n = w_y.Count;
             myFunc.QuickSort(w_y, 0, n - 1);
-            wp[1] = -myFunc.Mean(w_y, (int)n / 2, (int)n / 4);
+            wp[1] = -myFunc.Mean(w_y, n / 2, n / 4);
             n = w_z.Count;
             myFunc.QuickSort(w_z, 0, n - 1);
-            wp[2] = -myFunc.Mean(w_z, (int)n / 2, (int)n / 4);
+            wp[2] = -myFunc.Mean(w_z, n / 2, n / 4);
             return wp;
         }
 
