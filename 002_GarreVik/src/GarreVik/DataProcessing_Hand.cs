@@ -1374,7 +1374,7 @@ namespace   GarreVik
                 w_y.Clear();
                 w_z.Clear();
                 w.Clear();
-                for (int j = 0; j < 160; j++)
+                for (int j = 0; j < w_saveNum; j++)
                 {
                     w_x.Add(corrRawData_w[i][j, 0]);
                     w_y.Add(corrRawData_w[i][j, 1]);
