@@ -954,7 +954,7 @@ namespace   GarreVik
                         }
                     }
 
-                    if (calCount == (uint)(a_allowError * fs))   //Collecting Data Over
+                    if (calCount == (uint)(0.6 * fs))   //Collecting Data Over
                     {
                         calMean_Quat1 = myFunc.Clone(quat_g2s);
                         _calibrationState = 2;
@@ -1019,7 +1019,7 @@ namespace   GarreVik
             }
             else if (_calibrationState == 1)      // if collecting data
             {
-                _calibrationProgress[1] = (double)calCount / (double)((uint)(a_allowError * fs));
+                _calibrationProgress[1] = (double)calCount / (double)((uint)(0.6 * fs));
                 if (_calibrationProgress[1] < 0)
                 {
                     _calibrationProgress[1] = 0;
