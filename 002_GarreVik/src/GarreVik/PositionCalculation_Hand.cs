@@ -604,16 +604,16 @@ namespace GarreVik {
 						_f00_kx = start + j * 0.01;
 						n[j] = QuatInterp_Finger_0_1(euler_xyzRPY_f02, euler_xyzRPY_f11, initialModel);
 					}
-					var T = FindMin(n);
-					_f00_kx = start + T * 0.01;
+					var minIndex = FindMin(n);
+					_f00_kx = start + minIndex * 0.01;
 					n = new double[41];
 					start = f00_kz;
 					for (int j = 0; j < 41; j++) {
 						_f11_ky = start + j * 0.01;
 						n[j] = QuatInterp_Finger_0_1(euler_xyzRPY_f02, euler_xyzRPY_f11, initialModel);
 					}
-					T = FindMin(n);
-					_f11_ky = start + T * 0.01;
+					minIndex = FindMin(n);
+					_f11_ky = start + minIndex * 0.01;
 				}
 			}
 			k_ok = new double[] { _f00_kx, _f11_ky };
@@ -683,8 +683,8 @@ namespace GarreVik {
 			double[] euler_zyx_ex = new double[4];
 			qa.EulerToQuaternion(new double[] { yawDegree, pitchDegree, rollDegree }, ref euler_zyx_F02, "ZYX");
 			qa.EulerToQuaternion(new double[] { 0, 0, -45 }, ref euler_zyx_ex, "ZYX");
-			var four = qa.QuaternionMultiply(euler_zyx_persud, euler_zyx_ex);
-			quat_F00 = qa.QuaternionMultiply(four, euler_zyx_F02);
+			var quatRefed = qa.QuaternionMultiply(euler_zyx_persud, euler_zyx_ex);
+			quat_F00 = qa.QuaternionMultiply(quatRefed, euler_zyx_F02);
 
 			//f01 (F00 calculate back f01)
 			double[] euler_zyx_F01 = new double[4];
@@ -692,11 +692,11 @@ namespace GarreVik {
 			pitchDegree = 0.7 * pitchDegree + f01_k * euler_xyzRPY_f02[1];//可调节--------------
 			rollDegree = 0.7 * rollDegree + f01_k * euler_xyzRPY_f02[0];//可调节--------------
 			qa.EulerToQuaternion(new double[] { yawDegree, pitchDegree, rollDegree }, ref euler_zyx_F01, "ZYX");
-			quat_F01 = qa.QuaternionMultiply(four, euler_zyx_F01);
+			quat_F01 = qa.QuaternionMultiply(quatRefed, euler_zyx_F01);
 
 			//f10
 			double pitchDegreef10noClosed= 0;
-			double pitchDegreef10cloosing = 0;
+			double pitchDegreef10closed = 0;
 			double[] euler_zyx_f10_noclose = new double[4];
 			double[] euler_zyx_f10_closing = new double[4];
 			double[] euler_zyx_f10_closed = new double[4];
@@ -709,9 +709,9 @@ namespace GarreVik {
 				if (pitchDegreef10noClosed > 90) {
 					pitchDegreef10noClosed = 90;//90
 				}
-				pitchDegreef10cloosing = 9.6178e-05 * Math.Pow(pitchdegree, 2) + 1.2466 * pitchdegree;//俯仰角最大
-				if (pitchDegreef10cloosing > 250) {
-					pitchDegreef10cloosing = 250;//250
+				pitchDegreef10closed = 9.6178e-05 * Math.Pow(pitchdegree, 2) + 1.2466 * pitchdegree;//俯仰角最大
+				if (pitchDegreef10closed > 250) {
+					pitchDegreef10closed = 250;//250
 				}
 			} else if (handModel == 1) {
 				if (pitchdegree < -190) {
@@ -721,16 +721,16 @@ namespace GarreVik {
 				if (pitchDegreef10noClosed < -90) {
 					pitchDegreef10noClosed = -90;
 				}
-				pitchDegreef10cloosing = -9.6178e-05 * Math.Pow(pitchdegree, 2) + 1.2466 * pitchdegree;
-				if (pitchDegreef10cloosing < -250) {
-					pitchDegreef10cloosing = -250;
+				pitchDegreef10closed = -9.6178e-05 * Math.Pow(pitchdegree, 2) + 1.2466 * pitchdegree;
+				if (pitchDegreef10closed < -250) {
+					pitchDegreef10closed = -250;
 				}
 			}
 
 
             qa.EulerToQuaternion(new double[] { euler_xyzRPY_f11[2], pitchDegreef10noClosed, euler_xyzRPY_f11[0] }, ref euler_zyx_f10_noclose, "ZYX");
             qa.EulerToQuaternion(new double[] { euler_xyzRPY_f11[2], pitchdegree, euler_xyzRPY_f11[0] }, ref euler_zyx_f10_closing, "ZYX");
-			qa.EulerToQuaternion(new double[] { euler_xyzRPY_f11[2], pitchDegreef10cloosing, euler_xyzRPY_f11[0] }, ref euler_zyx_f10_closed, "ZYX");
+			qa.EulerToQuaternion(new double[] { euler_xyzRPY_f11[2], pitchDegreef10closed, euler_xyzRPY_f11[0] }, ref euler_zyx_f10_closed, "ZYX");
 
 			quat_F10 = qa.QuaternionMultiply(euler_zyx_persud, euler_zyx_f10_noclose);
 			quat_F11 = qa.QuaternionMultiply(euler_zyx_persud, euler_zyx_f10_closing);
