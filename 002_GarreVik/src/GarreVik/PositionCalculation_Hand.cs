@@ -607,7 +607,7 @@ namespace GarreVik {
 					var minIndex = FindMin(n);
 					_f00_kx = start + minIndex * 0.01;
 					n = new double[41];
-					start = f00_kz;
+					start = 0.8;
 					for (int j = 0; j < 41; j++) {
 						_f11_ky = start + j * 0.01;
 						n[j] = QuatInterp_Finger_0_1(euler_xyzRPY_f02, euler_xyzRPY_f11, initialModel);
