@@ -88,12 +88,12 @@ namespace GarreVik {
 		private double[] nodePosition_F4e;
 
 		//F0e-F1e方向性矫正系数
-		private double _f00_kx = 0.5;
+		private double _f00_kx = f00_kx;
 		private const double f00_kx = 0.5;
 		private const double f00_ky = 0;//ky固定取0
 		private const double f00_kz = 0.8;
 		private const double f01_k = 0.3;
-		private double _f11_ky = 1;
+		private double _f11_ky = f11_ky;
 		private const double f11_ky = 1;
 
 		/// <summary>
@@ -588,7 +588,7 @@ namespace GarreVik {
 		/// <param name="k_ok">返回横滚和俯仰的方向矫正系数</param>
 		/// <returns></returns>
 		public bool QuatCorrectAtOk(double[] euler_xyzRPY_f02, double[] euler_xyzRPY_f11, ref double[] k_ok, byte initialModel = 0) {
-			k_ok = new double[] { 0.5, 1 };
+			k_ok = new double[] { f00_kx, f11_ky };
 			double[] n = new double[21];
 			NodesPositionHa2F0();
 			NodesPositionHa2F1();
@@ -596,7 +596,7 @@ namespace GarreVik {
 				for (int i = 0; i < 2; i++) {
 					n = new double[21];
 					if (i == 0) {
-						_f11_ky = 1;
+						_f11_ky = f11_ky;
 					}
 
 					double start = 0.4;//确定一个起始数值
