@@ -552,7 +552,7 @@ namespace GarreVik
 
                 for (byte w = 0; w < 3; w++)
                 {
-                    for (int QQQ = 0; QQQ < ReadBufferSize; QQQ++)
+                    for (int i = 0; i < ReadBufferSize; i++)
                     {
                         try
                         {
@@ -587,7 +587,7 @@ namespace GarreVik
                 {
                     return result;
                 }
-                for (byte www = 0; www < 3; www++)
+                for (byte k = 0; k < 3; k++)
                 {
                     try
                     {
@@ -896,7 +896,7 @@ namespace GarreVik
                     byte[] byteDataPortRead = new byte[100];
                     int readLength = 0;
 
-                    for (byte nn = 0; nn < 1; nn++)
+                    for (byte i = 0; i < 1; i++)
                     {
                         PortWrite("AT+PLIST\r\n");
                         System.Threading.Thread.Sleep(150);
