@@ -887,7 +887,7 @@ namespace GarreVik
         #region 发送指令，用以蓝牙连接
         public byte SendCommand_BTConnect()
         {
-            byte iswork1 = 0xFF;
+            byte linkState = 0xFF;
             if (isOpen)
             {
                 try
@@ -921,8 +921,8 @@ namespace GarreVik
                     }
                     if (!myFunc.IsContains(str, "+PLIST=1,"))
                     {
-                        iswork1 = 2;
-                        return iswork1;//该USB---非蓝牙dongle连接
+                        linkState = 2;
+                        return linkState;//该USB---非蓝牙dongle连接
                     }
 
                     string password = myFunc.SearchString(str, "+PLIST=1,", "\r\n");
@@ -947,21 +947,21 @@ namespace GarreVik
 
                     if (myFunc.IsContains(str, "\r\nOK\r\n") || str == "\r\nERR003\r\n")
                     {
-                        iswork1 = 2;
+                        linkState = 2;
                         if (myFunc.IsContains(str, "\r\nOK\r\n") && readLength > 12)
                         {
                             for (int i = 0; i < readLength - 9; i++)
                             {
                                 if (byteDataPortRead[i] == PKT_HEAD && byteDataPortRead[i + 1] == 0x00 && byteDataPortRead[i + 4] == 0xFF && byteDataPortRead[i + 6] == 0xFF && byteDataPortRead[i + 9] == 0x01)
                                 {
-                                    iswork1 = byteDataPortRead[i + 5];
+                                    linkState = byteDataPortRead[i + 5];
                                     if (byteDataPortRead[i + 5] == Id)
                                     {
-                                        iswork1 = 1;//--蓝牙---dongle连接成功
+                                        linkState = 1;//--蓝牙---dongle连接成功
                                     }
                                     else
                                     {
-                                        iswork1 = 0;//--蓝牙dongle指定Id连接
+                                        linkState = 0;//--蓝牙dongle指定Id连接
                                     }
                                 }
                             }
@@ -976,7 +976,7 @@ namespace GarreVik
                 }
             }
 
-            return iswork1;
+            return linkState;
         }
         #endregion
     }
