@@ -699,37 +699,37 @@ namespace GarreVik
         /// <returns></returns>
         public bool updateSendCommand_GetQuaternion(byte[] needNodes)
         {
-            byte needNodes16bits = 0;
-            double a = 0;
+            byte needNodesMask = 0;
+            double sum = 0;
             int nh = needNodes.Length;
-            bool needNodes_bool = false;
+            bool skip = false;
             for (byte i = 0; i < nh; i++)
             {
                 if (i > 0)
                 {
-                    needNodes_bool = false;
+                    skip = false;
                     for (byte j = 0; j < i; j++)
                     {
                         if (needNodes[i] == needNodes[j] || needNodes[i] > 5)
                         {
-                            needNodes_bool = true;
+                            skip = true;
                             break;
                         }
                     }
-                    if (needNodes_bool)
+                    if (skip)
                     {
                         continue;
                     }
                 }
-                byte jj = needNodes[i];
-                if (jj < 8)
+                byte node = needNodes[i];
+                if (node < 8)
                 {
-                    a = a + Math.Pow(2, jj);
+                    sum = sum + Math.Pow(2, node);
                 }
             }
-            needNodes16bits = Convert.ToByte(a);
+            needNodesMask = Convert.ToByte(sum);
 
-            byte[] Command = convertToCommand(theSendCommand.GetQuaternion, new byte[] { needNodes16bits });
+            byte[] Command = convertToCommand(theSendCommand.GetQuaternion, new byte[] { needNodesMask });
             theSendCommandByte_GetQuaternion = myFunc.Clone(Command);
             isUpdateSendCommand_GetQuaternion = true;
             return true;
