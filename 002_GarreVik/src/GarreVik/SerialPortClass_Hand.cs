@@ -477,8 +477,7 @@ namespace GarreVik
             {
                 if (isOpen)
                 {
-                    int length = SendHexData.Length;
-                    port.Write(SendHexData, 0, length);
+                    port.Write(SendHexData, 0, SendHexData.Length);
                 }
             }
             catch
@@ -701,9 +700,8 @@ namespace GarreVik
         {
             byte needNodesMask = 0;
             double sum = 0;
-            int nh = needNodes.Length;
             bool skip = false;
-            for (byte i = 0; i < nh; i++)
+            for (byte i = 0; i < needNodes.Length; i++)
             {
                 if (i > 0)
                 {
