@@ -112,7 +112,7 @@ namespace GarreVik
             //对陀螺仪数据进行矫正
             public const byte GyrCP = 0x94;
 
-            public const byte quatInitial = (byte)0x96;
+            public const byte quatInitial = 0x96;
         }
         #endregion
         private static string portName = "";
@@ -389,7 +389,7 @@ namespace GarreVik
                                 {
                                     if (pktLength > quat_frame_length_min)//长度是否够quat_frame_length_min
                                     {
-                                        if (byteData[6] == (byte)theSendCommand.GetQuaternion || byteData[6] == (byte)theSendCommand.GetRawData || byteData[6] == (byte)theSendCommand.GyrCorrectRawData)//或者加速度、角速度、磁数据
+                                        if (byteData[6] == theSendCommand.GetQuaternion || byteData[6] == theSendCommand.GetRawData || byteData[6] == theSendCommand.GyrCorrectRawData)//或者加速度、角速度、磁数据
                                         {   //正确，缓存
                                             frame_Number += 1;
                                             if (!isSend)
@@ -517,7 +517,7 @@ namespace GarreVik
             byte result = 0;
             for (int i = 0; i < length; i++)
             {
-                result = (byte)((int)result + data[offset + i]);
+                result = (byte)(result + data[offset + i]);
             }
             return result;
         }
@@ -635,10 +635,10 @@ namespace GarreVik
                 frame_Number = 0;
                 switch (cmd)
                 {
-                    case (byte)theSendCommand.GetQuaternion:
-                    case (byte)theSendCommand.GetRawData:
-                    case (byte)theSendCommand.GyrCorrectRawData:
-                    case (byte)theSendCommand.GyrCP:
+                    case theSendCommand.GetQuaternion:
+                    case theSendCommand.GetRawData:
+                    case theSendCommand.GyrCorrectRawData:
+                    case theSendCommand.GyrCP:
                         isRead = true;
                         break;
                 }
@@ -848,10 +848,10 @@ namespace GarreVik
             byte[] Command = new byte[1];
             switch (cmd)
             {
-                case (byte)theSendCommand.SetFrequency:
+                case theSendCommand.SetFrequency:
                     Command = myFunc.Clone(theSendCommandByte_SystemConfigure);
                     break;
-                case (byte)theSendCommand.GetQuaternion:
+                case theSendCommand.GetQuaternion:
                     if (isUpdateSendCommand_GetQuaternion)
                     {
                         Command = myFunc.Clone(theSendCommandByte_GetQuaternion);
@@ -862,10 +862,10 @@ namespace GarreVik
                         Command = convertToCommand(theSendCommand.GetQuaternion, new byte[] { 1 });
                     }
                     break;
-                case (byte)theSendCommand.MagCP:
+                case theSendCommand.MagCP:
                     Command = myFunc.Clone(theSendCommandByte_MagCP);
                     break;
-                case (byte)theSendCommand.GyrCP:
+                case theSendCommand.GyrCP:
                     Command = myFunc.Clone(theSendCommandByte_GyrCP);
                     break;
                 default:
