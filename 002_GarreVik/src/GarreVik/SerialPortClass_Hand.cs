@@ -222,9 +222,9 @@ namespace GarreVik
         /// 方法OpenPort是连接Port方法，传递参数为串口名字、波特率
         /// </summary>
         /// <param name="PortName"></param>
-        /// <param name="BauRate"></param>
+        /// <param name="BaudRate"></param>
         /// <returns></returns>
-        public bool OpenPort(string PortName, int BauRate = 921600)
+        public bool OpenPort(string PortName, int BaudRate = 921600)
         {
             if (isOpen)
             {
@@ -232,7 +232,7 @@ namespace GarreVik
             }
             port = new SerialPort();
             port.PortName = PortName;   //设置端口号
-            port.BaudRate = BauRate;    //波特率
+            port.BaudRate = BaudRate;    //波特率
             port.DataBits = 8;  //数据位
             port.StopBits = StopBits.One;   //停止位
             port.Parity = Parity.None;    //校验位
