@@ -224,7 +224,7 @@ namespace GarreVik
         /// <param name="PortName"></param>
         /// <param name="BaudRate"></param>
         /// <returns></returns>
-        public bool OpenPort(string PortName, int BaudRate = 921600)
+        public bool OpenPort(string PortName, int BaudRate = par.BaudRate)
         {
             if (isOpen)
             {
