@@ -13,28 +13,27 @@ namespace GarreVik
 
         public bool ByteToDecQuaternion(byte[] bytes, ref double[][] quaternion, ref byte[] magic_quaternion, ref double[][] rawData, ref byte[] magic_raw, ref double voltage, ref byte[] AbnormalState)
         {
-            byte MAX_CHANNEL_COUNT = 6;
             int len = bytes.Length;
-            if (len < 16 + MAX_CHANNEL_COUNT * 8) return false;
+            if (len < 16 + par.nodes_sensor * 8) return false;
 
-            quaternion = new double[MAX_CHANNEL_COUNT][];
-            magic_quaternion = new byte[MAX_CHANNEL_COUNT];
-            rawData = new double[MAX_CHANNEL_COUNT][];
-            magic_raw = new byte[MAX_CHANNEL_COUNT];
-            AbnormalState = new byte[MAX_CHANNEL_COUNT];
+            quaternion = new double[par.nodes_sensor][];
+            magic_quaternion = new byte[par.nodes_sensor];
+            rawData = new double[par.nodes_sensor][];
+            magic_raw = new byte[par.nodes_sensor];
+            AbnormalState = new byte[par.nodes_sensor];
 
             voltage = 0;
             voltage = (UInt16)(bytes[len - 4] << 8 | bytes[len - 3]) * 0.001;
 
             int index = 10;
-            for (int i = 0; i < MAX_CHANNEL_COUNT; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 //flag
                 magic_quaternion[i] = (byte)((bytes[index] >> i) & 0x01);
                 magic_raw[i] = (byte)((bytes[index + 1] >> i) & 0x01);
             }
             index = 12;
-            int num1 = MAX_CHANNEL_COUNT * 4;
+            int num1 = par.nodes_sensor * 4;
             double[] quaternion1 = new double[num1];
             int ii1 = 0;
             for (int i = 0; i < num1 * 2 - 1; i += 2)
@@ -43,7 +42,7 @@ namespace GarreVik
                 ii1++;
             }
 
-            for (int i = 0; i < MAX_CHANNEL_COUNT; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 quaternion[i] = new double[4];
                 AbnormalState[i] = 0xff;
@@ -66,8 +65,8 @@ namespace GarreVik
             }
 
             //Data Array
-            index = 12 + MAX_CHANNEL_COUNT * 8;
-            int num = (len - 16 - MAX_CHANNEL_COUNT * 8) / 18;
+            index = 12 + par.nodes_sensor * 8;
+            int num = (len - 16 - par.nodes_sensor * 8) / 18;
             if (num < 0)
                 num = 0;
 
@@ -81,7 +80,7 @@ namespace GarreVik
             }
             ii = 0;
             //2.load rawdata
-            for (int number = 0; number < MAX_CHANNEL_COUNT; number++)
+            for (int number = 0; number < par.nodes_sensor; number++)
             {
                 rawData[number] = new double[9];
                 if (magic_raw[number] == 1 && ii < num)
@@ -102,22 +101,21 @@ namespace GarreVik
 
         public bool ByteToDecRaw(byte[] bytes, ref double[][] rawData, ref byte[] magic_raw, ref double[] temperature)
         {
-            byte Max_CHANNEL_COUNT = 6;
-            if (bytes.Length < 13 + Max_CHANNEL_COUNT * 20) return false;
+            if (bytes.Length < 13 + par.nodes_sensor * 20) return false;
 
-            rawData = new double[Max_CHANNEL_COUNT][];
-            magic_raw = new byte[Max_CHANNEL_COUNT];
-            temperature = new double[Max_CHANNEL_COUNT];
+            rawData = new double[par.nodes_sensor][];
+            magic_raw = new byte[par.nodes_sensor];
+            temperature = new double[par.nodes_sensor];
 
             int index = 10;
-            for (int i = 0; i < Max_CHANNEL_COUNT; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 //flag
                 magic_raw[i] = (byte)((bytes[index] >> i) & 0x01);
             }
             //data
             index = 11;
-            int nums = Max_CHANNEL_COUNT * 10;
+            int nums = par.nodes_sensor * 10;
             double[] raw = new double[nums];
             int ii = 0;
             for (int i = 0; i < 2 * nums - 1; i += 2)
@@ -126,7 +124,7 @@ namespace GarreVik
                 ii++;
             }
             //2.load rawdata
-            for (int i = 0; i < Max_CHANNEL_COUNT; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 rawData[i] = new double[9];
                 for (int j = 0; j < 3; j++)
