@@ -23,7 +23,7 @@ namespace GarreVik
             AbnormalState = new byte[par.nodes_sensor];
 
             voltage = 0;
-            voltage = (UInt16)(bytes[len - 4] << 8 | bytes[len - 3]) * 0.001;
+            voltage = (UInt16)(bytes[len - 4] << 8 | bytes[len - 3]) * par.voltageConvert;
 
             int index = 10;
             for (int i = 0; i < par.nodes_sensor; i++)
@@ -48,7 +48,7 @@ namespace GarreVik
                 AbnormalState[i] = 0xff;
                 for (int j = 0; j < 4; j++)
                 {
-                    quaternion[i][j] = quaternion1[i * 4 + j] * (1.0 / 10000);
+                    quaternion[i][j] = quaternion1[i * 4 + j] * par.qConvert;
                 }
                 if (quaternion[i][0] > 1.05)
                 {
@@ -87,9 +87,9 @@ namespace GarreVik
                 {
                     for (int axis = 0; axis < 3; axis++)
                     {
-                        rawData[number][axis] = raw[ii * 9 + axis] * 0.002392578125;
-                        rawData[number][axis + 3] = raw[ii * 9 + axis + 3] * 0.0010652644360316951;
-                        rawData[number][axis + 6] = raw[ii * 9 + axis + 6] * 0.0014990234375;
+                        rawData[number][axis] = raw[ii * 9 + axis] * par.aConvert;
+                        rawData[number][axis + 3] = raw[ii * 9 + axis + 3] * par.wConvert;
+                        rawData[number][axis + 6] = raw[ii * 9 + axis + 6] * par.mConvert;
                     }
 
 
@@ -129,18 +129,18 @@ namespace GarreVik
                 rawData[i] = new double[9];
                 for (int j = 0; j < 3; j++)
                 {
-                    rawData[i][j] = raw[i * 10 + j] * 0.002392578125;
+                    rawData[i][j] = raw[i * 10 + j] * par.aConvert;
                     if (magic_raw[i] == 1)
                     {
-                        rawData[i][j + 3] = raw[i * 10 + j + 3] * 0.0010652644360316951;
+                        rawData[i][j + 3] = raw[i * 10 + j + 3] * par.wConvert;
                     }
                     else
                     {
                         rawData[i][j + 3] = 0;
                     }
-                    rawData[i][j + 6] = raw[i * 10 + j + 6] * 0.0014990234375;
+                    rawData[i][j + 6] = raw[i * 10 + j + 6] * par.mConvert;
                 }
-                temperature[i] = raw[i * 10 + 9] * 0.001;
+                temperature[i] = raw[i * 10 + 9] * par.temperatureConvert;
             }
 
             return true;
