@@ -33,13 +33,13 @@ namespace GarreVik
                 magic_raw[i] = (byte)((bytes[index + 1] >> i) & 0x01);
             }
             index = 12;
-            int num1 = par.nodes_sensor * 4;
-            double[] quaternion1 = new double[num1];
-            int ii1 = 0;
-            for (int i = 0; i < num1 * 2 - 1; i += 2)
+            int count = par.nodes_sensor * 4;
+            double[] values = new double[count];
+            int k = 0;
+            for (int i = 0; i < count * 2 - 1; i += 2)
             {
-                quaternion1[ii1] = (short)(bytes[index + i] << 8 | bytes[index + 1 + i]) / 1.0;
-                ii1++;
+                values[k] = (short)(bytes[index + i] << 8 | bytes[index + 1 + i]) / 1.0;
+                k++;
             }
 
             for (int i = 0; i < par.nodes_sensor; i++)
@@ -48,7 +48,7 @@ namespace GarreVik
                 AbnormalState[i] = 0xff;
                 for (int j = 0; j < 4; j++)
                 {
-                    quaternion[i][j] = quaternion1[i * 4 + j] * par.qConvert;
+                    quaternion[i][j] = values[i * 4 + j] * par.qConvert;
                 }
                 if (quaternion[i][0] > 1.05)
                 {
@@ -66,14 +66,14 @@ namespace GarreVik
 
             //Data Array
             index = 12 + par.nodes_sensor * 8;
-            int num = (len - 16 - par.nodes_sensor * 8) / 18;
-            if (num < 0)
-                num = 0;
+            int rawSensorCount = (len - 16 - par.nodes_sensor * 8) / 18;
+            if (rawSensorCount < 0)
+                rawSensorCount = 0;
 
-            num1 = num * 9;
-            double[] raw = new double[num1];
+            count = rawSensorCount * 9;
+            double[] raw = new double[count];
             int ii = 0;
-            for (int i = 0; i < num1 * 2 - 1; i += 2)
+            for (int i = 0; i < count * 2 - 1; i += 2)
             {
                 raw[ii] = (short)(bytes[index + i] << 8 | bytes[index + 1 + i]) / 1.0;
                 ii++;
@@ -83,7 +83,7 @@ namespace GarreVik
             for (int number = 0; number < par.nodes_sensor; number++)
             {
                 rawData[number] = new double[9];
-                if (magic_raw[number] == 1 && ii < num)
+                if (magic_raw[number] == 1 && ii < rawSensorCount)
                 {
                     for (int axis = 0; axis < 3; axis++)
                     {
