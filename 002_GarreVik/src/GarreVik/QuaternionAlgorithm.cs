@@ -277,12 +277,12 @@ namespace GarreVik
         /// <returns></returns>
         public double[] QuaternionMultiply(double[] quat1, double[] quat2)//计算两个四元数相乘
         {
-            double[] linshi = {
+            double[] product = {
                 quat1[0]*quat2[0]+(-quat1[1])*quat2[1]+(  -quat1[2])*quat2[2]+(  -quat1[3])*quat2[3],
                 quat1[1]*quat2[0]+  quat1[0] *quat2[1]+(  -quat1[3])*quat2[2]+  quat1[2] *quat2[3],
                 quat1[2]*quat2[0]+  quat1[3] *quat2[1]+  quat1[0] *quat2[2]+(  -quat1[1])*quat2[3],
                 quat1[3]*quat2[0]+(-quat1[2])*quat2[1]+  quat1[1] *quat2[2]+  quat1[0] *quat2[3]};
-            return linshi;
+            return product;
         }
 
         /// <summary>
