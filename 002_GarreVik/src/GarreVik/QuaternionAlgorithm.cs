@@ -330,9 +330,9 @@ namespace GarreVik
             if (1.0 - cosOmega > 0.0001)
             {
                 double omega = Math.Acos(cosOmega);
-                double sinOmega = 1.0 / Math.Sin(omega);
-                k0 = Math.Sin((1.0 - t_quat2) * omega) * sinOmega;
-                k1 = Math.Sin(t_quat2 * omega) * sinOmega;
+                double invSinOmega = 1.0 / Math.Sin(omega);
+                k0 = Math.Sin((1.0 - t_quat2) * omega) * invSinOmega;
+                k1 = Math.Sin(t_quat2 * omega) * invSinOmega;
             }
             else
             {
@@ -377,15 +377,15 @@ namespace GarreVik
         /// <returns></returns>
         public double[] rawDataS2B(double[] data_9Axis, double[] SensorToBone_quaternion)
         {
-            double[] data_slove = new double[9];
+            double[] data_solve = new double[9];
             double[] rotationMatrix = quaternion2rotationMatrix(SensorToBone_quaternion);
             for (int i = 0; i < 3; i++)
             {
-                data_slove[3 * i] = rotationMatrix[0] * data_9Axis[3 * i] + rotationMatrix[1] * data_9Axis[3 * i + 1] + rotationMatrix[2] * data_9Axis[3 * i + 2];
-                data_slove[3 * i + 1] = rotationMatrix[3] * data_9Axis[3 * i] + rotationMatrix[4] * data_9Axis[3 * i + 1] + rotationMatrix[5] * data_9Axis[3 * i + 2];
-                data_slove[3 * i + 2] = rotationMatrix[6] * data_9Axis[3 * i] + rotationMatrix[7] * data_9Axis[3 * i + 1] + rotationMatrix[8] * data_9Axis[3 * i + 2];
+                data_solve[3 * i] = rotationMatrix[0] * data_9Axis[3 * i] + rotationMatrix[1] * data_9Axis[3 * i + 1] + rotationMatrix[2] * data_9Axis[3 * i + 2];
+                data_solve[3 * i + 1] = rotationMatrix[3] * data_9Axis[3 * i] + rotationMatrix[4] * data_9Axis[3 * i + 1] + rotationMatrix[5] * data_9Axis[3 * i + 2];
+                data_solve[3 * i + 2] = rotationMatrix[6] * data_9Axis[3 * i] + rotationMatrix[7] * data_9Axis[3 * i + 1] + rotationMatrix[8] * data_9Axis[3 * i + 2];
             }
-            return data_slove;
+            return data_solve;
         }
 
         /// <summary>
@@ -399,10 +399,10 @@ namespace GarreVik
             double q1 = quaternion_nb[1];
             double q2 = quaternion_nb[2];
             double q3 = quaternion_nb[3];
-            double[] Cbn = { q0 * q0 + q1 * q1 - q2 * q2 - q3 * q3, 2 * (q1 * q2 + q0 * q3), 2 * (q1 * q3 - q0 * q2),
+            double[] Cnb = { q0 * q0 + q1 * q1 - q2 * q2 - q3 * q3, 2 * (q1 * q2 + q0 * q3), 2 * (q1 * q3 - q0 * q2),
                                  2 * (q1 * q2 - q0 * q3),q0 * q0 - q1 * q1 + q2 * q2 - q3 * q3, 2 * (q2 * q3 + q0 * q1),
                                  2 * (q1 * q3 + q0 * q2), 2 * (q2 * q3 - q0 * q1),q0 * q0 - q1 * q1 - q2 * q2 + q3 * q3 };
-            return Cbn;
+            return Cnb;
         }
 
 
