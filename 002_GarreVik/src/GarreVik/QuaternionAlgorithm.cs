@@ -243,9 +243,7 @@ namespace GarreVik
             double[] Cnb = { (q0 * q0 + q1 * q1 - q2 * q2 - q3 * q3), (2 * (q1 * q2 + q0 * q3)), (2 * (q1 * q3 - q0 * q2)),
                              (2 * (q1 * q2 - q0 * q3)), (q0 * q0 - q1 * q1 + q2 * q2 - q3 * q3), (2 * (q2 * q3 + q0 * q1)),
                              (2 * (q1 * q3 + q0 * q2)), (2 * (q2 * q3 - q0 * q1)), (q0 * q0 - q1 * q1 - q2 * q2 + q3 * q3) };
-            matrix u = new matrix(3, 3, Cnb);
-
-            return u;
+            return new matrix(3, 3, Cnb);
         }
 
         /// <summary>
@@ -264,9 +262,7 @@ namespace GarreVik
             double[] Cbn = { (q0 * q0 + q1 * q1 - q2 * q2 - q3 * q3), 2 * (q1 * q2 - q0 * q3), 2 * (q1 * q3 + q0 * q2),
                              2 * (q1 * q2 + q0 * q3), (q0 * q0 - q1 * q1 + q2 * q2 - q3 * q3), 2 * (q2 * q3 - q0 * q1),
                              2 * (q1 * q3 - q0 * q2), 2 * (q2 * q3 + q0 * q1), (q0 * q0 - q1 * q1 - q2 * q2 + q3 * q3) };
-            matrix u = new matrix(3, 3, Cbn);
-
-            return u;
+            return new matrix(3, 3, Cbn);
         }
 
         /// <summary>
