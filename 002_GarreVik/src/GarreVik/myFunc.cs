@@ -10,15 +10,15 @@ namespace GarreVik
         /// <summary>
         /// 把byte转成16进制字符串
         /// </summary>
-        /// <param name="__obj"></param>
+        /// <param name="bytes"></param>
         /// <returns></returns>
-        public static String ToHexString(Byte[] __obj)
+        public static String ToHexString(Byte[] bytes)
         {
             String ret = "";
-            int __length = __obj.Length;
-            for (int i = 0; i < __length; i++)
+            int length = bytes.Length;
+            for (int i = 0; i < length; i++)
             {
-                ret += __obj[i].ToString("X2") + " ";
+                ret += bytes[i].ToString("X2") + " ";
             }
             return ret;
         }
@@ -31,12 +31,12 @@ namespace GarreVik
         public static String ToString(double[][] data)
         {
             string str = null;
-            int num = data.Length;
-            int num2 = 0;
-            for (int i = 0; i < num; i++)
+            int rows = data.Length;
+            int cols = 0;
+            for (int i = 0; i < rows; i++)
             {
-                num2 = data[i].Length;
-                for (int j = 0; j < num2; j++)
+                cols = data[i].Length;
+                for (int j = 0; j < cols; j++)
                 {
                     str += data[i][j].ToString("f4") + " ";
                 }
@@ -52,37 +52,37 @@ namespace GarreVik
         /// <returns></returns>
         public static double[] StringToDec(string strLine)
         {
-            string text1 = "";
-            int num1 = strLine.Length;
-            double[] numArray1 = new double[num1];
+            string text = "";
+            int length = strLine.Length;
+            double[] values = new double[length];
             int index = 0;
-            for (int i = 0; i < num1; i++)
+            for (int i = 0; i < length; i++)
             {
                 if ((strLine[i]).ToString().Trim().Equals(string.Empty))
                 {
-                    if (text1 != "")
+                    if (text != "")
                     {
-                        numArray1[index] = Convert.ToDouble((text1).ToString());
-                        text1 = "";
+                        values[index] = Convert.ToDouble((text).ToString());
+                        text = "";
                         index++;
                     }
                 }
                 else
                 {
-                    text1 += (strLine[i]).ToString();
+                    text += (strLine[i]).ToString();
                 }
             }
-            if (text1 != "")
+            if (text != "")
             {
-                numArray1[index] = Convert.ToDouble((text1).ToString());
+                values[index] = Convert.ToDouble((text).ToString());
                 index++;
             }
-            double[] numArray2 = new double[index];
+            double[] result = new double[index];
             for (int i = 0; i < index; i++)
             {
-                numArray2[i] = numArray1[i];
+                result[i] = values[i];
             }
-            return numArray2;
+            return result;
         }
 
         /// <summary>
@@ -222,13 +222,13 @@ namespace GarreVik
             {
                 return null;
             }
-            int num1 = data_in.Length;
-            float[] numArray1 = new float[num1];
-            for (int i = 0; i < num1; i++)
+            int num = data_in.Length;
+            float[] data_out = new float[num];
+            for (int i = 0; i < num; i++)
             {
-                numArray1[i] = data_in[i];
+                data_out[i] = data_in[i];
             }
-            return numArray1;
+            return data_out;
         }
         public static double[] Clone(double[] data_in)
         {
@@ -236,13 +236,13 @@ namespace GarreVik
             {
                 return null;
             }
-            int num1 = data_in.Length;
-            double[] numArray1 = new double[num1];
-            for (int i = 0; i < num1; i++)
+            int num = data_in.Length;
+            double[] data_out = new double[num];
+            for (int i = 0; i < num; i++)
             {
-                numArray1[i] = data_in[i];
+                data_out[i] = data_in[i];
             }
-            return numArray1;
+            return data_out;
         }
         public static float[][] Clone(float[][] data_in)
         {
@@ -250,19 +250,19 @@ namespace GarreVik
             {
                 return null;
             }
-            int num1 = data_in.Length;
-            int num2 = 1;
-            float[][] numArray1 = new float[num1][];
-            for (int i = 0; i < num1; i++)
+            int rows = data_in.Length;
+            int cols = 1;
+            float[][] data_out = new float[rows][];
+            for (int i = 0; i < rows; i++)
             {
-                num2 = data_in[i].Length;
-                numArray1[i] = new float[num2];
-                for (int j = 0; j < num2; j++)
+                cols = data_in[i].Length;
+                data_out[i] = new float[cols];
+                for (int j = 0; j < cols; j++)
                 {
-                    numArray1[i][j] = data_in[i][j];
+                    data_out[i][j] = data_in[i][j];
                 }
             }
-            return numArray1;
+            return data_out;
         }
         public static double[][] Clone(double[][] data_in)
         {
@@ -270,19 +270,19 @@ namespace GarreVik
             {
                 return null;
             }
-            int num1 = data_in.Length;
-            int num2 = 1;
-            double[][] numArray1 = new double[num1][];
-            for (int i = 0; i < num1; i++)
+            int rows = data_in.Length;
+            int cols = 1;
+            double[][] data_out = new double[rows][];
+            for (int i = 0; i < rows; i++)
             {
-                num2 = data_in[i].Length;
-                numArray1[i] = new double[num2];
-                for (int j = 0; j < num2; j++)
+                cols = data_in[i].Length;
+                data_out[i] = new double[cols];
+                for (int j = 0; j < cols; j++)
                 {
-                    numArray1[i][j] = data_in[i][j];
+                    data_out[i][j] = data_in[i][j];
                 }
             }
-            return numArray1;
+            return data_out;
         }
         public static double[][] Clone(double[][] data_in, int length, int offset = 0)
         {
@@ -294,18 +294,18 @@ namespace GarreVik
             {
                 return data_in;
             }
-            int num1 = 1;
-            double[][] numArray1 = new double[length][];
+            int cols = 1;
+            double[][] data_out = new double[length][];
             for (int i = 0; i < length; i++)
             {
-                num1 = data_in[i + offset].Length;
-                numArray1[i] = new double[num1];
-                for (int j = 0; j < num1; j++)
+                cols = data_in[i + offset].Length;
+                data_out[i] = new double[cols];
+                for (int j = 0; j < cols; j++)
                 {
-                    numArray1[i][j] = data_in[i + offset][j];
+                    data_out[i][j] = data_in[i + offset][j];
                 }
             }
-            return numArray1;
+            return data_out;
         }
 
         public static double[][] Clone(double[][] data_in_a, double[][] data_in_b)
@@ -324,30 +324,30 @@ namespace GarreVik
             }
             int count_a = data_in_a.Length;
             int count_b = data_in_b.Length;
-            int num1 = 1;
-            double[][] numArray1 = new double[count_a + count_b][];
+            int cols = 1;
+            double[][] data_out = new double[count_a + count_b][];
             for (int i = 0; i < count_a + count_b; i++)
             {
                 if (i < count_a)
                 {
-                    num1 = data_in_a[i].Length;
-                    numArray1[i] = new double[num1];
-                    for (int j = 0; j < num1; j++)
+                    cols = data_in_a[i].Length;
+                    data_out[i] = new double[cols];
+                    for (int j = 0; j < cols; j++)
                     {
-                        numArray1[i][j] = data_in_a[i][j];
+                        data_out[i][j] = data_in_a[i][j];
                     }
                 }
                 else
                 {
-                    num1 = data_in_b[i - count_a].Length;
-                    numArray1[i] = new double[num1];
-                    for (int j = 0; j < num1; j++)
+                    cols = data_in_b[i - count_a].Length;
+                    data_out[i] = new double[cols];
+                    for (int j = 0; j < cols; j++)
                     {
-                        numArray1[i][j] = data_in_b[i - count_a][j];
+                        data_out[i][j] = data_in_b[i - count_a][j];
                     }
                 }
             }
-            return numArray1;
+            return data_out;
         }
 
         /// <summary>
