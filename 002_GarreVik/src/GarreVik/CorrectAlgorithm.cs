@@ -15,13 +15,12 @@ namespace GarreVik
         /// <summary>
         /// Largest magnitude of a parameter: the devices take each value ×10000 as int16.
         /// </summary>
-        const double maxParam = 32767 / 10000.0;
+        const double maxParam = short.MaxValue / par.cpConvert;
         /// <summary>
         /// Still tolerance of the gyroscope (rad/s) and accelerometer (m/s²), as the glove's still check (DataProcessing_Hand w_allowError, a_allowError).
         /// </summary>
         const double w_allowError = 0.1;
         const double a_allowError = 0.6;
-        const double G = 9.8;
 
         /// <summary>
         /// Fits one sensor's magnetometer samples {x, y, z}: p = {ox, oy, oz, sx, sy, sz} so that (m - o)·s lies on a sphere,
@@ -90,7 +89,7 @@ namespace GarreVik
                 }
                 else
                 {
-                    e[0] += Math.Abs(Math.Sqrt(c[0] * c[0] + c[1] * c[1] + c[2] * c[2]) - G) / w.Count;
+                    e[0] += Math.Abs(Math.Sqrt(c[0] * c[0] + c[1] * c[1] + c[2] * c[2]) - par.G) / w.Count;
                 }
             }
             double tol = isGyr ? w_allowError : a_allowError;
