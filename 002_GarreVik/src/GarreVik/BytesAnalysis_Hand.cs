@@ -13,43 +13,42 @@ namespace GarreVik
 
         public bool ByteToDecQuaternion(byte[] bytes, ref double[][] quaternion, ref byte[] magic_quaternion, ref double[][] rawData, ref byte[] magic_raw, ref double voltage, ref byte[] AbnormalState)
         {
-            byte MAX_CHANNEL_COUNT = 6;
             int len = bytes.Length;
-            if (len < 16 + MAX_CHANNEL_COUNT * 8) return false;
+            if (len < 16 + par.nodes_sensor * 8) return false;
 
-            quaternion = new double[MAX_CHANNEL_COUNT][];
-            magic_quaternion = new byte[MAX_CHANNEL_COUNT];
-            rawData = new double[MAX_CHANNEL_COUNT][];
-            magic_raw = new byte[MAX_CHANNEL_COUNT];
-            AbnormalState = new byte[MAX_CHANNEL_COUNT];
+            quaternion = new double[par.nodes_sensor][];
+            magic_quaternion = new byte[par.nodes_sensor];
+            rawData = new double[par.nodes_sensor][];
+            magic_raw = new byte[par.nodes_sensor];
+            AbnormalState = new byte[par.nodes_sensor];
 
             voltage = 0;
-            voltage = (UInt16)(bytes[len - 4] << 8 | bytes[len - 3]) * 0.001;
+            voltage = (UInt16)(bytes[len - 4] << 8 | bytes[len - 3]) * par.voltageConvert;
 
             int index = 10;
-            for (int i = 0; i < MAX_CHANNEL_COUNT; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 //flag
                 magic_quaternion[i] = (byte)((bytes[index] >> i) & 0x01);
                 magic_raw[i] = (byte)((bytes[index + 1] >> i) & 0x01);
             }
             index = 12;
-            int num1 = MAX_CHANNEL_COUNT * 4;
-            double[] quaternion1 = new double[num1];
-            int ii1 = 0;
-            for (int i = 0; i < num1 * 2 - 1; i += 2)
+            int count = par.nodes_sensor * 4;
+            double[] values = new double[count];
+            int k = 0;
+            for (int i = 0; i < count * 2 - 1; i += 2)
             {
-                quaternion1[ii1] = (short)(bytes[index + i] << 8 | bytes[index + 1 + i]) / 1.0;
-                ii1++;
+                values[k] = (short)(bytes[index + i] << 8 | bytes[index + 1 + i]) / 1.0;
+                k++;
             }
 
-            for (int i = 0; i < MAX_CHANNEL_COUNT; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 quaternion[i] = new double[4];
                 AbnormalState[i] = 0xff;
                 for (int j = 0; j < 4; j++)
                 {
-                    quaternion[i][j] = quaternion1[i * 4 + j] * (1.0 / 10000);
+                    quaternion[i][j] = values[i * 4 + j] * par.qConvert;
                 }
                 if (quaternion[i][0] > 1.05)
                 {
@@ -66,31 +65,31 @@ namespace GarreVik
             }
 
             //Data Array
-            index = 12 + MAX_CHANNEL_COUNT * 8;
-            int num = (len - 16 - MAX_CHANNEL_COUNT * 8) / 18;
-            if (num < 0)
-                num = 0;
+            index = 12 + par.nodes_sensor * 8;
+            int rawSensorCount = (len - 16 - par.nodes_sensor * 8) / 18;
+            if (rawSensorCount < 0)
+                rawSensorCount = 0;
 
-            num1 = num * 9;
-            double[] raw = new double[num1];
+            count = rawSensorCount * 9;
+            double[] raw = new double[count];
             int ii = 0;
-            for (int i = 0; i < num1 * 2 - 1; i += 2)
+            for (int i = 0; i < count * 2 - 1; i += 2)
             {
                 raw[ii] = (short)(bytes[index + i] << 8 | bytes[index + 1 + i]) / 1.0;
                 ii++;
             }
             ii = 0;
             //2.load rawdata
-            for (int number = 0; number < MAX_CHANNEL_COUNT; number++)
+            for (int number = 0; number < par.nodes_sensor; number++)
             {
                 rawData[number] = new double[9];
-                if (magic_raw[number] == 1 && ii < num)
+                if (magic_raw[number] == 1 && ii < rawSensorCount)
                 {
                     for (int axis = 0; axis < 3; axis++)
                     {
-                        rawData[number][axis] = raw[ii * 9 + axis] * 0.002392578125;
-                        rawData[number][axis + 3] = raw[ii * 9 + axis + 3] * 0.0010652644360316951;
-                        rawData[number][axis + 6] = raw[ii * 9 + axis + 6] * 0.0014990234375;
+                        rawData[number][axis] = raw[ii * 9 + axis] * par.aConvert;
+                        rawData[number][axis + 3] = raw[ii * 9 + axis + 3] * par.wConvert;
+                        rawData[number][axis + 6] = raw[ii * 9 + axis + 6] * par.mConvert;
                     }
 
 
@@ -102,22 +101,21 @@ namespace GarreVik
 
         public bool ByteToDecRaw(byte[] bytes, ref double[][] rawData, ref byte[] magic_raw, ref double[] temperature)
         {
-            byte Max_CHANNEL_COUNT = 6;
-            if (bytes.Length < 13 + Max_CHANNEL_COUNT * 20) return false;
+            if (bytes.Length < 13 + par.nodes_sensor * 20) return false;
 
-            rawData = new double[Max_CHANNEL_COUNT][];
-            magic_raw = new byte[Max_CHANNEL_COUNT];
-            temperature = new double[Max_CHANNEL_COUNT];
+            rawData = new double[par.nodes_sensor][];
+            magic_raw = new byte[par.nodes_sensor];
+            temperature = new double[par.nodes_sensor];
 
             int index = 10;
-            for (int i = 0; i < Max_CHANNEL_COUNT; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 //flag
                 magic_raw[i] = (byte)((bytes[index] >> i) & 0x01);
             }
             //data
             index = 11;
-            int nums = Max_CHANNEL_COUNT * 10;
+            int nums = par.nodes_sensor * 10;
             double[] raw = new double[nums];
             int ii = 0;
             for (int i = 0; i < 2 * nums - 1; i += 2)
@@ -126,23 +124,23 @@ namespace GarreVik
                 ii++;
             }
             //2.load rawdata
-            for (int i = 0; i < Max_CHANNEL_COUNT; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 rawData[i] = new double[9];
                 for (int j = 0; j < 3; j++)
                 {
-                    rawData[i][j] = raw[i * 10 + j] * 0.002392578125;
+                    rawData[i][j] = raw[i * 10 + j] * par.aConvert;
                     if (magic_raw[i] == 1)
                     {
-                        rawData[i][j + 3] = raw[i * 10 + j + 3] * 0.0010652644360316951;
+                        rawData[i][j + 3] = raw[i * 10 + j + 3] * par.wConvert;
                     }
                     else
                     {
                         rawData[i][j + 3] = 0;
                     }
-                    rawData[i][j + 6] = raw[i * 10 + j + 6] * 0.0014990234375;
+                    rawData[i][j + 6] = raw[i * 10 + j + 6] * par.mConvert;
                 }
-                temperature[i] = raw[i * 10 + 9] * 0.001;
+                temperature[i] = raw[i * 10 + 9] * par.temperatureConvert;
             }
 
             return true;

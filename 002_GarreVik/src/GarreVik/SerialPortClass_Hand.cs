@@ -112,7 +112,7 @@ namespace GarreVik
             //对陀螺仪数据进行矫正
             public const byte GyrCP = 0x94;
 
-            public const byte quatInitial = (byte)0x96;
+            public const byte quatInitial = 0x96;
         }
         #endregion
         private static string portName = "";
@@ -222,9 +222,9 @@ namespace GarreVik
         /// 方法OpenPort是连接Port方法，传递参数为串口名字、波特率
         /// </summary>
         /// <param name="PortName"></param>
-        /// <param name="BauRate"></param>
+        /// <param name="BaudRate"></param>
         /// <returns></returns>
-        public bool OpenPort(string PortName, int BauRate = 921600)
+        public bool OpenPort(string PortName, int BaudRate = par.BaudRate)
         {
             if (isOpen)
             {
@@ -232,7 +232,7 @@ namespace GarreVik
             }
             port = new SerialPort();
             port.PortName = PortName;   //设置端口号
-            port.BaudRate = BauRate;    //波特率
+            port.BaudRate = BaudRate;    //波特率
             port.DataBits = 8;  //数据位
             port.StopBits = StopBits.One;   //停止位
             port.Parity = Parity.None;    //校验位
@@ -389,7 +389,7 @@ namespace GarreVik
                                 {
                                     if (pktLength > quat_frame_length_min)//长度是否够quat_frame_length_min
                                     {
-                                        if (byteData[6] == (byte)theSendCommand.GetQuaternion || byteData[6] == (byte)theSendCommand.GetRawData || byteData[6] == (byte)theSendCommand.GyrCorrectRawData)//或者加速度、角速度、磁数据
+                                        if (byteData[6] == theSendCommand.GetQuaternion || byteData[6] == theSendCommand.GetRawData || byteData[6] == theSendCommand.GyrCorrectRawData)//或者加速度、角速度、磁数据
                                         {   //正确，缓存
                                             frame_Number += 1;
                                             if (!isSend)
@@ -477,8 +477,7 @@ namespace GarreVik
             {
                 if (isOpen)
                 {
-                    int length = SendHexData.Length;
-                    port.Write(SendHexData, 0, length);
+                    port.Write(SendHexData, 0, SendHexData.Length);
                 }
             }
             catch
@@ -518,7 +517,7 @@ namespace GarreVik
             byte result = 0;
             for (int i = 0; i < length; i++)
             {
-                result = (byte)((int)result + data[offset + i]);
+                result = (byte)(result + data[offset + i]);
             }
             return result;
         }
@@ -552,7 +551,7 @@ namespace GarreVik
 
                 for (byte w = 0; w < 3; w++)
                 {
-                    for (int QQQ = 0; QQQ < ReadBufferSize; QQQ++)
+                    for (int i = 0; i < ReadBufferSize; i++)
                     {
                         try
                         {
@@ -587,7 +586,7 @@ namespace GarreVik
                 {
                     return result;
                 }
-                for (byte www = 0; www < 3; www++)
+                for (byte k = 0; k < 3; k++)
                 {
                     try
                     {
@@ -636,10 +635,10 @@ namespace GarreVik
                 frame_Number = 0;
                 switch (cmd)
                 {
-                    case (byte)theSendCommand.GetQuaternion:
-                    case (byte)theSendCommand.GetRawData:
-                    case (byte)theSendCommand.GyrCorrectRawData:
-                    case (byte)theSendCommand.GyrCP:
+                    case theSendCommand.GetQuaternion:
+                    case theSendCommand.GetRawData:
+                    case theSendCommand.GyrCorrectRawData:
+                    case theSendCommand.GyrCP:
                         isRead = true;
                         break;
                 }
@@ -699,37 +698,36 @@ namespace GarreVik
         /// <returns></returns>
         public bool updateSendCommand_GetQuaternion(byte[] needNodes)
         {
-            byte needNodes16bits = 0;
-            double a = 0;
-            int nh = needNodes.Length;
-            bool needNodes_bool = false;
-            for (byte i = 0; i < nh; i++)
+            byte needNodesMask = 0;
+            double sum = 0;
+            bool skip = false;
+            for (byte i = 0; i < needNodes.Length; i++)
             {
                 if (i > 0)
                 {
-                    needNodes_bool = false;
+                    skip = false;
                     for (byte j = 0; j < i; j++)
                     {
                         if (needNodes[i] == needNodes[j] || needNodes[i] > 5)
                         {
-                            needNodes_bool = true;
+                            skip = true;
                             break;
                         }
                     }
-                    if (needNodes_bool)
+                    if (skip)
                     {
                         continue;
                     }
                 }
-                byte jj = needNodes[i];
-                if (jj < 8)
+                byte node = needNodes[i];
+                if (node < 8)
                 {
-                    a = a + Math.Pow(2, jj);
+                    sum = sum + Math.Pow(2, node);
                 }
             }
-            needNodes16bits = Convert.ToByte(a);
+            needNodesMask = Convert.ToByte(sum);
 
-            byte[] Command = convertToCommand(theSendCommand.GetQuaternion, new byte[] { needNodes16bits });
+            byte[] Command = convertToCommand(theSendCommand.GetQuaternion, new byte[] { needNodesMask });
             theSendCommandByte_GetQuaternion = myFunc.Clone(Command);
             isUpdateSendCommand_GetQuaternion = true;
             return true;
@@ -850,10 +848,10 @@ namespace GarreVik
             byte[] Command = new byte[1];
             switch (cmd)
             {
-                case (byte)theSendCommand.SetFrequency:
+                case theSendCommand.SetFrequency:
                     Command = myFunc.Clone(theSendCommandByte_SystemConfigure);
                     break;
-                case (byte)theSendCommand.GetQuaternion:
+                case theSendCommand.GetQuaternion:
                     if (isUpdateSendCommand_GetQuaternion)
                     {
                         Command = myFunc.Clone(theSendCommandByte_GetQuaternion);
@@ -864,10 +862,10 @@ namespace GarreVik
                         Command = convertToCommand(theSendCommand.GetQuaternion, new byte[] { 1 });
                     }
                     break;
-                case (byte)theSendCommand.MagCP:
+                case theSendCommand.MagCP:
                     Command = myFunc.Clone(theSendCommandByte_MagCP);
                     break;
-                case (byte)theSendCommand.GyrCP:
+                case theSendCommand.GyrCP:
                     Command = myFunc.Clone(theSendCommandByte_GyrCP);
                     break;
                 default:
@@ -887,7 +885,7 @@ namespace GarreVik
         #region 发送指令，用以蓝牙连接
         public byte SendCommand_BTConnect()
         {
-            byte iswork1 = 0xFF;
+            byte linkState = 0xFF;
             if (isOpen)
             {
                 try
@@ -896,7 +894,7 @@ namespace GarreVik
                     byte[] byteDataPortRead = new byte[100];
                     int readLength = 0;
 
-                    for (byte nn = 0; nn < 1; nn++)
+                    for (byte i = 0; i < 1; i++)
                     {
                         PortWrite("AT+PLIST\r\n");
                         System.Threading.Thread.Sleep(150);
@@ -921,8 +919,8 @@ namespace GarreVik
                     }
                     if (!myFunc.IsContains(str, "+PLIST=1,"))
                     {
-                        iswork1 = 2;
-                        return iswork1;//该USB---非蓝牙dongle连接
+                        linkState = 2;
+                        return linkState;//该USB---非蓝牙dongle连接
                     }
 
                     string password = myFunc.SearchString(str, "+PLIST=1,", "\r\n");
@@ -947,21 +945,21 @@ namespace GarreVik
 
                     if (myFunc.IsContains(str, "\r\nOK\r\n") || str == "\r\nERR003\r\n")
                     {
-                        iswork1 = 2;
+                        linkState = 2;
                         if (myFunc.IsContains(str, "\r\nOK\r\n") && readLength > 12)
                         {
                             for (int i = 0; i < readLength - 9; i++)
                             {
                                 if (byteDataPortRead[i] == PKT_HEAD && byteDataPortRead[i + 1] == 0x00 && byteDataPortRead[i + 4] == 0xFF && byteDataPortRead[i + 6] == 0xFF && byteDataPortRead[i + 9] == 0x01)
                                 {
-                                    iswork1 = byteDataPortRead[i + 5];
+                                    linkState = byteDataPortRead[i + 5];
                                     if (byteDataPortRead[i + 5] == Id)
                                     {
-                                        iswork1 = 1;//--蓝牙---dongle连接成功
+                                        linkState = 1;//--蓝牙---dongle连接成功
                                     }
                                     else
                                     {
-                                        iswork1 = 0;//--蓝牙dongle指定Id连接
+                                        linkState = 0;//--蓝牙dongle指定Id连接
                                     }
                                 }
                             }
@@ -976,7 +974,7 @@ namespace GarreVik
                 }
             }
 
-            return iswork1;
+            return linkState;
         }
         #endregion
     }
