@@ -923,9 +923,9 @@ namespace GarreVik
                         return linkState;//该USB---非蓝牙dongle连接
                     }
 
-                    string password = myFunc.SearchString(str, "+PLIST=1,", "\r\n");
+                    string id = myFunc.SearchString(str, "+PLIST=1,", "\r\n");
 
-                    PortWrite("AT+SPPCONN=" + password + "\r\n");
+                    PortWrite("AT+SPPCONN=" + id + "\r\n");
                     System.Threading.Thread.Sleep(1500);
 
                     try
