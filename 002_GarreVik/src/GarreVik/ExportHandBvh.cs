@@ -195,7 +195,7 @@ namespace GarreVik
         bool CreateBvhFile(string RecordPath, string FolderPath_Export, string FileName_Export, string RotationOrder_Bvh = "YXZ")
         {
             StreamReader recordReader = null;
-            StreamWriter BvhWriter = null;
+            StreamWriter bvhWriter = null;
             string bvh_fullPath = null;
             bool isWriteOk = false;
 
@@ -213,7 +213,7 @@ namespace GarreVik
                     return false;
                 }
                 recordReader = new StreamReader(RecordPath);
-                BvhWriter = new StreamWriter(bvh_fullPath, false);
+                bvhWriter = new StreamWriter(bvh_fullPath, false);
 
                 int lineCount = 0;
                 string strLine = null;
@@ -244,10 +244,10 @@ namespace GarreVik
                         lineCount--;
                     }
                 }
-                float exportPrgressSum = 0;
+                float exportProgressStep = 0;
                 if (lineCount > 0)
                 {
-                     exportPrgressSum = (1- exportProgress) / (lineCount + 2);
+                     exportProgressStep = (1- exportProgress) / (lineCount + 2);
                 }
 
                 recordReader.Close();
@@ -267,7 +267,7 @@ namespace GarreVik
                         {
                             if (writeCount < lineCount)
                             {
-                                BvhWriter.WriteLine(motion_Bvh);
+                                bvhWriter.WriteLine(motion_Bvh);
                                 writeCount++;
                             }
                         }
@@ -286,54 +286,54 @@ namespace GarreVik
                             break;
                         }
                         string strOrder = RotationOrder_Bvh[0] + "rotation " + RotationOrder_Bvh[1] + "rotation " + RotationOrder_Bvh[2] + "rotation";
-                        BvhWriter.WriteLine("HIERARCHY");
-                        BvhWriter.WriteLine("ROOT Root\r\n{\r\n  OFFSET " + str_Root + "\r\n  CHANNELS 6 Xposition Yposition Zposition " + strOrder);
-                        BvhWriter.WriteLine("  JOINT RightHand\r\n  {\r\n    OFFSET " + str_RightHand + "\r\n    CHANNELS 6 Xposition Yposition Zposition "
+                        bvhWriter.WriteLine("HIERARCHY");
+                        bvhWriter.WriteLine("ROOT Root\r\n{\r\n  OFFSET " + str_Root + "\r\n  CHANNELS 6 Xposition Yposition Zposition " + strOrder);
+                        bvhWriter.WriteLine("  JOINT RightHand\r\n  {\r\n    OFFSET " + str_RightHand + "\r\n    CHANNELS 6 Xposition Yposition Zposition "
                             + strOrder + "\r\n    JOINT RightFinger00\r\n    {\r\n      OFFSET " + str_RightFinger00 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT RightFinger01\r\n      {\r\n        OFFSET " + str_RightFinger01 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT RightFinger02\r\n        {\r\n          OFFSET " + str_RightFinger02 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          End Site\r\n          {\r\n            OFFSET " + str_RightFinger0End + "\r\n           }\r\n         }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT RightFinger1\r\n   {\r\n      OFFSET " + str_RightFinger1 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT RightFinger1\r\n   {\r\n      OFFSET " + str_RightFinger1 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT RightFinger10\r\n      {\r\n        OFFSET " + str_RightFinger10 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT RightFinger11\r\n        {\r\n          OFFSET " + str_RightFinger11 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT RightFinger12\r\n          {\r\n            OFFSET " + str_RightFinger12 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_RightFinger1End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT RightFinger2\r\n   {\r\n      OFFSET " + str_RightFinger2 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT RightFinger2\r\n   {\r\n      OFFSET " + str_RightFinger2 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT RightFinger20\r\n      {\r\n        OFFSET " + str_RightFinger20 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT RightFinger21\r\n        {\r\n          OFFSET " + str_RightFinger21 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT RightFinger22\r\n          {\r\n            OFFSET " + str_RightFinger22 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_RightFinger2End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT RightFinger3\r\n   {\r\n      OFFSET " + str_RightFinger3 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT RightFinger3\r\n   {\r\n      OFFSET " + str_RightFinger3 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT RightFinger30\r\n      {\r\n        OFFSET " + str_RightFinger30 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT RightFinger31\r\n        {\r\n          OFFSET " + str_RightFinger31 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT RightFinger32\r\n          {\r\n            OFFSET " + str_RightFinger32 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_RightFinger3End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT RightFinger4\r\n   {\r\n      OFFSET " + str_RightFinger4 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT RightFinger4\r\n   {\r\n      OFFSET " + str_RightFinger4 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT RightFinger40\r\n      {\r\n        OFFSET " + str_RightFinger40 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT RightFinger41\r\n        {\r\n          OFFSET " + str_RightFinger41 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT RightFinger42\r\n          {\r\n            OFFSET " + str_RightFinger42 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_RightFinger4End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }\r\n  }");
-                        BvhWriter.WriteLine("  JOINT LeftHand\r\n  {\r\n    OFFSET " + str_LeftHand + "\r\n    CHANNELS 6 Xposition Yposition Zposition "
+                        bvhWriter.WriteLine("  JOINT LeftHand\r\n  {\r\n    OFFSET " + str_LeftHand + "\r\n    CHANNELS 6 Xposition Yposition Zposition "
                             + strOrder + "\r\n    JOINT LeftFinger00\r\n    {\r\n      OFFSET " + str_LeftFinger00 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT LeftFinger01\r\n      {\r\n        OFFSET " + str_LeftFinger01 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT LeftFinger02\r\n        {\r\n          OFFSET " + str_LeftFinger02 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          End Site\r\n          {\r\n            OFFSET " + str_LeftFinger0End + "\r\n           }\r\n         }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT LeftFinger1\r\n   {\r\n      OFFSET " + str_LeftFinger1 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT LeftFinger1\r\n   {\r\n      OFFSET " + str_LeftFinger1 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT LeftFinger10\r\n      {\r\n        OFFSET " + str_LeftFinger10 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT LeftFinger11\r\n        {\r\n          OFFSET " + str_LeftFinger11 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT LeftFinger12\r\n          {\r\n            OFFSET " + str_LeftFinger12 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_LeftFinger1End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT LeftFinger2\r\n   {\r\n      OFFSET " + str_LeftFinger2 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT LeftFinger2\r\n   {\r\n      OFFSET " + str_LeftFinger2 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT LeftFinger20\r\n      {\r\n        OFFSET " + str_LeftFinger20 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT LeftFinger21\r\n        {\r\n          OFFSET " + str_LeftFinger21 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT LeftFinger22\r\n          {\r\n            OFFSET " + str_LeftFinger22 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_LeftFinger2End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT LeftFinger3\r\n   {\r\n      OFFSET " + str_LeftFinger3 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT LeftFinger3\r\n   {\r\n      OFFSET " + str_LeftFinger3 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT LeftFinger30\r\n      {\r\n        OFFSET " + str_LeftFinger30 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT LeftFinger31\r\n        {\r\n          OFFSET " + str_LeftFinger31 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT LeftFinger32\r\n          {\r\n            OFFSET " + str_LeftFinger32 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_LeftFinger3End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT LeftFinger4\r\n   {\r\n      OFFSET " + str_LeftFinger4 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT LeftFinger4\r\n   {\r\n      OFFSET " + str_LeftFinger4 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT LeftFinger40\r\n      {\r\n        OFFSET " + str_LeftFinger40 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT LeftFinger41\r\n        {\r\n          OFFSET " + str_LeftFinger41 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT LeftFinger42\r\n          {\r\n            OFFSET " + str_LeftFinger42 + "\r\n            CHANNELS 3 " + strOrder +
@@ -343,10 +343,10 @@ namespace GarreVik
                     else if (line == 2)
                     {
                         double[] deltPt = StringToDec(strLine);
-                        BvhWriter.WriteLine("MOTION\r\nFrames: " + lineCount.ToString() + "\r\nFrame Time: " + (1.0 / deltPt[0]).ToString("f4", CultureInfo.InvariantCulture));
+                        bvhWriter.WriteLine("MOTION\r\nFrames: " + lineCount.ToString() + "\r\nFrame Time: " + (1.0 / deltPt[0]).ToString("f4", CultureInfo.InvariantCulture));
                     }
 
-                    exportProgress += exportPrgressSum;
+                    exportProgress += exportProgressStep;
                     if(exportProgress>1.0f)
                     { 
                         exportProgress = 1.0f;
@@ -365,9 +365,9 @@ namespace GarreVik
                 recordReader.Close();
                 recordReader = null;
 
-                BvhWriter.Flush();
-                BvhWriter.Close();
-                BvhWriter = null;
+                bvhWriter.Flush();
+                bvhWriter.Close();
+                bvhWriter = null;
 
                 if (!isWriteOk)
                 {
@@ -382,11 +382,11 @@ namespace GarreVik
                     recordReader.Close();
                     recordReader = null;
                 }
-                if (BvhWriter != null)
+                if (bvhWriter != null)
                 {
-                    BvhWriter.Flush();
-                    BvhWriter.Close();
-                    BvhWriter = null;
+                    bvhWriter.Flush();
+                    bvhWriter.Close();
+                    bvhWriter = null;
                 }
                 if (!isWriteOk)
                 {
