@@ -217,7 +217,7 @@ namespace GarreVik
 
                 int lineCount = 0;
                 string strLine = null;
-                string strLine_Last = null;
+                string strLine_First = null;
                 //取得数据录制文件行数
                 int line = 0;
                 while (!recordReader.EndOfStream && !exportCancel)
@@ -229,7 +229,7 @@ namespace GarreVik
                         lineCount++;
                         if (line == 3)
                         {
-                            strLine_Last = strLine;
+                            strLine_First = strLine;
                         }
                     }
                     if(exportProgress < 0.01f)
@@ -239,7 +239,7 @@ namespace GarreVik
                 }
                 if (lineCount > 1 && strLine != null)
                 {
-                    if (strLine.Split(' ').Length != strLine_Last.Split(' ').Length)
+                    if (strLine.Split(' ').Length != strLine_First.Split(' ').Length)
                     {
                         lineCount--;
                     }
@@ -342,8 +342,8 @@ namespace GarreVik
                     }
                     else if (line == 2)
                     {
-                        double[] deltPt = StringToDec(strLine);
-                        bvhWriter.WriteLine("MOTION\r\nFrames: " + lineCount.ToString() + "\r\nFrame Time: " + (1.0 / deltPt[0]).ToString("f4", CultureInfo.InvariantCulture));
+                        double[] frequency = StringToDec(strLine);
+                        bvhWriter.WriteLine("MOTION\r\nFrames: " + lineCount.ToString() + "\r\nFrame Time: " + (1.0 / frequency[0]).ToString("f4", CultureInfo.InvariantCulture));
                     }
 
                     exportProgress += exportProgressStep;
@@ -714,15 +714,15 @@ namespace GarreVik
         {
             motion_Bvh = "";
             double[] floatInput = StringToDec(strLine);
-            const byte inputviconValuesMAX = const_nodes_model * 4 + 6;
-            if (floatInput.Length != inputviconValuesMAX)
+            const byte inputValuesCount = const_nodes_model * 4 + 6;
+            if (floatInput.Length != inputValuesCount)
             {
                 return false;
             }
-            double[] node_root = CoordinateGeography2Bvh(new double[3] { floatInput[0], floatInput[1], floatInput[2] });
-            double[] root_p = CoordinateGeography2Bvh(new double[3] { floatInput[3], floatInput[4], floatInput[5] });
-            node_root = Sub(node_root, midRLHandPosition_Bvh);
-            root_p = Sub(root_p, midRLHandPosition_Bvh);
+            double[] rightHandPosition = CoordinateGeography2Bvh(new double[3] { floatInput[0], floatInput[1], floatInput[2] });
+            double[] leftHandPosition = CoordinateGeography2Bvh(new double[3] { floatInput[3], floatInput[4], floatInput[5] });
+            rightHandPosition = Sub(rightHandPosition, midRLHandPosition_Bvh);
+            leftHandPosition = Sub(leftHandPosition, midRLHandPosition_Bvh);
             double[][] node_quaternion = new double[const_nodes_model][];
             for (byte i = 0; i < const_nodes_model; i++)
             {
@@ -773,11 +773,11 @@ namespace GarreVik
             {
                 if (i == 1)
                 {
-                    motion_Bvh += " " + node_root[0].ToString("f4", CultureInfo.InvariantCulture) + " " + node_root[1].ToString("f4", CultureInfo.InvariantCulture) + " " + node_root[2].ToString("f4", CultureInfo.InvariantCulture);
+                    motion_Bvh += " " + rightHandPosition[0].ToString("f4", CultureInfo.InvariantCulture) + " " + rightHandPosition[1].ToString("f4", CultureInfo.InvariantCulture) + " " + rightHandPosition[2].ToString("f4", CultureInfo.InvariantCulture);
                 }
                 else if (i == 21)
                 {
-                    motion_Bvh += " " + root_p[0].ToString("f4", CultureInfo.InvariantCulture) + " " + root_p[1].ToString("f4", CultureInfo.InvariantCulture) + " " + root_p[2].ToString("f4", CultureInfo.InvariantCulture);
+                    motion_Bvh += " " + leftHandPosition[0].ToString("f4", CultureInfo.InvariantCulture) + " " + leftHandPosition[1].ToString("f4", CultureInfo.InvariantCulture) + " " + leftHandPosition[2].ToString("f4", CultureInfo.InvariantCulture);
                 }
                 for (byte j = 0; j < 3; j++)
                 {
