@@ -694,8 +694,8 @@ namespace GarreVik
         }
         double[][] Coordinate_String2Double(string strLine)
         {
-            double[] deltAtt = StringToDec(strLine);
-            int length = deltAtt.Length / 3;
+            double[] valueResult = StringToDec(strLine);
+            int length = valueResult.Length / 3;
             if (length < 1)
             {
                 return new double[1][];
@@ -704,9 +704,9 @@ namespace GarreVik
             for (byte i = 0; i < length; i++)
             {
                 retDoubles[i] = new double[3];
-                retDoubles[i][0] = deltAtt[i * 3];
-                retDoubles[i][1] = deltAtt[i * 3 + 1];
-                retDoubles[i][2] = deltAtt[i * 3 + 2];
+                retDoubles[i][0] = valueResult[i * 3];
+                retDoubles[i][1] = valueResult[i * 3 + 1];
+                retDoubles[i][2] = valueResult[i * 3 + 2];
             }
             return retDoubles;
         }
@@ -809,39 +809,39 @@ namespace GarreVik
         }
         double[] StringToDec(string strLine)
         {
-            string deltString = "";
+            string strTmp = "";
             int length = strLine.Length;
             if (length < 1)
             {
                 return new double[1];
             }
-            double[] deltDouble = new double[length];
+            double[] valueResult = new double[length];
             int doubleIndex = 0;
             for (int i = 0; i < length; i++)
             {
                 if (strLine[i].ToString().Trim().Equals(string.Empty))
                 {
-                    if (deltString != "")
+                    if (strTmp != "")
                     {
-                        deltDouble[doubleIndex] = Convert.ToDouble((deltString).ToString());
-                        deltString = "";
+                        valueResult[doubleIndex] = Convert.ToDouble((strTmp).ToString());
+                        strTmp = "";
                         doubleIndex++;
                     }
                 }
                 else
                 {
-                    deltString += strLine[i];
+                    strTmp += strLine[i];
                 }
             }
-            if (deltString != "")
+            if (strTmp != "")
             {
-                deltDouble[doubleIndex] = Convert.ToDouble((deltString).ToString());
+                valueResult[doubleIndex] = Convert.ToDouble((strTmp).ToString());
                 doubleIndex++;
             }
             double[] retValue = new double[doubleIndex];
             for (int i = 0; i < doubleIndex; i++)
             {
-                retValue[i] = deltDouble[i];
+                retValue[i] = valueResult[i];
             }
             return retValue;
         }
