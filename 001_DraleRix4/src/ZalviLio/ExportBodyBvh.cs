@@ -727,7 +727,7 @@ namespace ZalviLio
                 {
                     if (strTmp != "")
                     {
-                        valueResult[rsltCount] = Convert.ToDouble((strTmp).ToString());
+                        valueResult[rsltCount] = Convert.ToDouble(strTmp);
                         strTmp = "";
                         rsltCount += 1;
                     }
@@ -739,14 +739,14 @@ namespace ZalviLio
             }
             if (strTmp != "")
             {
-                valueResult[rsltCount] = Convert.ToDouble((strTmp).ToString());
+                valueResult[rsltCount] = Convert.ToDouble(strTmp);
                 rsltCount += 1;
             }
 
             double[] valueOut = new double[rsltCount];
             for (int i = 0; i < rsltCount; i++)
             {
-                valueOut[i] = (double)(valueResult[i]);
+                valueOut[i] = valueResult[i];
             }
             return valueOut;
         }

@@ -823,7 +823,7 @@ namespace GarreVik
                 {
                     if (strTmp != "")
                     {
-                        valueResult[doubleIndex] = Convert.ToDouble((strTmp).ToString());
+                        valueResult[doubleIndex] = Convert.ToDouble(strTmp);
                         strTmp = "";
                         doubleIndex++;
                     }
@@ -835,7 +835,7 @@ namespace GarreVik
             }
             if (strTmp != "")
             {
-                valueResult[doubleIndex] = Convert.ToDouble((strTmp).ToString());
+                valueResult[doubleIndex] = Convert.ToDouble(strTmp);
                 doubleIndex++;
             }
             double[] retValue = new double[doubleIndex];
