@@ -167,7 +167,7 @@ namespace ZalviLio
                 sw = new StreamWriter(bvhFilePath, false);
                 int records_Length = 0;  //record 总帧数
                 string line = null;      //record 一行数据 sensors_n*(3+4)
-                string initial_NodesPosition = null; //record 标定人体姿态时 若干sensors的位置 sensors_n*3
+                string firstRecord_Line = null; //record 标定人体姿态时 若干sensors的位置 sensors_n*3
                 int cnt = 0;    //已读record行计数
                 #region 记录帧数计算 + 动捕 bvh上层~>下层 计算
                 while (!sr.EndOfStream && !exportCancel)  //计算records_Length
@@ -179,7 +179,7 @@ namespace ZalviLio
                         records_Length++;
                         if (cnt == 4)
                         {
-                            initial_NodesPosition = line;
+                            firstRecord_Line = line;
                         }
                     }
                     if (exportProgress < 0.01f)
@@ -190,7 +190,7 @@ namespace ZalviLio
                                 
                 if ((records_Length > 1)&&(line != null))
                 {                 
-                    if (line.Split(' ').Length != initial_NodesPosition.Split(' ').Length)//最后一帧可能不完整 忽略最后一帧
+                    if (line.Split(' ').Length != firstRecord_Line.Split(' ').Length)//最后一帧可能不完整 忽略最后一帧
                     {
                         records_Length--;
                     }
@@ -381,10 +381,10 @@ namespace ZalviLio
                     }
                     else if(cnt==3)
                     {
-                        double[] initial_Hips=StringToDec(line);
+                        double[] frequency=StringToDec(line);
                         sw.WriteLine("MOTION" + "\r\n" +
                 "Frames: " + records_Length.ToString() + "\r\n" +
-                "Frame Time: " + (1 / initial_Hips[0]).ToString("f4", CultureInfo.InvariantCulture));
+                "Frame Time: " + (1 / frequency[0]).ToString("f4", CultureInfo.InvariantCulture));
                     }
                     exportProgress += progress_Add;
                     if(exportProgress>1)
