@@ -88,7 +88,7 @@ namespace ZalviLio
                 float[][] tempBodySize = new float[Count][];
 
                 //正常に読み込めたファイル数をカウントするための変数
-                int sucsessCount = 0;
+                int successCount = 0;
                 for (int fileIndex = 0; fileIndex < Count; fileIndex++)
                 {
                     //一時的に値を格納するための変数
@@ -97,21 +97,21 @@ namespace ZalviLio
                     if (BodySizeRead(xmlFilePathes[fileIndex],
                         nodeName, ref temphumanName,ref tempbodySize))
                     {
-                        tempHumanName[sucsessCount] = temphumanName;
-                        tempBodySize[sucsessCount] = Clone(tempbodySize);
-                        sucsessCount++;
+                        tempHumanName[successCount] = temphumanName;
+                        tempBodySize[successCount] = Clone(tempbodySize);
+                        successCount++;
                     }
                 }
                 //正常に読み取ったデータが一つもなかったらfalse
-                if (sucsessCount < 1)
+                if (successCount < 1)
                 {
                     return false;
                 }
                 //各データを格納する配列を用意する
-                humanName = new string[sucsessCount];
-                BodySize = new float[sucsessCount][];
+                humanName = new string[successCount];
+                BodySize = new float[successCount][];
                 //各データを複製して配列に格納し、格納先の配列をrefで呼び出しもとに返す
-                for (int num = 0; num < sucsessCount; num++)
+                for (int num = 0; num < successCount; num++)
                 {
                     humanName[num] = tempHumanName[num];
                     BodySize[num] = Clone(tempBodySize[num]);
