@@ -16,9 +16,9 @@ namespace GarreVik
             string xmlFilePath = XmlFilePath(fileName);
             //创建需要保存的数据
             int nodes = NeedSaveData.Length;
-            string[] NeekSave = DoubleToString(NeedSaveData, 4);
+            string[] NeedSave = DoubleToString(NeedSaveData, 4);
 
-            CreateXmlCQ_file(nodes, NeekSave, xmlFilePath, fileName);
+            CreateXmlCQ_file(nodes, NeedSave, xmlFilePath, fileName);
 
             if (XmlCQok(xmlFilePath))
                 return true;
