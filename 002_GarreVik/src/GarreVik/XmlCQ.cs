@@ -173,28 +173,28 @@ namespace GarreVik
             int i = 0, j = 0;
             int length = strLine.Length;
 
-            string tmpstrBytes = "";
-            double[] tmpdoubleBytes = new double[N];
+            string strTmp = "";
+            double[] valueResult = new double[N];
             for (i = 0; i < length; i++)
             {
                 if (strLine[i].ToString().Trim().Equals(string.Empty))
                 {
-                    if (tmpstrBytes != "" && j < N)
+                    if (strTmp != "" && j < N)
                     {
 
-                        tmpdoubleBytes[j] = Convert.ToDouble(tmpstrBytes.ToString());
-                        tmpstrBytes = "";
+                        valueResult[j] = Convert.ToDouble(strTmp.ToString());
+                        strTmp = "";
                         j++;
                     }
                 }
                 else
-                    tmpstrBytes += strLine[i];
+                    strTmp += strLine[i];
             }
-            if (tmpstrBytes != "" && j < N)
+            if (strTmp != "" && j < N)
             {
-                tmpdoubleBytes[j] = Convert.ToDouble(tmpstrBytes.ToString());
+                valueResult[j] = Convert.ToDouble(strTmp.ToString());
             }
-            return tmpdoubleBytes;
+            return valueResult;
         }
 
         private static bool XmlCQok(string xmlFile_Path)
