@@ -182,7 +182,7 @@ namespace GarreVik
                     if (strTmp != "" && j < N)
                     {
 
-                        valueResult[j] = Convert.ToDouble(strTmp.ToString());
+                        valueResult[j] = Convert.ToDouble(strTmp);
                         strTmp = "";
                         j++;
                     }
@@ -192,7 +192,7 @@ namespace GarreVik
             }
             if (strTmp != "" && j < N)
             {
-                valueResult[j] = Convert.ToDouble(strTmp.ToString());
+                valueResult[j] = Convert.ToDouble(strTmp);
             }
             return valueResult;
         }
