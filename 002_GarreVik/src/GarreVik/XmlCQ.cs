@@ -125,11 +125,11 @@ namespace GarreVik
                     int checkSum = (int)(StringToDec(parentNode.Item(length).InnerText, 1)[0]);
 
 
-                    int _checkSum = 0;
+                    int calculatedCheckSum = 0;
                     for (int i = 0; i < length; i++)
                     {
                         for (int j = 0; j < N; j++)
-                            _checkSum += (int)(quaternion_SensorToBone[i][j] * 100);
+                            calculatedCheckSum += (int)(quaternion_SensorToBone[i][j] * 100);
                     }
                     if (length > _nodes)
                     {
@@ -143,7 +143,7 @@ namespace GarreVik
 
 
 
-                    if (checkSum == _checkSum)
+                    if (checkSum == calculatedCheckSum)
                     {
                         xmlDoc = null;
                         return true;
@@ -227,13 +227,13 @@ namespace GarreVik
                     }
                     int checkSum = (int)(StringToDec(parentNode.Item(length).InnerText, 1)[0]);
 
-                    int _checkSum = 0;
+                    int calculatedCheckSum = 0;
                     for (int i = 0; i < length; i++)
                     {
                         for (int j = 0; j < N; j++)
-                            _checkSum += (int)(datas[i][j] * 100);
+                            calculatedCheckSum += (int)(datas[i][j] * 100);
                     }
-                    if (checkSum == _checkSum)
+                    if (checkSum == calculatedCheckSum)
                     {
                         xmlDoc = null;
                         return true;
