@@ -147,7 +147,7 @@ namespace GarreVik
             {
                 Close();
                 string path = "";
-                bool lastSeparatorChar_IsC2 = false;
+                bool lastChar_IsSeparator = false;
                 int length = FolderPath.Length;
                 string tempChar = "";
                 for (int i = 0; i < length; i++)
@@ -155,15 +155,15 @@ namespace GarreVik
                     tempChar = FolderPath[i].ToString();
                     if (tempChar != "/" && tempChar != "'")
                     {
-                        if (lastSeparatorChar_IsC2 == true)
+                        if (lastChar_IsSeparator == true)
                         {
                             path += "/";
-                            lastSeparatorChar_IsC2 = false;
+                            lastChar_IsSeparator = false;
                         }
                         path += tempChar;
                     }
                     else
-                        lastSeparatorChar_IsC2 = true;
+                        lastChar_IsSeparator = true;
                 }
                 if (!File.Exists(path))
                     Directory.CreateDirectory(path);
