@@ -272,8 +272,7 @@ namespace GarreVik
         public static string getCurrentTime()
         {
             DateTime NowTime = System.DateTime.Now;
-            string currentTime = "" + NowTime.Year + NowTime.Month.ToString("00") + NowTime.Day.ToString("00") + NowTime.Hour.ToString("00") + NowTime.Minute.ToString("00") + NowTime.Second.ToString("00");
-            return currentTime;
+            return "" + NowTime.Year + NowTime.Month.ToString("00") + NowTime.Day.ToString("00") + NowTime.Hour.ToString("00") + NowTime.Minute.ToString("00") + NowTime.Second.ToString("00");
         }
         public static string getDefaultFolderPath(string lastFolder = "MotionFiles")
         {
