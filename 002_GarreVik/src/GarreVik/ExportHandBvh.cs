@@ -195,7 +195,7 @@ namespace GarreVik
         bool CreateBvhFile(string RecordPath, string FolderPath_Export, string FileName_Export, string RotationOrder_Bvh = "YXZ")
         {
             StreamReader recordReader = null;
-            StreamWriter BvhWriter = null;
+            StreamWriter bvhWriter = null;
             string bvh_fullPath = null;
             bool isWriteOk = false;
 
@@ -213,11 +213,11 @@ namespace GarreVik
                     return false;
                 }
                 recordReader = new StreamReader(RecordPath);
-                BvhWriter = new StreamWriter(bvh_fullPath, false);
+                bvhWriter = new StreamWriter(bvh_fullPath, false);
 
                 int lineCount = 0;
                 string strLine = null;
-                string strLine_Last = null;
+                string strLine_First = null;
                 //取得数据录制文件行数
                 int line = 0;
                 while (!recordReader.EndOfStream && !exportCancel)
@@ -229,7 +229,7 @@ namespace GarreVik
                         lineCount++;
                         if (line == 3)
                         {
-                            strLine_Last = strLine;
+                            strLine_First = strLine;
                         }
                     }
                     if(exportProgress < 0.01f)
@@ -239,15 +239,15 @@ namespace GarreVik
                 }
                 if (lineCount > 1 && strLine != null)
                 {
-                    if (strLine.Split(' ').Length != strLine_Last.Split(' ').Length)
+                    if (strLine.Split(' ').Length != strLine_First.Split(' ').Length)
                     {
                         lineCount--;
                     }
                 }
-                float exportPrgressSum = 0;
+                float exportProgressStep = 0;
                 if (lineCount > 0)
                 {
-                     exportPrgressSum = (1- exportProgress) / (lineCount + 2);
+                     exportProgressStep = (1- exportProgress) / (lineCount + 2);
                 }
 
                 recordReader.Close();
@@ -267,7 +267,7 @@ namespace GarreVik
                         {
                             if (writeCount < lineCount)
                             {
-                                BvhWriter.WriteLine(motion_Bvh);
+                                bvhWriter.WriteLine(motion_Bvh);
                                 writeCount++;
                             }
                         }
@@ -286,54 +286,54 @@ namespace GarreVik
                             break;
                         }
                         string strOrder = RotationOrder_Bvh[0] + "rotation " + RotationOrder_Bvh[1] + "rotation " + RotationOrder_Bvh[2] + "rotation";
-                        BvhWriter.WriteLine("HIERARCHY");
-                        BvhWriter.WriteLine("ROOT Root\r\n{\r\n  OFFSET " + str_Root + "\r\n  CHANNELS 6 Xposition Yposition Zposition " + strOrder);
-                        BvhWriter.WriteLine("  JOINT RightHand\r\n  {\r\n    OFFSET " + str_RightHand + "\r\n    CHANNELS 6 Xposition Yposition Zposition "
+                        bvhWriter.WriteLine("HIERARCHY");
+                        bvhWriter.WriteLine("ROOT Root\r\n{\r\n  OFFSET " + str_Root + "\r\n  CHANNELS 6 Xposition Yposition Zposition " + strOrder);
+                        bvhWriter.WriteLine("  JOINT RightHand\r\n  {\r\n    OFFSET " + str_RightHand + "\r\n    CHANNELS 6 Xposition Yposition Zposition "
                             + strOrder + "\r\n    JOINT RightFinger00\r\n    {\r\n      OFFSET " + str_RightFinger00 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT RightFinger01\r\n      {\r\n        OFFSET " + str_RightFinger01 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT RightFinger02\r\n        {\r\n          OFFSET " + str_RightFinger02 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          End Site\r\n          {\r\n            OFFSET " + str_RightFinger0End + "\r\n           }\r\n         }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT RightFinger1\r\n   {\r\n      OFFSET " + str_RightFinger1 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT RightFinger1\r\n   {\r\n      OFFSET " + str_RightFinger1 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT RightFinger10\r\n      {\r\n        OFFSET " + str_RightFinger10 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT RightFinger11\r\n        {\r\n          OFFSET " + str_RightFinger11 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT RightFinger12\r\n          {\r\n            OFFSET " + str_RightFinger12 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_RightFinger1End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT RightFinger2\r\n   {\r\n      OFFSET " + str_RightFinger2 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT RightFinger2\r\n   {\r\n      OFFSET " + str_RightFinger2 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT RightFinger20\r\n      {\r\n        OFFSET " + str_RightFinger20 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT RightFinger21\r\n        {\r\n          OFFSET " + str_RightFinger21 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT RightFinger22\r\n          {\r\n            OFFSET " + str_RightFinger22 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_RightFinger2End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT RightFinger3\r\n   {\r\n      OFFSET " + str_RightFinger3 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT RightFinger3\r\n   {\r\n      OFFSET " + str_RightFinger3 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT RightFinger30\r\n      {\r\n        OFFSET " + str_RightFinger30 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT RightFinger31\r\n        {\r\n          OFFSET " + str_RightFinger31 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT RightFinger32\r\n          {\r\n            OFFSET " + str_RightFinger32 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_RightFinger3End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT RightFinger4\r\n   {\r\n      OFFSET " + str_RightFinger4 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT RightFinger4\r\n   {\r\n      OFFSET " + str_RightFinger4 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT RightFinger40\r\n      {\r\n        OFFSET " + str_RightFinger40 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT RightFinger41\r\n        {\r\n          OFFSET " + str_RightFinger41 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT RightFinger42\r\n          {\r\n            OFFSET " + str_RightFinger42 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_RightFinger4End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }\r\n  }");
-                        BvhWriter.WriteLine("  JOINT LeftHand\r\n  {\r\n    OFFSET " + str_LeftHand + "\r\n    CHANNELS 6 Xposition Yposition Zposition "
+                        bvhWriter.WriteLine("  JOINT LeftHand\r\n  {\r\n    OFFSET " + str_LeftHand + "\r\n    CHANNELS 6 Xposition Yposition Zposition "
                             + strOrder + "\r\n    JOINT LeftFinger00\r\n    {\r\n      OFFSET " + str_LeftFinger00 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT LeftFinger01\r\n      {\r\n        OFFSET " + str_LeftFinger01 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT LeftFinger02\r\n        {\r\n          OFFSET " + str_LeftFinger02 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          End Site\r\n          {\r\n            OFFSET " + str_LeftFinger0End + "\r\n           }\r\n         }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT LeftFinger1\r\n   {\r\n      OFFSET " + str_LeftFinger1 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT LeftFinger1\r\n   {\r\n      OFFSET " + str_LeftFinger1 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT LeftFinger10\r\n      {\r\n        OFFSET " + str_LeftFinger10 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT LeftFinger11\r\n        {\r\n          OFFSET " + str_LeftFinger11 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT LeftFinger12\r\n          {\r\n            OFFSET " + str_LeftFinger12 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_LeftFinger1End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT LeftFinger2\r\n   {\r\n      OFFSET " + str_LeftFinger2 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT LeftFinger2\r\n   {\r\n      OFFSET " + str_LeftFinger2 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT LeftFinger20\r\n      {\r\n        OFFSET " + str_LeftFinger20 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT LeftFinger21\r\n        {\r\n          OFFSET " + str_LeftFinger21 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT LeftFinger22\r\n          {\r\n            OFFSET " + str_LeftFinger22 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_LeftFinger2End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT LeftFinger3\r\n   {\r\n      OFFSET " + str_LeftFinger3 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT LeftFinger3\r\n   {\r\n      OFFSET " + str_LeftFinger3 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT LeftFinger30\r\n      {\r\n        OFFSET " + str_LeftFinger30 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT LeftFinger31\r\n        {\r\n          OFFSET " + str_LeftFinger31 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT LeftFinger32\r\n          {\r\n            OFFSET " + str_LeftFinger32 + "\r\n            CHANNELS 3 " + strOrder +
                              "\r\n            End Site\r\n            {\r\n              OFFSET " + str_LeftFinger3End + "\r\n             }\r\n           }\r\n        }\r\n      }\r\n    }");
-                        BvhWriter.WriteLine("   JOINT LeftFinger4\r\n   {\r\n      OFFSET " + str_LeftFinger4 + "\r\n      CHANNELS 3 " + strOrder +
+                        bvhWriter.WriteLine("   JOINT LeftFinger4\r\n   {\r\n      OFFSET " + str_LeftFinger4 + "\r\n      CHANNELS 3 " + strOrder +
                              "\r\n      JOINT LeftFinger40\r\n      {\r\n        OFFSET " + str_LeftFinger40 + "\r\n        CHANNELS 3 " + strOrder +
                              "\r\n        JOINT LeftFinger41\r\n        {\r\n          OFFSET " + str_LeftFinger41 + "\r\n          CHANNELS 3 " + strOrder +
                              "\r\n          JOINT LeftFinger42\r\n          {\r\n            OFFSET " + str_LeftFinger42 + "\r\n            CHANNELS 3 " + strOrder +
@@ -342,11 +342,11 @@ namespace GarreVik
                     }
                     else if (line == 2)
                     {
-                        double[] deltPt = StringToDec(strLine);
-                        BvhWriter.WriteLine("MOTION\r\nFrames: " + lineCount.ToString() + "\r\nFrame Time: " + (1.0 / deltPt[0]).ToString("f4", CultureInfo.InvariantCulture));
+                        double[] frequency = StringToDec(strLine);
+                        bvhWriter.WriteLine("MOTION\r\nFrames: " + lineCount.ToString() + "\r\nFrame Time: " + (1.0 / frequency[0]).ToString("f4", CultureInfo.InvariantCulture));
                     }
 
-                    exportProgress += exportPrgressSum;
+                    exportProgress += exportProgressStep;
                     if(exportProgress>1.0f)
                     { 
                         exportProgress = 1.0f;
@@ -365,9 +365,9 @@ namespace GarreVik
                 recordReader.Close();
                 recordReader = null;
 
-                BvhWriter.Flush();
-                BvhWriter.Close();
-                BvhWriter = null;
+                bvhWriter.Flush();
+                bvhWriter.Close();
+                bvhWriter = null;
 
                 if (!isWriteOk)
                 {
@@ -382,11 +382,11 @@ namespace GarreVik
                     recordReader.Close();
                     recordReader = null;
                 }
-                if (BvhWriter != null)
+                if (bvhWriter != null)
                 {
-                    BvhWriter.Flush();
-                    BvhWriter.Close();
-                    BvhWriter = null;
+                    bvhWriter.Flush();
+                    bvhWriter.Close();
+                    bvhWriter = null;
                 }
                 if (!isWriteOk)
                 {
@@ -694,8 +694,8 @@ namespace GarreVik
         }
         double[][] Coordinate_String2Double(string strLine)
         {
-            double[] deltAtt = StringToDec(strLine);
-            int length = deltAtt.Length / 3;
+            double[] valueResult = StringToDec(strLine);
+            int length = valueResult.Length / 3;
             if (length < 1)
             {
                 return new double[1][];
@@ -704,9 +704,9 @@ namespace GarreVik
             for (byte i = 0; i < length; i++)
             {
                 retDoubles[i] = new double[3];
-                retDoubles[i][0] = deltAtt[i * 3];
-                retDoubles[i][1] = deltAtt[i * 3 + 1];
-                retDoubles[i][2] = deltAtt[i * 3 + 2];
+                retDoubles[i][0] = valueResult[i * 3];
+                retDoubles[i][1] = valueResult[i * 3 + 1];
+                retDoubles[i][2] = valueResult[i * 3 + 2];
             }
             return retDoubles;
         }
@@ -714,15 +714,15 @@ namespace GarreVik
         {
             motion_Bvh = "";
             double[] floatInput = StringToDec(strLine);
-            const byte inputviconValuesMAX = const_nodes_model * 4 + 6;
-            if (floatInput.Length != inputviconValuesMAX)
+            const byte inputValuesCount = const_nodes_model * 4 + 6;
+            if (floatInput.Length != inputValuesCount)
             {
                 return false;
             }
-            double[] node_root = CoordinateGeography2Bvh(new double[3] { floatInput[0], floatInput[1], floatInput[2] });
-            double[] root_p = CoordinateGeography2Bvh(new double[3] { floatInput[3], floatInput[4], floatInput[5] });
-            node_root = Sub(node_root, midRLHandPosition_Bvh);
-            root_p = Sub(root_p, midRLHandPosition_Bvh);
+            double[] rightHandPosition = CoordinateGeography2Bvh(new double[3] { floatInput[0], floatInput[1], floatInput[2] });
+            double[] leftHandPosition = CoordinateGeography2Bvh(new double[3] { floatInput[3], floatInput[4], floatInput[5] });
+            rightHandPosition = Sub(rightHandPosition, midRLHandPosition_Bvh);
+            leftHandPosition = Sub(leftHandPosition, midRLHandPosition_Bvh);
             double[][] node_quaternion = new double[const_nodes_model][];
             for (byte i = 0; i < const_nodes_model; i++)
             {
@@ -773,11 +773,11 @@ namespace GarreVik
             {
                 if (i == 1)
                 {
-                    motion_Bvh += " " + node_root[0].ToString("f4", CultureInfo.InvariantCulture) + " " + node_root[1].ToString("f4", CultureInfo.InvariantCulture) + " " + node_root[2].ToString("f4", CultureInfo.InvariantCulture);
+                    motion_Bvh += " " + rightHandPosition[0].ToString("f4", CultureInfo.InvariantCulture) + " " + rightHandPosition[1].ToString("f4", CultureInfo.InvariantCulture) + " " + rightHandPosition[2].ToString("f4", CultureInfo.InvariantCulture);
                 }
                 else if (i == 21)
                 {
-                    motion_Bvh += " " + root_p[0].ToString("f4", CultureInfo.InvariantCulture) + " " + root_p[1].ToString("f4", CultureInfo.InvariantCulture) + " " + root_p[2].ToString("f4", CultureInfo.InvariantCulture);
+                    motion_Bvh += " " + leftHandPosition[0].ToString("f4", CultureInfo.InvariantCulture) + " " + leftHandPosition[1].ToString("f4", CultureInfo.InvariantCulture) + " " + leftHandPosition[2].ToString("f4", CultureInfo.InvariantCulture);
                 }
                 for (byte j = 0; j < 3; j++)
                 {
@@ -809,39 +809,39 @@ namespace GarreVik
         }
         double[] StringToDec(string strLine)
         {
-            string deltString = "";
+            string strTmp = "";
             int length = strLine.Length;
             if (length < 1)
             {
                 return new double[1];
             }
-            double[] deltDouble = new double[length];
+            double[] valueResult = new double[length];
             int doubleIndex = 0;
             for (int i = 0; i < length; i++)
             {
                 if (strLine[i].ToString().Trim().Equals(string.Empty))
                 {
-                    if (deltString != "")
+                    if (strTmp != "")
                     {
-                        deltDouble[doubleIndex] = Convert.ToDouble((deltString).ToString());
-                        deltString = "";
+                        valueResult[doubleIndex] = Convert.ToDouble(strTmp);
+                        strTmp = "";
                         doubleIndex++;
                     }
                 }
                 else
                 {
-                    deltString += strLine[i];
+                    strTmp += strLine[i];
                 }
             }
-            if (deltString != "")
+            if (strTmp != "")
             {
-                deltDouble[doubleIndex] = Convert.ToDouble((deltString).ToString());
+                valueResult[doubleIndex] = Convert.ToDouble(strTmp);
                 doubleIndex++;
             }
             double[] retValue = new double[doubleIndex];
             for (int i = 0; i < doubleIndex; i++)
             {
-                retValue[i] = deltDouble[i];
+                retValue[i] = valueResult[i];
             }
             return retValue;
         }

@@ -147,7 +147,7 @@ namespace GarreVik
             {
                 Close();
                 string path = "";
-                bool lastSeparatorChar_IsC2 = false;
+                bool lastChar_IsSeparator = false;
                 int length = FolderPath.Length;
                 string tempChar = "";
                 for (int i = 0; i < length; i++)
@@ -155,15 +155,15 @@ namespace GarreVik
                     tempChar = FolderPath[i].ToString();
                     if (tempChar != "/" && tempChar != "'")
                     {
-                        if (lastSeparatorChar_IsC2 == true)
+                        if (lastChar_IsSeparator == true)
                         {
                             path += "/";
-                            lastSeparatorChar_IsC2 = false;
+                            lastChar_IsSeparator = false;
                         }
                         path += tempChar;
                     }
                     else
-                        lastSeparatorChar_IsC2 = true;
+                        lastChar_IsSeparator = true;
                 }
                 if (!File.Exists(path))
                     Directory.CreateDirectory(path);
@@ -272,8 +272,7 @@ namespace GarreVik
         public static string getCurrentTime()
         {
             DateTime NowTime = System.DateTime.Now;
-            string currentTime = "" + NowTime.Year + NowTime.Month.ToString("00") + NowTime.Day.ToString("00") + NowTime.Hour.ToString("00") + NowTime.Minute.ToString("00") + NowTime.Second.ToString("00");
-            return currentTime;
+            return "" + NowTime.Year + NowTime.Month.ToString("00") + NowTime.Day.ToString("00") + NowTime.Hour.ToString("00") + NowTime.Minute.ToString("00") + NowTime.Second.ToString("00");
         }
         public static string getDefaultFolderPath(string lastFolder = "MotionFiles")
         {

@@ -16,9 +16,9 @@ namespace GarreVik
             string xmlFilePath = XmlFilePath(fileName);
             //创建需要保存的数据
             int nodes = NeedSaveData.Length;
-            string[] NeekSave = DoubleToString(NeedSaveData, 4);
+            string[] NeedSave = DoubleToString(NeedSaveData, 4);
 
-            CreateXmlCQ_file(nodes, NeekSave, xmlFilePath, fileName);
+            CreateXmlCQ_file(nodes, NeedSave, xmlFilePath, fileName);
 
             if (XmlCQok(xmlFilePath))
                 return true;
@@ -125,11 +125,11 @@ namespace GarreVik
                     int checkSum = (int)(StringToDec(parentNode.Item(length).InnerText, 1)[0]);
 
 
-                    int _checkSum = 0;
+                    int calculatedCheckSum = 0;
                     for (int i = 0; i < length; i++)
                     {
                         for (int j = 0; j < N; j++)
-                            _checkSum += (int)(quaternion_SensorToBone[i][j] * 100);
+                            calculatedCheckSum += (int)(quaternion_SensorToBone[i][j] * 100);
                     }
                     if (length > _nodes)
                     {
@@ -143,7 +143,7 @@ namespace GarreVik
 
 
 
-                    if (checkSum == _checkSum)
+                    if (checkSum == calculatedCheckSum)
                     {
                         xmlDoc = null;
                         return true;
@@ -173,28 +173,28 @@ namespace GarreVik
             int i = 0, j = 0;
             int length = strLine.Length;
 
-            string tmpstrBytes = "";
-            double[] tmpdoubleBytes = new double[N];
+            string strTmp = "";
+            double[] valueResult = new double[N];
             for (i = 0; i < length; i++)
             {
                 if (strLine[i].ToString().Trim().Equals(string.Empty))
                 {
-                    if (tmpstrBytes != "" && j < N)
+                    if (strTmp != "" && j < N)
                     {
 
-                        tmpdoubleBytes[j] = Convert.ToDouble(tmpstrBytes.ToString());
-                        tmpstrBytes = "";
+                        valueResult[j] = Convert.ToDouble(strTmp);
+                        strTmp = "";
                         j++;
                     }
                 }
                 else
-                    tmpstrBytes += strLine[i];
+                    strTmp += strLine[i];
             }
-            if (tmpstrBytes != "" && j < N)
+            if (strTmp != "" && j < N)
             {
-                tmpdoubleBytes[j] = Convert.ToDouble(tmpstrBytes.ToString());
+                valueResult[j] = Convert.ToDouble(strTmp);
             }
-            return tmpdoubleBytes;
+            return valueResult;
         }
 
         private static bool XmlCQok(string xmlFile_Path)
@@ -227,13 +227,13 @@ namespace GarreVik
                     }
                     int checkSum = (int)(StringToDec(parentNode.Item(length).InnerText, 1)[0]);
 
-                    int _checkSum = 0;
+                    int calculatedCheckSum = 0;
                     for (int i = 0; i < length; i++)
                     {
                         for (int j = 0; j < N; j++)
-                            _checkSum += (int)(datas[i][j] * 100);
+                            calculatedCheckSum += (int)(datas[i][j] * 100);
                     }
-                    if (checkSum == _checkSum)
+                    if (checkSum == calculatedCheckSum)
                     {
                         xmlDoc = null;
                         return true;
