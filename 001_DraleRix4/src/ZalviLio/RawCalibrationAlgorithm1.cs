@@ -60,7 +60,7 @@ namespace ZalviLio
                     (Math.Sin(0.5 * y) * Math.Cos(0.5 * x) * Math.Cos(0.5 * z) - Math.Cos(0.5 * y) * Math.Sin(0.5 * x) * Math.Sin(0.5 * z))
                 };
 
-                double[] n00ToXYZInverseQ = quaternnionInverse(n00ToXYZQ);
+                double[] n00ToXYZInverseQ = quaternionInverse(n00ToXYZQ);
                 initialQuaternionS2B[index1] = quaternionMultiply(n00ToXYZInverseQ, tempGeography2Bone0Q);
             }
 
@@ -77,16 +77,16 @@ namespace ZalviLio
                 }
             }
 
-            double half_pi1 = -Math.PI * 0.5;
-            double[] halfPiQuaternion1 = new double[] { Math.Cos(0.5 * half_pi1), 0.0, Math.Sin(0.5 * half_pi1), 0.0 };
-            initialQuaternionS2B[15] = quaternionMultiply(initialQuaternionS2B[15], halfPiQuaternion1);
-            initialQuaternionS2B[16] = quaternionMultiply(initialQuaternionS2B[16], halfPiQuaternion1);
-            initialQuaternionS2B[17] = quaternionMultiply(initialQuaternionS2B[17], halfPiQuaternion1);
+            double minus_half_pi = -Math.PI * 0.5;
+            double[] minusHalfPiQuaternion = new double[] { Math.Cos(0.5 * minus_half_pi), 0.0, Math.Sin(0.5 * minus_half_pi), 0.0 };
+            initialQuaternionS2B[15] = quaternionMultiply(initialQuaternionS2B[15], minusHalfPiQuaternion);
+            initialQuaternionS2B[16] = quaternionMultiply(initialQuaternionS2B[16], minusHalfPiQuaternion);
+            initialQuaternionS2B[17] = quaternionMultiply(initialQuaternionS2B[17], minusHalfPiQuaternion);
             if (nodes == 38)
             {
                 for (int index1 = 28; index1 < nodes; index1++)
                 {
-                    initialQuaternionS2B[index1] = quaternionMultiply(initialQuaternionS2B[index1], halfPiQuaternion1);
+                    initialQuaternionS2B[index1] = quaternionMultiply(initialQuaternionS2B[index1], minusHalfPiQuaternion);
                 }
             }
 
@@ -95,12 +95,12 @@ namespace ZalviLio
 
         private double[] getGeography2Bone0Quaternion(double[] node00data)
         {
-            double[] octans = new double[] { -1, 0, 0, 0, 0, -1, 0, -1, 0 };
+            double[] csb = new double[] { -1, 0, 0, 0, 0, -1, 0, -1, 0 };
             double[] tempGAm1 = new double[3];
             double[] tempGAm2 = new double[3];
 
-            tempGAm1 = Cam(octans, node00data[0], node00data[1], node00data[2]);
-            tempGAm2 = Cam(octans, node00data[6], node00data[7], node00data[8]);
+            tempGAm1 = Cam(csb, node00data[0], node00data[1], node00data[2]);
+            tempGAm2 = Cam(csb, node00data[6], node00data[7], node00data[8]);
 
             double gx = tempGAm1[0];
             double gy = tempGAm1[1];
@@ -127,7 +127,7 @@ namespace ZalviLio
             };
         }
 
-        private double[] quaternnionInverse(double[] quat)
+        private double[] quaternionInverse(double[] quat)
         {
             double[] quatConjugate = new double[4];
             quatConjugate[0] = quat[0];
@@ -140,24 +140,24 @@ namespace ZalviLio
 
         private double[] Cam(double[] csb, double amx, double amy, double amz)
         {
-            double[] sbe1 = new double[3];
+            double[] result = new double[3];
 
-            sbe1[0] = csb[0] * amx + csb[1] * amy + csb[2] * amz;
-            sbe1[1] = csb[3] * amx + csb[4] * amy + csb[5] * amz;
-            sbe1[2] = csb[6] * amx + csb[7] * amy + csb[8] * amz;
+            result[0] = csb[0] * amx + csb[1] * amy + csb[2] * amz;
+            result[1] = csb[3] * amx + csb[4] * amy + csb[5] * amz;
+            result[2] = csb[6] * amx + csb[7] * amy + csb[8] * amz;
 
-            return sbe1;
+            return result;
         }
 
         private double[] Clone(double[] a)
         {
-            int b = a.Length;
-            double[] g = new double[b];
-            for (int f = 0; f < b; f++)
+            int n = a.Length;
+            double[] copy = new double[n];
+            for (int i = 0; i < n; i++)
             {
-                g[f] = a[f];
+                copy[i] = a[i];
             }
-            return g;
+            return copy;
         }
 
         public static double[] DataS2B(double[] data_9Axis, double[] SensorToBone_Matrix)
@@ -175,17 +175,17 @@ namespace ZalviLio
         public static double[] quaternion2rotationMatrix(double[] quaternion_nb)
         {
             //返回列向量优先的旋转矩阵
-            double temp_4 = quaternion_nb[0], temp_1 = quaternion_nb[1], temp_2 = quaternion_nb[2], temp_3 = quaternion_nb[3];
+            double q0 = quaternion_nb[0], q1 = quaternion_nb[1], q2 = quaternion_nb[2], q3 = quaternion_nb[3];
             double[] saveArr = new double[9];
-            saveArr[0] = temp_4 * temp_4 + temp_1 * temp_1 - temp_2 * temp_2 - temp_3 * temp_3;
-            saveArr[1] = 2 * (temp_1 * temp_2 + temp_4 * temp_3);
-            saveArr[2] = 2 * (temp_1 * temp_3 - temp_4 * temp_2);
-            saveArr[3] = 2 * (temp_1 * temp_2 - temp_4 * temp_3);
-            saveArr[4] = temp_4 * temp_4 - temp_1 * temp_1 + temp_2 * temp_2 - temp_3 * temp_3;
-            saveArr[5] = 2 * (temp_2 * temp_3 + temp_4 * temp_1);
-            saveArr[6] = 2 * (temp_1 * temp_3 + temp_4 * temp_2);
-            saveArr[7] = 2 * (temp_2 * temp_3 - temp_4 * temp_1);
-            saveArr[8] = temp_4 * temp_4 - temp_1 * temp_1 - temp_2 * temp_2 + temp_3 * temp_3;
+            saveArr[0] = q0 * q0 + q1 * q1 - q2 * q2 - q3 * q3;
+            saveArr[1] = 2 * (q1 * q2 + q0 * q3);
+            saveArr[2] = 2 * (q1 * q3 - q0 * q2);
+            saveArr[3] = 2 * (q1 * q2 - q0 * q3);
+            saveArr[4] = q0 * q0 - q1 * q1 + q2 * q2 - q3 * q3;
+            saveArr[5] = 2 * (q2 * q3 + q0 * q1);
+            saveArr[6] = 2 * (q1 * q3 + q0 * q2);
+            saveArr[7] = 2 * (q2 * q3 - q0 * q1);
+            saveArr[8] = q0 * q0 - q1 * q1 - q2 * q2 + q3 * q3;
 
             return saveArr;
         }
