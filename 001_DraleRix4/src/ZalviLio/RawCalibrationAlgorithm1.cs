@@ -113,8 +113,7 @@ namespace ZalviLio
             double c = Math.Atan2(mz * Math.Sin(b) - my * Math.Cos(b), (my * Math.Sin(b) + mz * Math.Cos(b)) * Math.Sin(a) + mx * Math.Cos(a));
             double theta = 0.5 * c;
 
-            double[] tempGeography2Bone0Q = new double[] { (Math.Cos(theta)), 0, 0, (Math.Sin(theta)) };
-            return tempGeography2Bone0Q;
+            return new double[] { (Math.Cos(theta)), 0, 0, (Math.Sin(theta)) };
         }
 
         private double[] quaternionMultiply(double[] quat1, double[] quat2)
