@@ -508,7 +508,7 @@ namespace ZalviLio
         double calSum_qw;
         uint calCount = 0;
 
-        uint cal = 0;
+        uint calStableCount = 0;
 
         double[] Cam(double[] rotation_Axis1ToAxis2, double amx, double amy, double amz)
         {
@@ -530,29 +530,29 @@ namespace ZalviLio
                                         2*(q2*q4+q1*q3),           2*(q3*q4-q1*q2),         q1*q1-q2*q2-q3*q3+q4*q4};
         }
 
-        bool Apose(double[][] quat_g2b, byte[] AandT)
+        bool Apose(double[][] quat_g2b, byte[] poseNodes)
         {
-            double[] tmp_quat;
+            double[] cnb;
 
-            tmp_quat = Cnb(quat_g2b[AandT[0]]);
-            double[] ax1 = Cam(tmp_quat, 0, 0, 9.8);
+            cnb = Cnb(quat_g2b[poseNodes[0]]);
+            double[] ax1 = Cam(cnb, 0, 0, 9.8);
 
-            tmp_quat = Cnb(quat_g2b[AandT[1]]);
-            double[] ax2 = Cam(tmp_quat, 0, 0, 9.8);
+            cnb = Cnb(quat_g2b[poseNodes[1]]);
+            double[] ax2 = Cam(cnb, 0, 0, 9.8);
 
-            tmp_quat = Cnb(quat_g2b[AandT[2]]);
-            double[] ax3 = Cam(tmp_quat, 0, 0, 9.8);
+            cnb = Cnb(quat_g2b[poseNodes[2]]);
+            double[] ax3 = Cam(cnb, 0, 0, 9.8);
 
-            tmp_quat = Cnb(quat_g2b[AandT[3]]);
-            double[] ax4 = Cam(tmp_quat, 0, 0, 9.8);
+            cnb = Cnb(quat_g2b[poseNodes[3]]);
+            double[] ax4 = Cam(cnb, 0, 0, 9.8);
 
-            tmp_quat = Cnb(quat_g2b[AandT[4]]);
-            double[] ax5 = Cam(tmp_quat, 0, 0, 9.8);
+            cnb = Cnb(quat_g2b[poseNodes[4]]);
+            double[] ax5 = Cam(cnb, 0, 0, 9.8);
 
-            tmp_quat = Cnb(quat_g2b[AandT[5]]);
-            double[] ax6 = Cam(tmp_quat, 0, 0, 9.8);
+            cnb = Cnb(quat_g2b[poseNodes[5]]);
+            double[] ax6 = Cam(cnb, 0, 0, 9.8);
 
-            if (AandT[5] == 0)
+            if (poseNodes[5] == 0)
             {
                 ax6[1] = 9.8;
             }
@@ -567,12 +567,12 @@ namespace ZalviLio
             return false;
         }
 
-        bool Apose(double[][] quat_g2b, byte AorT)
+        bool Apose(double[][] quat_g2b, byte refNode)
         {
-            double[] tmp_quat;
+            double[] cnb;
 
-            tmp_quat = Cnb(quat_g2b[AorT]);
-            double[] ax1 = Cam(tmp_quat, 0, 0, 9.8);
+            cnb = Cnb(quat_g2b[refNode]);
+            double[] ax1 = Cam(cnb, 0, 0, 9.8);
 
             if (ax1[1] < -7.5)
             {
@@ -581,12 +581,12 @@ namespace ZalviLio
             return false;
         }
 
-        bool SposeOr7pose(double[][] quat_g2b, byte AorT)
+        bool SposeOr7pose(double[][] quat_g2b, byte refNode)
         {
-            double[] tmp_quat;
+            double[] cnb;
 
-            tmp_quat = Cnb(quat_g2b[AorT]);
-            double[] ax1 = Cam(tmp_quat, 0, 0, 9.8);
+            cnb = Cnb(quat_g2b[refNode]);
+            double[] ax1 = Cam(cnb, 0, 0, 9.8);
 
             if (ax1[1] > -3 && ax1[1] < 3)
             {
@@ -621,7 +621,7 @@ namespace ZalviLio
             if (_calibrationState == 0)
             {
                 calCount = 0;
-                cal = 0;
+                calStableCount = 0;
                 _calibrationState = 1;
             }
 
@@ -631,11 +631,11 @@ namespace ZalviLio
             if (calibrationMode == 0)
             {
                 #region A pose and T pose
-                byte[] AandT = new byte[6];
+                byte[] poseNodes = new byte[6];
 
                 if (magic_quat[0] == 1)
                 {
-                    AandT[0] = 0;
+                    poseNodes[0] = 0;
                 }
                 else
                 {
@@ -643,37 +643,37 @@ namespace ZalviLio
                 }
                 if (magic_quat[12] == 1)
                 {
-                    AandT[1] = 12;
+                    poseNodes[1] = 12;
                 }
 
                 if (magic_quat[16] == 1)
                 {
-                    AandT[2] = 16;
+                    poseNodes[2] = 16;
                 }
 
                 if (magic_quat[1] == 1)
                 {
-                    AandT[3] = 1;
+                    poseNodes[3] = 1;
                 }
 
                 if (magic_quat[4] == 1)
                 {
-                    AandT[4] = 4;
+                    poseNodes[4] = 4;
                 }
 
                 if (magic_quat[8] == 1)
                 {
-                    AandT[5] = 8;
+                    poseNodes[5] = 8;
                 }
 
                 if (_calibrationState == 1)
                 {
                     
                     calCount++;
-                    if (!Apose(quat_g2s, AandT))
+                    if (!Apose(quat_g2s, poseNodes))
                     {
                         calCount = 0;
-                        cal = 0;
+                        calStableCount = 0;
                     }
 
                     if (calCount >= 60)
@@ -690,14 +690,14 @@ namespace ZalviLio
 
                         else if (System.Math.Abs(sum_qw - calSum_qw) < threshold)
                         {
-                            cal++;
+                            calStableCount++;
                         }
                         else
                         {
-                            cal = 0;
+                            calStableCount = 0;
                             calCount = 59;
                         }
-                        if (cal == calNum)
+                        if (calStableCount == calNum)
                         {
                             calMean_Quat1 = myFunc.Clone(quat_g2s);
 
@@ -712,7 +712,7 @@ namespace ZalviLio
                     _calibrationState = 4;
                     isCalibrationStart = false;
                     calCount = 0;
-                    cal = 0;
+                    calStableCount = 0;
 
                     for (int i = 0; i < 3; i++)
                     {
@@ -729,16 +729,16 @@ namespace ZalviLio
             else if (calibrationMode == 1 || calibrationMode == 2)
             {
                 #region S pose or 7 pose
-                byte AorT = 12;
+                byte refNode = 12;
                 if (calibrationMode == 1)//以右手为中心计算
                 {
                     if (magic_quat[12] == 1)
                     {
-                        AorT = 12;
+                        refNode = 12;
                     }
                     else if (magic_quat[16] == 1)
                     {
-                        AorT = 16;
+                        refNode = 16;
                     }
                     else
                     {
@@ -749,11 +749,11 @@ namespace ZalviLio
                 {
                     if (magic_quat[1] == 1)
                     {
-                        AorT = 1;
+                        refNode = 1;
                     }
                     else if (magic_quat[4] == 1)
                     {
-                        AorT = 4;
+                        refNode = 4;
                     }
                     else
                     {
@@ -766,10 +766,10 @@ namespace ZalviLio
                 {
 
                     calCount++;
-                    if (!Apose(quat_g2s, AorT))
+                    if (!Apose(quat_g2s, refNode))
                     {
                         calCount = 0;
-                        cal = 0;
+                        calStableCount = 0;
                     }
 
 
@@ -788,19 +788,19 @@ namespace ZalviLio
 
                         else if (System.Math.Abs(sum_qw - calSum_qw) < threshold)
                         {
-                            cal++;
+                            calStableCount++;
                         }
                         else
                         {
-                            cal = 0;
+                            calStableCount = 0;
                             calCount = 59;
                         }
-                        if (cal == calNum)
+                        if (calStableCount == calNum)
                         {
                             calMean_Quat1 = myFunc.Clone(quat_g2s);
 
                             _calibrationState = 2;
-                            cal = 0;
+                            calStableCount = 0;
                             calCount = 0;
                         }
                     }
@@ -808,10 +808,10 @@ namespace ZalviLio
                 else if (_calibrationState == 2)
                 {
                     calCount++;
-                    if (!SposeOr7pose(quat_g2s, AorT))
+                    if (!SposeOr7pose(quat_g2s, refNode))
                     {
                         calCount = 0;
-                        cal = 0;
+                        calStableCount = 0;
                     }
 
 
@@ -830,14 +830,14 @@ namespace ZalviLio
 
                         else if (System.Math.Abs(sum_qw - calSum_qw) < threshold)
                         {
-                            cal++;
+                            calStableCount++;
                         }
                         else
                         {
-                            cal = 0;
+                            calStableCount = 0;
                             calCount = 29;
                         }
-                        if (cal == calNum)
+                        if (calStableCount == calNum)
                         {
                             calMean_Quat2 = myFunc.Clone(quat_g2s);
 
@@ -848,11 +848,11 @@ namespace ZalviLio
                 }
                 else if (_calibrationState == 3)
                 {
-                    quaternion_SensorToBone = qca2.ObtainQuaternionS2B(calMean_Quat1, calMean_Quat2, AorT);
+                    quaternion_SensorToBone = qca2.ObtainQuaternionS2B(calMean_Quat1, calMean_Quat2, refNode);
                     _calibrationState = 4;
                     isCalibrationStart = false;
                     calCount = 0;
-                    cal = 0;
+                    calStableCount = 0;
 
                     for (int i = 0; i < 3; i++)
                     {
@@ -886,7 +886,7 @@ namespace ZalviLio
             }
             else if (_calibrationState == 1 || _calibrationState == 2)
             {
-                _calibrationProgress[1] = (double)cal / (double)(calNum);
+                _calibrationProgress[1] = (double)calStableCount / (double)(calNum);
                 if (_calibrationProgress[1] < 0)
                 {
                     _calibrationProgress[1] = 0;
@@ -945,27 +945,27 @@ namespace ZalviLio
                 {
                     return;
                 }
-                double[][] t = new double[18][];
-                byte magic = 0;
+                double[][] raw = new double[18][];
+                byte zeroCount = 0;
                 for (int i = 0; i < 18; i++)
                 {
-                    t[i] = new double[3];
-                    t[i][0] = RawData[i][6];
-                    t[i][1] = RawData[i][7];
-                    t[i][2] = RawData[i][8];
-                    if (t[i][0] == 0 && t[i][1] == 0 && t[i][2] == 0)
+                    raw[i] = new double[3];
+                    raw[i][0] = RawData[i][6];
+                    raw[i][1] = RawData[i][7];
+                    raw[i][2] = RawData[i][8];
+                    if (raw[i][0] == 0 && raw[i][1] == 0 && raw[i][2] == 0)
                     {
-                        magic++;
+                        zeroCount++;
                     }
                 }
-                if (magic == 18)
+                if (zeroCount == 18)
                 {
                     magic_arrive = false;
                 }
 
                 if (magic_arrive)
                 {
-                    corrRawData_mag_all.Add(t);
+                    corrRawData_mag_all.Add(raw);
                     if (!isHaveMagCorrectData)
                     {
                         isHaveMagCorrectData = true;
