@@ -36,7 +36,7 @@ namespace ZalviLio
         private double[] _acc_Fl = new double[3];
         private double[][] _data = new double[_dataLength][];
         private int _dataN;
-        private string IsDown = "";
+        private string AirborneFoot = "";
         private string ZeroVelNode = "Hips";
         
         //初始高度
@@ -610,7 +610,7 @@ namespace ZalviLio
         /// <param name="y"></param>
         /// <param name="z"></param>
         /// <returns></returns>
-        private double oneNorm(double x, double y, double z)
+        private double norm(double x, double y, double z)
         {
             double a = Math.Sqrt(x * x + y * y + z * z);
             return a;
@@ -707,8 +707,8 @@ namespace ZalviLio
                 {
                     n += _dataLength;
                 }
-                result_Fr += oneNorm(_data[n][0], _data[n][1], _data[n][2] - 9.8);
-                result_Fl += oneNorm(_data[n][9], _data[n][10], _data[n][11] - 9.8);
+                result_Fr += norm(_data[n][0], _data[n][1], _data[n][2] - 9.8);
+                result_Fl += norm(_data[n][9], _data[n][10], _data[n][11] - 9.8);
             }
             result_Fr /= meanLength;
             result_Fl /= meanLength;
@@ -748,7 +748,7 @@ namespace ZalviLio
             {
                 ZeroOrNot[0] = 1;
                 ZeroOrNot[1] = 0;
-                if (IsDown == "")
+                if (AirborneFoot == "")
                 {
                     SetAccVelZero();
                 }
@@ -766,7 +766,7 @@ namespace ZalviLio
             if (result_Fl < SMA_zeroMax)
             {
                 ZeroOrNot[1] = 1;
-                if (IsDown == "")
+                if (AirborneFoot == "")
                 {
                     SetAccVelZero();
                 }
@@ -788,8 +788,8 @@ namespace ZalviLio
             double result_Fl = 0.0;
             double norm_acc_Fr = 0.0;
             double norm_acc_Fl = 0.0;
-            double norm_acc_Fr_hi = 0.0;
-            double norm_acc_Fl_hi = 0.0;
+            double norm_gyro_Fr = 0.0;
+            double norm_gyro_Fl = 0.0;
             //计算误差
             for (int i = 0; i < _dataLength; i++)
             {
@@ -798,37 +798,37 @@ namespace ZalviLio
                 {
                     k += _dataLength;
                 }
-                norm_acc_Fr = oneNorm(_data[k][0], _data[k][1], _data[k][2] - 9.8);
-                norm_acc_Fl = oneNorm(_data[k][9], _data[k][10], _data[k][11] - 9.8);
-                norm_acc_Fr_hi = oneNorm(_data[k][3], _data[k][4], _data[k][5]);
-                norm_acc_Fl_hi = oneNorm(_data[k][12], _data[k][13], _data[k][14]);
-                result_Fr += norm_acc_Fr + norm_acc_Fr_hi;
-                result_Fl += norm_acc_Fl + norm_acc_Fl_hi;
+                norm_acc_Fr = norm(_data[k][0], _data[k][1], _data[k][2] - 9.8);
+                norm_acc_Fl = norm(_data[k][9], _data[k][10], _data[k][11] - 9.8);
+                norm_gyro_Fr = norm(_data[k][3], _data[k][4], _data[k][5]);
+                norm_gyro_Fl = norm(_data[k][12], _data[k][13], _data[k][14]);
+                result_Fr += norm_acc_Fr + norm_gyro_Fr;
+                result_Fl += norm_acc_Fl + norm_gyro_Fl;
             }
             result_Fr /= _dataLength;
             result_Fl /= _dataLength;
-            double aa = result_Fr + result_Fl;
+            double result_FrFl = result_Fr + result_Fl;
             double zu_Thr = 0.0;
-            double zu_Thr_hi = 0.0;
-            if (aa < 10)
+            double zu_Thr_gyro = 0.0;
+            if (result_FrFl < 10)
             {
                 zu_Thr = 2.5;
-                zu_Thr_hi = 0.5;
+                zu_Thr_gyro = 0.5;
             }
             else
             {
                 zu_Thr = 5.5;
-                zu_Thr_hi = 3.5;
+                zu_Thr_gyro = 3.5;
             }
             byte[] ZeroOrNot = new byte[2];
-            norm_acc_Fr = oneNorm(data_Fr[0], data_Fr[1], data_Fr[2] - 9.8);
-            norm_acc_Fl = oneNorm(data_Fl[0], data_Fl[1], data_Fl[2] - 9.8);
-            norm_acc_Fr_hi = oneNorm(data_Fr[3], data_Fr[4], data_Fr[5]);
-            norm_acc_Fl_hi = oneNorm(data_Fl[3], data_Fl[4], data_Fl[5]);
-            if (norm_acc_Fr < zu_Thr && norm_acc_Fr_hi < zu_Thr_hi )
+            norm_acc_Fr = norm(data_Fr[0], data_Fr[1], data_Fr[2] - 9.8);
+            norm_acc_Fl = norm(data_Fl[0], data_Fl[1], data_Fl[2] - 9.8);
+            norm_gyro_Fr = norm(data_Fr[3], data_Fr[4], data_Fr[5]);
+            norm_gyro_Fl = norm(data_Fl[3], data_Fl[4], data_Fl[5]);
+            if (norm_acc_Fr < zu_Thr && norm_gyro_Fr < zu_Thr_gyro )
             {
                 ZeroOrNot[0] = 1;
-                if (IsDown == "")
+                if (AirborneFoot == "")
                 {
                     SetAccVelZero();
                 }
@@ -837,10 +837,10 @@ namespace ZalviLio
             {
                 ZeroOrNot[0] = 0;
             }
-            if (norm_acc_Fl < zu_Thr && norm_acc_Fl_hi < zu_Thr_hi)
+            if (norm_acc_Fl < zu_Thr && norm_gyro_Fl < zu_Thr_gyro)
             {
                 ZeroOrNot[1] = 1;
-                if (IsDown == "")
+                if (AirborneFoot == "")
                 {
                     SetAccVelZero();
                 }
@@ -862,9 +862,9 @@ namespace ZalviLio
             }
             if (ZeroOrNot[0] == 1 && ZeroOrNot[1] == 1)
             {
-                if (Math.Abs(norm_acc_Fr_hi - norm_acc_Fl_hi) > 0.05)
+                if (Math.Abs(norm_gyro_Fr - norm_gyro_Fl) > 0.05)
                 {
-                    if (norm_acc_Fr_hi < norm_acc_Fl_hi)
+                    if (norm_gyro_Fr < norm_gyro_Fl)
                     {
                         ZeroOrNot[1] = 0;
                     }
@@ -884,7 +884,7 @@ namespace ZalviLio
         /// <param name="acc_Fl"></param>
         private void UpdateFootVelocity(double[] acc_Fr, double[] acc_Fl)
         {
-            if (IsDown == "")
+            if (AirborneFoot == "")
             {
                 acc_Fr[2] = acc_Fr[2] - 9.8;
                 acc_Fl[2] = acc_Fl[2] - 9.8;
@@ -1018,13 +1018,13 @@ namespace ZalviLio
         /// <returns></returns>
         private string ZeroVelocityChoose(int frameNumber, double[] data_Hi, double[] data_Fr, double[] data_Fl)
         {
-            double norm_Hi = oneNorm(data_Hi[0], data_Hi[1], data_Hi[2] - 9.8);
-            double norm_Fr = oneNorm(data_Fr[0], data_Fr[1], data_Fr[2] - 9.8);
-            double norm_Fl = oneNorm(data_Fl[0], data_Fl[1], data_Fl[2] - 9.8);
+            double norm_Hi = norm(data_Hi[0], data_Hi[1], data_Hi[2] - 9.8);
+            double norm_Fr = norm(data_Fr[0], data_Fr[1], data_Fr[2] - 9.8);
+            double norm_Fl = norm(data_Fl[0], data_Fl[1], data_Fl[2] - 9.8);
 
-            double norm_Hi_g = oneNorm(data_Hi[3], data_Hi[4], data_Hi[5]);
-            double norm_Fr_g = oneNorm(data_Fr[3], data_Fr[4], data_Fr[5]);
-            double norm_Fl_g = oneNorm(data_Fl[3], data_Fl[4], data_Fl[5]);
+            double norm_Hi_g = norm(data_Hi[3], data_Hi[4], data_Hi[5]);
+            double norm_Fr_g = norm(data_Fr[3], data_Fr[4], data_Fr[5]);
+            double norm_Fl_g = norm(data_Fl[3], data_Fl[4], data_Fl[5]);
 
             IsY = false;
             if (norm_Fr != 9.8 && norm_Fl != 9.8)
@@ -1059,7 +1059,7 @@ namespace ZalviLio
                 }
                 if (ZeroVelNode != "Hips")
                 {
-                    if (IsDown == "" && data_Hi[2] < 3)
+                    if (AirborneFoot == "" && data_Hi[2] < 3)
                     {
                         if (data_Fr[2] < 3 || data_Fl[2] < 3)
                         {
@@ -1075,16 +1075,16 @@ namespace ZalviLio
                                 {
                                     ZeroVelNode = "LeftFoot";
                                 }
-                                IsDown = ZeroVelNode;
+                                AirborneFoot = ZeroVelNode;
                             }
                         }
                     }
 
                 }
-                if (IsDown != "")
+                if (AirborneFoot != "")
                 {
                     jump_num = 0;
-                    ZeroVelNode = IsDown;
+                    ZeroVelNode = AirborneFoot;
                 }
             }
             else
@@ -1159,14 +1159,14 @@ namespace ZalviLio
                     }
                     break;
                 case "RightFoot":
-                    if (IsDown == "RightFoot")
+                    if (AirborneFoot == "RightFoot")
                     {
                         double[] data_Fr_ZeroVelocity = new double[] { RawData_Fr[0], RawData_Fr[1], 0.0 };
                         double[] data_Fl_ZeroVelocity = new double[] { RawData_Fl[0], RawData_Fl[1], 0.0 };
                         nodePosition_Tr = ObtainPosition_Fr(data_Fr_ZeroVelocity, data_Fl_ZeroVelocity, nodePosition_Tr);
                     }
                     NodePositionFr2Fl();
-                    if (IsDown == "RightFoot")
+                    if (AirborneFoot == "RightFoot")
                     {
                         double[] posi_Fr_Fl_1 = new double[] { nodePosition_Tr[2], nodePosition_Xr[2], nodePosition_Tl[2], nodePosition_Xl[2] };
                         int Min_Fr_Fl_1 = FindMin(posi_Fr_Fl_1);
@@ -1176,7 +1176,7 @@ namespace ZalviLio
                             NodePositionMoveH(ZH_1);
                             if (_vel_Fr[2] < 0)
                             {
-                                IsDown = "";
+                                AirborneFoot = "";
                                 SetAccVelZero();
                             }
                         }
@@ -1207,14 +1207,14 @@ namespace ZalviLio
                     }
                     break;
                 case "LeftFoot":
-                    if (IsDown == "LeftFoot")
+                    if (AirborneFoot == "LeftFoot")
                     {
                         double[] data_Fr_ZeroVelocity_1 = new double[] { RawData_Fr[0], RawData_Fr[1], 0.0 };
                         double[] data_Fl_ZeroVelocity_1 = new double[] { RawData_Fl[0], RawData_Fl[1], 0.0 };
                         nodePosition_Tl = ObtainPosition_Fl(data_Fr_ZeroVelocity_1, data_Fl_ZeroVelocity_1, nodePosition_Tl);
                     }
                     NodePositionFl2Fr();
-                    if (IsDown == "LeftFoot")
+                    if (AirborneFoot == "LeftFoot")
                     {
                         double[] posi_Fr_Fl_2 = new double[] { nodePosition_Tr[2], nodePosition_Xr[2], nodePosition_Tl[2], nodePosition_Xl[2] };
                         int Min_Fr_Fl_2 = FindMin(posi_Fr_Fl_2);
@@ -1224,7 +1224,7 @@ namespace ZalviLio
                             NodePositionMoveH(ZH_2);
                             if (_vel_Fl[2] < 0)
                             {
-                                IsDown = "";
+                                AirborneFoot = "";
                                 SetAccVelZero();
                             }
                         }
