@@ -547,8 +547,7 @@ namespace ZalviLio
             double b = quat[1];
             double c = quat[2];
             double d = quat[3];
-            double[] A = new double[] { a * a + b * b - c * c - d * d, 2 * (b * c - a * d), 2 * (b * d + a * c), 2 * (b * c + a * d), a * a - b * b + c * c - d * d, 2 * (c * d - a * b), 2 * (b * d - a * c), 2 * (c * d + a * b), a * a - b * b - c * c + d * d };
-            return A;
+            return new double[] { a * a + b * b - c * c - d * d, 2 * (b * c - a * d), 2 * (b * d + a * c), 2 * (b * c + a * d), a * a - b * b + c * c - d * d, 2 * (c * d - a * b), 2 * (b * d - a * c), 2 * (c * d + a * b), a * a - b * b - c * c + d * d };
         }
 
         /// <summary>
@@ -612,8 +611,7 @@ namespace ZalviLio
         /// <returns></returns>
         private double norm(double x, double y, double z)
         {
-            double a = Math.Sqrt(x * x + y * y + z * z);
-            return a;
+            return Math.Sqrt(x * x + y * y + z * z);
         }
 
         /// <summary>
