@@ -287,32 +287,32 @@ namespace ZalviLio
             double[] Cbn_mFl = Cbn(quat_Fl);
 
             //Calculate position of right foot by estimated endpoints.
-            double[] temp_r = MulMatrix(Cbn_mFr, Mul(-1, vector_TrFr));
+            double[] nodePosition_TrFr = MulMatrix(Cbn_mFr, Mul(-1, vector_TrFr));
 
-            double[] temp_Xr = MulMatrix(Cbn_mFr, vector_XrFr);
+            double[] nodePosition_XrFr = MulMatrix(Cbn_mFr, vector_XrFr);
 
-            nodePosition_Fr = Add(nodePosition_Tr, temp_r);
-            nodePosition_Xr = Add(nodePosition_Fr, temp_Xr);
+            nodePosition_Fr = Add(nodePosition_Tr, nodePosition_TrFr);
+            nodePosition_Xr = Add(nodePosition_Fr, nodePosition_XrFr);
 
             //Backward solving.
-            double[] temp_Lr = MulMatrix(Cbn_mLlr, Mul(-1, vector_FrLlr));
-            double[] temp_LLr = MulMatrix(Cbn_mLur, Mul(-1, vector_LlrLur));
-            double[] temp_L = MulMatrix(Cbn_mHi, Mul(-1, vector_LurHi));
-            nodePosition_Llr = Add(nodePosition_Fr, temp_Lr);
-            nodePosition_Lur = Add(nodePosition_Llr, temp_LLr);
-            nodePosition_Hi = Add(nodePosition_Lur, temp_L);
+            double[] nodePosition_LlrFr = MulMatrix(Cbn_mLlr, Mul(-1, vector_FrLlr));
+            double[] nodePosition_LurLlr = MulMatrix(Cbn_mLur, Mul(-1, vector_LlrLur));
+            double[] nodePosition_HiLur = MulMatrix(Cbn_mHi, Mul(-1, vector_LurHi));
+            nodePosition_Llr = Add(nodePosition_Fr, nodePosition_LlrFr);
+            nodePosition_Lur = Add(nodePosition_Llr, nodePosition_LurLlr);
+            nodePosition_Hi = Add(nodePosition_Lur, nodePosition_HiLur);
 
             //Forward solving.
-            double[] temp_Ll = MulMatrix(Cbn_mHi, vector_LulHi);
-            double[] temp_ll = MulMatrix(Cbn_mLul, vector_LllLul);
-            double[] temp_Fl = MulMatrix(Cbn_mLll, vector_FlLll);
-            double[] temp_Tl = MulMatrix(Cbn_mFl, vector_TlFl);
-            double[] temp_Xl = MulMatrix(Cbn_mFl, vector_XlFl);
-            nodePosition_Lul = Add(nodePosition_Hi, temp_Ll);
-            nodePosition_Lll = Add(nodePosition_Lul, temp_ll);
-            nodePosition_Fl = Add(nodePosition_Lll, temp_Fl);
-            nodePosition_Tl = Add(nodePosition_Fl, temp_Tl);
-            nodePosition_Xl = Add(nodePosition_Fl, temp_Xl);
+            double[] nodePosition_LulHi = MulMatrix(Cbn_mHi, vector_LulHi);
+            double[] nodePosition_LllLul = MulMatrix(Cbn_mLul, vector_LllLul);
+            double[] nodePosition_FlLll = MulMatrix(Cbn_mLll, vector_FlLll);
+            double[] nodePosition_TlFl = MulMatrix(Cbn_mFl, vector_TlFl);
+            double[] nodePosition_XlFl = MulMatrix(Cbn_mFl, vector_XlFl);
+            nodePosition_Lul = Add(nodePosition_Hi, nodePosition_LulHi);
+            nodePosition_Lll = Add(nodePosition_Lul, nodePosition_LllLul);
+            nodePosition_Fl = Add(nodePosition_Lll, nodePosition_FlLll);
+            nodePosition_Tl = Add(nodePosition_Fl, nodePosition_TlFl);
+            nodePosition_Xl = Add(nodePosition_Fl, nodePosition_XlFl);
         }
 
 
@@ -331,35 +331,35 @@ namespace ZalviLio
             double[] Cbn_mFl = Cbn(quat_Fl);
 
             //Calculate position of left foot by estimated endpoints.
-            double[] temp_l = MulMatrix(Cbn_mFl, Mul(-1, vector_TlFl));
+            double[] nodePosition_TlFl = MulMatrix(Cbn_mFl, Mul(-1, vector_TlFl));
 
-            double[] temp_Xl = MulMatrix(Cbn_mFl, vector_XlFl);
+            double[] nodePosition_XlFl = MulMatrix(Cbn_mFl, vector_XlFl);
 
-            nodePosition_Fl = Add(nodePosition_Tl, temp_l);
-            nodePosition_Xl = Add(nodePosition_Fl, temp_Xl);
+            nodePosition_Fl = Add(nodePosition_Tl, nodePosition_TlFl);
+            nodePosition_Xl = Add(nodePosition_Fl, nodePosition_XlFl);
 
             //Backward solving.
-            double[] temp_Ll = MulMatrix(Cbn_mLll, Mul(-1, vector_FlLll));
-            double[] temp_lL = MulMatrix(Cbn_mLul, Mul(-1, vector_LllLul));
-            double[] temp_L = MulMatrix(Cbn_mHi, Mul(-1, vector_LulHi));
+            double[] nodePosition_LllFl = MulMatrix(Cbn_mLll, Mul(-1, vector_FlLll));
+            double[] nodePosition_LulLll = MulMatrix(Cbn_mLul, Mul(-1, vector_LllLul));
+            double[] nodePosition_HiLul = MulMatrix(Cbn_mHi, Mul(-1, vector_LulHi));
 
-            nodePosition_Lll = Add(nodePosition_Fl, temp_Ll);
-            nodePosition_Lul = Add(nodePosition_Lll, temp_lL);
-            nodePosition_Hi = Add(nodePosition_Lul, temp_L);
+            nodePosition_Lll = Add(nodePosition_Fl, nodePosition_LllFl);
+            nodePosition_Lul = Add(nodePosition_Lll, nodePosition_LulLll);
+            nodePosition_Hi = Add(nodePosition_Lul, nodePosition_HiLul);
 
 
             //Forward solving.
-            double[] temp_LR = MulMatrix(Cbn_mHi, vector_LurHi);
-            double[] temp_lR = MulMatrix(Cbn_mLur, vector_LlrLur);
-            double[] temp_FR = MulMatrix(Cbn_mLlr, vector_FrLlr);
+            double[] nodePosition_LurHi = MulMatrix(Cbn_mHi, vector_LurHi);
+            double[] nodePosition_LlrLur = MulMatrix(Cbn_mLur, vector_LlrLur);
+            double[] nodePosition_FrLlr = MulMatrix(Cbn_mLlr, vector_FrLlr);
 
-            double[] temp_TR = MulMatrix(Cbn_mFr, vector_TrFr);
-            double[] temp_XR = MulMatrix(Cbn_mFr, vector_XrFr);
-            nodePosition_Lur = Add(nodePosition_Hi, temp_LR);
-            nodePosition_Llr = Add(nodePosition_Lur, temp_lR);
-            nodePosition_Fr = Add(nodePosition_Llr, temp_FR);
-            nodePosition_Tr = Add(nodePosition_Fr, temp_TR);
-            nodePosition_Xr = Add(nodePosition_Fr, temp_XR);
+            double[] nodePosition_TrFr = MulMatrix(Cbn_mFr, vector_TrFr);
+            double[] nodePosition_XrFr = MulMatrix(Cbn_mFr, vector_XrFr);
+            nodePosition_Lur = Add(nodePosition_Hi, nodePosition_LurHi);
+            nodePosition_Llr = Add(nodePosition_Lur, nodePosition_LlrLur);
+            nodePosition_Fr = Add(nodePosition_Llr, nodePosition_FrLlr);
+            nodePosition_Tr = Add(nodePosition_Fr, nodePosition_TrFr);
+            nodePosition_Xr = Add(nodePosition_Fr, nodePosition_XrFr);
         }
 
 
@@ -379,30 +379,30 @@ namespace ZalviLio
 
             //Forward solving.
             //Right foot.
-            double[] temp_LR = MulMatrix(Cbn_mHi, vector_LurHi);
-            double[] temp_lR = MulMatrix(Cbn_mLur, vector_LlrLur);
-            double[] temp_FR = MulMatrix(Cbn_mLlr, vector_FrLlr);
+            double[] nodePosition_LurHi = MulMatrix(Cbn_mHi, vector_LurHi);
+            double[] nodePosition_LlrLur = MulMatrix(Cbn_mLur, vector_LlrLur);
+            double[] nodePosition_FrLlr = MulMatrix(Cbn_mLlr, vector_FrLlr);
 
-            double[] temp_TR = MulMatrix(Cbn_mFr, vector_TrFr);
-            double[] temp_XR = MulMatrix(Cbn_mFr, vector_XrFr);
-            nodePosition_Lur = Add(nodePosition_Hi, temp_LR);
-            nodePosition_Llr = Add(nodePosition_Lur, temp_lR);
-            nodePosition_Fr = Add(nodePosition_Llr, temp_FR);
-            nodePosition_Tr = Add(nodePosition_Fr, temp_TR);
-            nodePosition_Xr = Add(nodePosition_Fr, temp_XR);
+            double[] nodePosition_TrFr = MulMatrix(Cbn_mFr, vector_TrFr);
+            double[] nodePosition_XrFr = MulMatrix(Cbn_mFr, vector_XrFr);
+            nodePosition_Lur = Add(nodePosition_Hi, nodePosition_LurHi);
+            nodePosition_Llr = Add(nodePosition_Lur, nodePosition_LlrLur);
+            nodePosition_Fr = Add(nodePosition_Llr, nodePosition_FrLlr);
+            nodePosition_Tr = Add(nodePosition_Fr, nodePosition_TrFr);
+            nodePosition_Xr = Add(nodePosition_Fr, nodePosition_XrFr);
 
 
             //Left foot.
-            double[] temp_Ll = MulMatrix(Cbn_mHi, vector_LulHi);
-            double[] temp_ll = MulMatrix(Cbn_mLul, vector_LllLul);
-            double[] temp_Fl = MulMatrix(Cbn_mLll, vector_FlLll);
-            double[] temp_Tl = MulMatrix(Cbn_mFl, vector_TlFl);
-            double[] temp_Xl = MulMatrix(Cbn_mFl, vector_XlFl);
-            nodePosition_Lul = Add(nodePosition_Hi, temp_Ll);
-            nodePosition_Lll = Add(nodePosition_Lul, temp_ll);
-            nodePosition_Fl = Add(nodePosition_Lll, temp_Fl);
-            nodePosition_Tl = Add(nodePosition_Fl, temp_Tl);
-            nodePosition_Xl = Add(nodePosition_Fl, temp_Xl);
+            double[] nodePosition_LulHi = MulMatrix(Cbn_mHi, vector_LulHi);
+            double[] nodePosition_LllLul = MulMatrix(Cbn_mLul, vector_LllLul);
+            double[] nodePosition_FlLll = MulMatrix(Cbn_mLll, vector_FlLll);
+            double[] nodePosition_TlFl = MulMatrix(Cbn_mFl, vector_TlFl);
+            double[] nodePosition_XlFl = MulMatrix(Cbn_mFl, vector_XlFl);
+            nodePosition_Lul = Add(nodePosition_Hi, nodePosition_LulHi);
+            nodePosition_Lll = Add(nodePosition_Lul, nodePosition_LllLul);
+            nodePosition_Fl = Add(nodePosition_Lll, nodePosition_FlLll);
+            nodePosition_Tl = Add(nodePosition_Fl, nodePosition_TlFl);
+            nodePosition_Xl = Add(nodePosition_Fl, nodePosition_XlFl);
         }
 
         /// <summary>
