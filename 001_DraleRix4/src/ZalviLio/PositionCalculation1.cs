@@ -102,7 +102,7 @@ namespace ZalviLio
         /// </summary>
         private double[][] _data = new double[10][];
 
-        private string IsDown = "";
+        private string AirborneFoot = "";
 
 
         /// <summary>
@@ -207,8 +207,8 @@ namespace ZalviLio
             double[] pos_Lua = Clone(Initial_NodesPosition[16]);
             double[] pos_Lfa = Clone(Initial_NodesPosition[17]);
             double[] pos_Lh = Clone(Initial_NodesPosition[18]);
-            double[] pos_Pevis = Clone(Initial_NodesPosition[19]);
-            double[] pos_Pevis_Hips = Clone(Initial_NodesPosition[20]);
+            double[] pos_Pelvis = Clone(Initial_NodesPosition[19]);
+            double[] pos_Pelvis_Hips = Clone(Initial_NodesPosition[20]);
 
             // Endpoints 
             double[] pos_Tr = Clone(Initial_NodesPosition_End[0]);
@@ -546,14 +546,14 @@ namespace ZalviLio
         private double[] MulMatrix(double[] Matrix_m_n, double[] data_n_1)
         {
             int n = Matrix_m_n.Length;
-            int x = data_n_1.Length;
-            int i = n / x;
-            double[] temp = new double[i];
-            for (int j = 0; j < i; j++)
+            int n1 = data_n_1.Length;
+            int n2 = n / n1;
+            double[] temp = new double[n2];
+            for (int j = 0; j < n2; j++)
             {
-                for (int k = 0; k < x; k++)
+                for (int k = 0; k < n1; k++)
                 {
-                    temp[j] += Matrix_m_n[k + j * x] * data_n_1[k];
+                    temp[j] += Matrix_m_n[k + j * n1] * data_n_1[k];
                 }
             }
             return temp;
@@ -568,10 +568,10 @@ namespace ZalviLio
         private int FindMin(double[] x)
         {
             int m = 0;
-            int _I = x.Length;
-            double[] minX = new double[_I];
+            int n = x.Length;
+            double[] minX = new double[n];
             minX[0] = x[0];
-            for (int i = 1; i < _I; i++)
+            for (int i = 1; i < n; i++)
             {
                 minX[i] = x[i];
                 if (minX[i - 1] < minX[i])
@@ -579,9 +579,9 @@ namespace ZalviLio
                     minX[i] = minX[i - 1];
                 }
             }
-            for (int j = 0; j < _I; j++)
+            for (int j = 0; j < n; j++)
             {
-                if (minX[_I - 1] == x[j])
+                if (minX[n - 1] == x[j])
                 {
                     m = j;
                     break;
@@ -600,7 +600,7 @@ namespace ZalviLio
         /// <param name="y"></param>
         /// <param name="z"></param>
         /// <returns></returns>
-        private double oneNorm(double x, double y, double z)
+        private double norm(double x, double y, double z)
         {
             return Math.Sqrt(x * x + y * y + z * z);
         }
@@ -710,8 +710,8 @@ namespace ZalviLio
                 {
                     _j = _j + _dataLength;
                 }
-                meanData1 = meanData1 + oneNorm(_data[_j][0], _data[_j][1], _data[_j][2] - 9.8);
-                meanData2 = meanData2 + oneNorm(_data[_j][9], _data[_j][10], _data[_j][11] - 9.8);
+                meanData1 = meanData1 + norm(_data[_j][0], _data[_j][1], _data[_j][2] - 9.8);
+                meanData2 = meanData2 + norm(_data[_j][9], _data[_j][10], _data[_j][11] - 9.8);
             }
 
             meanData1 = meanData1 / meanLength;
@@ -735,8 +735,8 @@ namespace ZalviLio
             BufferDataUpdate(dataNumber, data_Fr, data_Fl);
 
             //Statistical value
-            double x = 0;
-            double y = 0;
+            double result_Fr = 0;
+            double result_Fl = 0;
             int SampleLength = 3; //The length for mean-filter
 
             for (int i = 0; i < SampleLength; i++)
@@ -746,26 +746,26 @@ namespace ZalviLio
                 {
                     _j = _j + _dataLength;
                 }
-                x = x + Math.Pow((_data[_j][0] - meanFilter(0, SampleLength)), 2) + Math.Pow((_data[_j][1] - meanFilter(1, SampleLength)), 2) + Math.Pow((_data[_j][2] - meanFilter(2, SampleLength)), 2) + _data[_j][3] * _data[_j][3] + _data[_j][4] * _data[_j][4] + _data[_j][5] * _data[_j][5];
-                y = y + Math.Pow((_data[_j][9] - meanFilter(9, SampleLength)), 2) + Math.Pow((_data[_j][10] - meanFilter(10, SampleLength)), 2) + Math.Pow((_data[_j][11] - meanFilter(11, SampleLength)), 2) + _data[_j][12] * _data[_j][12] + _data[_j][13] * _data[_j][13] + _data[_j][14] * _data[_j][14];
+                result_Fr = result_Fr + Math.Pow((_data[_j][0] - meanFilter(0, SampleLength)), 2) + Math.Pow((_data[_j][1] - meanFilter(1, SampleLength)), 2) + Math.Pow((_data[_j][2] - meanFilter(2, SampleLength)), 2) + _data[_j][3] * _data[_j][3] + _data[_j][4] * _data[_j][4] + _data[_j][5] * _data[_j][5];
+                result_Fl = result_Fl + Math.Pow((_data[_j][9] - meanFilter(9, SampleLength)), 2) + Math.Pow((_data[_j][10] - meanFilter(10, SampleLength)), 2) + Math.Pow((_data[_j][11] - meanFilter(11, SampleLength)), 2) + _data[_j][12] * _data[_j][12] + _data[_j][13] * _data[_j][13] + _data[_j][14] * _data[_j][14];
 
             }
-            x = x / SampleLength;
-            y = y / SampleLength;
+            result_Fr = result_Fr / SampleLength;
+            result_Fl = result_Fl / SampleLength;
  
             byte[] temp = new byte[2];
-            if (x < T_zeroMax)
+            if (result_Fr < T_zeroMax)
             {
                 temp[0] = 1;
                 temp[1] = 0;
 
-                if (IsDown == "")
+                if (AirborneFoot == "")
                 {
                     SetAccVelZero();
                 }
 
             }
-            else if (x < y)
+            else if (result_Fr < result_Fl)
             {
                 temp[0] = 1;
                 temp[1] = 0;
@@ -776,11 +776,11 @@ namespace ZalviLio
                 temp[1] = 1;
             }
 
-            if (y < T_zeroMax)
+            if (result_Fl < T_zeroMax)
                 {
                 temp[1] = 1;
 
-                if (IsDown == "")
+                if (AirborneFoot == "")
                 {
                     SetAccVelZero();
                 }
@@ -799,32 +799,32 @@ namespace ZalviLio
         /// <param name="acc_Fl"></param>
         private void UpdateFootVelocity(double[] acc_Fr, double[] acc_Fl)
         {
-            if (IsDown == "")
+            if (AirborneFoot == "")
             {
                 acc_Fr[2] = acc_Fr[2] - 9.8;
                 acc_Fl[2] = acc_Fl[2] - 9.8;
 
-                double[] _vel_Frr_m = new double[3];
-                double[] _vel_Fll_m = new double[3];
+                double[] vel_Fr = new double[3];
+                double[] vel_Fl = new double[3];
                 for (int i = 0; i < 3; i++)
                 {
                     if(i==2)
                     {
-                        _vel_Frr_m[i] = _vel_Fr[i] + 1*(acc_Fr[i] + _acc_Fr[i]) / fs;
-                        _vel_Fr[i] = _vel_Frr_m[i];
+                        vel_Fr[i] = _vel_Fr[i] + 1*(acc_Fr[i] + _acc_Fr[i]) / fs;
+                        _vel_Fr[i] = vel_Fr[i];
                         _acc_Fr[i] = acc_Fr[i];
 
-                        _vel_Fll_m[i] = _vel_Fl[i] + 1 * (acc_Fl[i] + _acc_Fl[i]) / fs;
-                        _vel_Fl[i] = _vel_Fll_m[i];
+                        vel_Fl[i] = _vel_Fl[i] + 1 * (acc_Fl[i] + _acc_Fl[i]) / fs;
+                        _vel_Fl[i] = vel_Fl[i];
                         _acc_Fl[i] = acc_Fl[i];
                     }
                     else{
-                        _vel_Frr_m[i] = _vel_Fr[i] + 0.5*(acc_Fr[i] + _acc_Fr[i]) / fs;
-                        _vel_Fr[i] = _vel_Frr_m[i];
+                        vel_Fr[i] = _vel_Fr[i] + 0.5*(acc_Fr[i] + _acc_Fr[i]) / fs;
+                        _vel_Fr[i] = vel_Fr[i];
                         _acc_Fr[i] = acc_Fr[i];
 
-                        _vel_Fll_m[i] = _vel_Fl[i] + 0.5 * (acc_Fl[i] + _acc_Fl[i]) / fs;
-                        _vel_Fl[i] = _vel_Fll_m[i];
+                        vel_Fl[i] = _vel_Fl[i] + 0.5 * (acc_Fl[i] + _acc_Fl[i]) / fs;
+                        _vel_Fl[i] = vel_Fl[i];
                         _acc_Fl[i] = acc_Fl[i];
                     }
                 }
@@ -845,30 +845,30 @@ namespace ZalviLio
             acc_Fl[2] = acc_Fl[2] - 9.8;
 
 
-            double[] _vel_Frr_m = new double[3];
-            double[] _vel_Fll_m = new double[3];
+            double[] vel_Fr = new double[3];
+            double[] vel_Fl = new double[3];
             double[] _position = new double[3];
             for (int i = 0; i < 3; i++)
             {
                 if(i==2)
                 {
-                    _vel_Frr_m[i] = _vel_Fr[i] + 1*(acc_Fr[i] + _acc_Fr[i]) / fs;
-                    _position[i] = 1*((_vel_Frr_m[i] + _vel_Fr[i]) / fs) / 2 + _position_Fr[i];
-                    _vel_Fr[i] = _vel_Frr_m[i];
+                    vel_Fr[i] = _vel_Fr[i] + 1*(acc_Fr[i] + _acc_Fr[i]) / fs;
+                    _position[i] = 1*((vel_Fr[i] + _vel_Fr[i]) / fs) / 2 + _position_Fr[i];
+                    _vel_Fr[i] = vel_Fr[i];
                     _acc_Fr[i] = acc_Fr[i];
 
-                    _vel_Fll_m[i] = _vel_Fl[i] + 1 * (acc_Fl[i] + _acc_Fl[i]) / fs;
-                    _vel_Fl[i] = _vel_Fll_m[i];
+                    vel_Fl[i] = _vel_Fl[i] + 1 * (acc_Fl[i] + _acc_Fl[i]) / fs;
+                    _vel_Fl[i] = vel_Fl[i];
                     _acc_Fl[i] = acc_Fl[i];
                 }
                 else{
-                    _vel_Frr_m[i] = _vel_Fr[i] + 0.5*(acc_Fr[i] + _acc_Fr[i]) / fs;
-                    _position[i] = 1*((_vel_Frr_m[i] + _vel_Fr[i]) / fs) / 2 + _position_Fr[i];
-                    _vel_Fr[i] = _vel_Frr_m[i];
+                    vel_Fr[i] = _vel_Fr[i] + 0.5*(acc_Fr[i] + _acc_Fr[i]) / fs;
+                    _position[i] = 1*((vel_Fr[i] + _vel_Fr[i]) / fs) / 2 + _position_Fr[i];
+                    _vel_Fr[i] = vel_Fr[i];
                     _acc_Fr[i] = acc_Fr[i];
 
-                    _vel_Fll_m[i] = _vel_Fl[i] + 0.5 * (acc_Fl[i] + _acc_Fl[i]) / fs;
-                    _vel_Fl[i] = _vel_Fll_m[i];
+                    vel_Fl[i] = _vel_Fl[i] + 0.5 * (acc_Fl[i] + _acc_Fl[i]) / fs;
+                    _vel_Fl[i] = vel_Fl[i];
                     _acc_Fl[i] = acc_Fl[i];
                 }
             }
@@ -894,30 +894,30 @@ namespace ZalviLio
             acc_Fr[2] = acc_Fr[2] - 9.8;
             acc_Fl[2] = acc_Fl[2] - 9.8;
 
-            double[] _vel_Frr_m = new double[3];
-            double[] _vel_Fll_m = new double[3];
+            double[] vel_Fr = new double[3];
+            double[] vel_Fl = new double[3];
             double[] _position = new double[3];
             for (int i = 0; i < 3; i++)
             {
                 if(i==2)
                 {
-                    _vel_Fll_m[i] = _vel_Fl[i] + 1*(acc_Fl[i] + _acc_Fl[i]) / fs;
-                    _position[i] = 1*((_vel_Fll_m[i] + _vel_Fl[i]) / fs) / 2 + _position_Fl[i];
-                    _vel_Fl[i] = _vel_Fll_m[i];
+                    vel_Fl[i] = _vel_Fl[i] + 1*(acc_Fl[i] + _acc_Fl[i]) / fs;
+                    _position[i] = 1*((vel_Fl[i] + _vel_Fl[i]) / fs) / 2 + _position_Fl[i];
+                    _vel_Fl[i] = vel_Fl[i];
                     _acc_Fl[i] = acc_Fl[i];
 
-                    _vel_Frr_m[i] = _vel_Fr[i] + 1*(acc_Fr[i] + _acc_Fr[i]) / fs;
-                    _vel_Fr[i] = _vel_Frr_m[i];
+                    vel_Fr[i] = _vel_Fr[i] + 1*(acc_Fr[i] + _acc_Fr[i]) / fs;
+                    _vel_Fr[i] = vel_Fr[i];
                     _acc_Fr[i] = acc_Fr[i];
                 }
                 else{
-                    _vel_Fll_m[i] = _vel_Fl[i] + 0.5*(acc_Fl[i] + _acc_Fl[i]) / fs;
-                    _position[i] = 1*((_vel_Fll_m[i] + _vel_Fl[i]) / fs) / 2 + _position_Fl[i];
-                    _vel_Fl[i] = _vel_Fll_m[i];
+                    vel_Fl[i] = _vel_Fl[i] + 0.5*(acc_Fl[i] + _acc_Fl[i]) / fs;
+                    _position[i] = 1*((vel_Fl[i] + _vel_Fl[i]) / fs) / 2 + _position_Fl[i];
+                    _vel_Fl[i] = vel_Fl[i];
                     _acc_Fl[i] = acc_Fl[i];
 
-                    _vel_Frr_m[i] = _vel_Fr[i] + 0.5*(acc_Fr[i] + _acc_Fr[i]) / fs;
-                    _vel_Fr[i] = _vel_Frr_m[i];
+                    vel_Fr[i] = _vel_Fr[i] + 0.5*(acc_Fr[i] + _acc_Fr[i]) / fs;
+                    _vel_Fr[i] = vel_Fr[i];
                     _acc_Fr[i] = acc_Fr[i];
                 }
             }
@@ -955,13 +955,13 @@ namespace ZalviLio
         /// <returns></returns>
         private string ZeroVelocityChoose(int dataNumber, double[] data_Hi, double[] data_Fr, double[] data_Fl)
         {
-            double _accSumHip = oneNorm(data_Hi[0], data_Hi[1], data_Hi[2] - 9.8);
-            double _accSumFr = oneNorm(data_Fr[0], data_Fr[1], data_Fr[2] - 9.8);
-            double _accSumFl = oneNorm(data_Fl[0], data_Fl[1], data_Fl[2] - 9.8);
+            double _accSumHip = norm(data_Hi[0], data_Hi[1], data_Hi[2] - 9.8);
+            double _accSumFr = norm(data_Fr[0], data_Fr[1], data_Fr[2] - 9.8);
+            double _accSumFl = norm(data_Fl[0], data_Fl[1], data_Fl[2] - 9.8);
 
-            double _angleSumHip = oneNorm(data_Hi[3], data_Hi[4], data_Hi[5]);
-            double _angleSumFr = oneNorm(data_Fr[3], data_Fr[4], data_Fr[5]);
-            double _angleSumFl = oneNorm(data_Fl[3], data_Fl[4], data_Fl[5]);
+            double _angleSumHip = norm(data_Hi[3], data_Hi[4], data_Hi[5]);
+            double _angleSumFr = norm(data_Fr[3], data_Fr[4], data_Fr[5]);
+            double _angleSumFl = norm(data_Fl[3], data_Fl[4], data_Fl[5]);
 
             IsY = false;
 
@@ -1006,7 +1006,7 @@ namespace ZalviLio
                 }
 
 
-                if (ZeroVelNode != "Hips" && IsDown == "" && data_Hi[2] < 5 && (data_Fr[2] < 5 || data_Fl[2] < 5)) //The node association is abnormal.
+                if (ZeroVelNode != "Hips" && AirborneFoot == "" && data_Hi[2] < 5 && (data_Fr[2] < 5 || data_Fl[2] < 5)) //The node association is abnormal.
                 {
                     if (nodePosition_Lur[2] < nodePosition_Lul[2])
                     {
@@ -1016,11 +1016,11 @@ namespace ZalviLio
                     {
                         ZeroVelNode = "LeftFoot";
                     }
-                    IsDown = ZeroVelNode;
+                    AirborneFoot = ZeroVelNode;
                 }
-                else if (IsDown != "")
+                else if (AirborneFoot != "")
                 {
-                    ZeroVelNode = IsDown;
+                    ZeroVelNode = AirborneFoot;
                 }
             }
             else if (_accSumFl != 9.8)
@@ -1093,7 +1093,7 @@ namespace ZalviLio
             }
             else if (support_Node == "RightFoot") //Fix support point, move other unsupport points.
             {
-                if (IsDown == "RightFoot")
+                if (AirborneFoot == "RightFoot")
                 {
                     double[] _temp_Fr = new double[3] { data_Fr[0], data_Fr[1], 0 };
                     double[] _temp_Fl = new double[3] { data_Fl[0], data_Fl[1], 0 };
@@ -1102,7 +1102,7 @@ namespace ZalviLio
 
                 NodePositionFr2Fl();
 
-                if (IsDown == "RightFoot")
+                if (AirborneFoot == "RightFoot")
                 {
                     double[] temp = new double[] { nodePosition_Tr[2], nodePosition_Xr[2], nodePosition_Tl[2], nodePosition_Xl[2] };
                     int index_min = FindMin(temp);
@@ -1112,7 +1112,7 @@ namespace ZalviLio
                         NodePositionMoveH(dterm);
                         if (_vel_Fr[2] < 0)
                         {
-                            IsDown ="";
+                            AirborneFoot ="";
                             SetAccVelZero();
                         }
                     }
@@ -1146,7 +1146,7 @@ namespace ZalviLio
             }
             else if (support_Node == "LeftFoot") //Fix support point, move other unsupport points.
             {
-                if (IsDown == "LeftFoot")
+                if (AirborneFoot == "LeftFoot")
                 {
                     double[] _temp_Fr = new double[3] { data_Fr[0], data_Fr[1], 0 };
                     double[] _temp_Fl = new double[3] { data_Fl[0], data_Fl[1], 0 };
@@ -1154,7 +1154,7 @@ namespace ZalviLio
                 }
                 NodePositionFl2Fr();
 
-                if (IsDown == "LeftFoot")
+                if (AirborneFoot == "LeftFoot")
                 {
                     double[] temp = new double[] { nodePosition_Tr[2], nodePosition_Xr[2], nodePosition_Tl[2], nodePosition_Xl[2] };
                     int index_min = FindMin(temp);
@@ -1164,7 +1164,7 @@ namespace ZalviLio
                         NodePositionMoveH(dterm);
                         if (_vel_Fl[2] < 0)
                         {
-                            IsDown = "";
+                            AirborneFoot = "";
                             SetAccVelZero();
                         }
                     }
