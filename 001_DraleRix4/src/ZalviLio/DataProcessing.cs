@@ -158,12 +158,12 @@ namespace ZalviLio
             ref double[][] quaternion_sensor, ref byte[] magic_quaternion_sensor, ref double[][] RawData_HiFHa,
             ref double BatteryPower, ref byte[] AbnormalState)
         {
-            double[][] raw_accel = new double[18][];
-            byte[] magic_accel = new byte[18];
+            double[][] raw_data = new double[18][];
+            byte[] magic_raw = new byte[18];
             double vol = 0;
             //将蓝牙中提取的传感器姿态数据bit字节流转换为实数及标志位
             if(!bas.ByteToDecQuaternion(RecvByteData, ref quaternion_sensor, ref magic_quaternion_sensor,
-                ref raw_accel, ref magic_accel,ref vol, ref AbnormalState))
+                ref raw_data, ref magic_raw,ref vol, ref AbnormalState))
             {
                 return false;
             }
@@ -333,8 +333,8 @@ namespace ZalviLio
             magic_quaternion_sensor[7] = 1;
 
 
-            RawData_HiFHa = new double[5][]{ raw_accel[0] , raw_accel[3] ,raw_accel[6],
-                raw_accel[13],raw_accel[17] };
+            RawData_HiFHa = new double[5][]{ raw_data[0] , raw_data[3] ,raw_data[6],
+                raw_data[13],raw_data[17] };
 
             //#注意刻画更新出来的四元数应该是在骨骼角度上定义的四元数
             //四维向量乘以3*3矩阵为四维向量
