@@ -502,7 +502,7 @@ namespace GarreVik {
 		/// <param name="y"></param>
 		/// <param name="z"></param>
 		/// <returns></returns>
-		private double oneNorm(double x, double y, double z) {
+		private double norm(double x, double y, double z) {
 			return System.Math.Sqrt(x * x + y * y + z * z);
 		}
 
