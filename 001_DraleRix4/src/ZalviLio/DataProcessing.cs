@@ -57,14 +57,14 @@ namespace ZalviLio
 
             fs = Frequency;
 
-            _quaternion_b0b1 = new double[18][];//parent-child relationship represented in quaternion
-            for (byte i = 0; i < 18; i++)
+            _quaternion_b0b1 = new double[par.nodes_sensor][];//parent-child relationship represented in quaternion
+            for (byte i = 0; i < par.nodes_sensor; i++)
             {
                 _quaternion_b0b1[i] = new double[4] { 1, 0, 0, 0 };
             }
 
-            quaternion_sensor = new double[18][];
-            magic_sensor_quat = new byte[18];
+            quaternion_sensor = new double[par.nodes_sensor][];
+            magic_sensor_quat = new byte[par.nodes_sensor];
             qa = new QuaternionAlgorithm();
             bas = new BytesAnalysis();
 
@@ -72,8 +72,8 @@ namespace ZalviLio
                 Frequency, Initial_NodesPosition, Initial_NodesPosition_End);
 
 
-            calMean_Quat1 = new double[18][];
-            calMean_Quat2 = new double[18][];
+            calMean_Quat1 = new double[par.nodes_sensor][];
+            calMean_Quat2 = new double[par.nodes_sensor][];
 
             qca1 = new QuatCalibrationAlgorithm1();
             qca2 = new QuatCalibrationAlgorithm2();
@@ -113,7 +113,7 @@ namespace ZalviLio
 
 
                 //将估计出的四元数存储以供刻画使用
-                quaternion = new double[21][] {
+                quaternion = new double[par.nodes_model][] {
                         quaternion_sensor[0],
                         quaternion_sensor[1],
                         quaternion_sensor[2],
@@ -158,8 +158,8 @@ namespace ZalviLio
             ref double[][] quaternion_sensor, ref byte[] magic_quaternion_sensor, ref double[][] RawData_HiFHa,
             ref double BatteryPower, ref byte[] AbnormalState)
         {
-            double[][] raw_data = new double[18][];
-            byte[] magic_raw = new byte[18];
+            double[][] raw_data = new double[par.nodes_sensor][];
+            byte[] magic_raw = new byte[par.nodes_sensor];
             double vol = 0;
             //将蓝牙中提取的传感器姿态数据bit字节流转换为实数及标志位
             if(!bas.ByteToDecQuaternion(RecvByteData, ref quaternion_sensor, ref magic_quaternion_sensor,
@@ -167,7 +167,7 @@ namespace ZalviLio
             {
                 return false;
             }
-            for (int i = 0; i < 18; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 quaternion_sensor[i] = qa.Normalization(quaternion_sensor[i]);
             }
@@ -181,7 +181,7 @@ namespace ZalviLio
             
             
             //从传感器四元数和方位到骨骼四元数和方位
-            for (byte i = 0; i < 18; i++)
+            for (byte i = 0; i < par.nodes_sensor; i++)
             {
                 if (magic_quaternion_sensor[i] == 1)
                 {
@@ -372,13 +372,13 @@ namespace ZalviLio
         * */
         void InitializeCM()
         {
-            quaternion_SensorToBone = new double[18][];
+            quaternion_SensorToBone = new double[par.nodes_sensor][];
 
             if (File.Exists(XmlCQ.XmlFilePath(fileName_CQ)))
             {
                 for (int i = 0; i < 3; i++)
                 {
-                    if (XmlCQ.ReadXmlCQ(18, fileName_CQ, ref quaternion_SensorToBone))
+                    if (XmlCQ.ReadXmlCQ(par.nodes_sensor, fileName_CQ, ref quaternion_SensorToBone))
                     {
                         return;
                     }
@@ -386,7 +386,7 @@ namespace ZalviLio
             }
 
 
-            for (byte i = 0; i < 18; i++)
+            for (byte i = 0; i < par.nodes_sensor; i++)
             {
                 switch (i)
                 {
@@ -611,7 +611,7 @@ namespace ZalviLio
                 return false;
             }
 
-            if (magic_quat.Length != 18)
+            if (magic_quat.Length != par.nodes_sensor)
             {
                 isCalibrationStart = false;
                 _calibrationState = 255;
@@ -679,7 +679,7 @@ namespace ZalviLio
                     if (calCount >= 60)
                     {
                         double sum_qw = 0;
-                        for (int i = 0; i < 18; i++)
+                        for (int i = 0; i < par.nodes_sensor; i++)
                         {
                             sum_qw += quat_g2s[i][0];
                         }
@@ -777,7 +777,7 @@ namespace ZalviLio
                     if (calCount >= 60)
                     {
                         double sum_qw = 0;
-                        for (int i = 0; i < 18; i++)
+                        for (int i = 0; i < par.nodes_sensor; i++)
                         {
                             sum_qw += quat_g2s[i][0];
                         }
@@ -819,7 +819,7 @@ namespace ZalviLio
                     if (calCount >= 30)
                     {
                         double sum_qw = 0;
-                        for (int i = 0; i < 18; i++)
+                        for (int i = 0; i < par.nodes_sensor; i++)
                         {
                             sum_qw += quat_g2s[i][0];
                         }
@@ -927,7 +927,7 @@ namespace ZalviLio
             magCorrectMode = null;
             corrRawData_mag.Clear();
             corrRawData_mag_all.Clear();
-            magic_magCorrect = new byte[18];
+            magic_magCorrect = new byte[par.nodes_sensor];
             isHaveMagCorrectData = false;
             isMagCorrectStart = true;
         }
@@ -939,15 +939,15 @@ namespace ZalviLio
             }
             if (correctMode == MagCorrectMode.ALL)
             {
-                double[][] RawData = new double[18][];
+                double[][] RawData = new double[par.nodes_sensor][];
                 bool magic_arrive = bas.ByteToDecRaw(RecvByteData, ref RawData, ref magic_magCorrect);
                 if (!magic_arrive)
                 {
                     return;
                 }
-                double[][] raw = new double[18][];
+                double[][] raw = new double[par.nodes_sensor][];
                 byte zeroCount = 0;
-                for (int i = 0; i < 18; i++)
+                for (int i = 0; i < par.nodes_sensor; i++)
                 {
                     raw[i] = new double[3];
                     raw[i][0] = RawData[i][6];
@@ -958,7 +958,7 @@ namespace ZalviLio
                         zeroCount++;
                     }
                 }
-                if (zeroCount == 18)
+                if (zeroCount == par.nodes_sensor)
                 {
                     magic_arrive = false;
                 }
@@ -979,7 +979,7 @@ namespace ZalviLio
 
             if (correctMode == MagCorrectMode.RIGHTHAND)
             {
-                double[][] RawData = new double[18][];
+                double[][] RawData = new double[par.nodes_sensor][];
                 if (!bas.ByteToDecRaw(RecvByteData, ref RawData, ref magic_magCorrect))
                 {
                     return;
@@ -1010,7 +1010,7 @@ namespace ZalviLio
 
         public bool MagCorrectEnd(ref double[][] CorrectParameters, ref byte[] magic_mCorrect_BackOrder, ref byte MagCorrectNode_BackOrder)//磁场校准结束
         {
-            CorrectParameters = new double[18][];
+            CorrectParameters = new double[par.nodes_sensor][];
             MagCorrectNode_BackOrder = 255;
 
             magic_mCorrect_BackOrder = bas.ReOrderBack(magic_magCorrect);
@@ -1025,7 +1025,7 @@ namespace ZalviLio
                 double[] CorrectParam = new double[6];
                 success = CorrectAlgorithm.MagCorrect_1Node(corrRawData_mag, ref CorrectParam);
                 MagCorrectNode_BackOrder = bas.ReOrderBack(correctNode);
-                for (byte i = 0; i < 18; i++)
+                for (byte i = 0; i < par.nodes_sensor; i++)
                 {
                     if (i == MagCorrectNode_BackOrder)
                     {
