@@ -1108,8 +1108,8 @@ namespace ZalviLio
         public bool ObtainNodesPosition(double[][] quaternion, double[][] RawData_HiFHa, int frameNumber, ref double[][] nodesPosition)
         {
             #region 解算节点的三维坐标
-            nodesPosition = new double[21][];
-            if (quaternion.Length < 21)
+            nodesPosition = new double[par.nodes_model][];
+            if (quaternion.Length < par.nodes_model)
             {
                 return false;
             }
