@@ -67,8 +67,8 @@ namespace ZalviLio
             qa.EulerToQuaternion(new double[] { 0, 90, 0 }, ref rightArm, "ZYX");
             qa.EulerToQuaternion(new double[] { 0, -90, 0 }, ref leftArm, "ZYX");
 
-            double[][] s2b = new double[18][];
-            for (int i = 0; i < 18; i++)
+            double[][] s2b = new double[par.nodes_sensor][];
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 double[] bone = heading;
                 if (i >= 11 && i <= 13)
