@@ -100,7 +100,7 @@ namespace ZalviLio
         /// 12-14: angular velocity of left foot
         /// 15-17: global acceleration of left toe  
         /// </summary>
-        private double[][] _data = new double[10][];
+        private double[][] _data = new double[_dataLength][];
 
         private string AirborneFoot = "";
 
