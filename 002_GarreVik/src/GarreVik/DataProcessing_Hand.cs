@@ -58,7 +58,7 @@ namespace   GarreVik
         private int[] w_corr_n;
         private int[] w_n_no;
         private List<double[][]> corrRawData_mag = new List<double[][]>(); 
-        private byte[] magic_raw_magCorrect = new byte[6];
+        private byte[] magic_raw_magCorrect = new byte[par.nodes_sensor];
         bool isHaveMagCorrectData = false;
         bool isGyrCorrectStart = false;
         bool isMagCorrectStart = false;
@@ -122,18 +122,18 @@ namespace   GarreVik
                 cyMode = "body";
             }
 
-            _quaternion_b0b1 = new double[6][];
-            for (byte i = 0; i < 6; i++)
+            _quaternion_b0b1 = new double[par.nodes_sensor][];
+            for (byte i = 0; i < par.nodes_sensor; i++)
             {
                 _quaternion_b0b1[i] = new double[] { 1, 0, 0, 0 };
             }
-            quaternion_sensor = new double[6][];
+            quaternion_sensor = new double[par.nodes_sensor][];
 
             qa = new QuaternionAlgorithm();
             bas = new BytesAnalysis_Hand();
             pc = new PositionCalculation_Hand(fs, Initial_NodesPosition, pro_fi2fi1);
 
-            calMean_Quat1 = new double[6][];
+            calMean_Quat1 = new double[par.nodes_sensor][];
 
             qca_h = new QuatCalibrationAlgorithm_Hand();
             InitializeCM();
@@ -171,7 +171,7 @@ namespace   GarreVik
                 #region     hand orientation
                 if (initialModel == 0)  //0:model_A 1:model_B
                 {
-                    for (byte i = 0; i < 16; i++)
+                    for (byte i = 0; i < par.nodes_model; i++)
                     {
 
                         if (HarOrHal == 0)  //right
@@ -204,8 +204,8 @@ namespace   GarreVik
         private bool ObtainQuaternion(int frameNumber, byte[] RecvByteData, ref double[][] quaternion_sensor,
             ref byte[] magic_quaternion_sensor, ref double[] RawData_Ha, ref double BatteryPower, ref byte[] AbnormalState)
         {
-            double[][] RawData = new double[6][];
-            byte[] magic_raw = new byte[6];
+            double[][] RawData = new double[par.nodes_sensor][];
+            byte[] magic_raw = new byte[par.nodes_sensor];
 
             double voltage = 0;
             bool isByte2Dec = bas.ByteToDecQuaternion(RecvByteData, ref quaternion_sensor, ref magic_quaternion_sensor,                        //out
@@ -216,7 +216,7 @@ namespace   GarreVik
             }
 
             //normalization
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 quaternion_sensor[i] = qa.Normalization(quaternion_sensor[i]);
             }
@@ -237,7 +237,7 @@ namespace   GarreVik
 
 
             // sensor_{i} to bone_{i}
-            for (byte i = 0; i < 6; i++)
+            for (byte i = 0; i < par.nodes_sensor; i++)
             {
                 if (magic_quaternion_sensor[i] == 1)
                 {
@@ -302,14 +302,14 @@ namespace   GarreVik
 
         private void InitializeCM()
         {
-            quaternion_SensorToBone = new double[6][];
+            quaternion_SensorToBone = new double[par.nodes_sensor][];
             quat_b0n = new double[1][];
             quat_b0n[0] = new double[] { 1, 0, 0, 0 };
 
             bool readXml = false;
             if (System.IO.File.Exists(XmlCQ.XmlFilePath(fileName_CQ)))
             {
-                double[][] cq = new double[6 + 1][];
+                double[][] cq = new double[par.nodes_sensor + 1][];
                 for (byte j = 0; j != 3; j++)
                 {
                     readXml = XmlCQ.ReadXmlCQ(7, fileName_CQ, ref cq);
@@ -318,8 +318,8 @@ namespace   GarreVik
 
                 if (readXml)
                 {
-                    quaternion_SensorToBone = new double[6][];
-                    for (byte i = 0; i != 6; i++)
+                    quaternion_SensorToBone = new double[par.nodes_sensor][];
+                    for (byte i = 0; i != par.nodes_sensor; i++)
                     {
                         quaternion_SensorToBone[i] = cq[i];
                     }
@@ -328,7 +328,7 @@ namespace   GarreVik
             }
             if (!readXml)
             {
-                for (byte i = 0; i < 6; i++)
+                for (byte i = 0; i < par.nodes_sensor; i++)
                 {
                     switch (i)
                     {
@@ -352,7 +352,7 @@ namespace   GarreVik
         #region calculate node position and quaternion
         private void GetModelNodesQuaternion(byte[] magic_sensor_quaternion, ref double[][] quaternion_nodesModel)
         {
-            quaternion_nodesModel = new double[16][];
+            quaternion_nodesModel = new double[par.nodes_model][];
             if (HarOrHal == 0)  //0,1,2,..16, Right Hand
             {
                 quaternion_nodesModel = QuatInterp_RightHand(quaternion_sensor);
@@ -365,7 +365,7 @@ namespace   GarreVik
         private void GetModelNodesPosition(byte[] magic_sensor_quaternion, double[][] quaternion_nodesModel,
             ref double[][] position_nodesModel, ref double[][] position_nodesModel_end)
         {
-            position_nodesModel = new double[16][];
+            position_nodesModel = new double[par.nodes_model][];
             position_nodesModel_end = new double[5][];
 
             bool isObtainPosition = pc.ObtainNodesPosition(quaternion_nodesModel, RawData_Ha, ref position_nodesModel, ref position_nodesModel_end);  //out
@@ -377,7 +377,7 @@ namespace   GarreVik
 
         private double[][] QuatInterp_RightHand(double[][] quat_sensor_RightHand)
         {
-            double[][] q1 = new double[16][];
+            double[][] q1 = new double[par.nodes_model][];
             q1[0] = new double[] { quat_sensor_RightHand[0][0], quat_sensor_RightHand[0][1], quat_sensor_RightHand[0][2], quat_sensor_RightHand[0][3] };
 
 
@@ -391,7 +391,7 @@ namespace   GarreVik
 
             #region q1
 
-            for (byte i = 6, j = 0; j < i - 1; j++)
+            for (byte i = par.nodes_sensor, j = 0; j < i - 1; j++)
             {
                 double[] quat_1to2 = qa.QuaternionMultiply(qa.QuaternionInverse(quat_sensor_RightHand[0]), quat_sensor_RightHand[j + 1]);  // quaternion of adjacent 2 segments
                 if (j == 0)
@@ -530,7 +530,7 @@ namespace   GarreVik
         }
         private double[][] QuatInterp_LeftHand(double[][] quat_sensor_LeftHand)
         {
-            double[][] q1 = new double[16][];
+            double[][] q1 = new double[par.nodes_model][];
             q1[0] = new double[] { quat_sensor_LeftHand[0][0], quat_sensor_LeftHand[0][1], quat_sensor_LeftHand[0][2], quat_sensor_LeftHand[0][3] };
 
 
@@ -544,7 +544,7 @@ namespace   GarreVik
 
             #region q1
 
-            for (byte i = 6, j = 0; j < i - 1; j++)
+            for (byte i = par.nodes_sensor, j = 0; j < i - 1; j++)
             {
                 double[] quat_1to2 = qa.QuaternionMultiply(qa.QuaternionInverse(quat_sensor_LeftHand[0]), quat_sensor_LeftHand[j + 1]);  // quaternion of adjacent 2 segments
                 if (j == 0)
@@ -719,9 +719,9 @@ namespace   GarreVik
                 return 0;      //Recv Raw Data Length <108
             }
 
-            double[][] rawData_cal = new double[6][];
-            byte[] magic_cal = new byte[6];
-            double[] bp_cal = new double[6];
+            double[][] rawData_cal = new double[par.nodes_sensor][];
+            byte[] magic_cal = new byte[par.nodes_sensor];
+            double[] bp_cal = new double[par.nodes_sensor];
 
             //raw analysis
             bool isTrue = bas.ByteToDecRaw(recvBytes_raw, ref rawData_cal, ref magic_cal, ref bp_cal);
@@ -743,7 +743,7 @@ namespace   GarreVik
                 else
                 {
                     isTrue = true;
-                    for (int i = 0; i < 6; i++)
+                    for (int i = 0; i < par.nodes_sensor; i++)
                     {
                         for (int j = 0; j < 3; j++)
                         {
@@ -850,17 +850,17 @@ namespace   GarreVik
         private bool Apose(double[][] quat_g2s, byte[] Hand)   //把Cam和Cnb合成Apose
         {
             double[] cnb_ = Cnb(quat_g2s[Hand[0]]);
-            double[] cam_ = Cam(cnb_, 0, 0, 9.8);
+            double[] cam_ = Cam(cnb_, 0, 0, par.G);
             cnb_ = Cnb(quat_g2s[Hand[1]]);
-            double[] cam_1 = Cam(cnb_, 0, 0, 9.8);
+            double[] cam_1 = Cam(cnb_, 0, 0, par.G);
             cnb_ = Cnb(quat_g2s[Hand[2]]);
-            double[] cam_2 = Cam(cnb_, 0, 0, 9.8);
+            double[] cam_2 = Cam(cnb_, 0, 0, par.G);
             cnb_ = Cnb(quat_g2s[Hand[3]]);
-            double[] cam_3 = Cam(cnb_, 0, 0, 9.8);
+            double[] cam_3 = Cam(cnb_, 0, 0, par.G);
             cnb_ = Cnb(quat_g2s[Hand[4]]);
-            double[] cam_4 = Cam(cnb_, 0, 0, 9.8);
+            double[] cam_4 = Cam(cnb_, 0, 0, par.G);
             cnb_ = Cnb(quat_g2s[Hand[5]]);
-            double[] cam_5 = Cam(cnb_, 0, 0, 9.8);
+            double[] cam_5 = Cam(cnb_, 0, 0, par.G);
             return (cam_[2] > 7.5 && Math.Abs(cam_1[1]) < 5 && Math.Abs(cam_2[1]) < 5 && Math.Abs(cam_3[1]) < 5 && Math.Abs(cam_4[1]) < 5 && Math.Abs(cam_5[1]) < 5);
         }
 
@@ -872,7 +872,7 @@ namespace   GarreVik
             }
 
             int MagicLength = magic_quat.Length;
-            if (MagicLength != 6)
+            if (MagicLength != par.nodes_sensor)
             {
                 isCalibrationStart = false;
                 _calibrationState = 0xff;
@@ -888,8 +888,8 @@ namespace   GarreVik
             }
 
             double ae_value = 0.02 + calibrationMotionDegree * 0.01;   // default 0.02; above 0.02 照顾头部稍做动作；below 照顾别拿太稳了
-            byte[] hand = new byte[6];
-            for (byte i = 0; i != 6; i++)
+            byte[] hand = new byte[par.nodes_sensor];
+            for (byte i = 0; i != par.nodes_sensor; i++)
             {
                 hand[i] = 0;
             }
@@ -975,17 +975,17 @@ namespace   GarreVik
                     //Create XML
                     for (byte i = 0; i != 3; i++)
                     {
-                        int cqLength = 6 + quat_b0n.Length;      //13 = 6 + 7; 进一步改进方式：未来兼容将其他Segment也进行校正，量为7。
+                        int cqLength = par.nodes_sensor + quat_b0n.Length;      //13 = 6 + 7; 进一步改进方式：未来兼容将其他Segment也进行校正，量为7。
                         double[][] cq_12Calculated = new double[cqLength][];
                         for (byte j = 0; j < cqLength; j++)
                         {
-                            if (j < 6)
+                            if (j < par.nodes_sensor)
                             {
                                 cq_12Calculated[j] = myFunc.Clone(quaternion_SensorToBone[j]);
                             }
                             else
                             {
-                                cq_12Calculated[j] = myFunc.Clone(quat_b0n[j - 6]);
+                                cq_12Calculated[j] = myFunc.Clone(quat_b0n[j - par.nodes_sensor]);
                             }
                         }
                         bool createXml = XmlCQ.CreateXmlCQ(cq_12Calculated, fileName_CQ);     // should be 1, because in this step, the sensor and the bones have been aligned   [1] to deduce [quat_b0n]
@@ -1040,7 +1040,7 @@ namespace   GarreVik
             }
 
             int MagicLength = magic_sensor_quaternion.Length;
-            if (MagicLength != 6)
+            if (MagicLength != par.nodes_sensor)
             {
                 isCalibrationStart_OKpose = false;// OKPOSE Calibration doesn't require the use of the 6-th sensor.
                 _calibrationState = 0xff;
@@ -1188,12 +1188,12 @@ namespace   GarreVik
             }
 
             int MagicLength = magic_quat.Length;
-            if (MagicLength != 6)
+            if (MagicLength != par.nodes_sensor)
             {
                 return false;
             }
-            byte[] hand = new byte[6];
-            for (byte i = 0; i != 6; i++)
+            byte[] hand = new byte[par.nodes_sensor];
+            for (byte i = 0; i != par.nodes_sensor; i++)
             {
                 hand[i] = 0;
             }
@@ -1234,18 +1234,18 @@ namespace   GarreVik
                     //Create XML
                     for (byte i = 0; i != 3; i++)
                     {
-                        int cqLength = 6 + quat_b0n.Length;      //13 = 6 + 7; 进一步改进方式：未来兼容将其他Segment也进行校正，量为7。
+                        int cqLength = par.nodes_sensor + quat_b0n.Length;      //13 = 6 + 7; 进一步改进方式：未来兼容将其他Segment也进行校正，量为7。
 
                         double[][] cq_12Calculated = new double[cqLength][];
                         for (byte j = 0; j < cqLength; j++)
                         {
-                            if (j < 6)
+                            if (j < par.nodes_sensor)
                             {
                                 cq_12Calculated[j] = myFunc.Clone(quaternion_SensorToBone[j]);
                             }
                             else
                             {
-                                cq_12Calculated[j] = myFunc.Clone(quat_b0n[j - 6]);
+                                cq_12Calculated[j] = myFunc.Clone(quat_b0n[j - par.nodes_sensor]);
                             }
                         }
                         bool createXml = XmlCQ.CreateXmlCQ(cq_12Calculated, fileName_CQ);     // should be 1, because in this step, the sensor and the bones have been aligned   [1] to deduce [quat_b0n]
@@ -1262,13 +1262,13 @@ namespace   GarreVik
         #region magneticDistrubance
         public void GyrCorrectStart()
         {
-            wCorrRawDataFirst = new double[6][];
+            wCorrRawDataFirst = new double[par.nodes_sensor][];
 
-            corrRawData_w = new double[6][,];
-            w_corr_n = new int[6];
-            w_n_no = new int[6];
+            corrRawData_w = new double[par.nodes_sensor][,];
+            w_corr_n = new int[par.nodes_sensor];
+            w_n_no = new int[par.nodes_sensor];
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 corrRawData_w[i] = new double[w_saveNum, 3];
                 w_corr_n[i] = 0;
@@ -1285,13 +1285,13 @@ namespace   GarreVik
 
         public bool GyrCorrectOn2End(byte[] RecvByteData, ref double[][] wCP)
         {
-            wCP = new double[6][];
+            wCP = new double[par.nodes_sensor][];
             if (!isGyrCorrectStart)
                 return false;
 
-            double[][] rawData_w = new double[6][];
-            byte[] magic_w = new byte[6];
-            double[] bp_w = new double[6];
+            double[][] rawData_w = new double[par.nodes_sensor][];
+            byte[] magic_w = new byte[par.nodes_sensor];
+            double[] bp_w = new double[par.nodes_sensor];
 
             //raw analysis
             bool isTrue_w = bas.ByteToDecRaw(RecvByteData, ref rawData_w, ref magic_w, ref bp_w);
@@ -1307,7 +1307,7 @@ namespace   GarreVik
                 return false;
             }
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 if (w_corr_n[i] < (w_startSaveNum + w_saveNum - 1))
                 {
@@ -1340,7 +1340,7 @@ namespace   GarreVik
             }
 
             bool isAllSaved = true;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 isAllSaved = isAllSaved && w_corr_n[i] == (w_startSaveNum + w_saveNum - 1);
                 if (!isAllSaved) break;
@@ -1361,14 +1361,14 @@ namespace   GarreVik
         }
         private double[][] GyrCorrectEnd()
         {
-            double[][] wCorrectParameters = new double[6][];
+            double[][] wCorrectParameters = new double[par.nodes_sensor][];
 
             List<double> w_x = new List<double>();
             List<double> w_y = new List<double>();
             List<double> w_z = new List<double>();
             List<double[]> w = new List<double[]>();
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 w_x.Clear();
                 w_y.Clear();
@@ -1442,8 +1442,8 @@ namespace   GarreVik
             }
 
             bool magicTest = false;
-            double[][] rawData_mag = new double[6][];
-            double[] bp_w = new double[6];
+            double[][] rawData_mag = new double[par.nodes_sensor][];
+            double[] bp_w = new double[par.nodes_sensor];
 
             //raw analysis
             bool isTrue_mag = bas.ByteToDecRaw(RecvByteData, ref rawData_mag, ref magic_raw_magCorrect, ref bp_w);
@@ -1453,8 +1453,8 @@ namespace   GarreVik
                 return;
             }
 
-            double[][] magRawData = new double[6][];
-            for (int i = 0; i < 6; i++)
+            double[][] magRawData = new double[par.nodes_sensor][];
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 magicTest = true;
                 magRawData[i] = new double[] { rawData_mag[i][6], rawData_mag[i][7], rawData_mag[i][8]};
@@ -1474,7 +1474,7 @@ namespace   GarreVik
         }
         public bool MagCorrectEnd(ref double[][] CorrectParameters)
         {
-            CorrectParameters = new double[6][];
+            CorrectParameters = new double[par.nodes_sensor][];
             if (!isHaveMagCorrectData || corrRawData_mag.Count <= 0)
                 return false;
             bool ERfit = CorrectAlgorithm.MagCorrect_Nodes(corrRawData_mag, magic_raw_magCorrect, ref CorrectParameters);
@@ -1484,8 +1484,8 @@ namespace   GarreVik
 
         public double[][] MagCorrectRecovery()
         {
-            double[][] CorrectParameters = new double[6][];
-            for (byte j = 0; j < 6; j++)
+            double[][] CorrectParameters = new double[par.nodes_sensor][];
+            for (byte j = 0; j < par.nodes_sensor; j++)
             {
                 CorrectParameters[j] = new double[] {0,0,0,1,1,1};
             }
