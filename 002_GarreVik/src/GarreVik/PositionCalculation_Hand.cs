@@ -535,10 +535,10 @@ namespace GarreVik {
 		/// <returns>返回值表示处理成功与否</returns>
 		public bool ObtainNodesPosition(double[][] quaternion, double[] RawData_Ha, ref double[][] nodesPosition,
 			ref double[][] endNodesPosition) {
-			nodesPosition = new double[16][];
+			nodesPosition = new double[par.nodes_model][];
 			endNodesPosition = new double[5][];
 			//判断数据是否通过校验
-			if (quaternion.Length < 16 || RawData_Ha.Length < 9) {
+			if (quaternion.Length < par.nodes_model || RawData_Ha.Length < 9) {
 				return false;
 			}
 
@@ -551,7 +551,7 @@ namespace GarreVik {
 			NodesPositionHa2Fi();
 
 			//计算节点位置，放在一个二维数组中
-			double[][] oriented = new double[16][] {nodePosition_Ha,nodePosition_F00,nodePosition_F01,nodePosition_F02,
+			double[][] oriented = new double[par.nodes_model][] {nodePosition_Ha,nodePosition_F00,nodePosition_F01,nodePosition_F02,
 			nodePosition_F10,nodePosition_F11,nodePosition_F12,
 			nodePosition_F20,nodePosition_F21,nodePosition_F22,
 			nodePosition_F30,nodePosition_F31,nodePosition_F32,
