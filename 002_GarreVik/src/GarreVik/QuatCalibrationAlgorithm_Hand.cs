@@ -27,8 +27,8 @@ namespace GarreVik
             double[] heading = new double[4];
             qa.EulerToQuaternion(new double[] { euler[0] + 180 * whichHand, 0, 0 }, ref heading, "ZYX");
 
-            s2b = new double[6][];
-            for (int i = 0; i < 6; i++)
+            s2b = new double[par.nodes_sensor][];
+            for (int i = 0; i < par.nodes_sensor; i++)
             {
                 double[] sensor = qa.Normalization((double[])q6[i].Clone());
                 s2b[i] = qa.Normalization(qa.QuaternionMultiply(qa.QuaternionInverse(sensor), heading));
