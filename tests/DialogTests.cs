@@ -37,18 +37,27 @@ public class DialogTests : IDisposable
     /// <summary>Runs call while xdotool waits for the dialog named title and then runs keys (xdotool commands).</summary>
     private T Answer<T>(string title, string keys, Func<T> call)
     {
-        var info = new ProcessStartInfo("bash", "-c \"for i in $(seq 100); do xdotool search --onlyvisible --name '^"
-            + title + "$' >/dev/null 2>&1 && break; sleep 0.1; done; sleep 0.2; " + keys + "\"")
-        {
-            UseShellExecute = false,
-        };
-        info.EnvironmentVariables["DISPLAY"] = display;
-        using (Process.Start(info))
+        using (Bash("for i in $(seq 100); do xdotool search --onlyvisible --name '^" + title
+            + "$' >/dev/null 2>&1 && break; sleep 0.1; done; sleep 0.2; " + keys))
         {
             Task<T> task = Task.Run(call);
-            Assert.True(task.Wait(20000), title + " dialog did not close");
+            bool closed = task.Wait(20000);
+            // Escape closes the dialog and a message box over it: mono exits if Dispose takes the display from them
+            for (int i = 0; i < 5 && !task.Wait(1000); i++)
+            {
+                Bash("xdotool key Escape search --onlyvisible --name '^" + title + "$' windowfocus key Escape").WaitForExit();
+            }
+            Assert.True(closed, title + " dialog did not close");
             return task.Result;
         }
+    }
+
+    /// <summary>Starts bash -c script on the test's display.</summary>
+    private Process Bash(string script)
+    {
+        var info = new ProcessStartInfo("bash", "-c \"" + script + "\"") { UseShellExecute = false };
+        info.EnvironmentVariables["DISPLAY"] = display;
+        return Process.Start(info);
     }
 
     [Fact]
@@ -59,6 +68,11 @@ public class DialogTests : IDisposable
         File.WriteAllText(Path.Combine(dir, "take.mt"), "");
         try
         {
+            // mono opens the file dialog in its saved LastFolder; if that is gone, at a virtual Desktop that takes
+            // no typed path without a ~/Desktop folder. So it starts here, whatever earlier runs saved.
+            Type.GetType("System.Windows.Forms.MWFConfig, System.Windows.Forms, Version=4.0.0.0, Culture=neutral, "
+                + "PublicKeyToken=b77a5c561934e089").GetMethod("SetValue")
+                .Invoke(null, new object[] { "FileDialog", "LastFolder", dir });
             string folder = "", name = "", path = "x";
             Assert.True(Answer("Open", "xdotool type --delay 10 " + dir + "/take.mt; xdotool key Return",
                 () => ExportBodyBvh.SelectRecordFilePath(ref folder, ref name)));
